@@ -1,0 +1,164 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Net.Sockets;
+using System.Collections;
+using System.Collections.Concurrent;
+using Streaming;
+
+namespace Quarino.Httpd
+{
+    /// <summary>
+    /// Hands out connection ids as (slot &lt;&lt; 16) | (key % DELAY_TIME), and counts live ids per
+    /// key bucket.
+    /// </summary>
+    internal static class IdPool
+    {
+        private const UInt16 DELAY_TIME = 20000;
+        private const int CleanTime = 30000;
+
+        private static volatile int _count;
+        public static int ActiveCount() {
+            return _count;
+        }
+
+        /// <summary>
+        /// Holds the full id issued for each slot, so Release can ignore stale or forged values
+        /// that no longer match.
+        /// </summary>
+        private static int[] _ids = new int[DELAY_TIME];
+        private static Queue<Int16> _freeQueue = new Queue<Int16>();
+        private static Int16 _lastIndex;
+        private static int[] _hash = new int[DELAY_TIME];
+        private static object _sync = new object ();
+        private static int _cleanFlag = 0;
+        private static long _lastClean = Dispatcher.Ticks();
+
+        private static Int16 GetNextIndex()
+        {
+            if (_freeQueue.Count > 0)
+            {
+                return _freeQueue.Dequeue();
+            }
+            // Slot 0 is never issued because _lastIndex starts at 0 and is incremented first, so a
+            // valid id is never 0.
+            _lastIndex++;
+            // Once slots 1 to 19999 have all been issued and none has been freed, the pool reports
+            // exhaustion with -1.
+            if (_lastIndex > (DELAY_TIME - 1))
+            {
+                return -1;
+            }
+            return _lastIndex;
+        }
+
+        private static void FreeIndex(Int16 index)
+        {
+            _freeQueue.Enqueue(index);
+        }
+
+        public static int Allocate(uint idKey)
+        {
+            Int16 id;
+            UInt16 cipher;
+            int ret;
+
+            lock (_sync)
+            {
+                id = GetNextIndex();
+                if (id == -1)
+                {
+                    // A return of 0 means no slot was free.
+                    return 0;
+                }
+                // Example: idKey 123456 gives cipher 3456, and slot 5 then gives (5 << 16) | 3456
+                // = 331136.
+                cipher = (UInt16)(idKey % DELAY_TIME);
+                ret = (id << 16) | cipher;
+
+                _ids[id] = ret;
+                _hash[cipher]++;
+                
+                _count++;
+            }
+
+            return ret;
+        }
+
+        public static void Release(int value)
+        {
+            Int16 id;
+            int cipher;
+
+            lock (_sync)
+            {
+                id = (Int16)((value >> 16) & 0xFFFF);
+                // The slot field is cast to Int16, so a value with the top bit set reads as
+                // negative and is rejected here.
+                if (id < 0 || id >= DELAY_TIME)
+                {
+                    return;
+                }
+
+                if (_ids[id] == value)
+                {
+                    _ids[id] = 0;
+                    _count--;
+                    cipher = (value & 0xFFFF);
+                    if (cipher > -1 && cipher < DELAY_TIME)
+                    {
+                        _hash[cipher] = _hash[cipher] - 1;
+                        if (_hash[cipher] < 0)
+                        {
+                            _hash[cipher] = 0;
+                        }
+                    }
+                    FreeIndex(id);
+                }
+                // Clean runs even when the value did not match, so every call may reset the bucket
+                // counts.
+                Clean();
+            }
+        }
+        
+        /// <summary>
+        /// Reads the bucket without taking the lock. After each periodic clear the count restarts
+        /// from zero.
+        /// </summary>
+        public static int UsageCount(uint idKey)
+        {
+            var cipher = (UInt16)(idKey % DELAY_TIME);
+            var count = _hash[cipher];
+            if (count >= 0)
+            {
+                return count;
+            }
+            return 0;
+        }
+
+        /// <summary>
+        /// At most once every CleanTime ticks, this zeroes every bucket count. Live ids then go
+        /// uncounted until they are reallocated.
+        /// </summary>
+        private static void Clean()
+        {
+            if (Dispatcher.Ticks() - _lastClean < CleanTime) {
+                return;
+            }
+            // Callers already hold _sync; the flag also stops a second clear from running at the
+            // same time.
+            if (Interlocked.CompareExchange(ref _cleanFlag, 1, 0) != 0) {
+                return;
+            }
+            _lastClean = Dispatcher.Ticks();
+            try {
+                Array.Clear(_hash, 0, _hash.Length);
+            } catch {
+                
+            } finally {
+                Interlocked.Exchange(ref _cleanFlag, 0);
+            }
+        }
+
+    }
+}

@@ -1,0 +1,7 @@
+namespace Quarino.Httpd
+{
+    internal class SessionMarker
+    {
+        public SessionMarker() { }
+    }
+}
