@@ -87,7 +87,7 @@ namespace App
             session = clientSession;
 
             // 回调
-            readCallback = new StatusCallback(OnReadable);
+            readCallback = new StatusCallback(OnSent);
             // One more attempt than there are hosts allows a retry after a failed DNS lookup or
             // connection.
             int attempts = rule.Hosts.Length + 1;
@@ -424,7 +424,7 @@ namespace App
             int error = 0;
             // The received byte count goes to the client session. A result of 0 or less closes
             // both sides.
-            int received = SocketNative.SendSslArray(connection.Descriptor(), buffer, 0, size, ref error);
+            int received = SocketNative.SendSslArray(connection.Descriptor, buffer, 0, size, ref error);
             if (received <= 0)
             {
                 Close();
@@ -493,7 +493,7 @@ namespace App
             }
 
             // Send to remote
-            connection.Write(data, null, new CompletionCallback(OnSent));
+            connection.Write(data, null, new CompletionCallback(OnReadable));
         }
 
         private void OnSent(SocketConnection source, OperationStatus status, object state)

@@ -152,7 +152,7 @@ namespace App
             long size = 0;
             long dat = 0;
 
-            void* bptr = this._connection.NativeContext();
+            void* bptr = this._connection.NativeContext;
             // dat is the file modification time that is compared with clientTime and sent in
             // headers; size is used to choose the send path.
             if (!Helper.GetFileInfo(this._name, ref dat, ref size)) {
@@ -169,7 +169,7 @@ namespace App
             // 响应客户端一个空白流，告诉客户机，文件已无效
             if (size < 1) {
                 var buf = Helper.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
-                int h = _connection.Descriptor();
+                int h = _connection.Descriptor;
                 if (bptr != null) {
                     SocketNative.SendManagedRaw(bptr, buf, 0, buf.Length);
                 } else {
@@ -200,7 +200,7 @@ namespace App
             // confirmed.
             if (!_range && clientTime != 0 && clientTime == dat || (!_range && sParams == this._etag && FileCache.MatchesSignature(this._fileKey, sParams))) {
                 // 将缓存的文件响应到客户端
-                byte[] b = HttpHeaders.GetResponseHeadForFile(
+                byte[] b = HttpHeaders.NotModified(
                     sParams, now,
                     _keepAlive,
                     128 - _context.Index);
@@ -212,7 +212,7 @@ namespace App
 
             // 以点开头的文件
             if (Path.GetFileName(_name)[0] == '.') {
-                byte[] xorbuf = HttpHeaders.GetXorBuffer(this._name);
+                byte[] xorbuf = HttpHeaders.NotFound(this._name);
                 _context.IsOwned = false;
                 _connection.Write(xorbuf, _context, RequestWorker.Callback());
                 return;
@@ -410,16 +410,16 @@ namespace App
                     // If compression fails, the uncompressed file is streamed with an ordinary
                     // header.
                     if (trySucessfull) {
-                        var rbuf = HttpHeaders.GetResponseHead(
-                            HttpHeaders.GetContentType(extName), (long)xorbuf.Length, etag, g,
+                        var rbuf = HttpHeaders.FileHeader(
+                            HttpHeaders.GetMimeType(extName), (long)xorbuf.Length, etag, g,
                             _keepAlive, true);
                         _sendFileData(xorbuf, 0, xorbuf.Length, rbuf);
                         return;
                     }
                 }
 
-                b = HttpHeaders.GetResponseHead(
-                    HttpHeaders.GetContentType(extName), sz, etag, g,
+                b = HttpHeaders.FileHeader(
+                    HttpHeaders.GetMimeType(extName), sz, etag, g,
                     _keepAlive, false);
                 _sendFileData(fileName, 0, sz, b);
                 return;
@@ -428,8 +428,8 @@ namespace App
             long start = 0, end = 0, total = 0, value = 0;
 
             // 解析长度信息
-            RangeParser.TryGetRange(sz, this._rangeStr, ref start, ref end, ref total, ref value);
-            string s = HttpHeaders.GetResponseHead(206, HttpHeaders.GetContentType(extName), "", start, end, sz, false, _keepAlive, 128 - _context.Index);
+            RangeParser.Parse(sz, this._rangeStr, ref start, ref end, ref total, ref value);
+            string s = HttpHeaders.BuildHeader(206, HttpHeaders.GetMimeType(extName), "", start, end, sz, false, _keepAlive, 128 - _context.Index);
             b = System.Text.Encoding.ASCII.GetBytes(s);
             _sendFileData(fileName, start, end - start + 1, b);
         }
@@ -465,8 +465,8 @@ namespace App
                         rc = fileContent;
                     }
                 }
-                b = HttpHeaders.GetResponseHead(
-                    HttpHeaders.GetContentType(extName), (long)rc.Length,
+                b = HttpHeaders.FileHeader(
+                    HttpHeaders.GetMimeType(extName), (long)rc.Length,
                     etag, g, this._keepAlive, optionalCompress);
 
                 _sendFileData(rc, 0, rc.Length, b);
@@ -476,8 +476,8 @@ namespace App
             long start = 0, end = 0, total = 0, value = 0;
 
             // 解析长度信息
-            RangeParser.TryGetRange((long)fileContent.Length, this._rangeStr, ref start, ref end, ref total, ref value);
-            string s = HttpHeaders.GetResponseHead(206, HttpHeaders.GetContentType(extName), "", start, end, (long)fileContent.Length, false, _keepAlive, 128 - _context.Index);
+            RangeParser.Parse((long)fileContent.Length, this._rangeStr, ref start, ref end, ref total, ref value);
+            string s = HttpHeaders.BuildHeader(206, HttpHeaders.GetMimeType(extName), "", start, end, (long)fileContent.Length, false, _keepAlive, 128 - _context.Index);
             b = Encoding.ASCII.GetBytes(s);
             // Example: bytes=0-99 gives start 0 and end 99, so 100 bytes are sent.
             _sendFileData(fileContent, (int)start, (int)(end - start + 1), b);
@@ -507,10 +507,10 @@ namespace App
             if (fileExtName == "f4v") {
                 d = "video/x-f4v";
             } else if (fileExtName != "flv") {
-                d = HttpHeaders.GetContentType(fileExtName);
+                d = HttpHeaders.GetMimeType(fileExtName);
             }
 
-            string ret = string.Format(response_head, HttpHeaders.ServerKey, d, length, keepAlive ? "Keep-Alive" : "close");
+            string ret = string.Format(response_head, HttpHeaders.ServerHeader, d, length, keepAlive ? "Keep-Alive" : "close");
             return Encoding.ASCII.GetBytes(ret);
         }
         #endregion

@@ -84,7 +84,7 @@ namespace App
 		private const uint ReadInterest = 3221233665u;
 		private const uint WriteInterest = 3221233668u;
 		private int epollFd;
-		private long lastTimeoutCheck = Dispatcher.Ticks();
+		private long lastTimeoutCheck = Dispatcher.Ticks;
 		private readonly TimerWheel timers = new TimerWheel();
 		private ArrayList acceptors;
 		private long lastStallCheck = Dispatcher.Seconds();
@@ -263,6 +263,36 @@ namespace App
 			}
 		}
 
+		internal override unsafe bool HandleEvent(int fd, OperationStatus status, StatusChangedHandler handler)
+		{
+			if (fd < 3 || fd >= this.pending.Length || (status != OperationStatus.Ok && status != OperationStatus.Warning))
+			{
+				return false;
+			}
+			EpollPoller.PendingConnection connection = new EpollPoller.PendingConnection
+			{
+				Fd = fd,
+				Handler = handler,
+				Generation = this.timers.Schedule(fd, 30)
+			};
+			this.pending[fd] = connection;
+			this.pendingCount++;
+			EpollPoller.EpollEventEntry entry = default(EpollPoller.EpollEventEntry);
+			entry.Events = (status == OperationStatus.Ok) ? ReadInterest : WriteInterest;
+			entry.Data.Fd = fd;
+			int result = EpollPoller.epollCtl(this.epollFd, EpollPoller.EpollOperation.Modify, fd, &entry);
+			if (result < 0 && NativeLibrary.A() == Errno.ENOENT)
+			{
+				result = EpollPoller.epollCtl(this.epollFd, EpollPoller.EpollOperation.Add, fd, &entry);
+			}
+			if (result < 0)
+			{
+				this.TakePending(fd);
+				return false;
+			}
+			return true;
+		}
+
 		private EpollPoller.PendingConnection TakePending(int fd)
 		{
 			// Exchange with null guarantees one fd's pending entry is dispatched once even if an
@@ -282,7 +312,7 @@ namespace App
 			{
 				return;
 			}
-			long num = Dispatcher.Ticks();
+			long num = Dispatcher.Ticks;
 			// Checks run at most once every 1000 ticks however often the work item fires.
 			if (num - this.lastTimeoutCheck < 1000L)
 			{

@@ -64,6 +64,10 @@ namespace App {
         [SuppressUnmanagedCodeSecurity()]
         private static extern unsafe Mono.Unix.Native.Errno* ErrnoLocation();
 
+        public static unsafe Mono.Unix.Native.Errno A() {
+            return *ErrnoLocation();
+        }
+
         public static IntPtr OpenLibrary(string libraryNames) {
             if (string.IsNullOrEmpty(libraryNames)) {
                 return IntPtr.Zero;

@@ -82,7 +82,7 @@ namespace App {
          _LastTicks = _CurrentTicks();
          _WorkLocker = IntPtr.Zero;
          _NewWork = IntPtr.Zero;
-         _LastWorkTicks = Dispatcher.Ticks();
+         _LastWorkTicks = Dispatcher.Ticks;
 
          // Resident thread floor is ProcessorCount + 1, clamped to 2..6; for example 1 CPU gives
          // 2, 4 CPUs give 5 and 8 CPUs give 6.
@@ -121,7 +121,7 @@ namespace App {
       internal static bool ShouldSpawnWorker() {
          if (Interlocked.CompareExchange(ref _TaskCount, 0, -1) < 2) return false;
          if (Interlocked.CompareExchange(ref _ThreadCount, 0, -1) < _MaxThreadCount) return false;
-         if (Dispatcher.Ticks() - _LastWorkTicks < 15000) return false;
+         if (Dispatcher.Ticks - _LastWorkTicks < 15000) return false;
          return true;
       }
 
@@ -165,15 +165,15 @@ namespace App {
             var thread = IntPtr.Zero;
             // Thread creation is tried through the hooks first, then falls back to a managed
             // background thread when they are absent or return a null handle.
-            if (ThreadPoolHooks.CreateInternalThread != null) {
-               thread = ThreadPoolHooks.CreateInternalThread.Invoke(
-                  new ThreadPoolHooks.ThreadStartDelegate(_LooperStart), null, false, null);
+            if (ThreadPoolHooks.ThreadCreate != null) {
+               thread = ThreadPoolHooks.ThreadCreate.Invoke(
+                  new ThreadPoolHooks.ThreadFunc(_LooperStart), null, false, null);
             }
-            else if (ThreadPoolHooks.CreateThread != null) {
-               thread = ThreadPoolHooks.CreateThread.Invoke(
-                  null, new ThreadPoolHooks.ThreadStartDelegate(_LooperStart), null);
+            else if (ThreadPoolHooks.ThreadNew != null) {
+               thread = ThreadPoolHooks.ThreadNew.Invoke(
+                  null, new ThreadPoolHooks.ThreadFunc(_LooperStart), null);
                if (thread != IntPtr.Zero) {
-                  ThreadPoolHooks.DetachThread.Invoke(thread);
+                  ThreadPoolHooks.ThreadUnref.Invoke(thread);
                }
             }
 
@@ -249,7 +249,7 @@ namespace App {
                catch { }
             }
             finally {
-               _LastWorkTicks = Dispatcher.Ticks();
+               _LastWorkTicks = Dispatcher.Ticks;
             }
          }
 
@@ -279,7 +279,7 @@ namespace App {
 
       [System.Runtime.CompilerServices.SpecialName]
       private static long _CurrentTicks() {
-         return Dispatcher.Ticks();
+         return Dispatcher.Ticks;
       }
 
       [System.Runtime.CompilerServices.SpecialName]

@@ -58,7 +58,7 @@ namespace App
     /// </summary>
     void Run()
     {
-      long lastSample = Dispatcher.Ticks();
+      long lastSample = Dispatcher.Ticks;
       while (!stopped)
       {
         uint length;
@@ -75,10 +75,10 @@ namespace App
         }
 
         var m = Syscall.poll(descriptors, length, 35);
-        var sampled = (Dispatcher.Ticks() - lastSample) >= 1000;
+        var sampled = (Dispatcher.Ticks - lastSample) >= 1000;
         if (sampled)
         {
-          lastSample = Dispatcher.Ticks();
+          lastSample = Dispatcher.Ticks;
         }
 
         if (m < 0 && !sampled)
@@ -350,7 +350,7 @@ namespace App
       /// <summary>
       /// Gets the time stamp when created.
       /// </summary>
-      public readonly long CreatedTicks = Dispatcher.Ticks();
+      public readonly long CreatedTicks = Dispatcher.Ticks;
 
       /// <summary>
       /// The mode.

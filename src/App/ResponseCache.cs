@@ -43,7 +43,7 @@ namespace App {
             if (_CacheDic.ContainsKey(returns)) return;
             var item = new CacheEntry {
                Data = data,
-               StoredTicks = Dispatcher.Ticks(),
+               StoredTicks = Dispatcher.Ticks,
                MaxAgeSeconds = timeoutSeconds,
                ContentType = contentType
             };
@@ -68,7 +68,7 @@ namespace App {
             // Ticks are compared in milliseconds, so MaxAgeSeconds is multiplied by 1000; for
             // example 60 seconds allows a difference of 60000. The returned time is StoredTicks /
             // 1000, in seconds.
-            if (Dispatcher.Ticks() - item.StoredTicks < item.MaxAgeSeconds*1000) {
+            if (Dispatcher.Ticks - item.StoredTicks < item.MaxAgeSeconds*1000) {
                contentType = item.ContentType;
                time = item.StoredTicks/1000;
                return item.Data;
@@ -111,7 +111,7 @@ namespace App {
             // collection would throw.
             var keys = new int[_CacheDic.Keys.Count];
             _CacheDic.Keys.CopyTo(keys, 0);
-            var c = Dispatcher.Ticks();
+            var c = Dispatcher.Ticks;
             foreach (var key in keys) {
                var item = _CacheDic[key];
                if (c - item.StoredTicks >= item.MaxAgeSeconds*1000) {

@@ -981,12 +981,12 @@ namespace App
 
 		public byte[] GetOfflinePage()
 		{
-			long num = Dispatcher.Ticks() - offlineCheckTicks;
+			long num = Dispatcher.Ticks - offlineCheckTicks;
 			if (num < 1000)
 			{
 				return offlinePage;
 			}
-			offlineCheckTicks = Dispatcher.Ticks();
+			offlineCheckTicks = Dispatcher.Ticks;
 			lock (offlineLock)
 			{
 				offlinePage = (File.Exists(offlineFilePath) ? File.ReadAllBytes(offlineFilePath) : null);
@@ -1043,10 +1043,10 @@ namespace Streaming
 				}
 				catch (Exception ex)
 				{
-					if (item.Context.Descriptor() > 0)
+					if (item.Context.Descriptor > 0)
 					{
-						byte[] response = HttpHeaders.ErrorResponse;
-						SocketNative.SendArray(item.Context.Descriptor(), response, 0, response.Length);
+						byte[] response = HttpHeaders.BadGatewayResponse;
+						SocketNative.SendArray(item.Context.Descriptor, response, 0, response.Length);
 					}
 					SiteHost.Log(" ***** FAST-CGI Worker.RealProcess Eeror:\r\n" + ex);
 					item.Connection.Close();
@@ -1085,11 +1085,11 @@ namespace Streaming
 			lock (pending)
 			{
 				pending.Enqueue(item);
-				if (activeWorkers >= 64 || Dispatcher.Ticks() - lastStartTicks < 300L && activeWorkers > Utils.WorkerThreadCount())
+				if (activeWorkers >= 64 || Dispatcher.Ticks - lastStartTicks < 300L && activeWorkers > Utils.WorkerThreadCount())
 				{
 					return;
 				}
-				lastStartTicks = Dispatcher.Ticks();
+				lastStartTicks = Dispatcher.Ticks;
 				item = pending.Dequeue();
 				Thread thread = new Thread(Run)
 				{

@@ -48,12 +48,12 @@ namespace App {
             // If either argument is missing, whatever is present is cleaned up. The error page is
             // sent only while the connection is still open.
             if (null == connection || null == handle) {
-                if (null != connection && connection.IsOpen()) {
+                if (null != connection && connection.IsOpen) {
                     global::App.RequestWorker.ReportError(connection, "Server error. id: request-core-001");
                 }
                 // Descriptors 0 to 2 are never shut down here, which keeps the standard streams
                 // open if a connection reports one of them.
-                if (null != connection && connection.Descriptor() > 2) {
+                if (null != connection && connection.Descriptor > 2) {
                     connection.Shutdown();
                 }
                 if (null != handle) {
@@ -61,9 +61,9 @@ namespace App {
                 }
                 return;
             }
-            if (!connection.IsOpen() || null == handle.Buffer()) {
+            if (!connection.IsOpen || null == handle.Buffer) {
                 handle.Release();
-                if (connection.Descriptor() > 2) {
+                if (connection.Descriptor > 2) {
                     connection.Shutdown();
                 }
                 return;
@@ -79,8 +79,6 @@ namespace App {
                     if (!connection.BeginSend(new StatusCallback(global::App.RequestWorker.OnStatus), (object)handle)) {
                         global::App.RequestWorker.ReportError(connection, "Server error. id: request-core-002");
                         handle.Release();
-                        // The returned descriptor is not used.
-                        connection.Descriptor();
                         connection.Shutdown();
                     }
                 }
@@ -98,9 +96,9 @@ namespace App {
             // Only 18 or more trimmed bytes are passed to the parser. The request text is read
             // from 2048 bytes into the native buffer, and a parse result of 0 or less means the
             // request is still incomplete.
-            System.Int32 length = global::Streaming.SharedBlock.TrimBody(handle.Buffer());
+            System.Int32 length = global::Streaming.SharedBlock.TrimBody(handle.Buffer);
             if (length >= 18) {
-                length = global::App.HostInfo.ParseRequest(handle.Buffer() + 2048, length, false);
+                length = global::App.HostInfo.ParseRequest(handle.Buffer + 2048, length, false);
                 if (length > 0) {
                     global::App.RequestWorker.Dispatch(connection, handle, false);
                     return;
@@ -109,9 +107,9 @@ namespace App {
             // The socket is put back into blocking mode before waiting again, so the later read
             // finds it in the same state OnAccept left it in.
             System.Boolean nonBlocking = false;
-            global::Streaming.SocketNative.GetNonBlocking(connection.Descriptor(), ref nonBlocking);
+            global::Streaming.SocketNative.GetNonBlocking(connection.Descriptor, ref nonBlocking);
             if (nonBlocking) {
-                global::Streaming.SocketNative.SetNonBlocking(connection.Descriptor(), false);
+                global::Streaming.SocketNative.SetNonBlocking(connection.Descriptor, false);
             }
             {
                 if (connection.BeginSend(new StatusCallback(global::App.RequestWorker.OnStatus), (object)handle)) {
@@ -139,7 +137,7 @@ namespace App {
                 if (null != handle) {
                     handle.Release();
                 }
-                global::App.RequestWorker.LogMessage(string.Format("### RequestWorkCore.OnSocketEvent Error: UserData=null. (socket fd={0}, Event={1}) #####", (null == connection ? 0 : connection.Descriptor()), status));
+                global::App.RequestWorker.LogMessage(string.Format("### RequestWorkCore.OnSocketEvent Error: UserData=null. (socket fd={0}, Event={1}) #####", (null == connection ? 0 : connection.Descriptor), status));
                 return;
             }
             if (global::Quarino.Httpd.OperationStatus.Ok == status) {
@@ -227,10 +225,8 @@ namespace App {
         /// <summary>
         /// The delegate is created on first use and then reused.
         /// </summary>
-        public static CompletionCallback Callback {
-            get {
-                return global::App.RequestWorker.callback ?? (global::App.RequestWorker.callback = new global::App.CompletionCallback(global::App.RequestWorker.OnSendCompleted));
-            }
+        public static CompletionCallback Callback() {
+            return global::App.RequestWorker.callback ?? (global::App.RequestWorker.callback = new global::App.CompletionCallback(global::App.RequestWorker.OnSendCompleted));
         }
         /// <summary>
         /// After a response has been sent, an owned handle goes back into HandleRequest for the
@@ -292,7 +288,7 @@ namespace App {
             }
         }
         public static unsafe void ReportException(global::Quarino.Httpd.SocketConnection connection, System.Exception error) {
-            global::App.RequestWorker.SendErrorResponse(connection.Descriptor(), connection.NativeContext(), error);
+            global::App.RequestWorker.SendErrorResponse(connection.Descriptor, connection.NativeContext, error);
         }
         private static void Dispatch(global::Quarino.Httpd.SocketConnection connection, global::Quarino.Httpd.UnmanagedHandle handle, System.Boolean fromEvent) {
             // LastSampleTicks takes the time of the most recent SampleLoad run whenever a request
@@ -401,7 +397,7 @@ namespace App {
         private void OnSent(global::Quarino.Httpd.SocketConnection connection, System.Object state, System.Boolean failed) {
             this.Stopped = failed;
             // A closed connection, or a descriptor below 3, is treated the same as a failed write.
-            if (!connection.IsOpen() || connection.Descriptor() < 3) {
+            if (!connection.IsOpen || connection.Descriptor < 3) {
                 this.Stopped = true;
             }
             if (Stopped) {
@@ -443,7 +439,7 @@ namespace App {
                     return;
                 }
                 this.finished = true;
-                if (segments.Count > 0 && this.Connection.IsOpen() && !Stopped) {
+                if (segments.Count > 0 && this.Connection.IsOpen && !Stopped) {
                     if (System.Threading.Interlocked.CompareExchange(ref this.sending, 1, 0) == 0) {
                         global::App.SendQueue.Segment segment = segments.Dequeue();
                         this.Connection.Write(segment.buffer, segment.offset, segment.count, null, new global::App.CompletionCallback(this.OnSent));
@@ -476,7 +472,7 @@ namespace App {
         public System.Boolean WriteWithTrailer(System.Byte[] data, System.Int32 offset, System.Int32 count, System.Byte[] trailer, System.Int32 trailerOffset, System.Int32 trailerCount) {
             // Returns false once stopped, finished or closed, and then nothing is queued. Null or
             // zero-length parts are skipped, but the call still returns true.
-            if (this.Stopped || this.finished || !this.Connection.IsOpen()) {
+            if (this.Stopped || this.finished || !this.Connection.IsOpen) {
                 return false;
             }
             System.Collections.Generic.Queue<global::App.SendQueue.Segment> k;
@@ -540,7 +536,7 @@ namespace App {
             callback = new StatusCallback(this.OnStatus);
             this.connection = connection;
             this.completed = completed;
-            this.ssl = connection.NativeContext();
+            this.ssl = connection.NativeContext;
             // If the first wait cannot be armed, completed runs with -1 before the constructor
             // returns.
             if (!this.BeginWait()) {
@@ -569,7 +565,7 @@ namespace App {
             // Without a TLS context the plain descriptor is read. Otherwise the ssl session is
             // read. Each read asks for at most the bytes still missing.
             if (null == ssl) {
-                read = global::Streaming.SocketNative.SendSslArray(connection.Descriptor(), buffer, offset, remaining, ref g);
+                read = global::Streaming.SocketNative.SendSslArray(connection.Descriptor, buffer, offset, remaining, ref g);
             } else {
                 read = global::Streaming.SocketNative.ReadSslArray(ssl, buffer, offset, remaining);
             }

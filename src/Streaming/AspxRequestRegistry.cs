@@ -24,18 +24,18 @@ namespace Streaming {
         {
             // One in-flight request per descriptor: a second registration on an occupied slot is
             // logged and rejected with -1.
-            if (this.slots[socket.Descriptor()] != null)
+            if (this.slots[socket.Descriptor] != null)
             {
-                SiteHost.Log(string.Format("DEBUG: JwsHttpd.AspxRequestHelper/RegAspRequestInfo: buffer not null. socket fd={0}", socket.Descriptor()));
+                SiteHost.Log(string.Format("DEBUG: JwsHttpd.AspxRequestHelper/RegAspRequestInfo: buffer not null. socket fd={0}", socket.Descriptor));
                 return -1;
             }
-            int num = this.CreateRequestId(socket.Descriptor());
+            int num = this.CreateRequestId(socket.Descriptor);
             RequestSlot slot = new RequestSlot(sessionId, siteName);
             slot.Socket = socket;
             slot.Response = response;
             slot.Id = num;
             RequestSlot entry = slot;
-            this.slots[socket.Descriptor()] = entry;
+            this.slots[socket.Descriptor] = entry;
             return num;
         }
 
@@ -124,7 +124,7 @@ namespace Streaming {
                     // On keep-alive the socket and response are handed back to the worker for the
                     // next request instead of being released.
                     slot.Response.IsOwned = true;
-                    RequestWorker.HandleRequest(slot.Socket, slot.Response);
+                    App.RequestWorker.HandleRequest(slot.Socket, slot.Response);
                 }
                 else
                 {

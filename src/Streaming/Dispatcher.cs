@@ -166,6 +166,18 @@ namespace Streaming
 		}
 
         /// <summary>
+        ///     <para>刷新时钟: 毫秒数、当前时间及共享的毫秒数</para>
+        /// </summary>
+        private static unsafe void UpdateClock()
+        {
+            ticks = Helper.GetTickCount();
+            lastTime = DateTime.Now;
+            if (SharedTicks != null) {
+                *SharedTicks = ticks;
+            }
+        }
+
+        /// <summary>
         /// Tick count from Helper.GetTickCount, refreshed by UpdateClock on each timer tick; the
         /// caches treat Ticks / 1000 as seconds.
         /// </summary>
@@ -175,20 +187,19 @@ namespace Streaming
             private set { ticks = value; }
         }
 
-        public static long Seconds
+        public static long Seconds()
         {
-            get { return Ticks / 1000L; }
+            return Ticks / 1000L;
         }
 
-        public static DateTime LastTime
+        public static DateTime LastTime()
         {
-            get { return lastTime; }
-            private set { lastTime = value; }
+            return lastTime;
         }
 
-        public static int ProcessId
+        public static int ProcessId()
         {
-            get { return IdPool.ActiveCount(); }
+            return IdPool.ActiveCount();
         }
         #endregion
 

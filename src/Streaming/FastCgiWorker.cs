@@ -98,7 +98,7 @@ namespace Streaming {
             var length = 0;
 
             // get the content length of the POST data
-            var contentLengthString = SharedBlock.ReadValue(handle.GetBlock(), "Content-Length");
+            var contentLengthString = SharedBlock.ReadValue(handle.Buffer, "Content-Length");
 
             // exit if it is not a valid length
             if (!string.IsNullOrEmpty(contentLengthString) && !int.TryParse(contentLengthString, out length)) {
@@ -115,20 +115,20 @@ namespace Streaming {
 
          try {
             // make HTTP headers for CGI environment variables
-            var headers = SharedBlock.ReadAllNameValues(handle.GetBlock());
+            var headers = SharedBlock.ReadAllNameValues(handle.Buffer);
             byte[] rawData = null;
             // Body bytes already read with the headers are taken out of the shared block and
             // cleared, so the block can be reused for the next keep-alive request.
             if (_contentLength > 0) {
-               rawData = SharedBlock.ReadRemainder(handle.GetBlock());
-               SharedBlock.ClearBlock(handle.GetBlock());
+               rawData = SharedBlock.ReadRemainder(handle.Buffer);
+               SharedBlock.ClearBlock(handle.Buffer);
             }
 
             SendRequest(headers, rawData);
          }
          catch (Exception exception) {
-            var content = HttpHeaders.ServerErrorResponse;
-            SocketNative.SendArray(http.Descriptor(),
+            var content = Quarino.Httpd.CannedResponses.ServerErrorResponse();
+            SocketNative.SendArray(http.Descriptor,
                content,
                0,
                content.Length);
@@ -162,8 +162,8 @@ namespace Streaming {
             SiteHost.Log(String.Format("* [FASTCGI ERROR] Status code: application={0}, Protocol={1}", iRet, eStatus));
             _Log(String.Format("FAST-CGI ERROR, Protocol Status: {0}", eStatus));
             _handle.IsOwned = false;
-            if (!_dataFinished && _upgrader != null && !_upgrader.Stopped()) {
-               var content = HttpHeaders.ServerErrorResponse;
+            if (!_dataFinished && _upgrader != null && !_upgrader.Stopped) {
+               var content = Quarino.Httpd.CannedResponses.ServerErrorResponse();
                _upgrader.Write(content);
             }
          }
@@ -184,8 +184,8 @@ namespace Streaming {
 
          fastCGIHeaders.Add("SERVER_SOFTWARE", "Quarino_Fcgi/2.0");
          fastCGIHeaders.Add("SERVER_PROTOCOL", this.serverProtocol);
-         fastCGIHeaders.Add("SERVER_PORT", _http.LocalPort().ToString());
-         fastCGIHeaders.Add("SERVER_ADDR", HeaderHelper.FormatAddress(_http.LocalAddress()));
+         fastCGIHeaders.Add("SERVER_PORT", _http.LocalPort.ToString());
+         fastCGIHeaders.Add("SERVER_ADDR", HeaderHelper.FormatAddress(_http.LocalAddress));
          fastCGIHeaders.Add("SERVER_NAME", "localhost");
          fastCGIHeaders.Add("GATEWAY_INTERFACE", "CGI/1.1");
          fastCGIHeaders.Add("DOCUMENT_ROOT", this.diskPath);
@@ -196,8 +196,8 @@ namespace Streaming {
          fastCGIHeaders.Add("REQUEST_URI", String.IsNullOrEmpty(this.requestQuery) ? this.scriptName + this.pathInfo : this.scriptName + this.pathInfo + "?" + this.requestQuery);
          if (!string.IsNullOrEmpty(this.requestQuery))
             fastCGIHeaders.Add("QUERY_STRING", this.requestQuery);
-         fastCGIHeaders.Add("REMOTE_ADDR", HeaderHelper.FormatAddress(_http.RemoteAddress()));
-         fastCGIHeaders.Add("REMOTE_PORT", _http.RemotePort().ToString());
+         fastCGIHeaders.Add("REMOTE_ADDR", HeaderHelper.FormatAddress(_http.RemoteAddress));
+         fastCGIHeaders.Add("REMOTE_PORT", _http.RemotePort.ToString());
          if (!string.IsNullOrEmpty(this.pathInfo))
             fastCGIHeaders.Add("PATH_INFO", this.pathInfo);
          fastCGIHeaders.Add("REDIRECT_STATUS", "200");
@@ -251,19 +251,19 @@ namespace Streaming {
                while (_contentLength > 0) {
                   // Each piece waits up to 9000 for the client to be readable; a timeout or an
                   // error aborts the request with an exception.
-                  var next = SocketNative.PollReadable(_http.Descriptor(), 9000);
+                  var next = SocketNative.PollReadable(_http.Descriptor, 9000);
                   if (next <= 0) throw new Exception("wait read error:");
                   if (next > 0) {
                      int length;
-                     if (_http.NativeContext() == null) {
-                        length = SocketNative.SendSslArray(_http.Descriptor(),
+                     if (_http.NativeContext == null) {
+                        length = SocketNative.SendSslArray(_http.Descriptor,
                            bytes,
                            0,
                            _contentLength >= bytes.Length ? bytes.Length : _contentLength,
                            ref err);
                      }
                      else {
-                        length = SocketNative.ReadSslArray(_http.NativeContext(),
+                        length = SocketNative.ReadSslArray(_http.NativeContext,
                            bytes,
                            0,
                            _contentLength >= bytes.Length ? bytes.Length : _contentLength);
@@ -294,7 +294,7 @@ namespace Streaming {
             var packet = new FastCgiRecord(_tcp);
             // End-of-request: the status is read, then an empty body call writes the chunk
             // terminator or an error page and finishes.
-            if (packet.RecordType() == Category.Idle) {
+            if (packet.GetRecordType() == Category.Idle) {
                var temp = packet.GetContent();
                _CheckError(temp, ref number, ref status);
                if (number != 0 || ((byte) status) != 0) {
@@ -304,12 +304,12 @@ namespace Streaming {
                return;
             }
 
-            if (packet.ContentLength() < 1) {
+            if (packet.GetContentLength() < 1) {
                throw new Exception();
             }
 
-            if (packet.RecordType() == Category.Sent) {
-               var gramSize = _ReceiveBody(packet.GetContent(), (int) packet.ContentLength());
+            if (packet.GetRecordType() == Category.Sent) {
+               var gramSize = _ReceiveBody(packet.GetContent(), (int) packet.GetContentLength());
                // 0 means the response is complete or stopped; values below -1 come from an unset
                // length and mean the connection cannot be kept alive. -1 means headers are still
                // incomplete, and positive values are bytes still to come.
@@ -320,7 +320,7 @@ namespace Streaming {
                }
             }
 
-            if (packet.RecordType() == Category.Received && packet.ContentLength() > 0) {
+            if (packet.GetRecordType() == Category.Received && packet.GetContentLength() > 0) {
                _Log(String.Format("*** FCGI-ERROR:{0}{1}", Environment.NewLine, Encoding.Default.GetString(packet.GetContent())));
             }
          }
@@ -338,7 +338,7 @@ namespace Streaming {
          // found, the reply gets a server error.
          var iDataLength = HeaderHelper.FindHeaderEnd(data, (data.Length > 12288 ? 12288 : data.Length), false);
          if (iDataLength == 0 && data.Length > (32*256)) {
-            var m = HttpHeaders.ServerErrorResponse;
+            var m = Quarino.Httpd.CannedResponses.ServerErrorResponse();
             _upgrader.Write(m);
             _upgrader.Finish();
             _responseLength = 0;
@@ -463,7 +463,7 @@ namespace Streaming {
       /// buffered.
       /// </summary>
       private int _ReceiveBody(byte[] data, int length) {
-         if (_upgrader == null || _upgrader.Stopped() || _upgraded) {
+         if (_upgrader == null || _upgrader.Stopped || _upgraded) {
             return 0;
          }
 
@@ -472,7 +472,7 @@ namespace Streaming {
          if (data == null || data.Length < 1 || length == 0) {
             if (_dataFinished == false) {
                _handle.IsOwned = false;
-               var m = HttpHeaders.ServerErrorResponse;
+               var m = Quarino.Httpd.CannedResponses.ServerErrorResponse();
                _upgrader.Write(m);
                _upgrader.Finish();
                return 0;
@@ -548,13 +548,13 @@ namespace Streaming {
 
          var cache = _handle != null 
             && _handle.IsOwned 
-            && _handle.GetBlock() != null 
-            && upgrader.Stopped() == false;
+            && _handle.Buffer != null 
+            && upgrader.Stopped == false;
          _responseLength = 0;
          if (cache) {
             // The client connection goes back for its next request, so only the backend socket is
             // closed, and the handle stays alive.
-            RequestWorker.HandleRequest(upgrader.Connection(), _handle);
+            App.RequestWorker.HandleRequest(upgrader.Connection, _handle);
          }
 
          if (cache == false) {

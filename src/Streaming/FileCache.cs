@@ -172,9 +172,9 @@ namespace Streaming
         }
 
         //ts last request
-        if ((RequestWorker.NextSampleTicks() - fileItem.LastAccessTicks) > 3)
+        if ((RequestWorker.NextSampleTicks - fileItem.LastAccessTicks) > 3)
         {
-          fileItem.LastAccessTicks = RequestWorker.NextSampleTicks();
+          fileItem.LastAccessTicks = RequestWorker.NextSampleTicks;
 
           //check file change
           if (Interlocked.CompareExchange(ref updating, 1, 0) == 0)
@@ -505,10 +505,10 @@ namespace Streaming
 
         o.StoredAt = Utility.ToDateTime(time);
         o.Version = time;
-        o.LastAccessTicks = RequestWorker.NextSampleTicks();
+        o.LastAccessTicks = RequestWorker.NextSampleTicks;
         o.FilePath = key;
         o.CacheKey = k;
-        o.ContentType = HttpHeaders.GetContentType(ext);
+        o.ContentType = HttpHeaders.GetMimeType(ext);
         o.Tag = tag;
 
         entries.Add(pid, o);

@@ -37,9 +37,9 @@ namespace Streaming
 
 		#region 静态属性
 
-		public static ArrayList Handlers
+		public static ArrayList Handlers()
 		{
-			get { return engineList; }
+			return engineList;
 		}
 
 		public static int HandlerCount

@@ -395,6 +395,59 @@ namespace Streaming
 			return true;
 		}
 
+		/// <summary><para>连接 IPv4 地址 ip 的 port 端口，最多等待 timeout 毫秒。</para></summary>
+		/// <returns>已连接的(阻塞模式的)套接字句柄，失败时返回 -1。</returns>
+		unsafe public static int ConnectTcp(string ip, int port, int timeout) {
+			System.Net.IPAddress address;
+			if (!System.Net.IPAddress.TryParse(ip, out address) || address.AddressFamily != AddressFamily.InterNetwork)
+				return -1;
+			int socket = CreateSocket(2, (int)SockStream, 0);
+			if (socket < 0) return -1;
+			byte[] name = new byte[AddressFamilyLength()];
+			name[0] = 2;
+			fixed (byte* I = name) {
+				*((ushort*)(I + 2)) = ToNetworkOrder16((ushort)port);
+			}
+			Buffer.BlockCopy(address.GetAddressBytes(), 0, name, 4, 4);
+			SetNonBlocking(socket, false);
+			int result = Connect(socket, name, (uint)name.Length);
+			// A second connect() tells how the pending one ended: EISCONN means connected.
+			if (result != 0 && Stdlib.GetLastError() == Errno.EINPROGRESS && PollReadablePoll(socket, timeout) == 1) {
+				result = Connect(socket, name, (uint)name.Length);
+				if (result != 0 && Stdlib.GetLastError() == Errno.EISCONN)
+					result = 0;
+			}
+			if (result != 0) {
+				CloseSocket(socket);
+				return -1;
+			}
+			SetNonBlocking(socket, true);
+			return socket;
+		}
+
+		/// <summary><para>读取套接字的本地地址及端口(与 SocketAcceptor 相同的字节顺序)。</para></summary>
+		unsafe public static bool GetLocalAddress(int socket, ref uint ip, ref ushort port, ref int error) {
+			return ReadAddress(socket, true, ref ip, ref port, ref error);
+		}
+
+		/// <summary><para>读取套接字的对端地址及端口(与 SocketAcceptor 相同的字节顺序)。</para></summary>
+		unsafe public static bool GetRemoteAddress(int socket, ref uint ip, ref ushort port, ref int error) {
+			return ReadAddress(socket, false, ref ip, ref port, ref error);
+		}
+
+		unsafe private static bool ReadAddress(int socket, bool local, ref uint ip, ref ushort port, ref int error) {
+			byte* name = stackalloc byte[128];
+			int length = 128;
+			int result = local ? GetSockName(socket, (IntPtr)name, ref length) : GetPeerName(socket, (IntPtr)name, ref length);
+			if (result != 0) {
+				error = (int)Stdlib.GetLastError();
+				return false;
+			}
+			port = SwapBytes16(*((ushort*)(name + 2)));
+			ip = ToNetworkOrder32(*((uint*)(name + 4)));
+			return true;
+		}
+
 		/// <summary><para>设置 SO_SNDBUF 选項的值。</para></summary>
 		/// <returns>setsockopt() 的返回值。</returns>
 		/// <param name="socket">套接字 Socket 句柄。</param>
@@ -729,6 +782,24 @@ namespace Streaming
 			}
 		}
 
+		/// <summary><para>以 Linux 的 sendfile() 发送文件内容，内核推进 offset。</para></summary>
+		/// <returns>返回 0 表示暂时无法发送，-1 表示出错，或返回已发送的字节数。</returns>
+		private static int SendFileLinux(int socket, int file, ref long offset, long length) {
+			int sent = SendFileLinuxNative(socket, file, ref offset, (IntPtr)length);
+			if (sent >= 0) return sent;
+			return IsFatalError(Stdlib.GetLastError()) ? -1 : 0;
+		}
+
+		/// <summary><para>以 BSD 的 sendfile() 发送文件内容，并按已发送的字节数推进 offset。</para></summary>
+		/// <returns>返回 0 表示暂时无法发送，-1 表示出错，或返回已发送的字节数。</returns>
+		private unsafe static int SendFileBsd(int socket, int file, ref long offset, long length) {
+			long sent = 0;
+			int result = SendFileBsdNative(file, socket, offset, (IntPtr)length, null, &sent, 0);
+			if (result != 0 && IsFatalError(Stdlib.GetLastError())) return -1;
+			offset += sent;
+			return (int)sent;
+		}
+
 		/// <summary><para>经 SSL 先发送 buffer 中的数据，发送完毕后再发送文件 file 中的内容。</para></summary>
 		/// <returns>返回 0 表示无法继续发送数据了，-1 表示出错，或返回已发送的字节数。</returns>
 		/// <param name="ssl">Ssl io句柄。</param>
@@ -969,6 +1040,27 @@ namespace Streaming
 		/// <param name="error">返回执行结果。</param>
 		unsafe public static int SendSslArray(int socket, byte[] buffer, int offset, int count, ref int error) {
 			fixed (byte* I=buffer) { return SendPointerWithError(socket, I, offset, count, ref error); }
+		}
+
+		/// <summary><para>从 socket 上读取数据(recv)，并返回错误码。</para></summary>
+		/// <returns>返回 0 表示暂无数据，-1 表示出错或对端已关闭，或返回已读取的字节数。</returns>
+		/// <param name="socket">被读取的 socket 句柄。</param>
+		/// <param name="buffer">存放数据的指针。</param>
+		/// <param name="offset">开始存放的字节位置。</param>
+		/// <param name="count">最多读取的字节数量。</param>
+		/// <param name="error">返回 errno。</param>
+		unsafe public static int SendPointerWithError(int socket, byte* buffer, int offset, int count, ref int error) {
+			error = 0;
+			int received = Receive(socket, buffer + offset, (IntPtr)count, MsgNoSignal);
+			if (received > 0) return received;
+			if (received == 0) return -1; // peer closed
+			Errno err = Stdlib.GetLastError();
+			error = (int)err;
+			return IsFatalError(err) ? -1 : 0;
+		}
+
+		unsafe public static int A(int socket, byte* buffer, int offset, int count, ref int error) {
+			return SendPointerWithError(socket, buffer, offset, count, ref error);
 		}
 
 		/// <summary><para>经 SSL 读取指定数量的数据。</para></summary>

@@ -45,7 +45,7 @@ namespace Streaming
 			UnmanagedHandle requestHandle = (UnmanagedHandle)state;
 			if (requestHandle.IsOwned && !failed)
 			{
-				RequestWorker.HandleRequest(socket, requestHandle);
+				App.RequestWorker.HandleRequest(socket, requestHandle);
 				return;
 			}
 			socket.Shutdown();
@@ -59,7 +59,7 @@ namespace Streaming
 			}
 			catch (Exception)
 			{
-				byte[] response = CannedResponses.NotFoundResponse(this.url);
+				byte[] response = Quarino.Httpd.CannedResponses.NotFoundResponse(this.url);
 				// Clearing IsOwned makes the completion callback close the connection after the
 				// 404 is sent.
 				this.handle.IsOwned = false;
@@ -86,7 +86,7 @@ namespace Streaming
 					if (!string.IsNullOrEmpty(compressed) && System.IO.File.Exists(compressed))
 					{
 						long length = new System.IO.FileInfo(compressed).Length;
-						byte[] array = HttpHeaders.A(HttpHeaders.C("ismc"), length, "", System.DateTime.Now, this.keepAlive, true);
+						byte[] array = HttpHeaders.FileHeader(HttpHeaders.GetMimeType("ismc"), length, "", System.DateTime.Now, this.keepAlive, true);
 						int num = Mono.Unix.Native.Syscall.open(compressed, OpenFlags.O_RDONLY);
 						if (num < 0)
 						{
@@ -125,7 +125,7 @@ namespace Streaming
 				{
 					num2 = array2.Length;
 				}
-				byte[] array5 = HttpHeaders.A(HttpHeaders.C("ismc"), (long)num2, "", System.DateTime.Now, this.keepAlive, flag);
+				byte[] array5 = HttpHeaders.FileHeader(HttpHeaders.GetMimeType("ismc"), (long)num2, "", System.DateTime.Now, this.keepAlive, flag);
 				if (flag)
 				{
 					array4 = App.C.a(array5, array3);
@@ -189,7 +189,7 @@ namespace Streaming
 			}
 			Encoding encoding = Encoding.ASCII;
 			string format = "HTTP/1.1 200 OK\r\n{0}\r\nContent-Length: {1}\r\nContent-Type: {2}/mp4\r\nDate: {3}\r\nConnection: {4}\r\n\r\n";
-			string header = string.Format(format, HttpHeaders.D, array.Length, this.mediaType, System.DateTime.Now.ToUniversalTime().ToString("r"), this.keepAlive ? "Keep-Alive" : "close");
+			string header = string.Format(format, HttpHeaders.ServerHeader, array.Length, this.mediaType, System.DateTime.Now.ToUniversalTime().ToString("r"), this.keepAlive ? "Keep-Alive" : "close");
 			byte[] headerBytes = encoding.GetBytes(header);
 			byte[] response = App.C.a(headerBytes, array);
 			// Keep-alive decides ownership: when false the completion callback shuts the socket.

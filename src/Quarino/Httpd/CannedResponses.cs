@@ -26,9 +26,9 @@ namespace Quarino.Httpd
                 .GetBytes("HTTP/1.1 400 Bad Request\r\nContent-Type: text/html\r\nConnection: close\r\n\r\n"
                           + "<html><head><title>400 Bad Request</title></head><body><h1>Bad Request</h1>"
                           + "The request was not understood<p></body></html>");
-            // HttpHeaders.D becomes a header line of its own between the status line and
+            // HttpHeaders.ServerHeader becomes a header line of its own between the status line and
             // Content-Type.
-            format = "HTTP/1.0 403.6 IP address rejected\r\n" + HttpHeaders.D +
+            format = "HTTP/1.0 403.6 IP address rejected\r\n" + HttpHeaders.ServerHeader +
                         "\r\nContent-Type: text/html\r\nConnection: close\r\n\r\n"
                      + "<html><head><title>403.6 IP address rejected</title></head><body>"
                      + @"<span style=""font-size:32px; color:red"">The IP address has been rejected!</span>"
@@ -36,7 +36,7 @@ namespace Quarino.Httpd
             CannedResponses.IpRejectedBytes = Encoding.ASCII.GetBytes(format);
 
             // Stored as a format string because the uptime {0} is filled in on each call.
-            format = "HTTP/1.0 200 OK\r\n" + HttpHeaders.D +
+            format = "HTTP/1.0 200 OK\r\n" + HttpHeaders.ServerHeader +
                         "\r\nContent-Type: text/html\r\nConnection: close\r\n\r\n"
                      + @"<html><head><title>Welcome to quarino!</title></head><body style=""text-align:center"">"
                      + @"<br><p style=""font-size:xx-large;color:red;font-family:'Times New Roman',Times,serif""><em><strong>"
@@ -57,7 +57,7 @@ namespace Quarino.Httpd
         {
             // The path is HTML-encoded before insertion, and UTF-8 keeps non-ASCII path characters
             // that ASCII would replace.
-            var response = string.Format("HTTP/1.1 404 Not Found\r\n" + HttpHeaders.D +
+            var response = string.Format("HTTP/1.1 404 Not Found\r\n" + HttpHeaders.ServerHeader +
                                  "\r\nContent-Type: text/html\r\nConnection: close\r\n\r\n"
                                  + "<html><head><title>404 Not Found</title></head><body>"
                                  + "<h1>Not found:{0}</h1>"

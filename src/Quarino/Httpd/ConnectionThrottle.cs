@@ -26,7 +26,7 @@ namespace Quarino.Httpd
 
         static ConnectionThrottle()
         {
-            time = RequestWorker.NextSampleTicks();
+            time = App.RequestWorker.NextSampleTicks;
         }
 
         /// <summary>
@@ -35,7 +35,7 @@ namespace Quarino.Httpd
         /// <param name="state">Status.</param>
         public static void Decay(object state)
         {
-            var now = RequestWorker.NextSampleTicks();
+            var now = App.RequestWorker.NextSampleTicks;
             if (now - time < 30)
             {
                 return;

@@ -32,7 +32,7 @@ namespace Quarino.Httpd
         private static int[] _hash = new int[DELAY_TIME];
         private static object _sync = new object ();
         private static int _cleanFlag = 0;
-        private static long _lastClean = Dispatcher.Ticks();
+        private static long _lastClean = Dispatcher.Ticks;
 
         private static Int16 GetNextIndex()
         {
@@ -142,7 +142,7 @@ namespace Quarino.Httpd
         /// </summary>
         private static void Clean()
         {
-            if (Dispatcher.Ticks() - _lastClean < CleanTime) {
+            if (Dispatcher.Ticks - _lastClean < CleanTime) {
                 return;
             }
             // Callers already hold _sync; the flag also stops a second clear from running at the
@@ -150,7 +150,7 @@ namespace Quarino.Httpd
             if (Interlocked.CompareExchange(ref _cleanFlag, 1, 0) != 0) {
                 return;
             }
-            _lastClean = Dispatcher.Ticks();
+            _lastClean = Dispatcher.Ticks;
             try {
                 Array.Clear(_hash, 0, _hash.Length);
             } catch {

@@ -19,7 +19,7 @@ namespace Quarino.Httpd
 		unsafe static extern int kevent(int kq, KEvent* changelist, int nchanges, KEvent* eventlist,
 										int nevents, Timespec* timeout);
 		private readonly Dictionary<int, PendingRequest> pending = new Dictionary<int, PendingRequest>();
-		private long lastSignalCheckUp = Dispatcher.Ticks();
+		private long lastSignalCheckUp = Dispatcher.Ticks;
 
 		public KqueueWatcher()
 		{
@@ -62,6 +62,34 @@ namespace Quarino.Httpd
 
 				return false;
 			}
+		}
+
+		// Arms a one-shot read (Ok) or write (Warning) filter for the descriptor.
+		private unsafe bool SignalRegister(int fd, OperationStatus status)
+		{
+			if (kq == 0 || (status != OperationStatus.Ok && status != OperationStatus.Warning))
+				return false;
+
+			KEvent kev = new KEvent();
+			kev.Ident = (UIntPtr)(uint)fd;
+			kev.Filter = (short)(status == OperationStatus.Ok ? KEventFilter.Read : KEventFilter.Write);
+			kev.Flags = (ushort)(KEventFlags.Add | KEventFlags.OneShot);
+			return kevent(kq, &kev, 1, null, 0, null) == 0;
+		}
+
+		// Removes whatever filter is still armed for the descriptor.
+		private unsafe void Stop(int fd)
+		{
+			if (kq == 0)
+				return;
+
+			KEvent kev = new KEvent();
+			kev.Ident = (UIntPtr)(uint)fd;
+			kev.Flags = (ushort)KEventFlags.Delete;
+			kev.Filter = (short)KEventFilter.Read;
+			kevent(kq, &kev, 1, null, 0, null);
+			kev.Filter = (short)KEventFilter.Write;
+			kevent(kq, &kev, 1, null, 0, null);
 		}
 
 		internal override void Close()
@@ -172,9 +200,9 @@ namespace Quarino.Httpd
 
 			// The scan runs at most every 2 seconds and expires registrations 30 seconds old with
 			// Unknown.
-			if (Dispatcher.Ticks() - lastSignalCheckUp < 2000)
+			if (Dispatcher.Ticks - lastSignalCheckUp < 2000)
 				return;
-			lastSignalCheckUp = Dispatcher.Ticks();
+			lastSignalCheckUp = Dispatcher.Ticks;
 
 			List<int> disposalSignals = new List<int>();
 			foreach (int ki in pending.Keys)
@@ -204,7 +232,7 @@ namespace Quarino.Httpd
 		private class PendingRequest
 		{
 			public StatusChangedHandler Callback;
-			public readonly long createdTicks = Dispatcher.Ticks();
+			public readonly long createdTicks = Dispatcher.Ticks;
 			public OperationStatus Kind = OperationStatus.Failed;
 		}
 

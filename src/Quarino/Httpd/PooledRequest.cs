@@ -44,18 +44,15 @@ namespace Quarino.Httpd
         /// <summary>
         /// Gets unique hash code.
         /// </summary>
-        public int Key
+        public int Key()
         {
-            get
+            if (cachedHashCode != 0)
             {
-                if (cachedHashCode != 0)
-                {
-                    return cachedHashCode;
-                }
-
-                cachedHashCode = string.Format("{0}-{1}-{2}-{3}-{4}", method, host, origin, port, authorization).GetHashCode();
                 return cachedHashCode;
             }
+
+            cachedHashCode = string.Format("{0}-{1}-{2}-{3}-{4}", method, host, origin, port, authorization).GetHashCode();
+            return cachedHashCode;
         }
 
         public string method = "";

@@ -39,7 +39,7 @@ namespace Quarino.Httpd
         /// <summary>
         /// Gets or sets current connected server node.
         /// </summary>
-        private CannedResponses pool;
+        private App.CannedResponses pool;
 
         /// <summary>
         /// Gets or sets current pipe.
@@ -116,12 +116,12 @@ namespace Quarino.Httpd
                 ip = string.Format("{0}:{1}", ip, socket.LocalPort);
             }
 
-            var headers = SharedBlock.ReadAllNameValues(task.GetBlock());
+            var headers = SharedBlock.ReadAllNameValues(task.Buffer);
             byte[] bodyBytes = null;
             if (context.requiresBody || context.method == "PUT")
             {
-                bodyBytes = SharedBlock.ReadRemainder(task.GetBlock());
-                SharedBlock.ClearBlock(task.GetBlock());
+                bodyBytes = SharedBlock.ReadRemainder(task.Buffer);
+                SharedBlock.ClearBlock(task.Buffer);
                 int length;
                 var value = headers["Content-Length"];
                 if (!int.TryParse(value, out length))
@@ -165,7 +165,7 @@ namespace Quarino.Httpd
                     throw new NullReferenceException("Can't connection to server.");
                 }
 
-                pool.BeginSendHeader(context.method,
+                pool.Send(context.method,
                     context.query,
                     context.body,
                     context.version,
@@ -210,7 +210,7 @@ namespace Quarino.Httpd
                     throw new NullReferenceException("Can't connection to server.");
                 }
 
-                pool.BeginSendHeader(dynState.method,
+                pool.Send(dynState.method,
                     dynState.path,
                     dynState.body,
                     dynState.upstreamHost,
@@ -260,7 +260,7 @@ namespace Quarino.Httpd
             if (!hasReturnData && pipe != null)
             {
                 hasReturnData = true;
-                var buf = HttpHeaders.ErrorResponse;
+                var buf = HttpHeaders.BadGatewayResponse;
                 pipe.Write(buf);
             }
 
@@ -281,10 +281,10 @@ namespace Quarino.Httpd
             }
 
             var userTask = task;
-            var ret = userTask != null && userTask.IsOwned && !queue.Stopped();
+            var ret = userTask != null && userTask.IsOwned && !queue.Stopped;
             if (ret)
             {
-                RequestWorker.HandleRequest(queue.Connection(), userTask);
+                App.RequestWorker.HandleRequest(queue.Connection, userTask);
             }
 
             hasReturnData = true;
@@ -348,7 +348,7 @@ namespace Quarino.Httpd
                 }
             }
 
-            if (!closed && pipe.Stopped())
+            if (!closed && pipe.Stopped)
             {
                 task.IsOwned = false;
                 Dispose(true);
@@ -366,6 +366,16 @@ namespace Quarino.Httpd
             }
 
             return bodyBytes;
+        }
+
+        /// <summary>
+        /// Whether the data ends with the last chunk of a chunked body ("0" CRLF CRLF).
+        /// </summary>
+        private static bool HasChunkedData(byte[] data)
+        {
+            var n = data.Length;
+            return n >= 5 && data[n - 5] == '0' && data[n - 4] == '\r' && data[n - 3] == '\n' && data[n - 2] == '\r' && data[n - 1] == '\n'
+                && (n == 5 || data[n - 6] == '\n');
         }
 
         private void ProcessBody()
@@ -392,7 +402,7 @@ namespace Quarino.Httpd
             {
                 task.IsOwned = false;
                 hasProcessData = true;
-                var empty = HttpHeaders.ErrorResponse;
+                var empty = HttpHeaders.BadGatewayResponse;
                 pipe.Write(empty);
                 pipe.Finish();
                 return;
@@ -505,7 +515,7 @@ namespace Quarino.Httpd
             var host = headers["Host"];
             if (!string.IsNullOrEmpty(host))
             {
-                host = pool.GetHost();
+                host = pool.GetRealHost();
                 if (!string.IsNullOrEmpty(host))
                 {
                     headers["Host"] = host;
@@ -519,7 +529,7 @@ namespace Quarino.Httpd
             host = headers["Location"];
             if (!string.IsNullOrEmpty(host))
             {
-                host = host.Replace(pool.GetBackendAddress(), pool.GetHost());
+                host = host.Replace(pool.GetBackendHost(), pool.GetRealHost());
                 headers["Location"] = host;
             }
 
@@ -556,7 +566,7 @@ namespace Quarino.Httpd
                 pipe.Finish();
             }
 
-            if (!ret && pipe.Stopped())
+            if (!ret && pipe.Stopped)
             {
                 task.IsOwned = false;
                 bodyBytes = 0;
@@ -581,7 +591,7 @@ namespace Quarino.Httpd
 
                 pipe.Finish();
                 // Check last zerobuffer result.
-                if (pipe.Stopped())
+                if (pipe.Stopped)
                 {
                     noBackEnd = true;
                 }
@@ -591,7 +601,7 @@ namespace Quarino.Httpd
             {
                 if (!stopped)
                 {
-                    pool.Release();
+                    pool.Cancel();
                 }
 
                 pool = null;
@@ -622,7 +632,7 @@ namespace Quarino.Httpd
         {
             try
             {
-                pool = new CannedResponses(this, node);
+                pool = new App.CannedResponses(this, node);
             }
             catch (Exception)
             {

@@ -65,7 +65,7 @@ namespace Quarino.Httpd
             {
                 if (args.Connection != null)
                 {
-                    RequestWorker.ReportError(args.Connection, "Server error, id: jwsHttpd-AspWork-Manager-001");
+                    App.RequestWorker.ReportError(args.Connection, "Server error, id: jwsHttpd-AspWork-Manager-001");
                     args.Connection.Shutdown();
                 }
 
@@ -105,7 +105,7 @@ namespace Quarino.Httpd
                         host.ApplyEngine(null);
                     }
 
-                    RequestWorker.ReportException(args.Connection, ex);
+                    App.RequestWorker.ReportException(args.Connection, ex);
                     args.Connection.Shutdown();
                     args.Worker.Release();
                     if (args.Buffer != null)
@@ -124,10 +124,10 @@ namespace Quarino.Httpd
             UnmanagedHandle worker = args.Worker;
 
             // 向工作线程发送数据
-            int channelId = SiteHost.aspxHelper.A(connection, worker, host.GetAppName(), host.GetPhysicalRoot(), request.Key());
+            int channelId = SiteHost.aspxHelper.RegisterRequest(connection, worker, host.GetAppName(), host.GetPhysicalRoot(), request.Key());
             if (channelId < 0)
             {
-                RequestWorker.ReportError(connection, "Server error, id: jwsHttpd-Asp-Work-Manager-002");
+                App.RequestWorker.ReportError(connection, "Server error, id: jwsHttpd-Asp-Work-Manager-002");
                 worker.Release();
                 connection.Shutdown();
                 request.Recycle();
@@ -138,10 +138,10 @@ namespace Quarino.Httpd
                 {
                     // 发送HTTP头
                     byte[] buffer = BuildRequestLine(request.method, request.query + request.contentType, request.authorization, request.version);
-                    SharedBlock.WritePayload(worker.hi(), buffer);
+                    SharedBlock.WritePayload(worker.Buffer, buffer);
                     // The slot number counts down from 128; a worker with Index 3 writes 125.
-                    SharedBlock.WriteCounters(worker.hi(), channelId, connection.Descriptor(), (long)connection.NativeContext(), connection.LocalAddress(), connection.RemoteAddress(), request.port, (int)connection.RemotePort(), 128 - worker.Index, request.isSecure);
-                    long pointer = (long)worker.hi();
+                    SharedBlock.WriteCounters(worker.Buffer, channelId, connection.Descriptor, (long)connection.NativeContext, connection.LocalAddress, connection.RemoteAddress, request.port, (int)connection.RemotePort, 128 - worker.Index, request.isSecure);
+                    long pointer = (long)worker.Buffer;
                     // The hosted domain receives only the raw address of the worker's shared
                     // block.
                     host.processRequest.Invoke(pointer);
@@ -155,7 +155,7 @@ namespace Quarino.Httpd
                         SiteHost.OnSiteUnloaded(host.GetAppName(), host.GetHostKey());
                     }
 
-                    RequestWorker.ReportException(connection, new AppDomainUnloadedException("Site Name: " + host.GetAppName()));
+                    App.RequestWorker.ReportException(connection, new AppDomainUnloadedException("Site Name: " + host.GetAppName()));
 
                     // 工作域被卸载，释放工作进程接口
                     SiteHost.aspxHelper.Close(channelId, false);
@@ -165,14 +165,14 @@ namespace Quarino.Httpd
                     // 处理在ProcessRequest中Response.End()/HttpContext.Response.End()等方法抛出的异常
                     Thread.ResetAbort();
 
-                    RequestWorker.ReportError(connection, "Server error, id: jwsHttpd-AspWork-Manager-003");
+                    App.RequestWorker.ReportError(connection, "Server error, id: jwsHttpd-AspWork-Manager-003");
 
                     // Each catch closes the channel without forcing it.
                     SiteHost.aspxHelper.Close(channelId, false);
                 }
                 catch (Exception ex4)
                 {
-                    RequestWorker.ReportException(connection, ex4);
+                    App.RequestWorker.ReportException(connection, ex4);
 
                     // 异常，释放工作进程接口
                     SiteHost.aspxHelper.Close(channelId, false);

@@ -111,7 +111,7 @@ namespace Quarino.Httpd
 
 				Thread.Sleep(0);
 			}
-			RequestWorker.StartJobs(siteList);
+			App.RequestWorker.StartJobs(siteList);
 
 			// Privileges are dropped only after every site is loaded.
 			if (!string.IsNullOrEmpty(_sid))
@@ -138,7 +138,7 @@ namespace Quarino.Httpd
 
 			// Draining is set before the lock so the request workers can see it even while another
 			// thread holds the shutdown sequence.
-			RequestWorker.draining = true;
+			App.RequestWorker.draining = true;
 
 			lock (shutdownLock)
 			{
@@ -174,7 +174,7 @@ namespace Quarino.Httpd
 							ParentId = 0;
 						}
 
-						RequestWorker.Shutdown();
+						App.RequestWorker.Shutdown();
 
 						UnloadAllHosts();
 
@@ -357,7 +357,7 @@ namespace Quarino.Httpd
 
 		private static void UnloadAllHosts()
 		{
-			if (HandlerCache.HandlerCount() < 1)
+			if (HandlerCache.HandlerCount < 1)
 				return;
 
 			foreach (RequestGateway item in HandlerCache.Handlers())
@@ -632,9 +632,9 @@ namespace Quarino.Httpd
 		{
 			// Checks run at most once every 3 sample ticks; the five-minute sweep below assumes
 			// these ticks are seconds.
-			if (RequestWorker.NextSampleTicks() - timerTicks < 3)
+			if (App.RequestWorker.NextSampleTicks - timerTicks < 3)
 				return;
-			timerTicks = RequestWorker.NextSampleTicks();
+			timerTicks = App.RequestWorker.NextSampleTicks;
 
 			try
 			{
@@ -651,7 +651,7 @@ namespace Quarino.Httpd
 			if (starttime <= 1000)
 				return;
 
-			if (RequestWorker.LastSampleTicks() < 1000)
+			if (App.RequestWorker.LastSampleTicks < 1000)
 				return;
 
 			// The parent process changed, so get out!
@@ -661,7 +661,7 @@ namespace Quarino.Httpd
 				return;
 			}
 
-			long curTime = RequestWorker.NextSampleTicks();
+			long curTime = App.RequestWorker.NextSampleTicks;
 
 			// in 5 minutes, do recycle()
 			if (curTime - lastDoRecycle > 300)
@@ -694,7 +694,7 @@ namespace Quarino.Httpd
 
 			static void UpdateMemoryUsageCache()
 			{
-				long curTime = RequestWorker.NextSampleTicks();
+				long curTime = App.RequestWorker.NextSampleTicks;
 				// Cached values refresh at most once every 60 sample ticks, so status replies may
 				// be that old.
 				if (curTime - lastMemTime < 60)

@@ -47,7 +47,7 @@ namespace Quarino.Httpd
             // The parser only writes a message into this on some failures, so it can still be
             // empty when null is returned.
             string error = "";
-            PooledRequest request = RequestParser.ParseRequest(connection.Descriptor(), connection.NativeContext(), handle, receive, ref error);
+            PooledRequest request = RequestParser.ParseRequest(connection.Descriptor, connection.NativeContext, handle, receive, ref error);
             // A null result has two meanings. With handle.IsClosed true the request is incomplete
             // and still inside its wait window. With IsClosed false it is malformed, too large or
             // timed out.
@@ -74,17 +74,17 @@ namespace Quarino.Httpd
                 // origin. Gateway lookup and absolute-URI stripping both need a non-empty origin.
                 if (string.IsNullOrEmpty(request.origin))
                 {
-                    request.origin = App.C.A(connection.LocalAddress());
+                    request.origin = App.C.A(connection.LocalAddress);
                 }
                 if (request.port == 0)
                 {
-                    request.port = connection.LocalPort();
+                    request.port = connection.LocalPort;
                 }
                 // At this point request.isSecure holds the keep-alive decision made in
                 // ParseHeaders. IsOwned carries that decision into the write callbacks.
                 handle.IsOwned = request.isSecure;
-                string remoteAddress = App.C.A(connection.RemoteAddress());
-                RequestGateway gateway = HandlerCache.ResolveCached(request.Key(), request.origin, request.host, (int)connection.LocalPort(), (long)connection.LocalAddress());
+                string remoteAddress = App.C.A(connection.RemoteAddress);
+                RequestGateway gateway = HandlerCache.ResolveCached(request.Key(), request.origin, request.host, (int)connection.LocalPort, (long)connection.LocalAddress);
                 if (gateway == null)
                 {
                     App.RequestWorker.ReportError(connection, "Server error. id: REQUEST-WORKER-002");
@@ -106,7 +106,7 @@ namespace Quarino.Httpd
                     byte[] offlinePage = gateway.GetOfflinePage();
                     if (offlinePage != null)
                     {
-                        byte[] header = HttpHeaders.A("text/html", (long)offlinePage.Length, "", DateTime.UtcNow, handle.IsOwned, false);
+                        byte[] header = HttpHeaders.FileHeader("text/html", (long)offlinePage.Length, "", DateTime.UtcNow, handle.IsOwned, false);
                         connection.Write(header, offlinePage, handle, App.RequestWorker.Callback());
                         request.Recycle();
                     }
@@ -124,7 +124,7 @@ namespace Quarino.Httpd
                             connection.Shutdown();
                             request.Recycle();
                         }
-                        else if (gateway.IsRangeAllowed((long)connection.RemoteAddress()) || ConnectionThrottle.IsThrottled(connection.RemoteAddress()))
+                        else if (gateway.IsRangeAllowed((long)connection.RemoteAddress) || ConnectionThrottle.IsThrottled(connection.RemoteAddress))
                         {
                             Send(connection, CannedResponses.IpRejectedResponse());
                             EndRequest(connection, handle, false);
@@ -149,7 +149,7 @@ namespace Quarino.Httpd
                                         // The last argument is the number of keep-alive requests
                                         // left on this connection. ParseHeaders allows keep-alive
                                         // while Index - 1 < 128, so with Index 3 this passes 125.
-                                        byte[] notModified = HttpHeaders.A(entry.CacheKey, entry.StoredAt, request.isSecure, 128 - handle.Index);
+                                        byte[] notModified = HttpHeaders.NotModified(entry.CacheKey, entry.StoredAt, request.isSecure, 128 - handle.Index);
                                         handle.IsOwned = request.isSecure;
                                         connection.Write(notModified, handle, App.RequestWorker.Callback());
                                     }
@@ -163,7 +163,7 @@ namespace Quarino.Httpd
                                         {
                                             useCompressed = true;
                                         }
-                                        byte[] header = HttpHeaders.A(entry.ContentType, (long)(useCompressed ? entry.Compressed.Length : entry.Content.Length), entry.CacheKey, entry.StoredAt, request.isSecure, useCompressed);
+                                        byte[] header = HttpHeaders.FileHeader(entry.ContentType, (long)(useCompressed ? entry.Compressed.Length : entry.Content.Length), entry.CacheKey, entry.StoredAt, request.isSecure, useCompressed);
                                         handle.IsOwned = request.isSecure;
                                         connection.Write(header, useCompressed ? entry.Compressed : entry.Content, handle, App.RequestWorker.Callback());
                                     }
@@ -180,7 +180,7 @@ namespace Quarino.Httpd
                                     byte[] cached = ResponseCache.Fetch(request.Key(), ref contentType, ref modified);
                                     if (cached != null)
                                     {
-                                        byte[] header = HttpHeaders.A(contentType, cached.Length, "", App.C.A(modified).ToUniversalTime(), 0, request.isSecure, false);
+                                        byte[] header = HttpHeaders.FileHeader(contentType, cached.Length, "", App.C.A(modified).ToUniversalTime(), 0, request.isSecure, false);
                                         byte[] response = App.C.a(header, cached);
                                         handle.IsOwned = request.isSecure;
                                         connection.Write(response, handle, App.RequestWorker.Callback());
@@ -198,8 +198,8 @@ namespace Quarino.Httpd
                                 // A hit on this prefix counts against the client in
                                 // ConnectionThrottle. Repeated hits can make the IsThrottled check
                                 // above reject the client.
-                                ConnectionThrottle.RecordHit(connection.RemoteAddress());
-                                byte[] welcome = HttpHeaders.A("<h2 style=\"color:red\">WELCOME TO QUARINO WEB SERVER.</h2>");
+                                ConnectionThrottle.RecordHit(connection.RemoteAddress);
+                                byte[] welcome = HttpHeaders.TextResponse("<h2 style=\"color:red\">WELCOME TO QUARINO WEB SERVER.</h2>");
                                 Send(connection, welcome);
                                 handle.Release();
                                 connection.Shutdown();
@@ -254,7 +254,7 @@ namespace Quarino.Httpd
                                                             {
                                                                 request.query = primaryHost;
                                                                 request.userAgent = siteRoot;
-                                                                SharedBlock.AppendLine(handle.hi(), "X-Real-Uri", request.path);
+                                                                SharedBlock.AppendLine(handle.Buffer, "X-Real-Uri", request.path);
                                                                 resolved = true;
                                                             }
                                                         }
@@ -303,7 +303,7 @@ namespace Quarino.Httpd
                                                             {
                                                                 if (request.host == "*" || (request.host == "/*"))
                                                                 {
-                                                                    byte[] options = HttpHeaders.A(handle.IsOwned);
+                                                                    byte[] options = HttpHeaders.Options(handle.IsOwned);
                                                                     Send(connection, options);
                                                                     handle.Release();
                                                                     connection.Shutdown();
@@ -337,7 +337,7 @@ namespace Quarino.Httpd
                                                                 try
                                                                 {
                                                                     ResponseWriter writer = new ResponseWriter();
-                                                                    writer.Prepare(connection, handle, request.userAgent, request.query, request.authorization, request.protocol, SharedBlock.ReadValue(handle.hi(), "Range"), request.Key(), request.isKeepAlive, request.isProxied && gateway.GetOfflineFlag(), request.isSecure, request.ticks);
+                                                                    writer.Prepare(connection, handle, request.userAgent, request.query, request.authorization, request.protocol, SharedBlock.ReadValue(handle.Buffer, "Range"), request.Key(), request.isKeepAlive, request.isProxied && gateway.GetOfflineFlag(), request.isSecure, request.ticks);
                                                                 }
                                                                 catch (Exception)
                                                                 {
@@ -353,13 +353,13 @@ namespace Quarino.Httpd
                                                                 // The variable is named forbidden. A true result
                                                                 // from IsRequestAllowed is handled as a blocked
                                                                 // read.
-                                                                bool forbidden = gateway.IsRequestAllowed(request.method, request.query, request.authorization, SharedBlock.ReadValue(handle.hi(), "X-Forwarded-For"));
+                                                                bool forbidden = gateway.IsRequestAllowed(request.method, request.query, request.authorization, SharedBlock.ReadValue(handle.Buffer, "X-Forwarded-For"));
                                                                 if (forbidden)
                                                                 {
                                                                     // A blocked read counts toward throttling and is
                                                                     // answered with a plain 404. The real reason goes
                                                                     // only to the server log.
-                                                                    ConnectionThrottle.RecordHit(connection.RemoteAddress());
+                                                                    ConnectionThrottle.RecordHit(connection.RemoteAddress);
                                                                     byte[] notFound = CannedResponses.NotFoundResponse(request.path);
                                                                     Send(connection, notFound, 0, notFound.Length);
                                                                     string message = "*[" + remoteAddress + "]: Illegal read! path: " + request.query + ", Host: " + request.origin;
@@ -423,14 +423,14 @@ namespace Quarino.Httpd
                                                                                 // still looks valid. The shutdown is skipped for
                                                                                 // descriptors 0 to 2, matching the parser's refusal
                                                                                 // of fd < 3.
-                                                                                if (connection.Descriptor() > 0 || connection.IsOpen())
+                                                                                if (connection.Descriptor > 0 || connection.IsOpen)
                                                                                 {
-                                                                                    byte[] errorResponse = HttpHeaders.d;
-                                                                                    SocketNative.SendArray(connection.Descriptor(), errorResponse, 0, errorResponse.Length);
+                                                                                    byte[] errorResponse = HttpHeaders.BadGatewayResponse;
+                                                                                    SocketNative.SendArray(connection.Descriptor, errorResponse, 0, errorResponse.Length);
                                                                                 }
                                                                                 handle.Release();
                                                                                 request.Recycle();
-                                                                                if (connection.Descriptor() > 2)
+                                                                                if (connection.Descriptor > 2)
                                                                                 {
                                                                                     connection.Shutdown();
                                                                                 }
@@ -498,8 +498,8 @@ namespace Quarino.Httpd
         /// </summary>
         private unsafe static void Send(SocketConnection connection, byte[] data, int offset, int count)
         {
-            int fd = connection.Descriptor();
-            void* context = connection.NativeContext();
+            int fd = connection.Descriptor;
+            void* context = connection.NativeContext;
             if (context == null)
             {
                 SocketNative.SendArray(fd, data, offset, count);
@@ -565,7 +565,7 @@ namespace Quarino.Httpd
                                 builder.Append((("Date: " + DateTime.Now.ToUniversalTime().ToString("r")) + "\r\n"));
                                 builder.Append((("Content-Length: " + info.Length.ToString()) + "\r\n"));
                                 builder.Append("Accept-Ranges: bytes\r\n");
-                                builder.Append((("Content-Type: " + HttpHeaders.C(extension)) + "\r\n"));
+                                builder.Append((("Content-Type: " + HttpHeaders.GetMimeType(extension)) + "\r\n"));
                                 builder.Append((("Last-Modified: " + info.LastWriteTime.ToUniversalTime().ToString("r")) + "\r\n"));
                                 builder.Append("Connection: close\r\n");
                                 builder.Append("\r\n");
@@ -597,8 +597,8 @@ namespace Quarino.Httpd
             {
                 try
                 {
-                    string remoteAddress = App.C.A(connection.RemoteAddress());
-                    string forwardedFor = SharedBlock.ReadValue(handle.hi(), "X-Forwarded-For");
+                    string remoteAddress = App.C.A(connection.RemoteAddress);
+                    string forwardedFor = SharedBlock.ReadValue(handle.Buffer, "X-Forwarded-For");
                     if (string.IsNullOrEmpty(forwardedFor))
                     {
                         forwardedFor = remoteAddress;
@@ -607,8 +607,8 @@ namespace Quarino.Httpd
                     {
                         forwardedFor = forwardedFor + "," + remoteAddress;
                     }
-                    SharedBlock.AppendLine(handle.hi(), "X-Forwarded-For", forwardedFor);
-                    SharedBlock.AppendLine(handle.hi(), "X-Real-IP", remoteAddress);
+                    SharedBlock.AppendLine(handle.Buffer, "X-Forwarded-For", forwardedFor);
+                    SharedBlock.AppendLine(handle.Buffer, "X-Real-IP", remoteAddress);
                     ProxySession session = new ProxySession(gateway.GetSettings());
                     session.Start(connection, handle, request, rule);
                 }
@@ -853,7 +853,7 @@ namespace Quarino.Httpd
     }
 
     /// <summary>
-    /// Buffer layout behind handle.hi(): a header area at the start that SharedBlock reads and
+    /// Buffer layout behind handle.Buffer: a header area at the start that SharedBlock reads and
     /// writes, and request bytes starting at HeaderOffset, with up to MaxBufferSize bytes of
     /// request data.
     /// </summary>
@@ -875,12 +875,12 @@ namespace Quarino.Httpd
             {
                 throw new Exception("socket error. fd is " + fd);
             }
-            if (handle.hi() == null)
+            if (handle.Buffer == null)
             {
                 throw new Exception("[request session] buffer is null.");
             }
             int received = 0;
-            int buffered = SharedBlock.ReadLength(handle.hi());
+            int buffered = SharedBlock.ReadLength(handle.Buffer);
             if (receive)
             {
                 // Reads only into the remaining space, so the request data never exceeds 0x1800
@@ -889,11 +889,11 @@ namespace Quarino.Httpd
                 int count = 0;
                 if (sslContext == null)
                 {
-                    count = SocketNative.A(fd, (((byte*)handle.hi()) + 0x800) + buffered, 0, free, ref received);
+                    count = SocketNative.A(fd, (((byte*)handle.Buffer) + 0x800) + buffered, 0, free, ref received);
                 }
                 else
                 {
-                    count = SocketNative.ReadSsl(sslContext, (((byte*)handle.hi()) + 0x800) + buffered, 0, free);
+                    count = SocketNative.ReadSsl(sslContext, (((byte*)handle.Buffer) + 0x800) + buffered, 0, free);
                 }
                 // A negative count means the read failed or the peer closed. IsClosed is false, so
                 // the caller closes the connection.
@@ -903,7 +903,7 @@ namespace Quarino.Httpd
                     return null;
                 }
                 buffered += count;
-                SharedBlock.WriteHeader(handle.hi(), (short)buffered, 0, 0);
+                SharedBlock.WriteHeader(handle.Buffer, (short)buffered, 0, 0);
             }
             if (!HasKnownMethod(handle))
             {
@@ -913,7 +913,7 @@ namespace Quarino.Httpd
             }
             // length is the size of the header section. Values under 18 mean the end of the
             // headers has not been found.
-            int length = App.C.A((((byte*)handle.hi()) + 0x800), buffered, false);
+            int length = App.C.A((((byte*)handle.Buffer) + 0x800), buffered, false);
             if (length < 0x12)
             {
                 // An incomplete header is rejected once 0x1400 bytes are buffered, or when the
@@ -940,17 +940,17 @@ namespace Quarino.Httpd
                 handle.IsClosed = true;
                 return null;
             }
-            byte* data = ((byte*)handle.hi()) + 0x800;
+            byte* data = ((byte*)handle.Buffer) + 0x800;
             // Matches a method starting with ASCII 'P' or 'p' whose fourth or fifth byte is a
             // space (a three- or four-letter method). Only these methods wait for a body.
             if ((((data[0] == 80) || (data[0] == 0x70)) && ((data[4] == 0x20) || (data[3] == 0x20))))
             {
-                string expect = App.C.A((((byte*)handle.hi()) + 0x800), "Expect", length);
+                string expect = App.C.A((((byte*)handle.Buffer) + 0x800), "Expect", length);
                 if (!string.IsNullOrEmpty(expect) && string.Compare(expect, "100-continue", true) == 0)
                 {
                     SendContinue(fd, sslContext);
                 }
-                string contentLengthText = App.C.A((((byte*)handle.hi()) + 0x800), "Content-Length", length);
+                string contentLengthText = App.C.A((((byte*)handle.Buffer) + 0x800), "Content-Length", length);
                 if (!string.IsNullOrEmpty(contentLengthText))
                 {
                     int contentLength;
@@ -988,7 +988,7 @@ namespace Quarino.Httpd
             PooledRequest request = PooledRequest.Rent();
             try
             {
-                ParseHeaders(request, (byte*)handle.hi(), length, handle.Index);
+                ParseHeaders(request, (byte*)handle.Buffer, length, handle.Index);
                 return request;
             }
             catch
@@ -1009,7 +1009,7 @@ namespace Quarino.Httpd
         {
             // Checks only the first byte. Bytes above 'c' are shifted down by 0x20 to upper case,
             // so both cases of G, P, H, O and D are accepted.
-            byte first = ((byte*)handle.hi())[0x800];
+            byte first = ((byte*)handle.Buffer)[0x800];
             if (first > 0x63)
             {
                 first = (byte)(first - 0x20);
