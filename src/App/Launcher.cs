@@ -26,6 +26,7 @@ namespace App {
                 } catch (Exception ex) {
                     Program.Log(Environment.NewLine + "*** jwsHttpd message: Start quarino worker process failed." +
                         Environment.NewLine + ex.ToString());
+                    NativeWorkerPool.Shutdown();
                     Environment.Exit(1);
                 }
             } else {

@@ -77,6 +77,44 @@ namespace Quarino.Httpd {
 
 		
 		/// <summary>
+		/// Allocates and initialises the mutex, the condition variable, the shared block and the
+		/// semaphore that SiteHost hands to each ASP.NET engine, and starts the thread that closes
+		/// the channels the engines post.
+		/// </summary>
+		public unsafe NativeSlot () {
+			this.MutexHandle = Marshal.AllocHGlobal (PThreadInterop.StructSize);
+			this.CondVarHandle = Marshal.AllocHGlobal (PThreadInterop.StructSize);
+			this.SharedBlock = (byte*) Marshal.AllocHGlobal (PThreadInterop.StructSize);
+			this.SemaphorePtr = (int*) Marshal.AllocHGlobal (PThreadInterop.StructSize);
+			*((long*) this.SharedBlock) = 0L;
+			PThreadInterop.MutexInit (this.MutexHandle, IntPtr.Zero);
+			PThreadInterop.CondInit (this.CondVarHandle, IntPtr.Zero);
+			PThreadInterop.SemInit (this.SemaphorePtr, 0, 0);
+			System.Threading.Thread thread = new System.Threading.Thread (this.WaitChannels);
+			thread.IsBackground = true;
+			thread.Start ();
+		}
+
+		/// <summary>
+		/// An engine writes a channel id and force flag into the block under the mutex (once the
+		/// block reads empty) and posts the semaphore; each post closes that channel here.
+		/// </summary>
+		private unsafe void WaitChannels () {
+			while (!this.finalized) {
+				if (PThreadInterop.SemWait (this.SemaphorePtr) != 0)
+					continue;
+				PThreadInterop.MutexLock (this.MutexHandle);
+				try {
+					this.ReleaseChannel ();
+				} catch {
+				} finally {
+					PThreadInterop.CondBroadcast (this.CondVarHandle);
+					PThreadInterop.MutexUnlock (this.MutexHandle);
+				}
+			}
+		}
+
+		/// <summary>
 		/// Only the condition variable is destroyed here.
 		/// </summary>
 		~NativeSlot () {
