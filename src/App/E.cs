@@ -175,7 +175,9 @@ namespace App
                 } else {
                     SocketNative.SendArray(h, buf, 0, buf.Length);
                 }
-                throw new Exception("file size error, the size=" + size);
+                _context.IsOwned = false;
+                RequestWorker.Callback()(_connection, _context, true);
+                return;
             }
 
             DateTime now = Helper.CreateDateTime(dat);

@@ -64,6 +64,7 @@ namespace App
 			SetPhysicalRoot(config.RootDirectory());
 			offlineFilePath = Path.Combine(GetPhysicalRoot(), "app_offline.htm");
 			SetOfflineFlag(config.UseGzip());
+			SetEnabled(config.KeepAlive());
 			string text = GetVirtualRoot();
 			if (text[text.Length - 1] == '/')
 			{

@@ -30,7 +30,15 @@ namespace System.IO
 		/// The error is returned through the out parameter rather than thrown.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.InternalCall)]
-		public extern static IntPtr Open(String filename, FileMode mode, FileAccess access, FileShare share, FileOptions options, out MonoIOError error);
+		public extern unsafe static IntPtr Open(char* filename, FileMode mode, FileAccess access, FileShare share, FileOptions options, out MonoIOError error);
+
+		public unsafe static IntPtr Open(String filename, FileMode mode, FileAccess access, FileShare share, FileOptions options, out MonoIOError error)
+		{
+			fixed (char* name = filename)
+			{
+				return Open(name, mode, access, share, options, out error);
+			}
+		}
 
 		[MethodImpl(MethodImplOptions.InternalCall)]
 		public extern static bool Close(IntPtr handle, out MonoIOError error);
