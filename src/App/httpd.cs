@@ -320,7 +320,6 @@ namespace App
 			{
 				return list.ToArray();
 			}
-			List<ByteRange> list2 = new List<ByteRange>();
 			foreach (string text in denyList)
 			{
 				long denyStart = 0L;
@@ -339,19 +338,12 @@ namespace App
 							Start = range.Start,
 							End = denyStart - 1
 						};
-						list2.Add(new ByteRange
+						list.Add(new ByteRange
 						{
 							Start = denyEnd + 1,
 							End = range.End
 						});
 					}
-				}
-			}
-			if (list2.Count > 0)
-			{
-				foreach (ByteRange item in list2)
-				{
-					list.Add(item);
 				}
 			}
 			return list.ToArray();
@@ -390,6 +382,10 @@ namespace App
 				return true;
 			}
 			path = path.Replace('\\', '/');
+			if (path.IndexOf('%') != -1)
+			{
+				path = HttpUtility.UrlDecode(path, Encoding.UTF8);
+			}
 			foreach (string item in deniedPrefixes)
 			{
 				if (path.StartsWith(item, StringComparison.OrdinalIgnoreCase))
@@ -542,6 +538,7 @@ namespace App
 				ResolveFile(request.path, out value.FilePath, out value.VirtualPrefix, out value.IsDirectory);
 				if (string.IsNullOrEmpty(value.FilePath))
 				{
+					isDirectory = value.IsDirectory;
 					return false;
 				}
 			}
@@ -588,7 +585,7 @@ namespace App
 				{
 					return false;
 				}
-				if (File.Exists(text2))
+				if (File.Exists(text2) && text2.StartsWith(GetPhysicalRoot()))
 				{
 					request.userAgent = text2;
 					request.query = text3;
@@ -666,7 +663,7 @@ namespace App
 					text = text.Substring(1);
 				}
 			}
-			string text2 = Path.Combine(GetPhysicalRoot(), text);
+			string text2 = Path.GetFullPath(Path.Combine(GetPhysicalRoot(), text));
 			isDirectory = Directory.Exists(text2);
 			return text2;
 		}
@@ -874,7 +871,7 @@ namespace App
 				return true;
 			}
 			string item = Utils.GetExtension(url);
-			if (method == "get" && StaticExtensions.Contains(item))
+			if (method == "GET" && StaticExtensions.Contains(item))
 			{
 				return false;
 			}

@@ -27,9 +27,9 @@ namespace JwsHttpd.Tests
 	/// <summary>Raw HTTP/1.1 over a loopback socket, so every byte the worker sends is seen.</summary>
 	public static class Http
 	{
-		public static Response Send(int port, string request, byte[] body = null)
+		public static Response Send(int port, string request, byte[] body = null, string address = "127.0.0.1")
 		{
-			using (TcpClient client = Connect(port))
+			using (TcpClient client = Connect(port, address))
 			{
 				NetworkStream stream = client.GetStream();
 				Write(stream, request, body);
@@ -37,9 +37,9 @@ namespace JwsHttpd.Tests
 			}
 		}
 
-		public static TcpClient Connect(int port)
+		public static TcpClient Connect(int port, string address = "127.0.0.1")
 		{
-			TcpClient client = new TcpClient("127.0.0.1", port);
+			TcpClient client = new TcpClient(address, port);
 			client.ReceiveTimeout = 15000;
 			return client;
 		}

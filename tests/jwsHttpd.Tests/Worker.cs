@@ -73,16 +73,19 @@ namespace JwsHttpd.Tests
 			return dir;
 		}
 
-		/// <summary>Starts the master with one listener per port (0 picks a free one).</summary>
+		/// <summary>Starts the master with one listener on 127.0.0.1 per port (0 picks a free one).</summary>
 		public Worker Start(params int[] ports)
 		{
 			if (ports.Length == 0)
 				ports = new[] { 0 };
-			for (int i = 0; i < ports.Length; i++)
-				if (ports[i] == 0)
-					ports[i] = FreePort();
-			Port = ports[0];
-			ProcessStartInfo info = new ProcessStartInfo("python3", "-u " + Path.Combine(Repo(), "stubs", "jws.py") + " --exe " + Path.Combine(Folder, "jwsHttpd.exe") + " " + string.Join(" ", ports.Select(p => "127.0.0.1:" + p)))
+			return StartOn(ports.Select(p => "127.0.0.1:" + (p == 0 ? FreePort() : p)).ToArray());
+		}
+
+		/// <summary>Starts the master with the listeners given as host:port[:tls].</summary>
+		public Worker StartOn(params string[] listens)
+		{
+			Port = int.Parse(listens[0].Split(':')[1]);
+			ProcessStartInfo info = new ProcessStartInfo("python3", "-u " + Path.Combine(Repo(), "stubs", "jws.py") + " --exe " + Path.Combine(Folder, "jwsHttpd.exe") + " " + string.Join(" ", listens))
 			{
 				UseShellExecute = false,
 				RedirectStandardInput = true,
@@ -145,9 +148,9 @@ namespace JwsHttpd.Tests
 				throw new Exception(message);
 		}
 
-		public Response Get(string path, string headers = "")
+		public Response Get(string path, string headers = "", int port = 0, string host = "localhost")
 		{
-			return Http.Send(Port, "GET " + path + " HTTP/1.1\r\nHost: localhost\r\nConnection: close\r\n" + headers + "\r\n");
+			return Http.Send(port == 0 ? Port : port, "GET " + path + " HTTP/1.1\r\nHost: " + host + "\r\nConnection: close\r\n" + headers + "\r\n");
 		}
 
 		public void Dispose()
