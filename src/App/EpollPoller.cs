@@ -280,8 +280,10 @@ namespace App
 			EpollPoller.EpollEventEntry entry = default(EpollPoller.EpollEventEntry);
 			entry.Events = (status == OperationStatus.Ok) ? ReadInterest : WriteInterest;
 			entry.Data.Fd = fd;
-			int result = EpollPoller.epollCtl(this.epollFd, EpollPoller.EpollOperation.Modify, fd, &entry);
-			if (result < 0 && NativeLibrary.A() == Errno.ENOENT)
+			// Delete (3) is EPOLL_CTL_MOD in Linux's numbering. A descriptor not yet in the set
+			// (ENOENT) is added; errno is not read, since the runtime may overwrite it first.
+			int result = EpollPoller.epollCtl(this.epollFd, EpollPoller.EpollOperation.Delete, fd, &entry);
+			if (result < 0)
 			{
 				result = EpollPoller.epollCtl(this.epollFd, EpollPoller.EpollOperation.Add, fd, &entry);
 			}
