@@ -138,6 +138,7 @@ def main(argv):
     child_end.close()
     for sock, _ in listeners:
         sock.close()
+    say("master pid %d" % os.getpid())
     say("worker pid %d" % worker.pid)
 
     def on_signal(signum, _frame):
