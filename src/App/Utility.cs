@@ -11,10 +11,10 @@ namespace App
 	/// </summary>
 	internal static class Utility
 	{
-		/// <summary>A request: its request line, the header lines and the blank line.</summary>
+		/// <summary>A request: its request line (its CRLF may be there or not), the header lines and the blank line.</summary>
 		public static byte[] BuildRequest(NameValueCollection headers, byte[] requestLine)
 		{
-			return C.B(FormatHeaders(headers, Encoding.ASCII.GetString(requestLine)));
+			return C.B(FormatHeaders(headers, Encoding.ASCII.GetString(requestLine).TrimEnd('\r', '\n')));
 		}
 
 		public static byte[] Concat(byte[] first, byte[] second)

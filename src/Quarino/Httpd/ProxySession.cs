@@ -323,7 +323,12 @@ namespace Quarino.Httpd
                     return 0;
                 }
 
-                cache = null;
+                // Headers not yet complete stay cached for the next read.
+                if (hasReturnData)
+                {
+                    cache = null;
+                }
+
                 return bodyBytes;
             }
 
