@@ -383,9 +383,9 @@ namespace App {
             m.Port = TcpPort;
             m.SocketPath = UnixPath;
 
-            // Extensions are stored as written apart from lowercasing; a leading dot is kept.
+            // Extensions are stored lowercased without spaces or a leading dot, as the lookup uses them.
             foreach( string s in list_exts )
-                m.ServerNames.Add( s.ToLower() );
+                m.ServerNames.Add( s.Trim().TrimStart( '.' ).ToLower() );
 
             /// add to class
             backends.Add( m );

@@ -277,9 +277,16 @@ namespace Streaming
             }
 
             // Receive can return fewer bytes than requested, so it is called in a loop. A return
-            // of 0 when the peer closes would make this loop spin forever.
-            for (var received = 0; received < length; received += socket.Receive(data, received, length - received, SocketFlags.None))
+            // of 0 means the peer closed before the record was whole.
+            for (var received = 0; received < length; )
             {
+                var count = socket.Receive(data, received, length - received, SocketFlags.None);
+                if (count <= 0)
+                {
+                    throw new SocketException((int)SocketError.ConnectionReset);
+                }
+
+                received += count;
             }
         }
 
