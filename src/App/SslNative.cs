@@ -58,20 +58,22 @@ namespace App
          * SSL: SSL channel
         */
 
-        [DllImport (libssl, EntryPoint = "SSL_library_init", SetLastError=true)]
-        public static extern void SslLibraryInit ();
-        [DllImport (libssl, EntryPoint = "SSL_load_error_strings", SetLastError=true)]
-        public static extern void SslLoadErrorStrings ();
+        // OpenSSL 3 has OPENSSL_init_ssl in place of SSL_library_init and SSL_load_error_strings
+        // (OPENSSL_INIT_LOAD_SSL_STRINGS | OPENSSL_INIT_LOAD_CRYPTO_STRINGS).
+        [DllImport (libssl, EntryPoint = "OPENSSL_init_ssl", SetLastError=true)]
+        public static extern int SslLibraryInit (ulong options = 0, IntPtr settings = default(IntPtr));
+        [DllImport (libssl, EntryPoint = "OPENSSL_init_ssl", SetLastError=true)]
+        public static extern int SslLoadErrorStrings (ulong options = 0x00200002, IntPtr settings = default(IntPtr));
         
         /// <summary>
-        /// SSLv2 and SSLv3 methods are bound, but the context below is built only from the SSLv23
-        /// method.
+        /// SSLv2 and SSLv3 methods are bound, but the context below is built only from the
+        /// version-flexible TLS method (SSLv23 before OpenSSL 1.1).
         /// </summary>
         [DllImport (libssl, EntryPoint = "SSLv2_server_method", SetLastError=true)]
         public static unsafe extern void* SslV2ServerMethod ();
         [DllImport (libssl, EntryPoint = "SSLv3_server_method", SetLastError=true)]
         public static unsafe extern void* SslV3ServerMethod ();
-        [DllImport (libssl, EntryPoint = "SSLv23_server_method", SetLastError=true)]
+        [DllImport (libssl, EntryPoint = "TLS_server_method", SetLastError=true)]
         public static unsafe extern void* SslV23ServerMethod ();
 
         [DllImport (libssl, EntryPoint = "SSL_CTX_new", SetLastError=true)]
@@ -218,7 +220,13 @@ namespace App
 
         private static void SetCallback()
         {
-            var count = CRYPTO_num_locks();
+            int count;
+            try {
+                count = CRYPTO_num_locks();
+            } catch (EntryPointNotFoundException) {
+                // OpenSSL 1.1 and later lock for themselves and no longer export the callbacks.
+                return;
+            }
             // A count below one means the library needs no callbacks, so none are installed.
             if (count < 1)
             {

@@ -37,6 +37,12 @@ namespace JwsHttpd.Tests
 				Site("site" + i, sites[i]);
 		}
 
+		/// <summary>Adds lines to jws.conf.</summary>
+		public void Conf(string lines)
+		{
+			File.AppendAllText(Path.Combine(Folder, "jws.conf"), lines);
+		}
+
 		/// <summary>Writes a site file; "{www}" stands for the folder the site serves.</summary>
 		public void Site(string name, string text)
 		{
