@@ -306,6 +306,7 @@ namespace App
                     }
                 }
                 length += 13;
+                data = getResponseHeader(length, extName, _keepAlive);
                 var DefaultBufferSize = 8192;
 
                 if (flvEnd - flvStart + 1 < DefaultBufferSize)
@@ -376,8 +377,7 @@ namespace App
                 }
             }
 
-            // In the start-offset branch data is still null here, so the response carries no
-            // header line, only the prefix and the data.
+            // The response header goes before the FLV prefix (start-offset branch) or the first chunk.
             data = Helper.MergeBuffers(data, flvHeader);
             _context.IsOwned = _keepAlive;
             // The remaining range is flvStart to flvEnd inclusive; 0 means only the buffer is
