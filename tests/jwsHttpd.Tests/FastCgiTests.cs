@@ -97,9 +97,20 @@ namespace JwsHttpd.Tests
 			{
 				using (TcpClient backend = fake.AcceptTcpClient())
 				{
-					backend.GetStream().Read(new byte[4096], 0, 4096);
-					// Half a record header, then the close.
+					backend.ReceiveTimeout = 500;
+					try
+					{
+						while (backend.GetStream().Read(new byte[4096], 0, 4096) > 0)
+						{
+						}
+					}
+					catch (IOException)
+					{
+					}
+					// Half a record header, then an orderly close.
 					backend.GetStream().Write(new byte[] { 1, 6, 0 }, 0, 3);
+					backend.Client.Shutdown(SocketShutdown.Send);
+					Thread.Sleep(3000);
 				}
 			}) { IsBackground = true }.Start();
 			using (Worker worker = new Worker("root=/ {www}\nfastcgi=php|tcp:127.0.0.1:" + ((System.Net.IPEndPoint)fake.LocalEndpoint).Port + "\n"))
@@ -109,6 +120,9 @@ namespace JwsHttpd.Tests
 				using (TcpClient client = Http.Connect(worker.Port))
 				{
 					Http.Write(client.GetStream(), "GET /i.php HTTP/1.1\r\nHost: a\r\n\r\n");
+					// The request ends: closed, at most after an error page.
+					Response response = Http.Read(client.GetStream());
+					Assert.True(response == null || response.Status == 500);
 					Assert.True(Http.Closed(client));
 				}
 			}
