@@ -185,9 +185,7 @@ namespace App
 				}
 				SetHostKey(aspxEngine.HostKey);
 				engine = aspxEngine;
-				IntPtr aspProcessFunction = aspxEngine.GetAspProcessFunction();
-				object @delegate = Marshal.GetDelegateForFunctionPointer(aspProcessFunction, typeof(Action)).Clone();
-				processRequest = (Action<long>)@delegate;
+				processRequest = new Action<long>(aspxEngine.ProcessRequest);
 				LoadExtensions();
 				ArrayList aspxExtFromWebconfig = aspxEngine.AspxExtFromWebconfig;
 				if (aspxExtFromWebconfig == null)

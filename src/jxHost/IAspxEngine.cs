@@ -17,7 +17,8 @@ namespace jxHost
 
 		string[] TempDirPaths { get; }
 
-		IntPtr GetAspProcessFunction();
+		/// <summary>Runs the request whose shared block is at the given address.</summary>
+		void ProcessRequest(long block);
 
 		void UnloadAspxHost();
 

@@ -97,20 +97,21 @@ namespace Quarino.Httpd {
 
 		/// <summary>
 		/// An engine writes a channel id and force flag into the block under the mutex (once the
-		/// block reads empty) and posts the semaphore; each post closes that channel here.
+		/// block reads empty) and posts the semaphore; each post closes that channel here. The
+		/// close runs outside the mutex, since a kept-alive connection may run its next request
+		/// (and post again) on this thread; the broadcast then lets waiting engines write.
 		/// </summary>
 		private unsafe void WaitChannels () {
 			while (!this.finalized) {
 				if (PThreadInterop.SemWait (this.SemaphorePtr) != 0)
 					continue;
-				PThreadInterop.MutexLock (this.MutexHandle);
 				try {
 					this.ReleaseChannel ();
 				} catch {
-				} finally {
-					PThreadInterop.CondBroadcast (this.CondVarHandle);
-					PThreadInterop.MutexUnlock (this.MutexHandle);
 				}
+				PThreadInterop.MutexLock (this.MutexHandle);
+				PThreadInterop.CondBroadcast (this.CondVarHandle);
+				PThreadInterop.MutexUnlock (this.MutexHandle);
 			}
 		}
 
