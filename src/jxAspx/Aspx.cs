@@ -1,8 +1,11 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Web;
 using System.Web.Configuration;
 using System.Xml;
@@ -87,6 +90,7 @@ namespace jxAspx
 		private IntPtr closeBlock;
 		private IntPtr semaphore;
 		private long ticksAddress;
+		private Func<IDictionary<string, object>, Task> owinApp;
 
 		internal string VirtualPath
 		{
@@ -166,7 +170,10 @@ namespace jxAspx
 			AspxWorkerRequest request = new AspxWorkerRequest(this, (byte*)block);
 			try
 			{
-				HttpRuntime.ProcessRequest(request);
+				if (owinApp != null)
+					request.RunOwin(owinApp);
+				else
+					HttpRuntime.ProcessRequest(request);
 			}
 			catch (Exception ex)
 			{
@@ -193,8 +200,31 @@ namespace jxAspx
 			this.ticksAddress = ticksAddress;
 		}
 
+		/// <summary>
+		/// With an entry "Namespace.Type.Method", the site's requests go to that public static method
+		/// of an assembly in bin/: either the OWIN application itself
+		/// (Task Method(IDictionary&lt;string, object&gt; environment)) or a method without
+		/// parameters that returns it. An empty entry keeps the ASP.NET pipeline.
+		/// </summary>
 		public void OwinInit(string entry)
 		{
+			if (string.IsNullOrEmpty(entry))
+				return;
+			int dot = entry.LastIndexOf('.');
+			string typeName = dot > 0 ? entry.Substring(0, dot) : entry;
+			string bin = Path.Combine(physicalPath, "bin");
+			foreach (string file in Directory.Exists(bin) ? Directory.GetFiles(bin, "*.dll") : new string[0])
+			{
+				Type type = Assembly.Load(AssemblyName.GetAssemblyName(file)).GetType(typeName);
+				MethodInfo method = type == null ? null : type.GetMethod(entry.Substring(dot + 1), BindingFlags.Public | BindingFlags.Static);
+				if (method == null)
+					continue;
+				owinApp = method.GetParameters().Length == 0
+					? (Func<IDictionary<string, object>, Task>)method.Invoke(null, null)
+					: (Func<IDictionary<string, object>, Task>)Delegate.CreateDelegate(typeof(Func<IDictionary<string, object>, Task>), method);
+				return;
+			}
+			throw new EntryPointNotFoundException("OWIN entry '" + entry + "' was not found in " + bin);
 		}
 
 		/// <summary>

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Web;
 using App;
 using Streaming;
@@ -377,6 +379,61 @@ namespace jxAspx
 		public override void CloseConnection()
 		{
 			keepAlive = false;
+			EndOfRequest();
+		}
+
+		/// <summary>
+		/// Runs the request through an OWIN application: the OWIN 1.0 environment carries the
+		/// request and takes the response, which is then written and closed like ASP.NET's.
+		/// </summary>
+		internal void RunOwin(Func<IDictionary<string, object>, Task> app)
+		{
+			MemoryStream body = new MemoryStream();
+			body.Write(preloaded, 0, preloaded.Length);
+			byte[] buffer = new byte[65536];
+			for (int read; remaining > 0 && (read = ReadEntityBody(buffer, buffer.Length)) > 0; )
+				body.Write(buffer, 0, read);
+			body.Position = 0;
+			Dictionary<string, string[]> requestHeaders = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
+			foreach (string name in headers.AllKeys)
+				requestHeaders[name] = headers.GetValues(name);
+			Dictionary<string, string[]> owinHeaders = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
+			MemoryStream response = new MemoryStream();
+			Dictionary<string, object> environment = new Dictionary<string, object>(StringComparer.Ordinal);
+			environment["owin.Version"] = "1.0";
+			environment["owin.CallCancelled"] = CancellationToken.None;
+			environment["owin.RequestMethod"] = verb;
+			environment["owin.RequestScheme"] = GetProtocol();
+			environment["owin.RequestPathBase"] = engine.VirtualPath == "/" ? "" : engine.VirtualPath;
+			environment["owin.RequestPath"] = engine.VirtualPath == "/" ? path : path.Substring(engine.VirtualPath.Length);
+			environment["owin.RequestQueryString"] = query;
+			environment["owin.RequestProtocol"] = version;
+			environment["owin.RequestHeaders"] = requestHeaders;
+			environment["owin.RequestBody"] = body;
+			environment["owin.ResponseHeaders"] = owinHeaders;
+			environment["owin.ResponseBody"] = response;
+			try
+			{
+				app(environment).Wait();
+				object code, reason;
+				int statusCode = environment.TryGetValue("owin.ResponseStatusCode", out code) ? (int)code : 200;
+				SendStatus(statusCode, environment.TryGetValue("owin.ResponseReasonPhrase", out reason) ? (string)reason : GetStatusDescription(statusCode));
+				foreach (KeyValuePair<string, string[]> header in owinHeaders)
+				{
+					foreach (string value in header.Value)
+						SendUnknownResponseHeader(header.Key, value);
+				}
+				SendResponseFromMemory(response.GetBuffer(), (int)response.Length);
+			}
+			catch (Exception ex)
+			{
+				responseHeaders.Clear();
+				output.SetLength(0);
+				SendStatus(500, "Internal Server Error");
+				byte[] text = Encoding.UTF8.GetBytes(ex.ToString());
+				SendResponseFromMemory(text, text.Length);
+			}
+			FlushResponse(true);
 			EndOfRequest();
 		}
 
