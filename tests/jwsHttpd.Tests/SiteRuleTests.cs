@@ -89,13 +89,13 @@ namespace JwsHttpd.Tests
 		[Fact]
 		public void NoFileFallback()
 		{
-			using (Worker worker = new Worker("root=/ {www}\nnofile=/missing.html\n"))
+			using (Worker worker = new Worker("root=/ {www}\nnofile=/missing.aspx\n"))
 			{
-				worker.File_("missing.html", "nofile page");
+				worker.File_("missing.aspx", "<%@ Page Language=\"C#\" %>nofile page for <%= Request.Headers[\"X-Real-Uri\"] %>");
 				worker.Start();
 				Response response = worker.Get("/nothing/here.html");
 				Assert.Equal(200, response.Status);
-				Assert.Equal("nofile page", response.Text);
+				Assert.Equal("nofile page for /nothing/here.html", response.Text);
 			}
 		}
 
