@@ -40,8 +40,7 @@ namespace JwsHttpd.Tests
 		{
 			using (Worker worker = new Worker("root=/ {www}\n").Start())
 			{
-				// The control channel is armed when the sites are loaded, so wait for an answer first.
-				Assert.Equal(404, worker.Get("/.x").Status);
+				// Sent while the worker still starts: the frame waits until the channel is armed.
 				worker.Command("status");
 				Assert.Matches(@"status: memory=\d+ MB cpu=\d+ s", worker.WaitFor("status:"));
 			}

@@ -89,8 +89,6 @@ namespace Quarino.Httpd
 			if (IsRunning)
 				return true;
 
-			Dispatcher.CanRead(ParentId, new StatusChangedHandler(OnStatusChanged));
-
 			// Load configurions
 			SiteCatalog Config = new SiteCatalog(ConfigurationDir);
 			// With no sites configured, the parent channel is closed before throwing so the parent
@@ -122,6 +120,10 @@ namespace Quarino.Httpd
 
 			IsRunning = true;
 			IsStopping = false;
+
+			// Armed once running: OnStatusChanged drops (and does not re-arm for) a frame read
+			// before that.
+			Dispatcher.CanRead(ParentId, new StatusChangedHandler(OnStatusChanged));
 
 			return IsRunning;
 		}
@@ -318,8 +320,6 @@ namespace Quarino.Httpd
 					engine.SetChannels((long)aspx.MutexHandle, (long)aspx.CondVarHandle, (long)aspx.SharedBlock, (long)aspx.SemaphorePtr);
 					engine.SetTimeAddress((long)Dispatcher.SharedTicks);
 
-					engine.OwinInit(A.GetSettings().OwinMain());
-
 					string[] paths = engine.TempDirPaths;
 					if (paths != null && paths.Length > 0)
 					{
@@ -340,6 +340,9 @@ namespace Quarino.Httpd
 						// folders from earlier reloads are also deleted on exit.
 						tempDirs[A.GetAppName()] = list;
 					}
+
+					// After the temp folders are recorded, so a failing entry still has them deleted.
+					engine.OwinInit(A.GetSettings().OwinMain());
 
 					A.ApplyEngine(engine);
 
