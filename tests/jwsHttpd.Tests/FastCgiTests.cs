@@ -85,6 +85,7 @@ namespace JwsHttpd.Tests
 			finally
 			{
 				php.Kill();
+				File.Delete(path);
 			}
 		}
 
