@@ -249,8 +249,14 @@ namespace App
                 finish = last;
             }
 
-            // A finish of zero is rejected, so a range covering only byte 0 can never be returned.
-            // An end past the file length is not clamped here.
+            // An end past the file means "to the end of the file", so it is clamped to the last
+            // byte. A finish of zero is rejected, so a range covering only byte 0 can never be
+            // returned.
+            if (finish >= fileLength)
+            {
+                finish = fileLength - 1;
+            }
+
             if (begin < 0 || finish <= 0 || finish < begin)
             {
                 return false;

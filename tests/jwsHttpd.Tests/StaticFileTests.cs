@@ -107,6 +107,14 @@ namespace JwsHttpd.Tests
 			Assert.Equal(206, big.Status);
 			Assert.Equal("bytes 1000-1999/300000", big["Content-Range"]);
 			Assert.Equal(large.Skip(1000).Take(1000).ToArray(), big.Body);
+			Response smallTail = worker.Get("/t.txt", "Range: bytes=1250-9999\r\n");
+			Assert.Equal("bytes 1250-1299/1300", smallTail["Content-Range"]);
+			Assert.Equal("50", smallTail["Content-Length"]);
+			Assert.Equal(text.Substring(1250), smallTail.Text);
+			Response bigTail = worker.Get("/big.bin", "Range: bytes=299000-999999\r\n");
+			Assert.Equal("bytes 299000-299999/300000", bigTail["Content-Range"]);
+			Assert.Equal("1000", bigTail["Content-Length"]);
+			Assert.Equal(large.Skip(299000).ToArray(), bigTail.Body);
 		}
 
 		[Fact]
