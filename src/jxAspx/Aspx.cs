@@ -81,7 +81,6 @@ namespace jxAspx
 	public sealed class AspxEngine : MarshalByRefObject, IAspxEngine
 	{
 		private IAspxRequestBroker broker;
-		private string appName;
 		private string virtualPath;
 		private string physicalPath;
 		private string[] tempDirs;
@@ -114,7 +113,6 @@ namespace jxAspx
 
 		public void Start(string appName, string virtualPath, string physicalPath, string dynamicBase, IAspxRequestBroker broker)
 		{
-			this.appName = appName;
 			this.virtualPath = virtualPath;
 			this.physicalPath = physicalPath;
 			this.tempDirs = new string[] { dynamicBase };
