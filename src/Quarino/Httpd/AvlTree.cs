@@ -13,11 +13,11 @@ namespace Quarino.Httpd
         private int _stackptr;
         private int _count;
         /// <summary>
-        /// The path stack is shared by every writer and is safe only under the write lock. At 32
-        /// entries it bounds the height to about 32, which covers far more nodes than a long key
-        /// range needs.
+        /// The path stack is shared by every writer and is safe only under the write lock. An AVL
+        /// tree is at most about 1.44 log2(n) high, so 96 entries hold the path of any tree that
+        /// fits in memory.
         /// </summary>
-        private readonly Node[] _treestack = new Node[32];
+        private readonly Node[] _treestack = new Node[96];
         private readonly ReaderWriterLockSlim _lock = new ReaderWriterLockSlim();
 
         public AvlTree() { }

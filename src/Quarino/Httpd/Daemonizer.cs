@@ -31,13 +31,8 @@ namespace Quarino.Httpd
         {
             _isStop = true;
             
-            // is run by init process
-            if (Syscall.getppid() == 1)
-            {
-                Environment.Exit(0);
-            }
-
-            var pid = fork();
+            // A process started by init or a service manager is not forked again.
+            var pid = Syscall.getppid() == 1 ? 0 : fork();
             if (pid < 0)
             {
                 throw new Exception("exec fork error.");
@@ -126,8 +121,8 @@ namespace Quarino.Httpd
                 {
                     sigchld.Reset();
                     int waitStatus = 0;
-                    // WNOHANG reaps only one exited child per wakeup.
-                    Syscall.waitpid(-1, out waitStatus, WaitOptions.WNOHANG);
+                    // One signal may stand for several exited children, so all of them are reaped.
+                    while (Syscall.waitpid(-1, out waitStatus, WaitOptions.WNOHANG) > 0) { }
                 }
                 if (sigterm.IsSet || sigint.IsSet)
                 {
@@ -158,9 +153,8 @@ namespace Quarino.Httpd
         }
 
         /// <summary>
-        /// Switches only the effective uid, and the effective gid when isGroup is set. The real ids
-        /// stay unchanged, so the process can regain them later. A failure to set the group is not
-        /// checked.
+        /// Switches the real, effective and saved uid, and the three gids when isGroup is set, so the
+        /// process cannot regain the old ids. A failure to set the group is not checked.
         /// </summary>
         public static bool TryDropPrivileges(string user, bool isGroup)
         {
@@ -170,11 +164,13 @@ namespace Quarino.Httpd
                 int ret;
                 if (isGroup)
                 {
-                    // The group must change before the user, because after seteuid the process may
-                    // no longer have permission to call setegid.
-                    ret = Syscall.setegid(unchecked((uint)u.GroupId));
+                    // The group must change before the user, because after setresuid the process may
+                    // no longer have permission to call setresgid.
+                    var gid = unchecked((uint)u.GroupId);
+                    ret = Syscall.setresgid(gid, gid, gid);
                 }
-                ret = Syscall.seteuid(unchecked((uint)u.UserId));
+                var uid = unchecked((uint)u.UserId);
+                ret = Syscall.setresuid(uid, uid, uid);
                 if (ret < 0)
                 {
                     throw new Exception("api segeuid error");

@@ -40,15 +40,15 @@ namespace Quarino.Httpd
             {
                 return _freeQueue.Dequeue();
             }
-            // Slot 0 is never issued because _lastIndex starts at 0 and is incremented first, so a
-            // valid id is never 0.
-            _lastIndex++;
             // Once slots 1 to 19999 have all been issued and none has been freed, the pool reports
-            // exhaustion with -1.
-            if (_lastIndex > (DELAY_TIME - 1))
+            // exhaustion with -1, and the counter stays where it is.
+            if (_lastIndex >= (DELAY_TIME - 1))
             {
                 return -1;
             }
+            // Slot 0 is never issued because _lastIndex starts at 0 and is incremented first, so a
+            // valid id is never 0.
+            _lastIndex++;
             return _lastIndex;
         }
 
@@ -94,8 +94,8 @@ namespace Quarino.Httpd
             {
                 id = (Int16)((value >> 16) & 0xFFFF);
                 // The slot field is cast to Int16, so a value with the top bit set reads as
-                // negative and is rejected here.
-                if (id < 0 || id >= DELAY_TIME)
+                // negative and is rejected here, as is slot 0, which is never issued.
+                if (id <= 0 || id >= DELAY_TIME)
                 {
                     return;
                 }

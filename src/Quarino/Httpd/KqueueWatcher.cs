@@ -18,6 +18,8 @@ namespace Quarino.Httpd
 		[DllImport("libc", EntryPoint = "kevent", SetLastError = true)]
 		unsafe static extern int kevent(int kq, KEvent* changelist, int nchanges, KEvent* eventlist,
 										int nevents, Timespec* timeout);
+		[DllImport("libc", EntryPoint = "close", SetLastError = true)]
+		static extern int close(int fd);
 		private readonly Dictionary<int, PendingRequest> pending = new Dictionary<int, PendingRequest>();
 		private long lastSignalCheckUp = Dispatcher.Ticks;
 
@@ -97,7 +99,9 @@ namespace Quarino.Httpd
 			if (kq == 0)
 				return;
 
+			int fd = kq;
 			kq = 0;
+			close(fd);
 
 			this.CloseAllConnections();
 		}
@@ -205,12 +209,15 @@ namespace Quarino.Httpd
 			lastSignalCheckUp = Dispatcher.Ticks;
 
 			List<int> disposalSignals = new List<int>();
-			foreach (int ki in pending.Keys)
+			lock (pending)
 			{
-				PendingRequest tmp = pending[ki];
-				if (lastSignalCheckUp - tmp.createdTicks >= 30000) // 30 seconds
+				foreach (int ki in pending.Keys)
 				{
-					disposalSignals.Add(ki);
+					PendingRequest tmp = pending[ki];
+					if (lastSignalCheckUp - tmp.createdTicks >= 30000) // 30 seconds
+					{
+						disposalSignals.Add(ki);
+					}
 				}
 			}
 

@@ -151,6 +151,7 @@ namespace Quarino.Httpd
                 context.host = "";
                 context.method = "";
                 context.path = "";
+                context.version = "";
                 context.ticks = 0;
                 // Update cache
                 ContextPool[posHashCode] = context;

@@ -356,7 +356,9 @@ namespace Quarino.Httpd
             if (!closed && pipe.Stopped)
             {
                 task.IsOwned = false;
+                // Dispose clears the pipe, so nothing is left to finish.
                 Dispose(true);
+                return 0;
             }
 
             if (isFinished)

@@ -104,7 +104,8 @@ namespace Quarino.Httpd
                     return true;
                 }
                 foreach(var n in _hash) {
-                    if (n == hash) {
+                    // Empty slots hold 0, so a hash of 0 is never looked for here.
+                    if (n == hash && hash != 0) {
                         return true;
                     }
                 }

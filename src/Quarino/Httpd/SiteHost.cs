@@ -322,6 +322,7 @@ namespace Quarino.Httpd
 
 					string[] paths = engine.TempDirPaths;
 					if (paths != null && paths.Length > 0)
+					lock (tempDirs)
 					{
 						List<string> list = null;
 						if (tempDirs.ContainsKey(A.GetAppName()))
@@ -480,8 +481,9 @@ namespace Quarino.Httpd
 										{
 											ReloadSite(siteName1);
 										}
-										catch
+										catch (Exception ex)
 										{
+											Log("Reload site " + siteName1 + " failed: " + ex.Message);
 										}
 										break;
 									case QuarinoConstants.MessageKind.Exit:
@@ -551,9 +553,8 @@ namespace Quarino.Httpd
 			requests = requests + 1;
 
 			string path = C;
-			// The second path is appended with an arrow only when its length differs from the
-			// first.
-			if (c.Length != C.Length)
+			// The second path is appended with an arrow only when it differs from the first.
+			if (c != C)
 				path = path + "-->" + c;
 
 			// Report without ip.
@@ -570,12 +571,14 @@ namespace Quarino.Httpd
 				return;
 			// Sites with logging turned off, or that have been unloaded, have no pool, so their
 			// lines are dropped.
-			if (!logPools.ContainsKey(siteName))
-				return;
+			SiteBuffer pool;
+			lock (siteLock)
+			{
+				if (!logPools.TryGetValue(siteName, out pool))
+					return;
+			}
 
-			SiteBuffer pool = logPools[siteName];
-
-			lock (logPools[siteName])
+			lock (pool)
 			{
 				byte[] data = Encoding.Default.GetBytes(text);
 

@@ -475,8 +475,7 @@ namespace Quarino.Httpd
         private void WriteFinish(OperationStatus state)
         {
             if (state == OperationStatus.Failed ||
-                state == default(OperationStatus) ||
-                state == OperationStatus.Ok)
+                state == default(OperationStatus))
             {
                 IsOpen = false; // 要注意状态
 

@@ -307,6 +307,7 @@ namespace Quarino.Httpd
                                                                     Send(connection, options);
                                                                     handle.Release();
                                                                     connection.Shutdown();
+                                                                    request.Recycle();
                                                                     return;
                                                                 }
                                                             }
@@ -419,11 +420,10 @@ namespace Quarino.Httpd
                                                                             }
                                                                             catch (Exception)
                                                                             {
-                                                                                // The error response is sent only if the descriptor
-                                                                                // still looks valid. The shutdown is skipped for
-                                                                                // descriptors 0 to 2, matching the parser's refusal
-                                                                                // of fd < 3.
-                                                                                if (connection.Descriptor > 0 || connection.IsOpen)
+                                                                                // The error response is sent only while the
+                                                                                // connection is open. Descriptors 0 to 2 are
+                                                                                // skipped, matching the parser's refusal of fd < 3.
+                                                                                if (connection.Descriptor > 2 && connection.IsOpen)
                                                                                 {
                                                                                     byte[] errorResponse = HttpHeaders.BadGatewayResponse;
                                                                                     SocketNative.SendArray(connection.Descriptor, errorResponse, 0, errorResponse.Length);
@@ -816,7 +816,12 @@ namespace Quarino.Httpd
             }
             int key = signature.GetHashCode();
             string cachedPath = "";
-            if (files.TryGetValue(key, out cachedPath) && File.Exists(cachedPath))
+            bool found;
+            lock (syncRoot)
+            {
+                found = files.TryGetValue(key, out cachedPath);
+            }
+            if (found && File.Exists(cachedPath))
             {
                 return cachedPath;
             }
