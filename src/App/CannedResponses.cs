@@ -132,7 +132,7 @@ namespace App
                 // 连接后端服务器
                 descriptor = ConnectBackend(address.ToString(), rule.Ports[index]);
                 // The loop stops at the first descriptor of 1 or more, but the check below
-                // requires at least 3, so descriptors 1 and 2 end in an exception.
+                // requires at least 3, so descriptors 1 and 2 are closed and end in an exception.
                 if (descriptor >= 1)
                 {
                     backendPath = rule.Aliases[index];
@@ -145,6 +145,10 @@ namespace App
 
             if (descriptor < 3)
             {
+                if (descriptor > 0)
+                {
+                    SocketNative.CloseSocket(descriptor);
+                }
                 throw new Exception("Connection to server failed.");
             }
 

@@ -136,7 +136,7 @@ namespace App {
                         port = 80;
 
                     if( port < 1 ) port = 80;
-                    if( port > 65534 ) port = 80;
+                    if( port > 65535 ) port = 80;
                     break;
 
                 case "addr":

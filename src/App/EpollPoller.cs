@@ -212,7 +212,9 @@ namespace App
 
 		private void CheckStalledAcceptors(object state)
 		{
-			if (this.acceptors == null || this.acceptors.Count < 1)
+			// A local copy, because CloseAllConnections may set the field to null meanwhile.
+			ArrayList list = this.acceptors;
+			if (list == null || list.Count < 1)
 			{
 				return;
 			}
@@ -221,7 +223,7 @@ namespace App
 				return;
 			}
 			this.lastStallCheck = Dispatcher.Seconds();
-			foreach (object current in this.acceptors)
+			foreach (object current in list.ToArray())
 			{
 				if (current != null)
 				{
@@ -276,7 +278,7 @@ namespace App
 				Generation = this.timers.Schedule(fd, 30)
 			};
 			this.pending[fd] = connection;
-			this.pendingCount++;
+			Interlocked.Increment(ref this.pendingCount);
 			EpollPoller.EpollEventEntry entry = default(EpollPoller.EpollEventEntry);
 			entry.Events = (status == OperationStatus.Ok) ? ReadInterest : WriteInterest;
 			entry.Data.Fd = fd;
@@ -303,7 +305,7 @@ namespace App
 			if (result != null)
 			{
 				this.timers.Cancel(result.Generation, fd);
-				this.pendingCount--;
+				Interlocked.Decrement(ref this.pendingCount);
 			}
 			return result;
 		}
@@ -359,8 +361,9 @@ namespace App
 				// ResetAbort keeps an aborted handler from killing the pool thread.
 				Thread.ResetAbort();
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				SiteHost.Log("Connection handler error:\n" + ex);
 			}
 		}
 

@@ -96,10 +96,12 @@ namespace App {
                     return IntPtr.Zero;
                 }
 
+                // One wrapper owns the handle for all the names, so it is closed once.
+                LibraryHandle owner = new LibraryHandle(handle);
                 foreach (string name in names) {
                     string trimmed = name.Trim();
                     if (!string.IsNullOrEmpty(trimmed)) {
-                        libraries[trimmed] = new LibraryHandle(handle);
+                        libraries[trimmed] = owner;
                     }
                 }
 

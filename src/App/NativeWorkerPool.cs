@@ -98,7 +98,7 @@ namespace App {
          _MaxThreadCount = maxThreadCount;
 
          // Native mutex and condition memory is allocated once and lives for the whole domain;
-         // _OnDomainUnload destroys the objects but does not free the memory.
+         // _OnDomainUnload neither destroys the objects nor frees the memory.
          _WorkLocker = Marshal.AllocHGlobal(_MutexSize());
          _NewWork = Marshal.AllocHGlobal(_CondSize);
          var ret = pthread_mutex_init(_WorkLocker, IntPtr.Zero);
@@ -132,11 +132,13 @@ namespace App {
       private static void _OnDomainUnload(object sender, EventArgs e) {
          if (_OnAppDomainUnload) return;
          _OnAppDomainUnload = true;
-         // Broadcast wakes every waiting looper so it can see the flag and leave before the
-         // condition and mutex are destroyed.
-         if (_NewWork != IntPtr.Zero) pthread_cond_broadcast(_NewWork);
-         pthread_cond_destroy(_NewWork);
-         pthread_mutex_destroy(_WorkLocker);
+         // Broadcast under the mutex wakes every waiting looper so it can see the flag and leave.
+         // The condition and mutex are not destroyed, because woken loopers still relock and
+         // unlock them; like their memory, they live for the whole domain.
+         if (_NewWork == IntPtr.Zero) return;
+         pthread_mutex_lock(_WorkLocker);
+         pthread_cond_broadcast(_NewWork);
+         pthread_mutex_unlock(_WorkLocker);
       }
 
       public static void Shutdown() { _OnDomainUnload(null, null); }
@@ -207,7 +209,8 @@ namespace App {
       private static unsafe void _LooperStart(void* unused) {
          while (!_OnAppDomainUnload) {
             pthread_mutex_lock(_WorkLocker);
-            if (Interlocked.CompareExchange(ref _TaskCount, 0, -1) < 1) {
+            // Once the flag is set no looper starts a wait, as no broadcast would end it.
+            if (Interlocked.CompareExchange(ref _TaskCount, 0, -1) < 1 && !_OnAppDomainUnload) {
                // The waiting count goes up before cond_wait, which releases the mutex atomically;
                // _Signal reads this count to decide whether to signal.
                Interlocked.Increment(ref _WaitingCount);

@@ -35,12 +35,12 @@ namespace App {
 
                 /// out dir name...
                 dir = data.Substring( pos + 1 );
-                // An all-space remainder trims to "" and the index below would throw; "a  b" keeps
-                // its inner spaces and ends in the separator.
+                // An all-space remainder trims to "" and stays "", as in the alias-only branch; "a  b"
+                // keeps its inner spaces and ends in the separator.
                 dir = dir.Trim();
 
                 /// fix string end..
-                if( dir[dir.Length - 1] != Path.DirectorySeparatorChar ) dir += Path.DirectorySeparatorChar;
+                if( dir.Length > 0 && dir[dir.Length - 1] != Path.DirectorySeparatorChar ) dir += Path.DirectorySeparatorChar;
             }
             else {
                 /// get format sting...
@@ -199,7 +199,7 @@ namespace App {
             if ( !int.TryParse(text, out port) ) port = 80; // if error to port
 
             if( port < 1 ) port = 80; /// invalid port
-            if( port > 65534 ) port = 80;
+            if( port > 65535 ) port = 80;
 
             return true;
         }

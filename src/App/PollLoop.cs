@@ -106,7 +106,12 @@ namespace App
           if (item.revents == 0 && sampled != false)
           {
             HandlerState current;
-            if (!handlers.TryGetValue((int)fd, out current) || current == null)
+            bool found;
+            lock (handlers)
+            {
+              found = handlers.TryGetValue((int)fd, out current);
+            }
+            if (!found || current == null)
             {
               RemoveAt(i);
               SocketNative.Shutdown((int)fd, 2);
@@ -178,8 +183,9 @@ namespace App
       {
         callback(handlerState.Mode);
       }
-      catch
+      catch (Exception ex)
       {
+        SiteHost.Log("Connection handler error:\n" + ex);
       }
     }
 
@@ -242,18 +248,6 @@ namespace App
         return false;
       }
 
-      HandlerState state;
-      lock (handlers)
-      {
-        state = new HandlerState();
-        state.Callback = callback;
-
-        if (!handlers.Keys.Contains(fd))
-        {
-          handlers.Add(fd, state);
-        }
-      }
-
       var events = ReadEvents;
       if (mode == OperationStatus.Warning)
       {
@@ -262,6 +256,16 @@ namespace App
       else if (mode == default(OperationStatus) || mode == OperationStatus.Failed)
       {
         return false;
+      }
+
+      HandlerState state;
+      lock (handlers)
+      {
+        state = new HandlerState();
+        state.Callback = callback;
+
+        // A new registration replaces the entry left from an earlier one.
+        handlers[fd] = state;
       }
 
       var pfd = new Pollfd()
@@ -273,6 +277,15 @@ namespace App
 
       lock (descriptors)
       {
+        // Checked again under the lock, since another registration may have filled the array.
+        if (count >= MaxDescriptors)
+        {
+          lock (handlers)
+          {
+            handlers.Remove(fd);
+          }
+          return false;
+        }
         descriptors[count] = pfd;
         ++count;
       }
@@ -325,12 +338,15 @@ namespace App
     private HandlerState TakeHandler(int fd)
     {
       HandlerState state;
-      if (!handlers.TryGetValue(fd, out state))
+      lock (handlers)
       {
-        return null;
-      }
+        if (!handlers.TryGetValue(fd, out state))
+        {
+          return null;
+        }
 
-      handlers.Remove(fd);
+        handlers.Remove(fd);
+      }
       return state;
     }
     #endregion

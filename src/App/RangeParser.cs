@@ -157,13 +157,14 @@ namespace App
 
             // Multiple range
             var parts = ranges.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-            if (TryParseRange(parts[0].Trim(), length, ref rangeStart, ref rangeEnd))
+            // A trailing comma, or a comma alone, leaves fewer than two parts.
+            if (parts.Length > 0 && TryParseRange(parts[0].Trim(), length, ref rangeStart, ref rangeEnd))
             {
                 start = rangeStart;
                 end = rangeEnd;
             }
 
-            if (TryParseRange(parts[1].Trim(), length, ref rangeStart, ref rangeEnd))
+            if (parts.Length > 1 && TryParseRange(parts[1].Trim(), length, ref rangeStart, ref rangeEnd))
             {
                 nextStart = rangeStart;
                 nextEnd = rangeEnd;
@@ -195,10 +196,10 @@ namespace App
 
             var parts = fragment.Split('-');
             // A fragment without '-' is read as an open start, so "500" on a 1000-byte file gives
-            // 500-999.
+            // 500-999; a start past the end fails.
             if (parts.Length == 1)
             {
-                if (!long.TryParse(parts[0], out parsed))
+                if (!long.TryParse(parts[0], out parsed) || parsed >= fileLength)
                 {
                     return false;
                 }

@@ -82,10 +82,10 @@ namespace App {
          // lock; if the lock is busy for 1 s the entry is left for _Clean.
          if (!_Locker.TryEnterWriteLock(1000)) return null;
          try {
-            // The key is checked again because another thread may have removed or replaced it
-            // between the two locks.
-            if (_CacheDic.ContainsKey(returns)) {
-               var dataLength = _CacheDic[returns].Data.Length;
+            // The key and its expiry are checked again because another thread may have removed
+            // or replaced it between the two locks.
+            if (_CacheDic.TryGetValue(returns, out item) && Dispatcher.Ticks - item.StoredTicks >= item.MaxAgeSeconds*1000) {
+               var dataLength = item.Data.Length;
                if (_CacheDic.Remove(returns)) {
                   SetCacheBytes(CurrentCacheBytes() - dataLength);
                }

@@ -179,10 +179,10 @@ namespace App
             if (_ctx == null) {
                 throw new System.Exception ("Create ssl ctx failure.");
             }
-            // Paths are passed as ASCII bytes with no terminating zero added, so non-ASCII
-            // characters turn into '?'.
-            var chainPath = Encoding.ASCII.GetBytes(certPath);
-            var keyPath = Encoding.ASCII.GetBytes(privateKeyPath);
+            // Paths are passed as zero-terminated ASCII bytes, so non-ASCII characters turn into
+            // '?'.
+            var chainPath = Encoding.ASCII.GetBytes(certPath + "\0");
+            var keyPath = Encoding.ASCII.GetBytes(privateKeyPath + "\0");
             int ret;
             fixed (byte* keyp = keyPath, chainp = chainPath) {
                 // The return value is overwritten on the next line, so a failure to load verify
@@ -294,8 +294,7 @@ namespace App
                 SslFree (ssl);
                 return null;
             }
-            // The handshake runs non-blocking so that a stalled client cannot hold this thread
-            // indefinitely.
+            // SetNonBlocking(fd, true) clears O_NONBLOCK, so the handshake runs blocking.
             SocketNative.SetNonBlocking (fd, true);
             var time = 0;
             while (true)
@@ -323,8 +322,8 @@ namespace App
                     return null;
                 }
             }
-            // Blocking mode is restored because reads and writes after the handshake expect a
-            // blocking fd.
+            // SetNonBlocking(fd, false) sets O_NONBLOCK again for the reads and writes after the
+            // handshake.
             SocketNative.SetNonBlocking (fd, false);
             return ssl;
         }

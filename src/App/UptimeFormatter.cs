@@ -38,18 +38,17 @@ namespace App {
             int minutes = 0;
             int seconds = 0;
 
-            double value = totalSeconds;
-            value /= 1 * 60 * 60 * 24;
-            days = (int)value;
+            // Whole-number division, so no part loses a unit to rounding.
+            long value = totalSeconds;
+            days = (int)(value / (60 * 60 * 24));
 
-            value = (value - days) * 24;
-            hours = (int)value;
+            value -= (long)days * 60 * 60 * 24;
+            hours = (int)(value / (60 * 60));
 
-            value = (value - hours) * 60;
-            minutes = (int)value;
+            value -= hours * 60 * 60;
+            minutes = (int)(value / 60);
 
-            value = (value - minutes) * 60;
-            seconds = (int)value;
+            seconds = (int)(value - minutes * 60);
 
             return string.Format("{0} days, {1}:{2}:{3}", days, hours.ToString("D2"),
                 minutes.ToString("D2"), seconds.ToString("D2"));

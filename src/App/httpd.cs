@@ -187,6 +187,7 @@ namespace App
 				engine = aspxEngine;
 				processRequest = new Action<long>(aspxEngine.ProcessRequest);
 				LoadExtensions();
+				ApplyMaxRequestLength(engine.MaxRequestLength);
 				ArrayList aspxExtFromWebconfig = aspxEngine.AspxExtFromWebconfig;
 				if (aspxExtFromWebconfig == null)
 				{
@@ -199,7 +200,6 @@ namespace App
 						extensions.Add(item);
 					}
 				}
-				ApplyMaxRequestLength(engine.MaxRequestLength);
 			}
 			finally
 			{
@@ -249,15 +249,24 @@ namespace App
 
 		public bool IsExtensionAllowed(string extension)
 		{
-			if (extensions.Contains("*") || extensions.Contains("*.*"))
+			// ApplyEngine rebuilds the list under the write lock.
+			engineLock.EnterReadLock();
+			try
 			{
+				if (extensions.Contains("*") || extensions.Contains("*.*"))
+				{
+					return true;
+				}
+				if (!extensions.Contains(extension, StringComparer.InvariantCultureIgnoreCase))
+				{
+					return false;
+				}
 				return true;
 			}
-			if (!extensions.Contains(extension, StringComparer.InvariantCultureIgnoreCase))
+			finally
 			{
-				return false;
+				engineLock.ExitReadLock();
 			}
-			return true;
 		}
 
 		public bool TryFindMapping(string host, ref ConfigFile.BackendTarget target)
@@ -515,7 +524,13 @@ namespace App
 			{
 				return false;
 			}
-			if (resolveCache.TryGetValue(request.path, out ResolvedFile value))
+			ResolvedFile value;
+			bool cached;
+			lock (this)
+			{
+				cached = resolveCache.TryGetValue(request.path, out value);
+			}
+			if (cached)
 			{
 				isDirectory = value.IsDirectory;
 				request.userAgent = value.FilePath;
@@ -542,6 +557,11 @@ namespace App
 			}
 			lock (this)
 			{
+				// The paths are the clients' own, so the cache starts again once it holds 10000.
+				if (resolveCache.Count >= 10000)
+				{
+					resolveCache.Clear();
+				}
 				resolveCache[request.path] = value;
 			}
 			isDirectory = value.IsDirectory;
@@ -1093,8 +1113,9 @@ namespace Streaming
 				};
 				try
 				{
-					thread.Start(item);
+					// Counted before Start, since the thread may end and uncount itself at once.
 					Interlocked.Increment(ref activeWorkers);
+					thread.Start(item);
 				}
 				catch (Exception ex)
 				{

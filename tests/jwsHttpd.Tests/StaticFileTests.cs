@@ -23,6 +23,7 @@ namespace JwsHttpd.Tests
 			Worker.File_("c.txt", Text);
 			Worker.File_("empty.txt", "");
 			Worker.File_(".secret", "hidden");
+			Worker.File_("v.wmv", "not really a video");
 			Worker.Start();
 		}
 
@@ -70,6 +71,7 @@ namespace JwsHttpd.Tests
 			Assert.Equal(200, response.Status);
 			Assert.Equal("300000", response["Content-Length"]);
 			Assert.Equal(large, response.Body);
+			Assert.Equal("video/x-ms-wmv", worker.Get("/v.wmv")["Content-Type"]);
 		}
 
 		[Fact]
@@ -115,6 +117,9 @@ namespace JwsHttpd.Tests
 			Assert.Equal("bytes 299000-299999/300000", bigTail["Content-Range"]);
 			Assert.Equal("1000", bigTail["Content-Length"]);
 			Assert.Equal(large.Skip(299000).ToArray(), bigTail.Body);
+			Response trailingComma = worker.Get("/t.txt", "Range: bytes=13-24,\r\n");
+			Assert.Equal("bytes 13-24/1300", trailingComma["Content-Range"]);
+			Assert.Equal("line of text", trailingComma.Text);
 		}
 
 		[Fact]
