@@ -47,12 +47,18 @@ namespace Streaming {
                 {
                     RequestSlot slot = this.slots[i];
                     // Removes every slot belonging to the site, shutting its socket and releasing
-                    // its response; an exception stops the loop and leaves the remaining slots as
-                    // they are.
+                    // its response; an exception from one slot does not stop the others.
                     if ((slot != null) && !(siteName != slot.SiteName))
                     {
-                        slot.Socket.Shutdown();
-                        slot.Response.Release();
+                        try
+                        {
+                            slot.Socket.Shutdown();
+                            slot.Response.Release();
+                        }
+                        catch (Exception ex)
+                        {
+                            SiteHost.Log("JwsHttpd.AspxRequestHelper/ReleaseSite: " + ex.Message);
+                        }
                         this.slots[i].Id = 0;
                         this.slots[i].Socket = null;
                         this.slots[i].Response = null;
@@ -196,9 +202,10 @@ namespace Streaming {
 
         public void Close(int requestId, bool keepAlive)
         {
+            RequestSlot info = null;
             try
             {
-                RequestSlot info = this.GetSlot(requestId);
+                info = this.GetSlot(requestId);
                 if (info == null)
                 {
                     SiteHost.Log(string.Format("JwsHttpd.AspxRequestHelper/Close: GetInfo() return null. Request id={0}.", requestId));
@@ -211,8 +218,15 @@ namespace Streaming {
                     Finish(info, keepAlive);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                SiteHost.Log("JwsHttpd.AspxRequestHelper/Close: " + ex.Message);
+                // The connection is ended, since Finish did not hand it on or release it.
+                if (info != null && info.Socket != null && info.Response != null)
+                {
+                    info.Socket.Shutdown();
+                    info.Response.Release();
+                }
             }
         }
 

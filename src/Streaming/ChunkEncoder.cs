@@ -178,6 +178,11 @@ namespace Streaming {
                     }
                 }
 
+                // A size line that the data ends in before its CRLF waits for more data.
+                if (lineLength < 1 && count <= 7 && buffer[offset] != 0x0D) {
+                    return new ParseResult() { State = ParseState.NeedMoreData };
+                }
+
                 if (lineLength < 1) {
                     result = new ParseResult();
                     result.State = ParseState.Failed;
@@ -199,7 +204,8 @@ namespace Streaming {
                 }
 
                 if (size == 0) {
-                    if (buffer[offset + count - 2] == 0x0D && buffer[offset + count - 1] == 0x0A) {
+                    // The zero line must be followed by at least the final CRLF.
+                    if (count >= lineLength + 4 && buffer[offset + count - 2] == 0x0D && buffer[offset + count - 1] == 0x0A) {
                         this.SetComplete(true);
                         return new ParseResult() { State = ParseState.Finished };
                     }
@@ -211,7 +217,7 @@ namespace Streaming {
                 }
 
                 int trailerOffset = lineLength + 2 + size + offset;
-                if (buffer[trailerOffset] != 0x0D && buffer[trailerOffset + 1] != 0x0A) {
+                if (buffer[trailerOffset] != 0x0D || buffer[trailerOffset + 1] != 0x0A) {
                     result = new ParseResult();
                     this.SetFailed(true);
                     result.State = ParseState.Failed;

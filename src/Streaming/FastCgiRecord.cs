@@ -229,8 +229,8 @@ namespace Streaming
             // get 3 padding bytes, making 24 bytes in total.
             byte padding = (byte)((8 - (contentLength % 8)) % 8);
             int total = 8 + contentLength + padding;
-            // A caller's buffer is used only when it is strictly longer than the packet, and byte
-            // 7 (reserved) is never written, so a reused buffer sends whatever it held.
+            // A caller's buffer is used only when it is strictly longer than the packet; byte 7
+            // (reserved) is cleared, since a reused buffer may hold old data there.
             byte[] packet = buffer != null && buffer.Length > total ? buffer : new byte[total];
             packet[0] = version;
             packet[1] = (byte)type;
@@ -240,6 +240,7 @@ namespace Streaming
             packet[4] = (byte)(contentLength >> 8);
             packet[5] = (byte)(contentLength & 0xFF);
             packet[6] = padding;
+            packet[7] = 0;
             System.Array.Copy(body, bodyOffset, packet, 8, contentLength);
             for (int index = 0; index < padding; index++)
             {

@@ -305,6 +305,8 @@ namespace Streaming {
             }
 
             if (packet.GetContentLength() < 1) {
+               // An empty stdout or stderr record only closes that stream; end-of-request follows.
+               if (packet.GetRecordType() == Category.Sent || packet.GetRecordType() == Category.Received) continue;
                throw new Exception();
             }
 

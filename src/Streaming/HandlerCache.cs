@@ -257,18 +257,23 @@ namespace Streaming
                     return null;
 
                 default:
-                    // Comparing against -1 never changes the flag; this only reads it. When
-                    // another thread holds it (value 1) the cache is bypassed and a full match is
-                    // done.
-                    if (Interlocked.CompareExchange(ref HandlerCache.atom_object, 0, -1) == 1) { // cache is busy
+                    // The lookup holds the flag. When another thread holds it (value 1) the cache
+                    // is bypassed and a full match is done.
+                    if (Interlocked.CompareExchange(ref HandlerCache.atom_object, 1, 0) == 1) { // cache is busy
                         return HandlerCache._GetHostedEngine(r, ext, port, sz);
                     }
                     
                     // quick cache get
                     CachedResult n;
+                    bool hit;
+                    try {
+                        hit = HandlerCache.cache.TryGetValue(clientID, out n);
+                    } finally {
+                        Interlocked.Exchange(ref HandlerCache.atom_object, 0);
+                    }
                     // A cached null handler counts as a miss, so a client with no matching engine
                     // is re-matched each time.
-                    if (HandlerCache.cache.TryGetValue(clientID, out n) == true && n.Handler != null) {
+                    if (hit == true && n.Handler != null) {
                         return n.Handler;
                     }
 

@@ -40,7 +40,7 @@ namespace Streaming
         /// <summary>
         /// Response 200 OK pattern for prepared data
         /// </summary>
-        private const string PlainOkPattern = "HTTP/1.1 200 OK\r\nAccept-Reanges: bytes\r\nContent-Length: {0}\r\nConnection: close\r\n\r\n";
+        private const string PlainOkPattern = "HTTP/1.1 200 OK\r\nAccept-Ranges: bytes\r\nContent-Length: {0}\r\nConnection: close\r\n\r\n";
 
         /// <summary>
         /// Response 200 pattern
@@ -369,7 +369,7 @@ namespace Streaming
             SetMimeType("rpm", "audio/x-pn-realaudio-plugin");
             // Every registration goes through SetMimeType, so extensions are stored lowercase and
             // without a leading dot.
-            SetMimeType("wmv", "audio/wav");
+            SetMimeType("wmv", "video/x-ms-wmv");
             ////wmv
             SetMimeType("asf", "video/x-ms-asf");
             SetMimeType("asr", "video/x-ms-asf");

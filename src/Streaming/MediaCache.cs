@@ -162,6 +162,8 @@ namespace Streaming
 				// still goes through Mp4Seeker construction.
 				if (!MediaCache.seekers.TryGetValue(url, out ss) || num != ss.Fingerprint)
 				{
+					// The seeker of the file's older version is closed once it is replaced.
+					Mp4Seeker stale = ss;
 					try
 					{
 						ss = new Mp4Seeker(url);
@@ -179,6 +181,10 @@ namespace Streaming
 					try
 					{
 						MediaCache.seekers[url] = ss;
+						if (stale != null)
+						{
+							stale.Dispose();
+						}
 					}
 					catch
 					{

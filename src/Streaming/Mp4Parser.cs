@@ -58,7 +58,17 @@ namespace Streaming
 					{
 						this.trackData = new Mp4Parser.TrackData();
 					}
-					this.ParseMoov(array2);
+					try
+					{
+						this.ParseMoov(array2);
+					}
+					catch
+					{
+						// A malformed moov still closes the file.
+						this.stream.Dispose();
+						this.stream = null;
+						throw;
+					}
 					break;
 				}
 				num += num2;

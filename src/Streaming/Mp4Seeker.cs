@@ -61,7 +61,13 @@ namespace Streaming
 
             fs = new FileStream(fileName, FileMode.Open,FileAccess.Read);
             
-            init();
+            try {
+                init();
+            } catch {
+                // A file without a valid index is closed at once.
+                fs.Dispose();
+                throw;
+            }
         }
 
         #region IDisposable 成员
@@ -114,14 +120,15 @@ namespace Streaming
             if (mfraSize < 0x10 || mfraSize > (ulong)fs.Length || mfraSize > (ulong)int.MaxValue) {
                 throw new Exception("can't find tfra from MFRA");
             }
-            var offset = (int)(fs.Length - (long)mfraSize);
-            fs.Seek(offset, SeekOrigin.Begin);
-            var count = (int)(fs.Length - offset);
+            // A long, since files over 2 GB put the index past int.MaxValue.
+            var start = fs.Length - (long)mfraSize;
+            fs.Seek(start, SeekOrigin.Begin);
+            var count = (int)(fs.Length - start);
             var values = new byte[count];
             fs.Read(values, 0, values.Length);
 
             // 处理 MFRA 块
-            offset = 8;
+            var offset = 8;
             var size = 0;
             var name = "";
             byte[] item = null;
@@ -171,6 +178,10 @@ namespace Streaming
                 return false;
             }
 
+            // Version 1 has 64-bit times and offsets, version 0 32-bit ones. The low six bits of the
+            // next field give the byte counts, less one, of the traf, trun and sample numbers.
+            var wide = b[offset] == 1;
+            var numberBytes = ((b[pos + 3] >> 4) & 3) + ((b[pos + 3] >> 2) & 3) + (b[pos + 3] & 3) + 3;
             // 跳过三个16位字段
             _conv16(b, pos);
             pos += 2;
@@ -184,9 +195,9 @@ namespace Streaming
             if (num < 1) {
                 return false;
             }
-            // Each entry takes 19 bytes: an 8-byte time, an 8-byte offset and three 1-byte
-            // numbers. For example, 10 entries need 190 bytes.
-            if ((long)num * 19 > b.Length - pos) {
+            // With version 1 and 1-byte numbers each entry takes 19 bytes: an 8-byte time, an 8-byte
+            // offset and three numbers. For example, 10 entries need 190 bytes.
+            if ((long)num * ((wide ? 16 : 8) + numberBytes) > b.Length - pos) {
                 return false;
             }
 
@@ -199,13 +210,13 @@ namespace Streaming
                 return false;
             }
             for (var i=0; i<num; i++) {
-                time = _conv64(b, pos);
-                pos += 8;
-                seek = _conv64(b, pos);
-                pos += 8;
+                time = wide ? _conv64(b, pos) : _conv32(b, pos);
+                pos += wide ? 8 : 4;
+                seek = wide ? _conv64(b, pos) : _conv32(b, pos);
+                pos += wide ? 8 : 4;
 
-                // traf/trun/sample 编号各占1字节，未使用
-                pos += 3;
+                // traf/trun/sample 编号，未使用
+                pos += numberBytes;
 
                 fileBlocks[trackId][i] = new SeekEntry();
                 fileBlocks[trackId][i].MoofOffset = (long) seek;
@@ -302,12 +313,11 @@ namespace Streaming
             if (maxTrackNumber < track) {
                 return null;
             }
-            // This lazy creation runs outside the lock.
-            if (fragments[track] == null) {
-                fragments[track] = new Dictionary<long, FragmentSpan>();
-            }
-
             lock (syncRoot) {
+                if (fragments[track] == null) {
+                    fragments[track] = new Dictionary<long, FragmentSpan>();
+                }
+
                 FragmentSpan span;
                 if (!fragments[track].TryGetValue(time, out span)) {
                     span = _findFragment(track, time);

@@ -479,9 +479,8 @@ namespace Streaming {
             }
 
             if( list.Count < 1 && !isHtpp ) return null;
-            // The constant is 433, not 443; it is added once when some site uses HTTPS and no site
-            // already lists it.
-            if( isHtpp && !list.Contains( 433 ) ) list.Add( 433 ); /// set default HTTPS port, if no other...
+            // Port 443 is added once when some site uses HTTPS and no site already lists it.
+            if( isHtpp && !list.Contains( 443 ) ) list.Add( 443 ); /// set default HTTPS port, if no other...
 
             ports = list.ToArray();
             return ports;

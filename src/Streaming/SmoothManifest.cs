@@ -113,10 +113,9 @@ namespace Streaming {
                     {
                         foreach (XmlNode node2 in node.ChildNodes)
                         {
-                            // Every child is cast to XmlElement, so a comment or text node between
-                            // param elements throws InvalidCastException.
-                            XmlElement element2 = (XmlElement) node2;
-                            if (element2.Attributes.Count >= 1)
+                            // A comment or text node between param elements is skipped.
+                            XmlElement element2 = node2 as XmlElement;
+                            if (element2 != null && element2.Attributes.Count >= 1)
                             {
                                 // If an element has some attributes but lacks name or value, the
                                 // indexer returns null and .Value throws.

@@ -79,6 +79,8 @@ namespace Streaming
 			}
 			void* address = (void*)Marshal.AllocHGlobal(SocketNative.AddressFamilyLength());
 			int length = SocketNative.AddressFamilyLength();
+			// Stop sets the field to 0, so the descriptor is kept for its removal below.
+			int listening = this.listenFd;
 			while (this.running && this.listenFd > 0)
 			{
 				*(long*)address = 0L;
@@ -143,9 +145,10 @@ namespace Streaming
 					}
 				}
 			}
-			if (this.listenFd > 2 && Dispatcher.ActiveSockets.Contains(this.listenFd))
+			Marshal.FreeHGlobal((IntPtr)address);
+			if (listening > 2 && Dispatcher.ActiveSockets.Contains(listening))
 			{
-				Dispatcher.ActiveSockets.Remove(this.listenFd);
+				Dispatcher.ActiveSockets.Remove(listening);
 			}
 			// Still running here means the loop ended on its own, not through Stop, and the whole
 			// server is asked to shut down.
@@ -163,14 +166,16 @@ namespace Streaming
 			this.running = false;
 			lock (this)
 			{
-				if (this.acceptThread == null)
-				{
-					return;
-				}
-				// Descriptors 0 to 2 are never closed.
+				// Descriptors 0 to 2 are never closed; a stopped acceptor's descriptor is 0. One
+				// that was never started is closed too.
 				if (this.listenFd < 3)
 				{
 					return;
+				}
+				// Without an accept loop, nothing else unregisters the descriptor.
+				if (this.acceptThread == null)
+				{
+					Dispatcher.ActiveSockets.Remove(this.listenFd);
 				}
 				int result = SocketNative.CloseSocket(this.listenFd);
 				for (int i = 0; result < 0 && i < 3; i++)

@@ -49,7 +49,7 @@ namespace Streaming
 		};
 		#endregion
 		#region 公用必要常量定义
-		public const ushort ShutdownRead = 1;
+		public const ushort ShutdownRead = 0;
 		public const ushort ShutdownWrite = 1;
 		public const ushort ShutdownBoth = 2;
 		public const ushort DefaultBacklog = 23;
@@ -369,16 +369,19 @@ namespace Streaming
 		/// <exception cref="System.Net.Sockets.SocketException">无法按照指定的系统套接字文件路径创建通讯套接字时产生此异常。</exception>
 		/// <exception cref="System.Exception">按照指定的系统套接字文件路径绑定目标到已经创建的通讯套接字时产生此异常。</exception>
 		public static int BindUnixSocket(string path) {
+			// The address is built first, so a path that is too long throws before a socket exists.
+			byte[] Y = BuildUnixAddress(path);
 			int X = CreateSocket(1, (int)SockDgram, 0);
 			// Any descriptor below 3, including the -1 failure value, is treated as a creation
 			// failure.
 			if (X < 3)
 				throw new SocketException();
 
-			byte[] Y = BuildUnixAddress(path);
 			int Z = Bind(X, Y, (uint)Y.Length);
-			if (Z != 0)
+			if (Z != 0) {
+				CloseSocket(X);
 				throw new Exception("Bind failure. Path: " + path);
+			}
 			return X;
 		}
 
@@ -724,8 +727,13 @@ namespace Streaming
 		/// <param name="fileOffset">开始发送的文件位置。</param>
 		/// <param name="fileLength">文件中将要发送的字节数量。</param>
 		public static int WriteAllWithRetry(int socket, byte[] buffer, ref int offset, ref int count, int file, ref long fileOffset, ref long fileLength) {
-			if (buffer == null || count < 1)
-				return SendFileChecked(socket, file, ref fileOffset, fileLength);
+			if (buffer == null || count < 1) {
+				// The remaining length shrinks here too, as on the path below.
+				int fileSent = SendFileChecked(socket, file, ref fileOffset, fileLength);
+				if (fileSent > 0)
+					fileLength = fileLength - fileSent;
+				return fileSent;
+			}
 			// TCP_CORK is held while the header buffer and then the file go out, so they can be
 			// coalesced into full segments.
 			SetCork(socket, true);

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Threading;
 using Xunit;
@@ -89,10 +90,10 @@ namespace JwsHttpd.Tests
 			}
 		}
 
-		[Fact]
-		public void ServerClosingMidReplyEndsTheRequest()
+		/// <summary>A FastCGI server that reads the request until it pauses, then writes reply and closes.</summary>
+		private static TcpListener FakeServer(byte[] reply)
 		{
-			System.Net.Sockets.TcpListener fake = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+			TcpListener fake = new TcpListener(System.Net.IPAddress.Loopback, 0);
 			fake.Start();
 			new Thread(() =>
 			{
@@ -108,12 +109,41 @@ namespace JwsHttpd.Tests
 					catch (IOException)
 					{
 					}
-					// Half a record header, then an orderly close.
-					backend.GetStream().Write(new byte[] { 1, 6, 0 }, 0, 3);
+					backend.GetStream().Write(reply, 0, reply.Length);
 					backend.Client.Shutdown(SocketShutdown.Send);
 					Thread.Sleep(3000);
 				}
 			}) { IsBackground = true }.Start();
+			return fake;
+		}
+
+		private static byte[] Record(byte type, string content)
+		{
+			byte[] data = System.Text.Encoding.ASCII.GetBytes(content);
+			return new byte[] { 1, type, 0, 1, (byte)(data.Length >> 8), (byte)data.Length, 0, 0 }.Concat(data).ToArray();
+		}
+
+		[Fact]
+		public void EmptyStdoutRecordBeforeTheEndOfRequest()
+		{
+			byte[] reply = Record(6, "Content-Type: text/plain\r\n\r\nhi").Concat(Record(6, "")).Concat(Record(3, "\0\0\0\0\0\0\0\0")).ToArray();
+			TcpListener fake = FakeServer(reply);
+			using (Worker worker = new Worker("root=/ {www}\nfastcgi=php|tcp:127.0.0.1:" + ((System.Net.IPEndPoint)fake.LocalEndpoint).Port + "\n"))
+			{
+				worker.File_("i.php", Page);
+				worker.Start();
+				Response response = worker.Get("/i.php");
+				Assert.Equal("chunked", response["Transfer-Encoding"]);
+				Assert.Equal("hi", response.Text);
+			}
+			fake.Stop();
+		}
+
+		[Fact]
+		public void ServerClosingMidReplyEndsTheRequest()
+		{
+			// Half a record header, then an orderly close.
+			TcpListener fake = FakeServer(new byte[] { 1, 6, 0 });
 			using (Worker worker = new Worker("root=/ {www}\nfastcgi=php|tcp:127.0.0.1:" + ((System.Net.IPEndPoint)fake.LocalEndpoint).Port + "\n"))
 			{
 				worker.File_("i.php", Page);
