@@ -30,8 +30,9 @@ namespace JwsHttpd.Tests
 			return parts.SelectMany(p => p).ToArray();
 		}
 
-		/// <summary>An .ismv: ftyp, two moof+mdat fragments of track 1 (times 0 and 20000000), then mfra with tfra and mfro.</summary>
-		private static byte[] Ismv(out byte[] first, out byte[] second)
+		/// <summary>An .ismv: ftyp, two moof+mdat fragments of track 1 (times 0 and 20000000), then mfra with tfra and mfro;
+		/// the offsets leave room for gap bytes after the 16-byte ftyp.</summary>
+		private static byte[] Ismv(out byte[] first, out byte[] second, long gap = 0)
 		{
 			byte[] ftyp = Box("ftyp", Encoding.ASCII.GetBytes("isml\0\0\0\0"));
 			first = Join(Box("moof", Encoding.ASCII.GetBytes("moof-one")), Box("mdat", Encoding.ASCII.GetBytes("first fragment data")));
@@ -41,7 +42,7 @@ namespace JwsHttpd.Tests
 			BigEndian(tfra, 4, 1);
 			BigEndian(tfra, 12, 2);
 			long[] times = { 0, 20000000 };
-			long[] offsets = { ftyp.Length, ftyp.Length + first.Length };
+			long[] offsets = { ftyp.Length + gap, ftyp.Length + gap + first.Length };
 			for (int i = 0; i < 2; i++)
 			{
 				BigEndian(tfra, 16 + i * 19, (ulong)times[i], 8);
@@ -66,6 +67,16 @@ namespace JwsHttpd.Tests
 					+ "</switch></body></smil>");
 				worker.File_("x.ismc", clientManifest);
 				worker.File_("x.ismv", Ismv(out byte[] first, out byte[] second));
+				// The same media with its fragments and index past 2 GB, in a sparse file.
+				worker.File_("y.ism", File.ReadAllText(Path.Combine(worker.Www, "x.ism")).Replace("x.ismv", "y.ismv"));
+				const long Gap = 2200000000L;
+				byte[] far = Ismv(out first, out second, Gap);
+				using (FileStream file = File.Create(Path.Combine(worker.Www, "y.ismv")))
+				{
+					file.Write(far, 0, 16);
+					file.Seek(16 + Gap, SeekOrigin.Begin);
+					file.Write(far, 16, far.Length - 16);
+				}
 				worker.Start();
 
 				Response manifest = worker.Get("/x.ism/Manifest");
@@ -80,6 +91,7 @@ namespace JwsHttpd.Tests
 				Assert.Equal("video/mp4", one["Content-Type"]);
 				Assert.Equal(first, one.Body);
 				Assert.Equal(second, worker.Get("/x.ism/QualityLevels(300000)/Fragments(video=20000000)").Body);
+				Assert.Equal(second, worker.Get("/y.ism/QualityLevels(300000)/Fragments(video=20000000)").Body);
 
 				Response wrongRate = worker.Get("/x.ism/QualityLevels(999)/Fragments(video=0)");
 				Assert.Null(wrongRate);
