@@ -326,8 +326,8 @@ namespace App
 			IList<int> list = this.timers.Advance();
 			foreach (int fd in list)
 			{
-				// Passing no event with Modify clears interest in the fd before it is reported as
-				// timed out.
+				// Modify (2) is EPOLL_CTL_DEL in Linux's numbering, which takes no event; it clears
+				// interest in the fd before it is reported as timed out.
 				EpollPoller.epollCtl(this.epollFd, EpollPoller.EpollOperation.Modify, fd, null);
 				this.Dispatch(fd, OperationStatus.Unknown);
 			}
