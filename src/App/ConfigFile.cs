@@ -156,41 +156,27 @@ namespace App {
                     break;
 
                 case "checkquery":
-                    bool pp;
-                    pp = false;
-                    if( data.ToLower() == "true" || data.ToLower() == "on" || data.ToLower() == "yes" )
-                        pp = true;
-                    else
-                        pp = false;
-
-                    checkQuery = pp;
+                    checkQuery = data.ToLower() == "true" || data.ToLower() == "on" || data.ToLower() == "yes";
                     break;
 
                 case "nolog":
-                    bool fg;
-                    fg = false;
-                    if( data.ToLower() == "true" || data.ToLower() == "on" || data.ToLower() == "yes" )
-                        fg = true;
-                    else
-                        fg = false;
-
-                    noLog = fg;
+                    noLog = data.ToLower() == "true" || data.ToLower() == "on" || data.ToLower() == "yes";
                     break;
 
                 case "ip.deny":
                 case "denyfrom":
-                    string[] strArr = data.Split( new char[] {',',';'}, StringSplitOptions.RemoveEmptyEntries );
-                    if( strArr.Length < 1 ) break;
+                    string[] denied = data.Split( new char[] {',',';'}, StringSplitOptions.RemoveEmptyEntries );
+                    if( denied.Length < 1 ) break;
 
-                    foreach( string f in strArr ) ipDenyList.Add( f.Trim() );
+                    foreach( string f in denied ) ipDenyList.Add( f.Trim() );
                     break;
 
                 case "ip.allow":
                 case "allowfrom":
-                    string[] str1 = data.Split( new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries );
-                    if( str1.Length < 1 ) break;
+                    string[] allowed = data.Split( new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries );
+                    if( allowed.Length < 1 ) break;
 
-                    foreach( string f in str1 ) ipAllowList.Add( f.Trim() );
+                    foreach( string f in allowed ) ipAllowList.Add( f.Trim() );
                     break;
 
                 case "indexs":
@@ -210,7 +196,7 @@ namespace App {
                 case "aspnet_exts":
                         if( string.IsNullOrEmpty( data ) || data.Trim() == "" ) break; /// add asp_exts file names list...
 
-                        var al = new ArrayList(); /// all valid aspnet file extentions + checked data
+                        var extensions = new ArrayList(); /// all valid aspnet file extentions + checked data
                         data = data.ToLower();
 
                         // Extensions are lowercased and lose a leading dot, so ".ASPX2" is stored
@@ -226,19 +212,19 @@ namespace App {
 
                             /// add only extensions that are not built in
                             if( !Utils.DefaultAspNetExtensions.Contains( names[i] ) )
-                                al.Add( names[i] );
+                                extensions.Add( names[i] );
                         }
 
                         /// check
-                        if( al.Count < 1 ) break;
+                        if( extensions.Count < 1 ) break;
 
                         /// make data
                         if( aspNetExtensions == null ) {
-                            aspNetExtensions = al;
+                            aspNetExtensions = extensions;
                         }
                         else {
                             // Repeated aspnet_exts lines merge into one list without duplicates.
-                            foreach( string str in al ) {
+                            foreach( string str in extensions ) {
                                 if( !aspNetExtensions.Contains( str ) )
                                     aspNetExtensions.Add( str );
                             }
@@ -290,12 +276,12 @@ namespace App {
                 case "denydirs":
                     // Deny dirs are made relative to RootUrl() as it stands at this line, so a
                     // Root line placed after denydirs is not taken into account.
-                    ParsDeniedDirs(data);
+                    ParseDeniedDirs(data);
                     break;
 
                 case "fastcgi":
                 case "fastcgi.add":
-                    this.fastcgi(data);
+                    this.ParseFastCgi(data);
                     break;
 
                 case "owinmain":
@@ -310,7 +296,7 @@ namespace App {
         /// make fastcgi location by data, parse data
         /// </summary>
         /// <param name="data">extensions|type:target</param>
-        void fastcgi( string data ) {
+        void ParseFastCgi( string data ) {
             /// fastcgi.add=.php,.php4|tcp:127.0.0.1:9000
             if( string.IsNullOrEmpty( data ) ) return;
 
@@ -321,7 +307,7 @@ namespace App {
             string[] list = data.Split( new char[] {'|'} );
 
             /// get extentions
-            string[] list_exts = list[0].Split( new char[] { ',' } );
+            string[] extensions = list[0].Split( new char[] { ',' } );
 
             /// type name before ':' must have at least 3 chars
             if( list[1].IndexOf( ':' ) < 3 ) return;
@@ -330,15 +316,15 @@ namespace App {
             int TcpPort = 9000;
             var type = BackendKind.None;
 
-            string bedType = "";
-            int pos1 = list[1].IndexOf( ':' ); // see the prev if IndexOf() is >= 3
+            string backendType = "";
+            int colon = list[1].IndexOf( ':' ); // see the prev if IndexOf() is >= 3
 
-            bedType = list[1].Substring( 0, pos1 );
+            backendType = list[1].Substring( 0, colon );
 
-            if( string.Equals( bedType, "socket", StringComparison.OrdinalIgnoreCase ) ) {
+            if( string.Equals( backendType, "socket", StringComparison.OrdinalIgnoreCase ) ) {
                 type = BackendKind.Socket;    
             }
-            else if( string.Equals( bedType, "tcp", StringComparison.OrdinalIgnoreCase ) ) {
+            else if( string.Equals( backendType, "tcp", StringComparison.OrdinalIgnoreCase ) ) {
                 type = BackendKind.Tcp;    
             }
             else {
@@ -351,81 +337,80 @@ namespace App {
 
             /// env members...
             if( type == BackendKind.Socket ) {
-                UnixPath = list[1].Substring( pos1 + 1 ).Trim();
+                UnixPath = list[1].Substring( colon + 1 ).Trim();
 
                 /// error path?
                 if( string.IsNullOrEmpty( UnixPath ) ) return;
             } else {
                 /// type tcp...
-                string[] parArr = list[1].Split( new char[] { ':' } );
+                string[] fields = list[1].Split( new char[] { ':' } );
                 // The address is the text between the first and second ':'; an IPv6 address would
                 // be split at its own colons.
-                TcpIP = parArr[1].Trim();
+                TcpIP = fields[1].Trim();
 
                 /// error 
                 if( string.IsNullOrEmpty( TcpIP ) ) return;
 
                 /// get port
-                if( parArr.Length > 2 ) {
+                if( fields.Length > 2 ) {
                     // With no port field the port stays 9000; a socket backend also gets 9000 but
                     // never uses it.
-                    if( !int.TryParse( parArr[2], out TcpPort ) )
+                    if( !int.TryParse( fields[2], out TcpPort ) )
                         TcpPort = 9000; /// error to default port use...
                 }
             }
 
             /// add to fcgi list...
-            var m = new BackendTarget();
+            var backend = new BackendTarget();
 
             /// set
-            m.Kind = type;
-            m.Host = TcpIP;
-            m.Port = TcpPort;
-            m.SocketPath = UnixPath;
+            backend.Kind = type;
+            backend.Host = TcpIP;
+            backend.Port = TcpPort;
+            backend.SocketPath = UnixPath;
 
             // Extensions are stored lowercased without spaces or a leading dot, as the lookup uses them.
-            foreach( string s in list_exts )
-                m.ServerNames.Add( s.Trim().TrimStart( '.' ).ToLower() );
+            foreach( string s in extensions )
+                backend.ServerNames.Add( s.Trim().TrimStart( '.' ).ToLower() );
 
             /// add to class
-            backends.Add( m );
+            backends.Add( backend );
         }
 
 
         /// <summary>
         /// make deny dirs from data
         /// </summary>
-        void ParsDeniedDirs( string data ) {
+        void ParseDeniedDirs( string data ) {
             if( string.IsNullOrEmpty( data ) ) return;
 
             string[] dirs = data.Split( new char[] {','} );
             // RootUrl() is also normalized here, so rootUrl is fixed in place as a side effect.
             string path = RootUrl();
-            foreach( string y in dirs ) {
-                string dr = y;
-                dr = dr.Trim();
-                if( string.IsNullOrEmpty( dr ) ) continue;
+            foreach( string entry in dirs ) {
+                string dir = entry.Trim();
+                if( string.IsNullOrEmpty( dir ) ) continue;
 
                 // An absolute entry loses as many characters as the root URL, with no check that
                 // it actually begins with that prefix: with root "/app/", "/app/secret" gives
                 // "secret".
-                if( dr[0] == '/' ) {
-                    if( dr.Length <= path.Length ) continue; /// bad dir path
+                if( dir[0] == '/' ) {
+                    if( dir.Length <= path.Length ) continue; /// bad dir path
 
                     /// correct to valid path
-                    dr = dr.Substring( path.Length ).Trim();
-                    if( string.IsNullOrEmpty( dr ) ) continue;
+                    dir = dir.Substring( path.Length ).Trim();
+                    if( string.IsNullOrEmpty( dir ) ) continue;
                 }
-                else if( dr[0] == '~' ) {
+                else if( dir[0] == '~' ) {
                     // "~/x" gives "x"; whatever the second character is, it is dropped without
                     // being checked.
-                    if (dr.Length < 3) continue; /// error string: path without ~/ not destination
-                    dr = dr.Substring( 2 ).Trim();
-                    if( string.IsNullOrEmpty( dr ) ) continue;
+                    if (dir.Length < 3) continue; /// error string: path without ~/ not destination
+                    dir = dir.Substring( 2 ).Trim();
+                    if( string.IsNullOrEmpty( dir ) ) continue;
                 }
 
                 /// add data
-                denyDirs.Add( dr );
+                denyDirs.Add( dir );
             }
         }
 
@@ -460,22 +445,22 @@ namespace App {
         /// <returns></returns>
         string[] ParseHosts( string data ) {
 
-            string[] HostStrArr = null;
+            string[] hosts = null;
             // data is never empty when called from ParseLine, so the "*" fallback is used only
             // when this is called from elsewhere.
             if( data != "" ) {
-                HostStrArr = data.Split( new char[] { ',', ';' } );
+                hosts = data.Split( new char[] { ',', ';' } );
 
                 /// fix by space '\t...
-                for( int i = 0; i < HostStrArr.Length; i++ )
-                    HostStrArr[i] = HostStrArr[i].Trim();
+                for( int i = 0; i < hosts.Length; i++ )
+                    hosts[i] = hosts[i].Trim();
 
             }
             else {
-                HostStrArr = new string[] { "*" };
+                hosts = new string[] { "*" };
             }
 
-            return HostStrArr;
+            return hosts;
         }
 
 

@@ -37,23 +37,23 @@ namespace App
         /// <summary>
         ///     <para>获取域名对应的IP地址</para>
         /// </summary>
-        /// <param name="d">域名</param>
+        /// <param name="host">域名</param>
         /// <returns></returns>
-        public static IPAddress Lookup(string d)
+        public static IPAddress Lookup(string host)
         {
             lock (dnsCache)
             {
-                if (!dnsCache.ContainsKey(d)) {
+                if (!dnsCache.ContainsKey(host)) {
                     return null;
                 }
 
-                var m = dnsCache[d];
+                var entry = dnsCache[host];
                 // Entries expire after 9000 tick units and are removed when read.
-                if ((Dispatcher.Ticks - m.Timestamp) > 9000L) {
-                    dnsCache.Remove(d);
+                if ((Dispatcher.Ticks - entry.Timestamp) > 9000L) {
+                    dnsCache.Remove(host);
                     return null;
                 }
-                return m.Address;
+                return entry.Address;
             }
         }
 

@@ -37,16 +37,16 @@ namespace App
 			ReadReady = 1u,
 			PriorityReady = 2u,
 			WriteReady = 4u,
-			Event64 = 64u,
-			Event128 = 128u,
-			Event256 = 256u,
-			Event512 = 512u,
-			Event1024 = 1024u,
+			ReadNormal = 64u,
+			ReadBand = 128u,
+			WriteNormal = 256u,
+			WriteBand = 512u,
+			Message = 1024u,
 			ErrorReady = 8u,
 			HangupReady = 16u,
-			EdgeTriggered = 8192u,
-			Event1G = 1073741824u,
-			Event2G = 2147483648u
+			PeerHangup = 8192u,
+			OneShot = 1073741824u,
+			EdgeTriggered = 2147483648u
 		}
 
 		private sealed class PendingConnection
@@ -79,10 +79,10 @@ namespace App
 		private unsafe delegate int EpollCtlFn(int epfd, EpollPoller.EpollOperation op, int fd, EpollPoller.EpollEventEntry* ev);
 
 		/// <summary>
-		/// ReadInterest and WriteInterest combine bit 1 or 4 with 8192 and the two highest bits.
+		/// ReadInterest and WriteInterest add peer hangup, one-shot and edge-triggered mode.
 		/// </summary>
-		private const uint ReadInterest = 3221233665u;
-		private const uint WriteInterest = 3221233668u;
+		private const uint ReadInterest = (uint)(EpollEventFlags.ReadReady | EpollEventFlags.PeerHangup | EpollEventFlags.OneShot | EpollEventFlags.EdgeTriggered);
+		private const uint WriteInterest = (uint)(EpollEventFlags.WriteReady | EpollEventFlags.PeerHangup | EpollEventFlags.OneShot | EpollEventFlags.EdgeTriggered);
 		private int epollFd;
 		private long lastTimeoutCheck = Dispatcher.Ticks;
 		private readonly TimerWheel timers = new TimerWheel();
@@ -112,13 +112,13 @@ namespace App
 			{
 				throw new Exception("create epoll error!");
 			}
-			long num = C.K() + 10L;
-			// Slot count follows C.K() plus 10, capped at 50000.
-			if (num > 50000L)
+			long slots = Primitives.MaxDescriptors() + 10L;
+			// Slot count follows Primitives.MaxDescriptors() plus 10, capped at 50000.
+			if (slots > 50000L)
 			{
-				num = 50000L;
+				slots = 50000L;
 			}
-			this.pending = new EpollPoller.PendingConnection[num];
+			this.pending = new EpollPoller.PendingConnection[slots];
 			System.Threading.Thread thread = new Thread(new ParameterizedThreadStart(this.EventLoop))
 			{
 				IsBackground = true,
@@ -153,7 +153,7 @@ namespace App
 				}
 				if (num < 0)
 				{
-					Errno errno = NativeLibrary.A();
+					Errno errno = NativeLibrary.LastErrno();
 					if (this.epollFd == 0)
 					{
 						break;
@@ -173,7 +173,7 @@ namespace App
 					{
 						EpollPoller.EpollEventFlags result = (EpollPoller.EpollEventFlags)array[i].Events;
 						int fd = array[i].Data.Fd;
-						// Only an exact flag set of read, write or read plus edge counts as ready;
+						// Only an exact flag set of read, write or read plus peer hangup counts as ready;
 						// any combination including error or hangup is reported as failed.
 						switch (result)
 						{
@@ -184,7 +184,7 @@ namespace App
 							this.Dispatch(fd, OperationStatus.Warning);
 							break;
 						default:
-							if (result == (EpollPoller.EpollEventFlags.ReadReady | EpollPoller.EpollEventFlags.EdgeTriggered))
+							if (result == (EpollPoller.EpollEventFlags.ReadReady | EpollPoller.EpollEventFlags.PeerHangup))
 							{
 								this.Dispatch(fd, OperationStatus.Ok);
 							}

@@ -6,7 +6,7 @@ namespace App
 	{
 		public static string FormatAddress(uint address)
 		{
-			return C.A(address);
+			return Primitives.FormatAddress(address);
 		}
 
 		/// <summary>Length of the header section within the first max bytes; 0 when not found.</summary>
@@ -14,7 +14,7 @@ namespace App
 		{
 			fixed (byte* p = data)
 			{
-				return C.A(p, max, allowBareLf);
+				return Primitives.HeaderLength(p, max, allowBareLf);
 			}
 		}
 

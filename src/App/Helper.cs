@@ -6,17 +6,17 @@ namespace App
 	{
 		public static long TickCount()
 		{
-			return C.h();
+			return Primitives.Milliseconds();
 		}
 
 		public static long GetTickCount()
 		{
-			return C.h();
+			return Primitives.Milliseconds();
 		}
 
 		public static bool IsLinux()
 		{
-			return C.E();
+			return Primitives.IsLinux();
 		}
 
 		public static bool GetFileInfo(string path, ref long time, ref long size)
@@ -26,27 +26,27 @@ namespace App
 
 		public static byte[] GetBytes(string text)
 		{
-			return C.B(text);
+			return Primitives.AsciiBytes(text);
 		}
 
 		public static DateTime CreateDateTime(long stamp)
 		{
-			return C.A(stamp);
+			return Primitives.FromStamp(stamp);
 		}
 
 		public static string GetExtName(string path)
 		{
-			return C.b(path);
+			return Primitives.Extension(path);
 		}
 
 		public static byte[] MergeBuffers(byte[] first, byte[] second)
 		{
-			return C.a(first, second);
+			return Primitives.Concat(first, second);
 		}
 
 		public static byte[] CompressContentImpl(byte[] data)
 		{
-			return C.bd(data);
+			return Primitives.Gzip(data);
 		}
 	}
 }

@@ -4,23 +4,23 @@ namespace App
 	{
 		public static long MaxConnections()
 		{
-			return C.K();
+			return Primitives.MaxDescriptors();
 		}
 
 		/// <summary>Seconds, the same clock as Dispatcher.Seconds().</summary>
 		public static long CurrentTicks()
 		{
-			return C.h() / 1000L;
+			return Primitives.Milliseconds() / 1000L;
 		}
 
 		public static unsafe int ParseRequest(byte* data, int length, bool allowBareLf)
 		{
-			return C.A(data, length, allowBareLf);
+			return Primitives.HeaderLength(data, length, allowBareLf);
 		}
 
 		public static string PlatformName()
 		{
-			return C.a();
+			return Primitives.Platform();
 		}
 	}
 }

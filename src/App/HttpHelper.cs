@@ -9,7 +9,7 @@ namespace App
 	{
 		public static string FormatIpAddress(uint address)
 		{
-			return C.A(address);
+			return Primitives.FormatAddress(address);
 		}
 
 		public static int FindHeaderEnd(byte[] data, bool allowBareLf)
@@ -38,12 +38,12 @@ namespace App
 
 		public static string GetPlatformName()
 		{
-			return C.a();
+			return Primitives.Platform();
 		}
 
 		public static byte[] BuildHeader(NameValueCollection headers, string statusLine)
 		{
-			return C.B(Utility.FormatHeaders(headers, statusLine));
+			return Primitives.AsciiBytes(Utility.FormatHeaders(headers, statusLine));
 		}
 
 		public static int GetHeaderLength(byte[] data, bool allowBareLf)
@@ -55,7 +55,7 @@ namespace App
 		{
 			fixed (byte* p = data)
 			{
-				return C.A(p + offset, name, length);
+				return Primitives.HeaderValue(p + offset, name, length);
 			}
 		}
 

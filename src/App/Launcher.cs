@@ -4,7 +4,7 @@ using System;
 
 namespace App {
     public class Launcher {
-        public static long StartTimeSeconds = FileUtil.I();
+        public static long StartTimeSeconds = SysUtil.Seconds();
 
         public static int Main(string[] args) {
             Stdlib.SetSignalAction(Signum.SIGPIPE, SignalAction.Ignore);
@@ -20,7 +20,7 @@ namespace App {
             if (!string.IsNullOrEmpty(listensList) && !string.IsNullOrEmpty(eventWatcherFD) && Syscall.getppid() > 1) {
                 try {
                     if (!string.IsNullOrEmpty(startTime) && !long.TryParse(startTime, out StartTimeSeconds)) {
-                        StartTimeSeconds = FileUtil.I();
+                        StartTimeSeconds = SysUtil.Seconds();
                     }
                     Program.Main(new String[] { listensList, eventWatcherFD });
                 } catch (Exception ex) {

@@ -64,7 +64,7 @@ namespace App {
         [SuppressUnmanagedCodeSecurity()]
         private static extern unsafe Mono.Unix.Native.Errno* ErrnoLocation();
 
-        public static unsafe Mono.Unix.Native.Errno A() {
+        public static unsafe Mono.Unix.Native.Errno LastErrno() {
             return *ErrnoLocation();
         }
 

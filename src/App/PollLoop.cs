@@ -74,14 +74,14 @@ namespace App
           continue;
         }
 
-        var m = Syscall.poll(descriptors, length, 35);
+        var readyCount = Syscall.poll(descriptors, length, 35);
         var sampled = (Dispatcher.Ticks - lastSample) >= 1000;
         if (sampled)
         {
           lastSample = Dispatcher.Ticks;
         }
 
-        if (m < 0 && !sampled)
+        if (readyCount < 0 && !sampled)
         {
           var error = Stdlib.GetLastError();
           if (error == Errno.EINTR)
@@ -93,7 +93,7 @@ namespace App
           continue;
         }
 
-        if (m == 0 && !sampled)
+        if (readyCount == 0 && !sampled)
         {
           continue;
         }

@@ -22,13 +22,13 @@ namespace App {
          _cacheBytes = value;
       }
 
-      private static readonly Dictionary<int, CacheEntry> _CacheDic = new Dictionary<int, CacheEntry>();
+      private static readonly Dictionary<int, CacheEntry> _Cache = new Dictionary<int, CacheEntry>();
       private static readonly ReaderWriterLockSlim _Locker =
          new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion);
 
       private static long _Ticks = Dispatcher.Seconds();
 
-      public static void Store(int returns, string contentType, byte[] data, int timeoutSeconds) {
+      public static void Store(int key, string contentType, byte[] data, int timeoutSeconds) {
          const int _MaxCache = 128 * 1024 * 1024;
          // When the byte total is at the cap, the new entry is dropped and only a clean is queued;
          // space comes back only from expired entries.
@@ -40,14 +40,14 @@ namespace App {
          try {
             // An existing key is never replaced, so the first stored response is kept until it
             // expires.
-            if (_CacheDic.ContainsKey(returns)) return;
+            if (_Cache.ContainsKey(key)) return;
             var item = new CacheEntry {
                Data = data,
                StoredTicks = Dispatcher.Ticks,
                MaxAgeSeconds = timeoutSeconds,
                ContentType = contentType
             };
-            _CacheDic.Add(returns, item);
+            _Cache.Add(key, item);
             SetCacheBytes(CurrentCacheBytes() + data.Length);
          }
          finally {
@@ -60,11 +60,11 @@ namespace App {
          }
       }
 
-      public static byte[] Fetch(int returns, ref string contentType, ref long time) {
+      public static byte[] Fetch(int key, ref string contentType, ref long time) {
          _Locker.EnterReadLock();
          CacheEntry item;
          try {
-            if (!_CacheDic.TryGetValue(returns, out item)) return null;
+            if (!_Cache.TryGetValue(key, out item)) return null;
             // Ticks are compared in milliseconds, so MaxAgeSeconds is multiplied by 1000; for
             // example 60 seconds allows a difference of 60000. The returned time is StoredTicks /
             // 1000, in seconds.
@@ -84,9 +84,9 @@ namespace App {
          try {
             // The key and its expiry are checked again because another thread may have removed
             // or replaced it between the two locks.
-            if (_CacheDic.TryGetValue(returns, out item) && Dispatcher.Ticks - item.StoredTicks >= item.MaxAgeSeconds*1000) {
+            if (_Cache.TryGetValue(key, out item) && Dispatcher.Ticks - item.StoredTicks >= item.MaxAgeSeconds*1000) {
                var dataLength = item.Data.Length;
-               if (_CacheDic.Remove(returns)) {
+               if (_Cache.Remove(key)) {
                   SetCacheBytes(CurrentCacheBytes() - dataLength);
                }
             }
@@ -106,18 +106,18 @@ namespace App {
          if (Interlocked.CompareExchange(ref _isCleaning, 1, 0) != 0) return;
          _Locker.EnterWriteLock();
          try {
-            if (_CacheDic.Keys.Count < 1) return;
+            if (_Cache.Keys.Count < 1) return;
             // Keys are copied first because removing entries while iterating the live key
             // collection would throw.
-            var keys = new int[_CacheDic.Keys.Count];
-            _CacheDic.Keys.CopyTo(keys, 0);
-            var c = Dispatcher.Ticks;
+            var keys = new int[_Cache.Keys.Count];
+            _Cache.Keys.CopyTo(keys, 0);
+            var now = Dispatcher.Ticks;
             foreach (var key in keys) {
-               var item = _CacheDic[key];
-               if (c - item.StoredTicks >= item.MaxAgeSeconds*1000) {
-                  var d = item.Data.Length;
-                  if (_CacheDic.Remove(key)) {
-                     SetCacheBytes(CurrentCacheBytes() - d);
+               var item = _Cache[key];
+               if (now - item.StoredTicks >= item.MaxAgeSeconds*1000) {
+                  var dataLength = item.Data.Length;
+                  if (_Cache.Remove(key)) {
+                     SetCacheBytes(CurrentCacheBytes() - dataLength);
                   }
                }
             }

@@ -118,7 +118,7 @@ namespace App
         [System.Security.SuppressUnmanagedCodeSecurity]
         public static unsafe extern int SslWrite (void* ssl, byte* buf, int num);
         [DllImport (libssl, EntryPoint = "SSL_want", SetLastError=true)]
-        public static unsafe extern SslWant2 SslWant (void* ssl);
+        public static unsafe extern SslWantState SslWant (void* ssl);
         [DllImport (libssl, EntryPoint = "SSL_get_error", SetLastError=true)]
         [System.Security.SuppressUnmanagedCodeSecurity]
         public static unsafe extern SslError SslGetError (void* ssl, int ret);
@@ -369,7 +369,7 @@ namespace App
             WantConnect = 7
         }
 
-        public enum SslWant2
+        public enum SslWantState
         {
             Nothing = 1,
             Writing = 2,

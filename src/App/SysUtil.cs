@@ -28,7 +28,7 @@ namespace App
 
 		public static long TickCount()
 		{
-			return C.h();
+			return Primitives.Milliseconds();
 		}
 
 		public static long Seconds()

@@ -26,7 +26,7 @@ namespace App {
         public const int MaxRetries = 6;
 
         // 请求头开始地方占了24字节 + 每次Get/Set线程安全key最长8字节
-        public static readonly int WorkerThreadLimit = 24 + (FileUtil.j() > MaxProcessors ? MaxProcessors : FileUtil.j()) * 4;
+        public static readonly int WorkerThreadLimit = 24 + (System.Environment.ProcessorCount > MaxProcessors ? MaxProcessors : System.Environment.ProcessorCount) * 4;
 
         public static string CurrentUptime() {
             return FormatUptime(Dispatcher.Seconds() - Launcher.StartTimeSeconds);

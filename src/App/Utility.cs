@@ -14,12 +14,12 @@ namespace App
 		/// <summary>A request: its request line (its CRLF may be there or not), the header lines and the blank line.</summary>
 		public static byte[] BuildRequest(NameValueCollection headers, byte[] requestLine)
 		{
-			return C.B(FormatHeaders(headers, Encoding.ASCII.GetString(requestLine).TrimEnd('\r', '\n')));
+			return Primitives.AsciiBytes(FormatHeaders(headers, Encoding.ASCII.GetString(requestLine).TrimEnd('\r', '\n')));
 		}
 
 		public static byte[] Concat(byte[] first, byte[] second)
 		{
-			return C.a(first, second);
+			return Primitives.Concat(first, second);
 		}
 
 		/// <summary>Modification stamp (seconds since the Unix epoch) and size of a file.</summary>
@@ -35,22 +35,22 @@ namespace App
 
 		public static string GetExtension(string path)
 		{
-			return C.b(path);
+			return Primitives.Extension(path);
 		}
 
 		public static byte[] Compress(byte[] data)
 		{
-			return C.bd(data);
+			return Primitives.Gzip(data);
 		}
 
 		public static DateTime ToDateTime(long stamp)
 		{
-			return C.A(stamp);
+			return Primitives.FromStamp(stamp);
 		}
 
 		public static string GetPlatformInfo()
 		{
-			return C.a();
+			return Primitives.Platform();
 		}
 
 		/// <summary>

@@ -32,7 +32,7 @@ namespace App
 
 		public static string IpToString(uint address)
 		{
-			return C.A(address);
+			return Primitives.FormatAddress(address);
 		}
 
 		public static string GetDefaultRoot()
@@ -94,7 +94,7 @@ namespace App
 
 		public static string GetExtension(string path)
 		{
-			return C.b(path);
+			return Primitives.Extension(path);
 		}
 
 		public static int WorkerThreadCount()

@@ -96,9 +96,9 @@ namespace Streaming
 		#region 平台常量初始化
 		static SocketNative() {
 			UseAbstractPath = DetectAddressLayout();
-			// When App.C.E() returns false, these values replace the defaults declared above, and
+			// When App.Primitives.IsLinux() returns false, these values replace the defaults declared above, and
 			// sendfile uses the BSD argument order.
-			if (!global::App.C.E()) {
+			if (!global::App.Primitives.IsLinux()) {
 				MsgNoSignal = 131072;
 				ONonBlock = 4;
 				SolSocket = 65535;
@@ -113,7 +113,7 @@ namespace Streaming
 			// The definition file holds "KEY:value" lines. It is read after the platform defaults
 			// are set, so its values win. Lines without exactly two non-empty parts, unknown keys
 			// and unparsable numbers are skipped, and the current value is kept.
-			string definition = global::App.C.H() + "os.def";
+			string definition = global::App.Primitives.ConfigFolder() + "os.def";
 			if (File.Exists(definition)) {
 				using (FileStream stream = File.Open(definition, FileMode.Open, FileAccess.Read)) {
 					using (StreamReader reader = new StreamReader(stream)) {
@@ -655,8 +655,8 @@ namespace Streaming
 		/// <param name="socket">套接字 Socket 句柄。</param>
 		/// <param name="value">要设置的值。</param>
 		unsafe public static int SetCork(int socket, bool value) { // TCP_CORK
-			// When App.C.E() is false, no system call is made and -1 is returned.
-			if (!global::App.C.E()) return -1;
+			// When App.Primitives.IsLinux() is false, no system call is made and -1 is returned.
+			if (!global::App.Primitives.IsLinux()) return -1;
 			int Y = 0;  // TCP_CORK infomation in Linux Doc
 			if (value) Y = 1;
 			return SetSocketOption(socket, ProtoTcp, TcpCork, &Y, IntPtr.Size);
@@ -668,7 +668,7 @@ namespace Streaming
 		/// <param name="socket">套接字 Socket 句柄。</param>
 		/// <param name="value">输出已发送的数据是否被按 TCP 封包格式将数据连续发送的指示。为 true 指示发送方无须给每个封包附加封包头和尾，只用于封装连续发送的数据。缺省值为 false。</param>
 		unsafe public static int GetCork(int socket, ref bool value) { // TCP_CORK
-			if (!global::App.C.E()) return -1;
+			if (!global::App.Primitives.IsLinux()) return -1;
 			int len = IntPtr.Size;
 			int v = 0;
 			int r = GetSocketOption(socket, ProtoTcp, TcpCork, &v, &len);
@@ -1180,7 +1180,7 @@ namespace Streaming
 			p.fd      = socket;
 			p.events  = PollEvents.POLLIN | PollEvents.POLLHUP;
 			do {
-				long F = global::App.C.h();
+				long F = global::App.Primitives.Milliseconds();
 				int r = PollDescriptors(&p, 1, timeout);
 				if (r>0) {
 					// A ready descriptor without POLLIN, such as hang-up alone, counts as -1, not
@@ -1193,10 +1193,10 @@ namespace Streaming
 				Errno err = Stdlib.GetLastError();
 				if (err!=0 && err!=Errno.EINTR && err!=Errno.EAGAIN)
 					return -1;
-				// On an interrupted poll the elapsed time, measured with App.C.h(), is subtracted.
+				// On an interrupted poll the elapsed time, measured with App.Primitives.Milliseconds(), is subtracted.
 				// Polling repeats until fewer than 5 ms remain. For example, a 100 ms timeout
 				// interrupted after 30 ms polls again for 70 ms.
-				int e = (int)(global::App.C.h() - F);
+				int e = (int)(global::App.Primitives.Milliseconds() - F);
 				timeout -= e;
 			} while (timeout >= 5);
 			return 0; // timeout
@@ -1215,7 +1215,7 @@ namespace Streaming
 			pfd[0].fd     = socket;
 			pfd[0].events = PollEvents.POLLOUT | PollEvents.POLLHUP;
 			while (true) {
-				long F = global::App.C.h();
+				long F = global::App.Primitives.Milliseconds();
 				int e, r = Syscall.poll(pfd, 1, timeout);
 				if (r>0) {
 					if ((pfd[0].revents & PollEvents.POLLOUT) == PollEvents.POLLOUT)
@@ -1225,7 +1225,7 @@ namespace Streaming
 				if (r==0) return 0;
 				Errno err = Stdlib.GetLastError();
 				if (err==0 || err==Errno.EINTR || err==Errno.EAGAIN) {
-					e = (int)(global::App.C.h() - F);
+					e = (int)(global::App.Primitives.Milliseconds() - F);
 					timeout -= e;
 					// When 5 ms or less remains after an interrupted poll, the result is a
 					// timeout. Otherwise the method sleeps 1 ms and polls again with the reduced
@@ -1259,8 +1259,8 @@ namespace Streaming
 		#region TCP 通信扩展参数设定支援函数
 		/// <summary><para>读取 TCP 选项 9 的值，小于 minimum 时将其设为 minimum 并返回重新读取的值。</para></summary>
 		unsafe public static int GetRecvBufferLimit(int socket, int minimum) {
-			// When App.C.E() is false, 0 is returned without touching the socket.
-			if (!global::App.C.E()) return 0;
+			// When App.Primitives.IsLinux() is false, 0 is returned without touching the socket.
+			if (!global::App.Primitives.IsLinux()) return 0;
 			int Y = 0;
 			int Z = 4;
 			if (GetSocketOption(socket, ProtoTcp, TcpDeferAccept, &Y, &Z) != 0)
@@ -1278,7 +1278,7 @@ namespace Streaming
 		/// <summary><para>读取 TCP 选项 9 的值。</para></summary>
 		/// <param name="socket">套接字句柄。</param>
 		unsafe public static int GetRecvBufferSize(int socket) {
-			if (!global::App.C.E()) return 0;
+			if (!global::App.Primitives.IsLinux()) return 0;
 			int X = 0;
 			int Y = 4;
 			if (GetSocketOption(socket, ProtoTcp, TcpDeferAccept, &X, &Y) != 0)

@@ -107,7 +107,7 @@ namespace Streaming
 				{
 					try
 					{
-						array3 = App.C.bd(array2);
+						array3 = App.Primitives.Gzip(array2);
 					}
 					catch
 					{
@@ -128,11 +128,11 @@ namespace Streaming
 				byte[] array5 = HttpHeaders.FileHeader(HttpHeaders.GetMimeType("ismc"), (long)num2, "", System.DateTime.Now, this.keepAlive, flag);
 				if (flag)
 				{
-					array4 = App.C.a(array5, array3);
+					array4 = App.Primitives.Concat(array5, array3);
 				}
 				else
 				{
-					array4 = App.C.a(array5, array2);
+					array4 = App.Primitives.Concat(array5, array2);
 				}
 				this.handle.IsOwned = this.keepAlive;
 				this.connection.Write(array4, this.handle, new CompletionCallback(this.OnWriteCompleted));
@@ -191,7 +191,7 @@ namespace Streaming
 			string format = "HTTP/1.1 200 OK\r\n{0}\r\nContent-Length: {1}\r\nContent-Type: {2}/mp4\r\nDate: {3}\r\nConnection: {4}\r\n\r\n";
 			string header = string.Format(format, HttpHeaders.ServerHeader, array.Length, this.mediaType, System.DateTime.Now.ToUniversalTime().ToString("r"), this.keepAlive ? "Keep-Alive" : "close");
 			byte[] headerBytes = encoding.GetBytes(header);
-			byte[] response = App.C.a(headerBytes, array);
+			byte[] response = App.Primitives.Concat(headerBytes, array);
 			// Keep-alive decides ownership: when false the completion callback shuts the socket.
 			this.handle.IsOwned = this.keepAlive;
 			this.connection.Write(response, 0, response.Length, this.handle, new CompletionCallback(this.OnWriteCompleted));

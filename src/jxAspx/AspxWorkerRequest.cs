@@ -159,7 +159,7 @@ namespace jxAspx
 
 		public override string GetRemoteAddress()
 		{
-			return C.A(remoteAddress);
+			return Primitives.FormatAddress(remoteAddress);
 		}
 
 		public override int GetRemotePort()
@@ -169,7 +169,7 @@ namespace jxAspx
 
 		public override string GetLocalAddress()
 		{
-			return C.A(localAddress);
+			return Primitives.FormatAddress(localAddress);
 		}
 
 		public override int GetLocalPort()
@@ -352,7 +352,7 @@ namespace jxAspx
 				int at = header.Key.Equals("Cache-Control", StringComparison.OrdinalIgnoreCase) ? header.Value.IndexOf("max-age=") : -1;
 				int seconds;
 				if (at >= 0 && int.TryParse(header.Value.Substring(at + 8).Split(',')[0].Trim(), out seconds) && seconds > 0)
-					engine.Broker.AddCacheData(requestId, seconds, C.a(head, body));
+					engine.Broker.AddCacheData(requestId, seconds, Primitives.Concat(head, body));
 			}
 		}
 

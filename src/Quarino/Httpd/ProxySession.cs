@@ -39,7 +39,7 @@ namespace Quarino.Httpd
         /// <summary>
         /// Gets or sets current connected server node.
         /// </summary>
-        private App.CannedResponses pool;
+        private App.BackendConnection pool;
 
         /// <summary>
         /// Gets or sets current pipe.
@@ -639,7 +639,7 @@ namespace Quarino.Httpd
         {
             try
             {
-                pool = new App.CannedResponses(this, node);
+                pool = new App.BackendConnection(this, node);
             }
             catch (Exception)
             {

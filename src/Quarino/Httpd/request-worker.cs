@@ -74,7 +74,7 @@ namespace Quarino.Httpd
                 // origin. Gateway lookup and absolute-URI stripping both need a non-empty origin.
                 if (string.IsNullOrEmpty(request.origin))
                 {
-                    request.origin = App.C.A(connection.LocalAddress);
+                    request.origin = App.Primitives.FormatAddress(connection.LocalAddress);
                 }
                 if (request.port == 0)
                 {
@@ -83,7 +83,7 @@ namespace Quarino.Httpd
                 // At this point request.isSecure holds the keep-alive decision made in
                 // ParseHeaders. IsOwned carries that decision into the write callbacks.
                 handle.IsOwned = request.isSecure;
-                string remoteAddress = App.C.A(connection.RemoteAddress);
+                string remoteAddress = App.Primitives.FormatAddress(connection.RemoteAddress);
                 RequestGateway gateway = HandlerCache.ResolveCached(request.Key(), request.origin, request.host, (int)connection.LocalPort, (long)connection.LocalAddress);
                 if (gateway == null)
                 {
@@ -124,7 +124,7 @@ namespace Quarino.Httpd
                             connection.Shutdown();
                             request.Recycle();
                         }
-                        else if (gateway.IsRangeAllowed((long)connection.RemoteAddress) || ConnectionThrottle.IsThrottled(connection.RemoteAddress))
+                        else if (gateway.IsAddressRefused((long)connection.RemoteAddress) || ConnectionThrottle.IsThrottled(connection.RemoteAddress))
                         {
                             Send(connection, CannedResponses.IpRejectedResponse());
                             EndRequest(connection, handle, false);
@@ -180,8 +180,8 @@ namespace Quarino.Httpd
                                     byte[] cached = ResponseCache.Fetch(request.Key(), ref contentType, ref modified);
                                     if (cached != null)
                                     {
-                                        byte[] header = HttpHeaders.FileHeader(contentType, cached.Length, "", App.C.A(modified).ToUniversalTime(), 0, request.isSecure, false);
-                                        byte[] response = App.C.a(header, cached);
+                                        byte[] header = HttpHeaders.FileHeader(contentType, cached.Length, "", App.Primitives.FromStamp(modified).ToUniversalTime(), 0, request.isSecure, false);
+                                        byte[] response = App.Primitives.Concat(header, cached);
                                         handle.IsOwned = request.isSecure;
                                         connection.Write(response, handle, App.RequestWorker.Callback());
                                         SiteHost.WriteRequestLog(gateway.GetAppName(), remoteAddress, request.origin, request.method, request.host, request.path, request.authorization);
@@ -193,7 +193,7 @@ namespace Quarino.Httpd
                             // Rewriting happens before the prefix check and the proxy rules, so
                             // both of those see the rewritten request.query.
                             gateway.RewriteUrl(ref request);
-                            if (gateway.IsUnderAllowedPrefix(request.query))
+                            if (gateway.IsUnderDeniedPrefix(request.query))
                             {
                                 // A hit on this prefix counts against the client in
                                 // ConnectionThrottle. Repeated hits can make the IsThrottled check
@@ -246,13 +246,13 @@ namespace Quarino.Httpd
                                                     // header line in the shared block.
                                                     if (!resolved)
                                                     {
-                                                        string primaryHost = gateway.GetPrimaryHost();
-                                                        if (!string.IsNullOrEmpty(primaryHost))
+                                                        string noFile = gateway.GetNoFile();
+                                                        if (!string.IsNullOrEmpty(noFile))
                                                         {
                                                             string siteRoot = gateway.ResolveSiteRoot(request.query);
                                                             if (!string.IsNullOrEmpty(siteRoot))
                                                             {
-                                                                request.query = primaryHost;
+                                                                request.query = noFile;
                                                                 request.userAgent = siteRoot;
                                                                 SharedBlock.AppendLine(handle.Buffer, "X-Real-Uri", request.path);
                                                                 resolved = true;
@@ -272,7 +272,7 @@ namespace Quarino.Httpd
                                                     }
                                                     else
                                                     {
-                                                        string extension = App.C.b(request.userAgent);
+                                                        string extension = App.Primitives.Extension(request.userAgent);
                                                         string lowerExtension = extension.ToLower();
                                                         // The ".ism" extension goes to the streaming
                                                         // session. Only manifest requests are logged, so
@@ -352,9 +352,9 @@ namespace Quarino.Httpd
                                                             else
                                                             {
                                                                 // The variable is named forbidden. A true result
-                                                                // from IsRequestAllowed is handled as a blocked
+                                                                // from IsRequestForbidden is handled as a blocked
                                                                 // read.
-                                                                bool forbidden = gateway.IsRequestAllowed(request.method, request.query, request.authorization, SharedBlock.ReadValue(handle.Buffer, "X-Forwarded-For"));
+                                                                bool forbidden = gateway.IsRequestForbidden(request.method, request.query, request.authorization, SharedBlock.ReadValue(handle.Buffer, "X-Forwarded-For"));
                                                                 if (forbidden)
                                                                 {
                                                                     // A blocked read counts toward throttling and is
@@ -555,13 +555,13 @@ namespace Quarino.Httpd
                                     return;
                                 }
                                 StringBuilder builder = new StringBuilder();
-                                string extension = App.C.b(fileName);
+                                string extension = App.Primitives.Extension(fileName);
                                 if (extension == null)
                                 {
                                     extension = "";
                                 }
                                 builder.Append("HTTP/1.1 200 OK\r\n");
-                                builder.Append((("Server: Quarino/5.6.3.6 " + App.C.a()) + "\r\n"));
+                                builder.Append((("Server: Quarino/5.6.3.6 " + App.Primitives.Platform()) + "\r\n"));
                                 builder.Append((("Date: " + DateTime.Now.ToUniversalTime().ToString("r")) + "\r\n"));
                                 builder.Append((("Content-Length: " + info.Length.ToString()) + "\r\n"));
                                 builder.Append("Accept-Ranges: bytes\r\n");
@@ -569,7 +569,7 @@ namespace Quarino.Httpd
                                 builder.Append((("Last-Modified: " + info.LastWriteTime.ToUniversalTime().ToString("r")) + "\r\n"));
                                 builder.Append("Connection: close\r\n");
                                 builder.Append("\r\n");
-                                response = App.C.B(builder.ToString());
+                                response = App.Primitives.AsciiBytes(builder.ToString());
                                 Send(connection, response, 0, response.Length);
                             }
                             catch
@@ -597,7 +597,7 @@ namespace Quarino.Httpd
             {
                 try
                 {
-                    string remoteAddress = App.C.A(connection.RemoteAddress);
+                    string remoteAddress = App.Primitives.FormatAddress(connection.RemoteAddress);
                     string forwardedFor = SharedBlock.ReadValue(handle.Buffer, "X-Forwarded-For");
                     if (string.IsNullOrEmpty(forwardedFor))
                     {
@@ -835,7 +835,7 @@ namespace Quarino.Httpd
             {
                 byte[] content = null;
                 content = File.ReadAllBytes(fileName);
-                byte[] compressed = App.C.bd(content);
+                byte[] compressed = App.Primitives.Gzip(content);
                 File.WriteAllBytes(cachedPath, compressed);
                 lock (syncRoot)
                 {
@@ -918,7 +918,7 @@ namespace Quarino.Httpd
             }
             // length is the size of the header section. Values under 18 mean the end of the
             // headers has not been found.
-            int length = App.C.A((((byte*)handle.Buffer) + 0x800), buffered, false);
+            int length = App.Primitives.HeaderLength((((byte*)handle.Buffer) + 0x800), buffered, false);
             if (length < 0x12)
             {
                 // An incomplete header is rejected once 0x1400 bytes are buffered, or when the
@@ -950,12 +950,12 @@ namespace Quarino.Httpd
             // space (a three- or four-letter method). Only these methods wait for a body.
             if ((((data[0] == 80) || (data[0] == 0x70)) && ((data[4] == 0x20) || (data[3] == 0x20))))
             {
-                string expect = App.C.A((((byte*)handle.Buffer) + 0x800), "Expect", length);
+                string expect = App.Primitives.HeaderValue((((byte*)handle.Buffer) + 0x800), "Expect", length);
                 if (!string.IsNullOrEmpty(expect) && string.Compare(expect, "100-continue", true) == 0)
                 {
                     SendContinue(fd, sslContext);
                 }
-                string contentLengthText = App.C.A((((byte*)handle.Buffer) + 0x800), "Content-Length", length);
+                string contentLengthText = App.Primitives.HeaderValue((((byte*)handle.Buffer) + 0x800), "Content-Length", length);
                 if (!string.IsNullOrEmpty(contentLengthText))
                 {
                     int contentLength;
@@ -1039,12 +1039,12 @@ namespace Quarino.Httpd
         {
             int offset = 0;
             int methodLength = 0;
-            byte[] firstLine = App.C.A(buffer + 0x800, length, ref offset);
+            byte[] firstLine = App.Primitives.RequestLine(buffer + 0x800, length, ref offset);
             if (firstLine == null)
             {
                 throw new Exception("Http request first line is NULL.");
             }
-            methodLength = App.C.A(ref firstLine);
+            methodLength = App.Primitives.MethodLength(ref firstLine);
             if (methodLength == 0)
             {
                 string content = Encoding.Default.GetString(firstLine);
@@ -1097,7 +1097,7 @@ namespace Quarino.Httpd
                     DateTime modifiedSince;
                     if (DateTime.TryParse(value, out modifiedSince))
                     {
-                        request.ticks = App.C.A(modifiedSince.ToUniversalTime());
+                        request.ticks = App.Primitives.ToStamp(modifiedSince.ToUniversalTime());
                     }
                 }
                 value = SharedBlock.ReadValue(buffer, "Accept-Encoding");

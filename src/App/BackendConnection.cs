@@ -10,7 +10,7 @@ namespace App
     /// <summary>
     /// Reverse proxy connection to a backend server
     /// </summary>
-    internal sealed class CannedResponses
+    internal sealed class BackendConnection
     {
         /// <summary>
         /// Random generator
@@ -74,11 +74,11 @@ namespace App
         private readonly string localPrefix = "";
 
         /// <summary>
-        /// Initializes a new instance of the <see cref="CannedResponses" /> class.
+        /// Initializes a new instance of the <see cref="BackendConnection" /> class.
         /// </summary>
         /// <param name="clientSession">Client session</param>
         /// <param name="rule">Config</param>
-        public CannedResponses(ProxySession clientSession, RequestGateway.PathRule rule)
+        public BackendConnection(ProxySession clientSession, RequestGateway.PathRule rule)
         {
             // 从服务器返回的缓存
             buffer = new byte[32768];
@@ -200,7 +200,7 @@ namespace App
             return backendHost;
         }
 
-        ~CannedResponses()
+        ~BackendConnection()
         {
             buffer = null;
         }

@@ -60,7 +60,7 @@ namespace App
 
         private SocketConnection _connection;
 
-        private bool _sended;
+        private bool _sent;
 
         private string _name = "";
 
@@ -135,7 +135,7 @@ namespace App
             _query = query;
             _range = isRange;
             _rangeStr = rangeStr;
-            _sended = false;
+            _sent = false;
             _connection = connection;
             sendData(startWith, clientTime);
             _context = null;
@@ -150,17 +150,17 @@ namespace App
         {
             // 取文件最后修改时间、文件大小
             long size = 0;
-            long dat = 0;
+            long modified = 0;
 
-            void* bptr = this._connection.NativeContext;
+            void* nativeContext = this._connection.NativeContext;
             // dat is the file modification time that is compared with clientTime and sent in
             // headers; size is used to choose the send path.
-            if (!Helper.GetFileInfo(this._name, ref dat, ref size)) {
+            if (!Helper.GetFileInfo(this._name, ref modified, ref size)) {
                 throw new IOException(string.Format("Can't get file info,fileName:{0}", this._name));
             }
             // The client copy is stale, so a range request against it is dropped and the whole
             // file is sent.
-            if (clientTime != 0 && dat != clientTime) {
+            if (clientTime != 0 && modified != clientTime) {
                 this._range = false;
                 this._rangeStr = null;
             }
@@ -169,54 +169,54 @@ namespace App
             // 响应客户端一个空白流，告诉客户机，文件已无效
             if (size < 1) {
                 var buf = Helper.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 0\r\nConnection: close\r\n\r\n");
-                int h = _connection.Descriptor;
-                if (bptr != null) {
-                    SocketNative.SendManagedRaw(bptr, buf, 0, buf.Length);
+                int descriptor = _connection.Descriptor;
+                if (nativeContext != null) {
+                    SocketNative.SendManagedRaw(nativeContext, buf, 0, buf.Length);
                 } else {
-                    SocketNative.SendArray(h, buf, 0, buf.Length);
+                    SocketNative.SendArray(descriptor, buf, 0, buf.Length);
                 }
                 _context.IsOwned = false;
                 RequestWorker.Callback()(_connection, _context, true);
                 return;
             }
 
-            DateTime now = Helper.CreateDateTime(dat);
+            DateTime lastModified = Helper.CreateDateTime(modified);
             var ext = Helper.GetExtName(this._name);
             var extName = ext.ToLower();
 
             // 流模式播放
             if (extName == "flv" || extName.ToLower() == "f4v") {
-                sendData(extName);
+                sendFlvData(extName);
                 return;
             }
             
-            string sParams = FileCache.BuildKey(this._name, size, dat);
+            string etag = FileCache.BuildKey(this._name, size, modified);
 
             // 文件标记不一致时，不再使用 range
-            if (!string.IsNullOrEmpty(_etag) && _etag != sParams) {
+            if (!string.IsNullOrEmpty(_etag) && _etag != etag) {
                 this._range = false;
                 this._rangeStr = null;
             }
             // && binds tighter than ||: the first branch is a non-range request whose time
             // matches; the second is a non-range request whose etag matches and whose signature is
             // confirmed.
-            if (!_range && clientTime != 0 && clientTime == dat || (!_range && sParams == this._etag && FileCache.MatchesSignature(this._fileKey, sParams))) {
+            if (!_range && clientTime != 0 && clientTime == modified || (!_range && etag == this._etag && FileCache.MatchesSignature(this._fileKey, etag))) {
                 // 将缓存的文件响应到客户端
-                byte[] b = HttpHeaders.NotModified(
-                    sParams, now,
+                byte[] notModified = HttpHeaders.NotModified(
+                    etag, lastModified,
                     _keepAlive,
                     128 - _context.Index);
                 // The connection is kept for reuse only with keep-alive.
                 _context.IsOwned = _keepAlive;
-                _connection.Write(b, _context, RequestWorker.Callback());
+                _connection.Write(notModified, _context, RequestWorker.Callback());
                 return;
             }
 
             // 以点开头的文件
             if (Path.GetFileName(_name)[0] == '.') {
-                byte[] xorbuf = HttpHeaders.NotFound(this._name);
+                byte[] notFound = HttpHeaders.NotFound(this._name);
                 _context.IsOwned = false;
-                _connection.Write(xorbuf, _context, RequestWorker.Callback());
+                _connection.Write(notFound, _context, RequestWorker.Callback());
                 return;
             }
 
@@ -227,9 +227,9 @@ namespace App
                 if (fbuf == null) {
                     // A null result means the cache was full or the read failed, so the file is
                     // streamed from disk instead.
-                    _sendFileData(this._name, size, ext, sParams, now);
+                    _sendFileData(this._name, size, ext, etag, lastModified);
                 } else {
-                    _sendFileData(fbuf, ext, sParams, now);
+                    _sendFileData(fbuf, ext, etag, lastModified);
                 }
 
                 // second cache
@@ -237,31 +237,31 @@ namespace App
                 return;
 			}
 
-            _sendFileData(_name, size, ext, sParams, now);
+            _sendFileData(_name, size, ext, etag, lastModified);
         }
 
         /// <summary>
         ///     <para>发送 flv 数据块</para>
         /// </summary>
         /// <param name="extName"></param>
-        private unsafe void sendData(string extName)
+        private unsafe void sendFlvData(string extName)
         {
             // Example: query start=1000&end=5000 gives flvStart 1000 and flvEnd 5000; values that
             // fail to parse become 0.
             var flvStart = 0;
             var flvEnd = 0;
             if (!string.IsNullOrEmpty(this._query)) {
-                var tmpList = this._query.Split('&');
-                foreach (var tmpStr in tmpList) {
-                    if (tmpStr.StartsWith("start=", StringComparison.OrdinalIgnoreCase)) {
-                        var s = tmpStr.Substring(6);
+                var parameters = this._query.Split('&');
+                foreach (var parameter in parameters) {
+                    if (parameter.StartsWith("start=", StringComparison.OrdinalIgnoreCase)) {
+                        var s = parameter.Substring(6);
                         if (!int.TryParse(s, out flvStart)) {
                             flvStart = 0;
                         }
                     }
 
-                    if (tmpStr.StartsWith("end=", StringComparison.OrdinalIgnoreCase)) {
-                        var s = tmpStr.Substring(4);
+                    if (parameter.StartsWith("end=", StringComparison.OrdinalIgnoreCase)) {
+                        var s = parameter.Substring(4);
                         if (!int.TryParse(s, out flvEnd)) {
                             flvEnd = 0;
                         }
@@ -269,19 +269,19 @@ namespace App
                 }
             }
 
-            long fileModTime = 0, sizes = 0;
-            if (!Helper.GetFileInfo(this._name, ref fileModTime, ref sizes)) {
+            long fileModTime = 0, size = 0;
+            if (!Helper.GetFileInfo(this._name, ref fileModTime, ref size)) {
                 throw new Exception("GetFileInfo error.");
             }
             
             // 防止startPos超出文件最大长度 
-            if (flvStart > (sizes - 1) || flvStart <= 13) {
+            if (flvStart > (size - 1) || flvStart <= 13) {
                 flvStart = 0;
             }
 
             // endPos在startPos之外，则endPos是文件尾
-            if (flvEnd <= flvStart + 24 || flvEnd > (sizes - 1)) {
-                flvEnd = (int)sizes - 1;
+            if (flvEnd <= flvStart + 24 || flvEnd > (size - 1)) {
+                flvEnd = (int)size - 1;
             }
 
 
@@ -298,28 +298,28 @@ namespace App
                 // file; bytes 9 to 12 stay zero. The total length counts all 13.
                 flvHeader = new byte[13];
 
-                fixed(byte * flvHeaders = flvHeader)
+                fixed(byte * buffer = flvHeader)
                 {
-                    if (Syscall.read(fileHandle, flvHeaders, 9) != 9) {
+                    if (Syscall.read(fileHandle, buffer, 9) != 9) {
                         Syscall.close(fileHandle);
                         throw new Exception("Read FLV data error.");
                     }
                 }
                 length += 13;
                 data = getResponseHeader(length, extName, _keepAlive);
-                var DefaultBufferSize = 8192;
+                var chunkSize = 8192;
 
-                if (flvEnd - flvStart + 1 < DefaultBufferSize)
-                    DefaultBufferSize = flvEnd - flvStart + 1;
+                if (flvEnd - flvStart + 1 < chunkSize)
+                    chunkSize = flvEnd - flvStart + 1;
                 // The buffer grows to 13 prefix bytes plus one chunk of up to 8192 bytes, and the
                 // chunk is read straight after the prefix.
-                Array.Resize(ref flvHeader, DefaultBufferSize + 13);
+                Array.Resize(ref flvHeader, chunkSize + 13);
 
                 int readLen;
-                fixed(byte * flvHeaders = flvHeader)
+                fixed(byte * buffer = flvHeader)
                 {
                     Syscall.lseek(fileHandle, flvStart, SeekFlags.SEEK_SET);
-                    readLen = (int)Syscall.read(fileHandle, (void *)(flvHeaders + 13), (ulong)DefaultBufferSize);
+                    readLen = (int)Syscall.read(fileHandle, (void *)(buffer + 13), (ulong)chunkSize);
                 }
 
                 if (readLen < 0) {
@@ -328,8 +328,8 @@ namespace App
                 }
 
                 // A short read shrinks the buffer so that no zero tail is sent.
-                if (readLen < DefaultBufferSize) {
-                    Array.Resize(ref flvHeader, flvHeader.Length - (DefaultBufferSize - readLen));
+                if (readLen < chunkSize) {
+                    Array.Resize(ref flvHeader, flvHeader.Length - (chunkSize - readLen));
                 }
 
                 // flvStart now points to the first byte not yet sent. Once it passes flvEnd the
@@ -346,26 +346,26 @@ namespace App
                 // the first chunk.
                 data = getResponseHeader(length, extName, _keepAlive);
 
-                var DefaultBufferSize = 8192;
+                var chunkSize = 8192;
 
-                if (flvEnd - flvStart + 1 < DefaultBufferSize)
-                    DefaultBufferSize = flvEnd - flvStart + 1;
+                if (flvEnd - flvStart + 1 < chunkSize)
+                    chunkSize = flvEnd - flvStart + 1;
 
-                flvHeader = new byte[DefaultBufferSize];
+                flvHeader = new byte[chunkSize];
 
                 int readLen;
-                fixed(byte * flvHeaders = flvHeader)
+                fixed(byte * buffer = flvHeader)
                 {
                     Syscall.lseek(fileHandle, flvStart, SeekFlags.SEEK_SET);
-                    readLen = (int) Syscall.read(fileHandle, flvHeaders, (ulong)DefaultBufferSize);
+                    readLen = (int) Syscall.read(fileHandle, buffer, (ulong)chunkSize);
                 }
 
                 if (readLen < 0) {
                     Syscall.close(fileHandle);
                     throw new Exception("SET SEEK ERROR.");
                 }
-                if (readLen < DefaultBufferSize) {
-                    Array.Resize(ref flvHeader, flvHeader.Length - (DefaultBufferSize - readLen));
+                if (readLen < chunkSize) {
+                    Array.Resize(ref flvHeader, flvHeader.Length - (chunkSize - readLen));
                 }
 
                 flvStart += readLen;
@@ -388,59 +388,59 @@ namespace App
         /// <summary>
         ///     <para>将文件转为响应的响应头并转为流传送到客户端。</para>
         /// </summary>
-        private void _sendFileData(string fileName, long sz, string extName, string etag, DateTime g)
+        private void _sendFileData(string fileName, long size, string extName, string etag, DateTime lastModified)
         {
-            byte[] b;
+            byte[] header;
 
             if (!_range) {
-                bool generalFileOnly = false;
+                bool compress = false;
                 if (_gzip && FileCache.IsCacheable(extName)) {
                     // Compression applies only to types that FileCache.IsCacheable accepts, sized
                     // from 512 bytes up to 4182016 bytes.
-                    generalFileOnly = (sz >= 512 && sz < 4182016);
+                    compress = (size >= 512 && size < 4182016);
                 }
 
-                if (generalFileOnly) {
-                    var xorbuf = System.IO.File.ReadAllBytes(fileName);
-                    bool trySucessfull;
+                if (compress) {
+                    var content = System.IO.File.ReadAllBytes(fileName);
+                    bool compressed;
                     try {
-                        xorbuf = Helper.CompressContentImpl(xorbuf);
-                        trySucessfull = true;
+                        content = Helper.CompressContentImpl(content);
+                        compressed = true;
                     } catch {
-                        trySucessfull = false;
+                        compressed = false;
                     }
                     // If compression fails, the uncompressed file is streamed with an ordinary
                     // header.
-                    if (trySucessfull) {
-                        var rbuf = HttpHeaders.FileHeader(
-                            HttpHeaders.GetMimeType(extName), (long)xorbuf.Length, etag, g,
+                    if (compressed) {
+                        var compressedHeader = HttpHeaders.FileHeader(
+                            HttpHeaders.GetMimeType(extName), (long)content.Length, etag, lastModified,
                             _keepAlive, true);
-                        _sendFileData(xorbuf, 0, xorbuf.Length, rbuf);
+                        _sendFileData(content, 0, content.Length, compressedHeader);
                         return;
                     }
                 }
 
-                b = HttpHeaders.FileHeader(
-                    HttpHeaders.GetMimeType(extName), sz, etag, g,
+                header = HttpHeaders.FileHeader(
+                    HttpHeaders.GetMimeType(extName), size, etag, lastModified,
                     _keepAlive, false);
-                _sendFileData(fileName, 0, sz, b);
+                _sendFileData(fileName, 0, size, header);
                 return;
             }
 
             long start = 0, end = 0, total = 0, value = 0;
 
             // 解析长度信息
-            RangeParser.Parse(sz, this._rangeStr, ref start, ref end, ref total, ref value);
-            string s = HttpHeaders.BuildHeader(206, HttpHeaders.GetMimeType(extName), "", start, end, sz, false, _keepAlive, 128 - _context.Index);
-            b = System.Text.Encoding.ASCII.GetBytes(s);
-            _sendFileData(fileName, start, end - start + 1, b);
+            RangeParser.Parse(size, this._rangeStr, ref start, ref end, ref total, ref value);
+            string headerText = HttpHeaders.BuildHeader(206, HttpHeaders.GetMimeType(extName), "", start, end, size, false, _keepAlive, 128 - _context.Index);
+            header = System.Text.Encoding.ASCII.GetBytes(headerText);
+            _sendFileData(fileName, start, end - start + 1, header);
         }
 
         private void _sendFileData(string fileName, long start, long length, byte[] data)
         {
-            // Guards against sending twice for the same request; _sended is reset in Prepare.
-            if (_sended) {return;}
-            _sended = true;
+            // Guards against sending twice for the same request; _sent is reset in Prepare.
+            if (_sent) {return;}
+            _sent = true;
             System.IO.MonoIOError err;
             int fs = System.IO.MonoIO.Open(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite, System.IO.FileOptions.SequentialScan, out err).ToInt32();
             if (err != System.IO.MonoIOError.ERROR_SUCCESS) {
@@ -451,27 +451,27 @@ namespace App
             _connection.Write(data, 0, data.Length, fs, start, length, _context, RequestWorker.Callback());
         }
 
-        private void _sendFileData(byte[] fileContent, string extName, string etag, DateTime g)
+        private void _sendFileData(byte[] fileContent, string extName, string etag, DateTime lastModified)
         {
-            byte[] b;
+            byte[] header;
             if (!_range) {
-                bool optionalCompress = _gzip && FileCache.IsCacheable(extName);
+                bool compress = _gzip && FileCache.IsCacheable(extName);
                 // Bodies under 512 bytes are sent uncompressed.
-                optionalCompress = optionalCompress && fileContent.Length >= 512;
-                byte[] rc = fileContent;
-                if (optionalCompress) {
+                compress = compress && fileContent.Length >= 512;
+                byte[] body = fileContent;
+                if (compress) {
                     try {
-                        rc = Helper.CompressContentImpl(fileContent);
+                        body = Helper.CompressContentImpl(fileContent);
                     } catch {
-                        optionalCompress = false;
-                        rc = fileContent;
+                        compress = false;
+                        body = fileContent;
                     }
                 }
-                b = HttpHeaders.FileHeader(
-                    HttpHeaders.GetMimeType(extName), (long)rc.Length,
-                    etag, g, this._keepAlive, optionalCompress);
+                header = HttpHeaders.FileHeader(
+                    HttpHeaders.GetMimeType(extName), (long)body.Length,
+                    etag, lastModified, this._keepAlive, compress);
 
-                _sendFileData(rc, 0, rc.Length, b);
+                _sendFileData(body, 0, body.Length, header);
                 return;
             }
 
@@ -479,16 +479,16 @@ namespace App
 
             // 解析长度信息
             RangeParser.Parse((long)fileContent.Length, this._rangeStr, ref start, ref end, ref total, ref value);
-            string s = HttpHeaders.BuildHeader(206, HttpHeaders.GetMimeType(extName), "", start, end, (long)fileContent.Length, false, _keepAlive, 128 - _context.Index);
-            b = Encoding.ASCII.GetBytes(s);
+            string headerText = HttpHeaders.BuildHeader(206, HttpHeaders.GetMimeType(extName), "", start, end, (long)fileContent.Length, false, _keepAlive, 128 - _context.Index);
+            header = Encoding.ASCII.GetBytes(headerText);
             // Example: bytes=0-99 gives start 0 and end 99, so 100 bytes are sent.
-            _sendFileData(fileContent, (int)start, (int)(end - start + 1), b);
+            _sendFileData(fileContent, (int)start, (int)(end - start + 1), header);
         }
 
         private void _sendFileData(byte[] fileContent, int start, int length, byte[] data)
         {
-            if (_sended) {return;}
-            _sended = true;
+            if (_sent) {return;}
+            _sent = true;
 
             _context.IsOwned = this._keepAlive;
             _connection.Write(data, 0, data.Length, fileContent, start, length, _context, RequestWorker.Callback());
@@ -504,16 +504,16 @@ namespace App
         private byte[] getResponseHeader(int length, string fileExtName, bool keepAlive)
         {
             // Both flv and f4v get fixed video types; other extensions use the shared type table.
-            var d = "video/x-flv";
+            var contentType = "video/x-flv";
             fileExtName = fileExtName.ToLower();
             if (fileExtName == "f4v") {
-                d = "video/x-f4v";
+                contentType = "video/x-f4v";
             } else if (fileExtName != "flv") {
-                d = HttpHeaders.GetMimeType(fileExtName);
+                contentType = HttpHeaders.GetMimeType(fileExtName);
             }
 
-            string ret = string.Format(response_head, HttpHeaders.ServerHeader, d, length, keepAlive ? "Keep-Alive" : "close");
-            return Encoding.ASCII.GetBytes(ret);
+            string header = string.Format(response_head, HttpHeaders.ServerHeader, contentType, length, keepAlive ? "Keep-Alive" : "close");
+            return Encoding.ASCII.GetBytes(header);
         }
         #endregion
 

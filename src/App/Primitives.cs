@@ -10,32 +10,32 @@ namespace App
 	/// Low level helpers of the worker: request parsing on the native block, addresses, stamps,
 	/// gzip, platform facts and the clock.
 	/// </summary>
-	internal static class C
+	internal static class Primitives
 	{
 		private static readonly DateTime Epoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 		private static string platform;
 
 		/// <summary>Largest number of descriptors this process may open.</summary>
-		public static long K()
+		public static long MaxDescriptors()
 		{
 			long max = Syscall.sysconf(SysconfName._SC_OPEN_MAX);
 			return max > 0 ? max : 1024L;
 		}
 
 		/// <summary>IPv4 address (first octet in the high byte) to dotted text.</summary>
-		public static string A(uint address)
+		public static string FormatAddress(uint address)
 		{
 			return string.Format("{0}.{1}.{2}.{3}", address >> 24, (address >> 16) & 0xff, (address >> 8) & 0xff, address & 0xff);
 		}
 
 		/// <summary>Stamp (seconds since the Unix epoch) to a UTC time.</summary>
-		public static DateTime A(long stamp)
+		public static DateTime FromStamp(long stamp)
 		{
 			return Epoch.AddSeconds(stamp);
 		}
 
 		/// <summary>Time to its stamp (seconds since the Unix epoch).</summary>
-		public static long A(DateTime time)
+		public static long ToStamp(DateTime time)
 		{
 			return (long)(time.ToUniversalTime() - Epoch).TotalSeconds;
 		}
@@ -44,7 +44,7 @@ namespace App
 		/// Length of the header section, up to and with the blank line; 0 while it is incomplete.
 		/// With allowBareLf a blank line of two LFs also ends it.
 		/// </summary>
-		public static unsafe int A(byte* data, int length, bool allowBareLf)
+		public static unsafe int HeaderLength(byte* data, int length, bool allowBareLf)
 		{
 			for (int i = 0; i + 1 < length; i++)
 			{
@@ -59,9 +59,9 @@ namespace App
 		}
 
 		/// <summary>Value of the header line named name in the first length bytes, or null.</summary>
-		public static unsafe string A(byte* data, string name, int length)
+		public static unsafe string HeaderValue(byte* data, string name, int length)
 		{
-			byte[] value = Utility.FindValue(data, B(name), length);
+			byte[] value = Utility.FindValue(data, AsciiBytes(name), length);
 			return value == null ? null : Encoding.ASCII.GetString(value);
 		}
 
@@ -69,7 +69,7 @@ namespace App
 		/// The request line, without its CRLF. offset is set to the start of the header lines, or
 		/// 0 when the request line is followed by the blank line.
 		/// </summary>
-		public static unsafe byte[] A(byte* data, int length, ref int offset)
+		public static unsafe byte[] RequestLine(byte* data, int length, ref int offset)
 		{
 			for (int i = 0; i + 1 < length; i++)
 			{
@@ -88,7 +88,7 @@ namespace App
 		/// Length of the method token of a request line "METHOD target HTTP/x.y" (trailing blanks
 		/// are cut off); 0 when the line does not have that form.
 		/// </summary>
-		public static int A(ref byte[] line)
+		public static int MethodLength(ref byte[] line)
 		{
 			int end = line.Length;
 			while (end > 0 && (line[end - 1] == ' ' || line[end - 1] == '\t'))
@@ -106,7 +106,7 @@ namespace App
 		}
 
 		/// <summary>Joins two buffers; either may be null.</summary>
-		public static byte[] a(byte[] first, byte[] second)
+		public static byte[] Concat(byte[] first, byte[] second)
 		{
 			if (first == null)
 				return second ?? new byte[0];
@@ -119,7 +119,7 @@ namespace App
 		}
 
 		/// <summary>Platform text for the Server header, such as "(Linux)".</summary>
-		public static string a()
+		public static string Platform()
 		{
 			if (platform == null)
 			{
@@ -130,7 +130,7 @@ namespace App
 		}
 
 		/// <summary>Extension of a file name or path without its dot; "" when it has none.</summary>
-		public static string b(string path)
+		public static string Extension(string path)
 		{
 			if (path == null)
 				return null;
@@ -139,13 +139,13 @@ namespace App
 			return dot < 0 ? "" : name.Substring(dot + 1);
 		}
 
-		public static byte[] B(string text)
+		public static byte[] AsciiBytes(string text)
 		{
 			return Encoding.ASCII.GetBytes(text);
 		}
 
 		/// <summary>gzip of the data.</summary>
-		public static byte[] bd(byte[] data)
+		public static byte[] Gzip(byte[] data)
 		{
 			using (MemoryStream output = new MemoryStream())
 			{
@@ -157,19 +157,19 @@ namespace App
 			}
 		}
 
-		public static bool E()
+		public static bool IsLinux()
 		{
-			return a() == "(Linux)";
+			return Platform() == "(Linux)";
 		}
 
 		/// <summary>Folder holding os.def, with a trailing separator.</summary>
-		public static string H()
+		public static string ConfigFolder()
 		{
 			return SysUtil.ConfigDirectory() + Path.DirectorySeparatorChar;
 		}
 
 		/// <summary>Milliseconds since the Unix epoch.</summary>
-		public static long h()
+		public static long Milliseconds()
 		{
 			return (DateTime.UtcNow.Ticks - Epoch.Ticks) / TimeSpan.TicksPerMillisecond;
 		}

@@ -261,28 +261,28 @@ namespace App {
         /// current UTC time in RFC 1123 form.
         /// </summary>
         public static unsafe void SendErrorResponse(System.Int32 descriptor, void* ssl, System.Exception error) {
-            System.Text.StringBuilder d = new System.Text.StringBuilder();
-            System.String g, h;
-            System.Byte[] i;
-            System.DateTime j = System.DateTime.Now;
-            g = j.ToUniversalTime().ToString("r");
-            h = string.Format("{0}/{1} {2}", "Quarino", "5.6.3.6", global::App.HostInfo.PlatformName());
-            d.Append("HTTP/1.0 500 Server error\r\n");
-            d.AppendFormat("Date: {0}\r\nExpires: {0}\r\nLast-Modified: {0}\r\n", g);
-            d.Append("Cache-Control: private, must-revalidate, max-age=0\r\n");
-            d.Append("Content-Type: text/html; charset=UTF-8\r\n");
-            d.AppendFormat("Server: {0}\r\n", h);
-            d.Append("Connection: close\r\n\r\n");
-            d.AppendFormat("<html><head><title>Error!</title></head><body><h1>Exception caught.</h1><pre>{0}</pre></body></html>", error);
-            i = System.Text.Encoding.UTF8.GetBytes(d.ToString());
+            System.Text.StringBuilder builder = new System.Text.StringBuilder();
+            System.String date, server;
+            System.Byte[] response;
+            System.DateTime now = System.DateTime.Now;
+            date = now.ToUniversalTime().ToString("r");
+            server = string.Format("{0}/{1} {2}", "Quarino", "5.6.3.6", global::App.HostInfo.PlatformName());
+            builder.Append("HTTP/1.0 500 Server error\r\n");
+            builder.AppendFormat("Date: {0}\r\nExpires: {0}\r\nLast-Modified: {0}\r\n", date);
+            builder.Append("Cache-Control: private, must-revalidate, max-age=0\r\n");
+            builder.Append("Content-Type: text/html; charset=UTF-8\r\n");
+            builder.AppendFormat("Server: {0}\r\n", server);
+            builder.Append("Connection: close\r\n\r\n");
+            builder.AppendFormat("<html><head><title>Error!</title></head><body><h1>Exception caught.</h1><pre>{0}</pre></body></html>", error);
+            response = System.Text.Encoding.UTF8.GetBytes(builder.ToString());
             // The ssl context decides whether the page is written to the TLS session or to the
             // plain descriptor. Send errors are dropped, because the caller closes the connection
             // afterwards anyway.
             try {
                 if (null == ssl) {
-                    global::Streaming.SocketNative.SendArray(descriptor, i, 0, i.Length);
+                    global::Streaming.SocketNative.SendArray(descriptor, response, 0, response.Length);
                 } else {
-                    global::Streaming.SocketNative.SendManagedRaw(ssl, i, 0, i.Length);
+                    global::Streaming.SocketNative.SendManagedRaw(ssl, response, 0, response.Length);
                 }
             } catch (System.Exception) {
             }
@@ -407,8 +407,8 @@ namespace App {
                 }
                 return;
             }
-            System.Collections.Generic.Queue<global::App.SendQueue.Segment> g;
-            System.Threading.Monitor.Enter(g = segments);
+            System.Collections.Generic.Queue<global::App.SendQueue.Segment> queue;
+            System.Threading.Monitor.Enter(queue = segments);
             try {
                 if (segments.Count < 1) {
                     System.Threading.Interlocked.Exchange(ref this.sending, 0);
@@ -424,7 +424,7 @@ namespace App {
                 }
                 this.Connection.Write(first.buffer, first.offset, first.count, second.buffer, second.offset, second.count, null, new global::App.CompletionCallback(this.OnSent));
             } finally {
-                System.Threading.Monitor.Exit(g);
+                System.Threading.Monitor.Exit(queue);
             }
         }
         /// <summary>
@@ -432,8 +432,8 @@ namespace App {
         /// started, and OnSent notifies once the queue drains.
         /// </summary>
         public void Finish() {
-            System.Collections.Generic.Queue<global::App.SendQueue.Segment> g;
-            System.Threading.Monitor.Enter(g = segments);
+            System.Collections.Generic.Queue<global::App.SendQueue.Segment> queue;
+            System.Threading.Monitor.Enter(queue = segments);
             try {
                 if (this.finished) {
                     return;
@@ -447,7 +447,7 @@ namespace App {
                     return;
                 }
             } finally {
-                System.Threading.Monitor.Exit(g);
+                System.Threading.Monitor.Exit(queue);
             }
             // The comparand -1 never matches the values 0 and 1 that this class stores, so this
             // only reads sending. Notification happens here, asynchronously, only when no write is
@@ -462,12 +462,10 @@ namespace App {
             segments.Clear();
         }
         public System.Boolean Write(System.Byte[] data) {
-            System.Boolean b = this.WriteRange(data, 0, data.Length);
-            return b;
+            return this.WriteRange(data, 0, data.Length);
         }
         public System.Boolean WriteRange(System.Byte[] data, System.Int32 offset, System.Int32 count) {
-            System.Boolean b = this.WriteWithTrailer(data, offset, count, null, 0, 0);
-            return b;
+            return this.WriteWithTrailer(data, offset, count, null, 0, 0);
         }
         public System.Boolean WriteWithTrailer(System.Byte[] data, System.Int32 offset, System.Int32 count, System.Byte[] trailer, System.Int32 trailerOffset, System.Int32 trailerCount) {
             // Returns false once stopped, finished or closed, and then nothing is queued. Null or
@@ -560,12 +558,12 @@ namespace App {
                 buffer = null;
                 return;
             }
-            System.Int32 g = 0;
+            System.Int32 errno = 0;
             System.Int32 read = 0;
             // Without a TLS context the plain descriptor is read. Otherwise the ssl session is
             // read. Each read asks for at most the bytes still missing.
             if (null == ssl) {
-                read = global::Streaming.SocketNative.SendSslArray(connection.Descriptor, buffer, offset, remaining, ref g);
+                read = global::Streaming.SocketNative.SendSslArray(connection.Descriptor, buffer, offset, remaining, ref errno);
             } else {
                 read = global::Streaming.SocketNative.ReadSslArray(ssl, buffer, offset, remaining);
             }
@@ -595,8 +593,7 @@ namespace App {
             }
         }
         private System.Boolean BeginWait() {
-            System.Boolean g = connection.BeginSend(callback, null);
-            return g;
+            return connection.BeginSend(callback, null);
         }
     }
 }

@@ -20,7 +20,7 @@ namespace App
 		private readonly string[] rewritePatterns;
 		private readonly string[] rewriteReplacements;
 		private readonly bool[] rewriteIgnoreCase;
-		private readonly ByteRange[] allowedRanges;
+		private readonly AddressRange[] allowedRanges;
 		private readonly string[] indexFiles;
 		private IAspxEngine engine;
 		public Action<long> processRequest;
@@ -65,25 +65,25 @@ namespace App
 			offlineFilePath = Path.Combine(GetPhysicalRoot(), "app_offline.htm");
 			SetOfflineFlag(config.UseGzip());
 			SetEnabled(config.KeepAlive());
-			string text = GetVirtualRoot();
-			if (text[text.Length - 1] == '/')
+			string root = GetVirtualRoot();
+			if (root[root.Length - 1] == '/')
 			{
-				text = text.Substring(0, text.Length - 1);
+				root = root.Substring(0, root.Length - 1);
 			}
-			deniedPrefixes.Add(text + "/bin/");
-			deniedPrefixes.Add(text + "/app_code/");
-			deniedPrefixes.Add(text + "/app_data/");
-			ArrayList arrayList = config.DenyDirs();
-			if (arrayList != null)
+			deniedPrefixes.Add(root + "/bin/");
+			deniedPrefixes.Add(root + "/app_code/");
+			deniedPrefixes.Add(root + "/app_data/");
+			ArrayList denyDirs = config.DenyDirs();
+			if (denyDirs != null)
 			{
-				foreach (string item in arrayList)
+				foreach (string dir in denyDirs)
 				{
-					string text2 = $"{text}/{item}";
-					if (text2[text2.Length - 1] != '/')
+					string prefix = $"{root}/{dir}";
+					if (prefix[prefix.Length - 1] != '/')
 					{
-						text2 += "/";
+						prefix += "/";
 					}
-					deniedPrefixes.Add(text2);
+					deniedPrefixes.Add(prefix);
 				}
 			}
 			if (config.Indexes() == null)
@@ -123,33 +123,33 @@ namespace App
 				rewriteIgnoreCase = new bool[config.RewriteRules().Length];
 				for (int i = 0; i < config.RewriteRules().Length; i++)
 				{
-					string[] array4 = config.RewriteRules()[i].Split(new char[1]
+					string[] parts = config.RewriteRules()[i].Split(new char[1]
 					{
 						' '
 					}, StringSplitOptions.RemoveEmptyEntries);
-					if (array4.Length != 2)
+					if (parts.Length != 2)
 					{
 						rewriteReplacements[i] = "";
 						rewritePatterns[i] = "";
 						continue;
 					}
 					rewriteIgnoreCase[i] = false;
-					if (array4[0].EndsWith("/i"))
+					if (parts[0].EndsWith("/i"))
 					{
 						rewriteIgnoreCase[i] = true;
-						array4[0] = array4[0].Substring(0, array4[0].Length - 2);
+						parts[0] = parts[0].Substring(0, parts[0].Length - 2);
 					}
-					rewritePatterns[i] = array4[0];
-					rewriteReplacements[i] = array4[1];
+					rewritePatterns[i] = parts[0];
+					rewriteReplacements[i] = parts[1];
 				}
 			}
 			allowedRanges = BuildAllowedRanges(config.IpAllowList(), config.IpDenyList());
 			if (config.Proxies() != null)
 			{
-				foreach (string text3 in config.Proxies())
+				foreach (string proxy in config.Proxies())
 				{
 					PathRule rule = new PathRule();
-					if (PathMapping.TryParseUpstreams(text3, ref rule.PathPrefix, out rule.Hosts, out rule.Ports, out rule.Aliases))
+					if (PathMapping.TryParseUpstreams(proxy, ref rule.PathPrefix, out rule.Hosts, out rule.Ports, out rule.Aliases))
 					{
 						pathRules.Add(rule);
 					}
@@ -300,7 +300,7 @@ namespace App
 			enabled = value;
 		}
 
-		private static ByteRange[] BuildAllowedRanges(string[] allowList, string[] denyList)
+		private static AddressRange[] BuildAllowedRanges(string[] allowList, string[] denyList)
 		{
 			if (allowList == null || allowList.Length == 0)
 			{
@@ -309,14 +309,14 @@ namespace App
 					"*"
 				};
 			}
-			List<ByteRange> list = new List<ByteRange>();
+			List<AddressRange> ranges = new List<AddressRange>();
 			for (int i = 0; i < allowList.Length; i++)
 			{
 				long start = 0L;
 				long end = 0L;
 				if (Utils.TryParseRange(allowList[i], out start, out end))
 				{
-					list.Add(new ByteRange
+					ranges.Add(new AddressRange
 					{
 						Start = start,
 						End = end
@@ -325,27 +325,27 @@ namespace App
 			}
 			if (denyList == null || denyList.Length == 0)
 			{
-				return list.ToArray();
+				return ranges.ToArray();
 			}
-			foreach (string text in denyList)
+			foreach (string entry in denyList)
 			{
 				long denyStart = 0L;
 				long denyEnd = 0L;
-				if (!Utils.TryParseRange(text, out denyStart, out denyEnd))
+				if (!Utils.TryParseRange(entry, out denyStart, out denyEnd))
 				{
 					continue;
 				}
-				for (int j = 0; j < list.Count; j++)
+				for (int j = 0; j < ranges.Count; j++)
 				{
-					ByteRange range = list[j];
+					AddressRange range = ranges[j];
 					if (denyStart > range.Start && denyEnd < range.End)
 					{
-						list[j] = new ByteRange
+						ranges[j] = new AddressRange
 						{
 							Start = range.Start,
 							End = denyStart - 1
 						};
-						list.Add(new ByteRange
+						ranges.Add(new AddressRange
 						{
 							Start = denyEnd + 1,
 							End = range.End
@@ -353,32 +353,32 @@ namespace App
 					}
 				}
 			}
-			return list.ToArray();
+			return ranges.ToArray();
 		}
 
 		private void LoadExtensions()
 		{
 			extensions.Clear();
-			foreach (string text in Utils.AspxExtensions)
+			foreach (string extension in Utils.AspxExtensions)
 			{
-				if (!extensions.Contains(text))
+				if (!extensions.Contains(extension))
 				{
-					extensions.Add(text);
+					extensions.Add(extension);
 				}
 			}
 			if (GetSettings().AspNetExtensions() != null)
 			{
-				foreach (string text2 in GetSettings().AspNetExtensions())
+				foreach (string extension in GetSettings().AspNetExtensions())
 				{
-					if (!extensions.Contains(text2))
+					if (!extensions.Contains(extension))
 					{
-						extensions.Add(text2);
+						extensions.Add(extension);
 					}
 				}
 			}
 		}
 
-		public bool IsUnderAllowedPrefix(string path)
+		public bool IsUnderDeniedPrefix(string path)
 		{
 			if (deniedPrefixes.Count < 1)
 			{
@@ -438,32 +438,32 @@ namespace App
 			{
 				return 0;
 			}
-			int num = 0;
+			int score = 0;
 			if (GetSettings().BindAddress() != 0L)
 			{
 				if (address != GetSettings().BindAddress())
 				{
 					return 0;
 				}
-				num += 10000;
+				score += 10000;
 			}
 			if (string.IsNullOrEmpty(host))
 			{
 				host = ((address >= 1) ? Utils.IpToString((uint)address) : "127.0.0.1");
 			}
-			string[] array = GetSettings().HostNames();
-			if (array != null && !string.IsNullOrEmpty(array[0]) && !array.Contains("*") && !array.Contains("*.*"))
+			string[] hostNames = GetSettings().HostNames();
+			if (hostNames != null && !string.IsNullOrEmpty(hostNames[0]) && !hostNames.Contains("*") && !hostNames.Contains("*.*"))
 			{
-				int num2;
-				if ((num2 = MatchHostScore(host)) == 0)
+				int hostScore;
+				if ((hostScore = MatchHostScore(host)) == 0)
 				{
 					return 0;
 				}
-				num += num2;
+				score += hostScore;
 			}
 			else
 			{
-				num++;
+				score++;
 			}
 			if (string.IsNullOrEmpty(path) || path.Trim() == "")
 			{
@@ -475,7 +475,7 @@ namespace App
 			}
 			if (path.StartsWith(GetVirtualRoot(), StringComparison.OrdinalIgnoreCase) || path + "/" == GetVirtualRoot())
 			{
-				return num + GetVirtualRoot().Length;
+				return score + GetVirtualRoot().Length;
 			}
 			return 0;
 		}
@@ -483,13 +483,13 @@ namespace App
 		private int MatchHostScore(string host)
 		{
 			int result = 0;
-			string[] array = GetSettings().HostNames();
-			foreach (string pattern in array)
+			string[] hostNames = GetSettings().HostNames();
+			foreach (string pattern in hostNames)
 			{
-				int num = MatchHost(pattern, host);
-				if (num > result)
+				int score = MatchHost(pattern, host);
+				if (score > result)
 				{
-					result = num;
+					result = score;
 				}
 			}
 			return result;
@@ -509,8 +509,8 @@ namespace App
 			{
 				return 0;
 			}
-			string text = pattern.Substring(1);
-			if (text.Length < host.Length && host.EndsWith(text, StringComparison.OrdinalIgnoreCase))
+			string suffix = pattern.Substring(1);
+			if (suffix.Length < host.Length && host.EndsWith(suffix, StringComparison.OrdinalIgnoreCase))
 			{
 				return 5000 + host.Length * 2;
 			}
@@ -573,41 +573,41 @@ namespace App
 
 		private bool TryResolvePathInfo(ref PooledRequest request)
 		{
-			int num = request.path.LastIndexOf('.');
-			if (num < 0 || request.path.IndexOf('/', num) < 0)
+			int dot = request.path.LastIndexOf('.');
+			if (dot < 0 || request.path.IndexOf('/', dot) < 0)
 			{
 				return false;
 			}
 			bool isDirectory = false;
-			string text = request.path;
-			if (text.IndexOf('%') != -1)
+			string path = request.path;
+			if (path.IndexOf('%') != -1)
 			{
-				text = HttpUtility.UrlDecode(text, Encoding.UTF8);
+				path = HttpUtility.UrlDecode(path, Encoding.UTF8);
 			}
-			string text2 = MapToPhysical(text, ref isDirectory);
+			string physicalPath = MapToPhysical(path, ref isDirectory);
 			if (isDirectory)
 			{
-				request.path = text;
+				request.path = path;
 				return false;
 			}
-			for (num = text.LastIndexOf('.'); num > 0; num = text.LastIndexOf('.', num - 1))
+			for (dot = path.LastIndexOf('.'); dot > 0; dot = path.LastIndexOf('.', dot - 1))
 			{
-				int num2 = text.IndexOf('/', num);
-				if (num2 < 0)
+				int slash = path.IndexOf('/', dot);
+				if (slash < 0)
 				{
 					return false;
 				}
-				string text3 = text.Substring(0, num2);
-				text2 = MapToPhysical(text3, ref isDirectory);
+				string scriptPath = path.Substring(0, slash);
+				physicalPath = MapToPhysical(scriptPath, ref isDirectory);
 				if (isDirectory)
 				{
 					return false;
 				}
-				if (File.Exists(text2) && text2.StartsWith(GetPhysicalRoot()))
+				if (File.Exists(physicalPath) && physicalPath.StartsWith(GetPhysicalRoot()))
 				{
-					request.userAgent = text2;
-					request.query = text3;
-					request.contentType = text.Substring(num2);
+					request.userAgent = physicalPath;
+					request.query = scriptPath;
+					request.contentType = path.Substring(slash);
 					return true;
 				}
 			}
@@ -624,14 +624,14 @@ namespace App
 			{
 				url = HttpUtility.UrlDecode(url, Encoding.UTF8);
 			}
-			string text = MapToPhysical(url, ref directory);
-			if (!text.StartsWith(GetPhysicalRoot()))
+			string physicalPath = MapToPhysical(url, ref directory);
+			if (!physicalPath.StartsWith(GetPhysicalRoot()))
 			{
 				return;
 			}
 			if (directory)
 			{
-				if (text[text.Length - 1] != Path.DirectorySeparatorChar)
+				if (physicalPath[physicalPath.Length - 1] != Path.DirectorySeparatorChar)
 				{
 					isDirectory = true;
 				}
@@ -639,12 +639,12 @@ namespace App
 				{
 					for (int i = 0; i < indexFiles.Length; i++)
 					{
-						string text2 = Path.Combine(text, indexFiles[i]);
-						if (!File.Exists(text2))
+						string indexPath = Path.Combine(physicalPath, indexFiles[i]);
+						if (!File.Exists(indexPath))
 						{
 							continue;
 						}
-						filePath = text2;
+						filePath = indexPath;
 						virtualPath = url + "/" + indexFiles[i];
 						virtualPath = virtualPath.Replace("//", "/");
 						isDirectory = false;
@@ -652,10 +652,10 @@ namespace App
 					}
 				}
 			}
-			else if (File.Exists(text))
+			else if (File.Exists(physicalPath))
 			{
 				virtualPath = url;
-				filePath = text;
+				filePath = physicalPath;
 				isDirectory = false;
 			}
 		}
@@ -667,45 +667,45 @@ namespace App
 				isDirectory = true;
 				return GetPhysicalRoot();
 			}
-			string text = "";
+			string relativePath = "";
 			int length = GetVirtualRoot().Length;
 			if (length >= url.Length)
 			{
-				text = "";
+				relativePath = "";
 			}
 			else
 			{
-				text = url.Substring(length);
-				if (text[0] == '/')
+				relativePath = url.Substring(length);
+				if (relativePath[0] == '/')
 				{
-					text = text.Substring(1);
+					relativePath = relativePath.Substring(1);
 				}
 			}
-			string text2 = Path.GetFullPath(Path.Combine(GetPhysicalRoot(), text));
-			isDirectory = Directory.Exists(text2);
-			return text2;
+			string fullPath = Path.GetFullPath(Path.Combine(GetPhysicalRoot(), relativePath));
+			isDirectory = Directory.Exists(fullPath);
+			return fullPath;
 		}
 
 		public void RewriteUrl(ref PooledRequest request)
 		{
-			string text = request.path;
+			string url = request.path;
 			request.query = request.path;
 			if (!string.IsNullOrEmpty(request.authorization))
 			{
-				text = text + "?" + request.authorization;
+				url = url + "?" + request.authorization;
 			}
-			string text2 = "";
-			if (TryRewrite(text, out text2))
+			string rewritten = "";
+			if (TryRewrite(url, out rewritten))
 			{
-				int num = text2.IndexOf('?');
-				if (num > 0)
+				int question = rewritten.IndexOf('?');
+				if (question > 0)
 				{
-					request.query = text2.Substring(0, num);
-					request.authorization = text2.Substring(num + 1);
+					request.query = rewritten.Substring(0, question);
+					request.authorization = rewritten.Substring(question + 1);
 				}
 				else
 				{
-					request.query = text2;
+					request.query = rewritten;
 					request.authorization = "";
 				}
 				request.path = request.query;
@@ -724,29 +724,29 @@ namespace App
 			}
 			else
 			{
-				string text = "";
-				string input = "";
-				bool options = false;
+				string pattern = "";
+				string replacement = "";
+				bool ignoreCase = false;
 				for (int i = 0; i < rewritePatterns.Length; i++)
 				{
-					text = rewritePatterns[i];
-					input = rewriteReplacements[i];
-					options = rewriteIgnoreCase[i];
-					if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(input))
+					pattern = rewritePatterns[i];
+					replacement = rewriteReplacements[i];
+					ignoreCase = rewriteIgnoreCase[i];
+					if (string.IsNullOrEmpty(pattern) || string.IsNullOrEmpty(replacement))
 					{
 						continue;
 					}
-					if (!options)
+					if (!ignoreCase)
 					{
-						if (Regex.IsMatch(url, text))
+						if (Regex.IsMatch(url, pattern))
 						{
-							result = Regex.Replace(url, text, input, RegexOptions.Compiled);
+							result = Regex.Replace(url, pattern, replacement, RegexOptions.Compiled);
 							return true;
 						}
 					}
-					else if (Regex.IsMatch(url, text, RegexOptions.IgnoreCase))
+					else if (Regex.IsMatch(url, pattern, RegexOptions.IgnoreCase))
 					{
-						result = Regex.Replace(url, text, input, RegexOptions.IgnoreCase | RegexOptions.Compiled);
+						result = Regex.Replace(url, pattern, replacement, RegexOptions.IgnoreCase | RegexOptions.Compiled);
 						return true;
 					}
 				}
@@ -768,19 +768,19 @@ namespace App
 			return false;
 		}
 
-		public string GetPrimaryHost()
+		public string GetNoFile()
 		{
 			return GetSettings().NoFile();
 		}
 
 		public string ResolveSiteRoot(string url)
 		{
-			string text = GetSettings().NoFile();
-			if (string.IsNullOrEmpty(text))
+			string noFile = GetSettings().NoFile();
+			if (string.IsNullOrEmpty(noFile))
 			{
 				return "";
 			}
-			ResolveFile(text, out string filePath, out string _, out bool _);
+			ResolveFile(noFile, out string filePath, out string _, out bool _);
 			return filePath;
 		}
 
@@ -831,7 +831,7 @@ namespace App
 			return null;
 		}
 
-		public bool IsRequestAllowed(string method, string url, string query, string headerValue)
+		public bool IsRequestForbidden(string method, string url, string query, string headerValue)
 		{
 			string text = $"{method}-{url}-{query}-{headerValue}";
 			int hashCode = text.GetHashCode();
@@ -942,12 +942,12 @@ namespace App
 			return false;
 		}
 
-		public bool IsRangeAllowed(long address)
+		public bool IsAddressRefused(long address)
 		{
-			ByteRange[] array = allowedRanges;
-			for (int i = 0; i < array.Length; i++)
+			AddressRange[] ranges = allowedRanges;
+			for (int i = 0; i < ranges.Length; i++)
 			{
-				ByteRange range = array[i];
+				AddressRange range = ranges[i];
 				if (address >= range.Start && address <= range.End)
 				{
 					return false;
@@ -1026,7 +1026,7 @@ namespace App
 			public bool IsDirectory;
 		}
 
-		private struct ByteRange
+		private struct AddressRange
 		{
 			public long Start;
 			public long End;
@@ -1037,113 +1037,6 @@ namespace App
 			Allowed = 0,
 			Denied = 1,
 			Unknown = 2
-		}
-	}
-}
-namespace Streaming
-{
-	internal static class WorkerPool
-	{
-		private static int activeWorkers;
-		private static long lastStartTicks;
-		private static readonly Queue<WorkItem> pending = new Queue<WorkItem>();
-
-		private static void Run(object state)
-		{
-			WorkItem item = (WorkItem)state;
-			while (item.Connection != null)
-			{
-				try
-				{
-					item.Connection.Serve(item.Context, item.Handler, item.Request, item.Query);
-				}
-				catch (Exception ex)
-				{
-					if (item.Context.Descriptor > 0)
-					{
-						byte[] response = HttpHeaders.BadGatewayResponse;
-						SocketNative.SendArray(item.Context.Descriptor, response, 0, response.Length);
-					}
-					SiteHost.Log(" ***** FAST-CGI Worker.RealProcess Eeror:\r\n" + ex);
-					item.Connection.Close();
-					if (ex is ThreadAbortException)
-					{
-						Thread.ResetAbort();
-						break;
-					}
-				}
-				lock (pending)
-				{
-					if (pending.Count < 1)
-					{
-						break;
-					}
-					item = pending.Dequeue();
-				}
-			}
-			int num = Interlocked.Decrement(ref activeWorkers);
-			if (num < 0)
-			{
-				activeWorkers = 0;
-			}
-		}
-
-		public static void Enqueue(SocketConnection connection, UnmanagedHandle handle, PooledRequest request, string query, FastCgiWorker worker)
-		{
-			WorkItem item = new WorkItem
-			{
-				Context = connection,
-				Handler = handle,
-				Request = request,
-				Query = query,
-				Connection = worker
-			};
-			lock (pending)
-			{
-				pending.Enqueue(item);
-				if (activeWorkers >= 64 || Dispatcher.Ticks - lastStartTicks < 300L && activeWorkers > Utils.WorkerThreadCount())
-				{
-					return;
-				}
-				lastStartTicks = Dispatcher.Ticks;
-				item = pending.Dequeue();
-				Thread thread = new Thread(Run)
-				{
-					IsBackground = true
-				};
-				try
-				{
-					// Counted before Start, since the thread may end and uncount itself at once.
-					Interlocked.Increment(ref activeWorkers);
-					thread.Start(item);
-				}
-				catch (Exception ex)
-				{
-					Interlocked.Decrement(ref activeWorkers);
-					if (activeWorkers < 0)
-					{
-						activeWorkers = 0;
-					}
-					if (item.Connection != null)
-					{
-						item.Connection.Close();
-					}
-					SiteHost.Log("***** FastCgi Thread Start Error:\n" + ex);
-					if (ex is ThreadAbortException)
-					{
-						Thread.ResetAbort();
-					}
-				}
-			}
-		}
-
-		private struct WorkItem
-		{
-			public FastCgiWorker Connection;
-			public SocketConnection Context;
-			public UnmanagedHandle Handler;
-			public PooledRequest Request;
-			public string Query;
 		}
 	}
 }
