@@ -533,18 +533,18 @@ namespace App
 			if (cached)
 			{
 				isDirectory = value.IsDirectory;
-				request.userAgent = value.FilePath;
-				request.query = value.VirtualPrefix;
-				request.contentType = value.PathInfo;
+				request.filePath = value.FilePath;
+				request.virtualPath = value.VirtualPrefix;
+				request.pathInfo = value.PathInfo;
 				return !string.IsNullOrEmpty(value.FilePath);
 			}
 			value = default(ResolvedFile);
 			if (TryResolvePathInfo(ref request))
 			{
-				value.VirtualPrefix = request.query;
-				value.FilePath = request.userAgent;
+				value.VirtualPrefix = request.virtualPath;
+				value.FilePath = request.filePath;
 				value.IsDirectory = false;
-				value.PathInfo = request.contentType;
+				value.PathInfo = request.pathInfo;
 			}
 			else
 			{
@@ -565,9 +565,9 @@ namespace App
 				resolveCache[request.path] = value;
 			}
 			isDirectory = value.IsDirectory;
-			request.contentType = value.PathInfo;
-			request.query = value.VirtualPrefix;
-			request.userAgent = value.FilePath;
+			request.pathInfo = value.PathInfo;
+			request.virtualPath = value.VirtualPrefix;
+			request.filePath = value.FilePath;
 			return !string.IsNullOrEmpty(value.FilePath);
 		}
 
@@ -605,9 +605,9 @@ namespace App
 				}
 				if (File.Exists(physicalPath) && physicalPath.StartsWith(GetPhysicalRoot()))
 				{
-					request.userAgent = physicalPath;
-					request.query = scriptPath;
-					request.contentType = path.Substring(slash);
+					request.filePath = physicalPath;
+					request.virtualPath = scriptPath;
+					request.pathInfo = path.Substring(slash);
 					return true;
 				}
 			}
@@ -689,10 +689,10 @@ namespace App
 		public void RewriteUrl(ref PooledRequest request)
 		{
 			string url = request.path;
-			request.query = request.path;
-			if (!string.IsNullOrEmpty(request.authorization))
+			request.virtualPath = request.path;
+			if (!string.IsNullOrEmpty(request.queryString))
 			{
-				url = url + "?" + request.authorization;
+				url = url + "?" + request.queryString;
 			}
 			string rewritten = "";
 			if (TryRewrite(url, out rewritten))
@@ -700,15 +700,15 @@ namespace App
 				int question = rewritten.IndexOf('?');
 				if (question > 0)
 				{
-					request.query = rewritten.Substring(0, question);
-					request.authorization = rewritten.Substring(question + 1);
+					request.virtualPath = rewritten.Substring(0, question);
+					request.queryString = rewritten.Substring(question + 1);
 				}
 				else
 				{
-					request.query = rewritten;
-					request.authorization = "";
+					request.virtualPath = rewritten;
+					request.queryString = "";
 				}
-				request.path = request.query;
+				request.path = request.virtualPath;
 			}
 		}
 

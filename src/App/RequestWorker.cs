@@ -18,12 +18,12 @@ namespace App {
             global::App.RequestWorker.NextSampleTicks = global::App.HostInfo.CurrentTicks();
             global::App.RequestWorker.LastSampleTicks = global::App.HostInfo.CurrentTicks();
         }
-        public static void StartJobs(System.Collections.Generic.List<global::Quarino.Httpd.QuarinoConstants.SiteSpec> sites) {
+        public static void StartJobs(System.Collections.Generic.List<global::Quarino.Httpd.QuarinoConstants.ListenerSpec> listeners) {
             // The accept callback is registered before any site starts listening, so no accepted
             // socket arrives without a handler.
             global::Streaming.Dispatcher.SetAcceptCallback(new global::Quarino.Httpd.ProgressCallback(global::App.RequestWorker.OnAccept));
-            foreach (global::Quarino.Httpd.QuarinoConstants.SiteSpec site in sites) {
-                global::Streaming.Dispatcher.Accept(site.Version, site.Enabled);
+            foreach (global::Quarino.Httpd.QuarinoConstants.ListenerSpec listener in listeners) {
+                global::Streaming.Dispatcher.Accept(listener.Descriptor, listener.Secure);
             }
             // The flags are cleared only after the listeners are started. A connection accepted in
             // that short window can still see the old stopping or draining value and be closed.

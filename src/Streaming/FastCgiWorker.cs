@@ -78,7 +78,7 @@ namespace Streaming {
       /// as SCRIPT_FILENAME and authorization as the query.
       /// </summary>
       internal unsafe void Serve(SocketConnection http, UnmanagedHandle handle, PooledRequest request, string rootDir) {
-         pathInfo = request.contentType;
+         pathInfo = request.pathInfo;
          scriptName = request.path;
          if (!string.IsNullOrEmpty(pathInfo)) {
             // SCRIPT_NAME is the path with the trailing PATH_INFO removed; for example "/a.php/x"
@@ -87,8 +87,8 @@ namespace Streaming {
          }
 
          _http = http;
-         scriptFileName = request.userAgent;
-         requestQuery = request.authorization;
+         scriptFileName = request.filePath;
+         requestQuery = request.queryString;
          requestMethod = request.method;
          serverProtocol = request.version;
          this.diskPath = rootDir.TrimEnd('/');
@@ -134,7 +134,7 @@ namespace Streaming {
                content.Length);
             Close();
             _Log(String.Format("Send request data to FastCgi server failed. host is '{0}'\n{1}",
-               request.origin,
+               request.host,
                exception));
             return;
          }

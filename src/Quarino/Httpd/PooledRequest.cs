@@ -37,7 +37,7 @@ namespace Quarino.Httpd
 
         public bool isProxied;
 
-        public long ticks;
+        public long modifiedSince;
 
         #region Properties
 
@@ -51,20 +51,20 @@ namespace Quarino.Httpd
                 return cachedHashCode;
             }
 
-            cachedHashCode = string.Format("{0}-{1}-{2}-{3}-{4}", method, host, origin, port, authorization).GetHashCode();
+            cachedHashCode = string.Format("{0}-{1}-{2}-{3}-{4}", method, target, host, port, queryString).GetHashCode();
             return cachedHashCode;
         }
 
         public string method = "";
-        public string host = "";
+        public string target = "";
         public string path = "";
-        public string query = "";
-        public string authorization = "";
+        public string virtualPath = "";
+        public string queryString = "";
         public string version = "";
-        public string origin = "";
-        public string userAgent = "";
-        public string protocol = "";
-        public string contentType = "";
+        public string host = "";
+        public string filePath = "";
+        public string etag = "";
+        public string pathInfo = "";
 
         #endregion
 
@@ -136,23 +136,23 @@ namespace Quarino.Httpd
                 }
 
                 context.cachedHashCode = 0;
-                context.protocol = "";
-                context.origin = "";
+                context.etag = "";
+                context.host = "";
                 context.port = 0;
-                context.contentType = "";
-                context.authorization = "";
+                context.pathInfo = "";
+                context.queryString = "";
                 context.body = null;
-                context.query = "";
+                context.virtualPath = "";
                 context.isProxied = false;
-                context.userAgent = "";
+                context.filePath = "";
                 context.isSecure = false;
                 context.requiresBody = false;
                 context.isKeepAlive = false;
-                context.host = "";
+                context.target = "";
                 context.method = "";
                 context.path = "";
                 context.version = "";
-                context.ticks = 0;
+                context.modifiedSince = 0;
                 // Update cache
                 ContextPool[posHashCode] = context;
                 ContextManage.Enqueue(posHashCode);

@@ -13,7 +13,7 @@ namespace Quarino.Httpd
 	{
 		private static int ParentId;
 		private static bool crashed;
-		private static int mainPid;
+		private static int controlChannel;
 		private static volatile bool unloaded;
 		private static bool exit;
 		private static bool restoreCoreSerer;
@@ -23,7 +23,7 @@ namespace Quarino.Httpd
 			SiteHost.Log(message);
 		}
 
-		public static void Main(string[] argms)
+		public static void Main(string[] args)
 		{
 			ParentId = Syscall.getppid();
 			// A parent pid below 2 means the process was orphaned or started without a parent
@@ -31,35 +31,34 @@ namespace Quarino.Httpd
 			if (ParentId < 2)
 				throw new Exception("** Parent process pid=" + ParentId + ".");
 			AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(ExceptionHandler);
-			string B1 = argms[0];
-			// Site specs are joined by '-' and their fields by '.'. The first field is the version
-			// and the second is the enable flag, and only versions 3 and up are kept.
-			string[] B2 = B1.Split('-');
+			string listensList = args[0];
+			// Listeners are joined by '-' and their fields by '.'. The first field is the listening
+			// descriptor and the second the TLS flag; descriptors below 3 are dropped.
+			string[] items = listensList.Split('-');
 
-			List<QuarinoConstants.SiteSpec> B3 = new List<QuarinoConstants.SiteSpec>();
+			List<QuarinoConstants.ListenerSpec> listeners = new List<QuarinoConstants.ListenerSpec>();
 			{
-				// 5.0.0.2.1
-				foreach (string B4 in B2)
+				// 5.0-6.1
+				foreach (string item in items)
 				{
-					string[] parts = B4.Split('.');
+					string[] parts = item.Split('.');
 					if (parts.Length < 2)
 						continue;
 
-					QuarinoConstants.SiteSpec B8 = new QuarinoConstants.SiteSpec();
-					B8.Version = int.Parse(parts[0]);
+					QuarinoConstants.ListenerSpec listener = new QuarinoConstants.ListenerSpec();
+					listener.Descriptor = int.Parse(parts[0]);
 
-					// at least 3.0.0
-					if (B8.Version >= 3)
+					if (listener.Descriptor >= 3)
 					{
-						B8.Enabled = parts[1] == "1";
+						listener.Secure = parts[1] == "1";
 
-						B3.Add(B8);
+						listeners.Add(listener);
 					}
 				}
 			}
 
-			mainPid = int.Parse(argms[1]);
-			SiteHost.Initialize(Syscall.getppid(), mainPid, B3);
+			controlChannel = int.Parse(args[1]);
+			SiteHost.Initialize(Syscall.getppid(), controlChannel, listeners);
 
 			if (!SiteHost.Start(""))
 				return;
@@ -211,10 +210,10 @@ namespace Quarino.Httpd
 				int r = Syscall.kill(Syscall.getpid(), Signum.SIGUSR1);
 				if (r != 0)
 				{
-					if (mainPid != 0)
+					if (controlChannel != 0)
 					{
-						SocketNative.Shutdown(mainPid, 2);
-						SocketNative.CloseSocket(mainPid);
+						SocketNative.Shutdown(controlChannel, 2);
+						SocketNative.CloseSocket(controlChannel);
 					}
 
 					NativeWorkerPool.Shutdown();

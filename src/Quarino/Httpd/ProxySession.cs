@@ -18,13 +18,13 @@ namespace Quarino.Httpd
             public string method;
             public string path;
             public byte[] body;
-            public string upstreamHost;
+            public string version;
             public NameValueCollection headers;
             public string hostHeader;
             public byte[] prefix;
         }
 
-        private readonly ConfigFile worker;
+        private readonly ConfigFile settings;
 
         /// <summary>
         /// Gets or sets current client task.
@@ -39,7 +39,7 @@ namespace Quarino.Httpd
         /// <summary>
         /// Gets or sets current connected server node.
         /// </summary>
-        private App.BackendConnection pool;
+        private App.BackendConnection backend;
 
         /// <summary>
         /// Gets or sets current pipe.
@@ -74,9 +74,9 @@ namespace Quarino.Httpd
 
         private int finishDisposing;
 
-        public ProxySession(ConfigFile worker)
+        public ProxySession(ConfigFile settings)
         {
-            this.worker = worker;
+            this.settings = settings;
         }
 
         /// <summary>
@@ -94,7 +94,7 @@ namespace Quarino.Httpd
         {
             this.socket = socket;
 
-            if (context.path.Length < worker.RootUrl().Length)
+            if (context.path.Length < settings.RootUrl().Length)
             {
                 socket.Shutdown();
                 task.Release();
@@ -108,7 +108,7 @@ namespace Quarino.Httpd
                 return;
             }
 
-            pipe = new SendQueue(socket, PipelineMonitor2);
+            pipe = new SendQueue(socket, OnPipeFinished);
             this.task = task;
             var ip = HttpHelper.FormatIpAddress(socket.LocalAddress);
             if (socket.LocalPort != 80)
@@ -137,14 +137,14 @@ namespace Quarino.Httpd
                     return;
                 }
 
-                var readed = bodyBytes == null ? 0 : bodyBytes.Length;
-                if (readed < length)
+                var received = bodyBytes == null ? 0 : bodyBytes.Length;
+                if (received < length)
                 {
-                    var tag = new PendingForward
+                    var pending = new PendingForward
                         {
-                            upstreamHost = context.version,
+                            version = context.version,
                             method = context.method,
-                            path = context.query,
+                            path = context.virtualPath,
                             body = context.body,
                             route = node,
                             headers = headers,
@@ -152,7 +152,7 @@ namespace Quarino.Httpd
                             prefix = bodyBytes
                         };
 
-                    new BufferReader(socket, length - readed, ReadBodyFinishFunctor, tag);
+                    new BufferReader(socket, length - received, ReadBodyFinishFunctor, pending);
                     return;
                 }
             }
@@ -160,13 +160,13 @@ namespace Quarino.Httpd
             try
             {
                 Init(node);
-                if (pool == null)
+                if (backend == null)
                 {
                     throw new NullReferenceException("Can't connection to server.");
                 }
 
-                pool.Send(context.method,
-                    context.query,
+                backend.Send(context.method,
+                    context.virtualPath,
                     context.body,
                     context.version,
                     headers,
@@ -185,38 +185,38 @@ namespace Quarino.Httpd
             }
         }
 
-        private void ReadBodyFinishFunctor(int readed, byte[] data, object state)
+        private void ReadBodyFinishFunctor(int result, byte[] data, object state)
         {
-            if (readed == 0 || readed == -1)
+            if (result == 0 || result == -1)
             {
                 Dispose(true);
                 return;
             }
 
-            var dynState = (PendingForward)state;
+            var pending = (PendingForward)state;
             try
             {
                 var body = data;
-                if (dynState.prefix != null)
+                if (pending.prefix != null)
                 {
-                    body = new byte[data.Length + dynState.prefix.Length];
-                    Buffer.BlockCopy(dynState.prefix, 0, body, 0, dynState.prefix.Length);
-                    Buffer.BlockCopy(data, 0, body, dynState.prefix.Length, data.Length);
+                    body = new byte[data.Length + pending.prefix.Length];
+                    Buffer.BlockCopy(pending.prefix, 0, body, 0, pending.prefix.Length);
+                    Buffer.BlockCopy(data, 0, body, pending.prefix.Length, data.Length);
                 }
 
-                Init(dynState.route);
-                if (pool == null)
+                Init(pending.route);
+                if (backend == null)
                 {
                     throw new NullReferenceException("Can't connection to server.");
                 }
 
-                pool.Send(dynState.method,
-                    dynState.path,
-                    dynState.body,
-                    dynState.upstreamHost,
-                    dynState.headers,
+                backend.Send(pending.method,
+                    pending.path,
+                    pending.body,
+                    pending.version,
+                    pending.headers,
                     body,
-                    dynState.hostHeader);
+                    pending.hostHeader);
             }
             catch (Exception)
             {
@@ -241,7 +241,7 @@ namespace Quarino.Httpd
             }
 
             stopped = true;
-            pool = null;
+            backend = null;
             if (!hasReturnData)
             {
                 ProcessBody();
@@ -271,7 +271,7 @@ namespace Quarino.Httpd
         }
 
         // Called when the send queue completes.
-        private void PipelineMonitor2(SendQueue queue)
+        private void OnPipeFinished(SendQueue queue)
         {
             // Interlocked lock.
             if (Interlocked.CompareExchange(ref finishDisposing, 1, 0) == 1)
@@ -522,7 +522,7 @@ namespace Quarino.Httpd
             var host = headers["Host"];
             if (!string.IsNullOrEmpty(host))
             {
-                host = pool.GetRealHost();
+                host = backend.GetRealHost();
                 if (!string.IsNullOrEmpty(host))
                 {
                     headers["Host"] = host;
@@ -536,7 +536,7 @@ namespace Quarino.Httpd
             host = headers["Location"];
             if (!string.IsNullOrEmpty(host))
             {
-                host = host.Replace(pool.GetBackendHost(), pool.GetRealHost());
+                host = host.Replace(backend.GetBackendHost(), backend.GetRealHost());
                 headers["Location"] = host;
             }
 
@@ -550,12 +550,12 @@ namespace Quarino.Httpd
             }
 
             processed = HttpHelper.BuildHeader(headers, statusLine);
-            int temp3;
+            int leftLength;
             if (bodyBytes != -1)
             {
                 // Should cacluate size.
-                temp3 = left == null ? 0 : left.Length;
-                bodyBytes -= temp3;
+                leftLength = left == null ? 0 : left.Length;
+                bodyBytes -= leftLength;
                 if (bodyBytes < 0)
                 {
                     bodyBytes = 0;
@@ -604,14 +604,14 @@ namespace Quarino.Httpd
                 }
             }
 
-            if (pool != null)
+            if (backend != null)
             {
                 if (!stopped)
                 {
-                    pool.Cancel();
+                    backend.Cancel();
                 }
 
-                pool = null;
+                backend = null;
             }
 
             if (socket != null)
@@ -639,11 +639,11 @@ namespace Quarino.Httpd
         {
             try
             {
-                pool = new App.BackendConnection(this, node);
+                backend = new App.BackendConnection(this, node);
             }
             catch (Exception)
             {
-                pool = null;
+                backend = null;
                 throw;
             }
         }

@@ -6,9 +6,6 @@ namespace Quarino.Httpd
 	{
 		public const string ProductName = "Quarino";
 		public const string Version = "5.6.3.6";
-		/// <summary>
-		/// Program reads the first two dash-separated fields as version and enable flag.
-		/// </summary>
 		public const int MaxSmallMessage = 128;
 		public const int BlockSize = 5120;
 		public const int MaxPayloadSize = 2112;
@@ -37,10 +34,10 @@ namespace Quarino.Httpd
 			Client = 2,
 		}
 
-		public struct SiteSpec
+		public struct ListenerSpec
 		{
-			public int Version;
-			public bool Enabled;
+			public int Descriptor;
+			public bool Secure;
 		}
 	}
 }

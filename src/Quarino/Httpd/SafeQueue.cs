@@ -9,7 +9,7 @@ namespace Quarino.Httpd
     /// A fixed-capacity circular FIFO whose Contains checks item hash codes rather than equality.
     /// Items with distinct values that share a hash look like duplicates.
     /// </summary>
-    internal sealed class SafeQueue<T0>
+    internal sealed class SafeQueue<T>
     {
         // Greatest number of items the queue holds.
         private const int SAFE_COUNT = 32000;
@@ -28,13 +28,13 @@ namespace Quarino.Httpd
         /// </summary>
         private int[] _hash = new int[8];
 
-        private T0[] _array = new T0[SAFE_COUNT];
+        private T[] _array = new T[SAFE_COUNT];
 
         public SafeQueue()
         {
         }
 
-        public void Enqueue(T0 obj)
+        public void Enqueue(T obj)
         {
             lock (this)
             {
@@ -59,19 +59,19 @@ namespace Quarino.Httpd
             }
         }
 
-        public Boolean TryDequeue(out T0 obj)
+        public Boolean TryDequeue(out T obj)
         {
             lock (this)
             {
                 if (_count < 1)
                 {
-                    obj = default(T0);
+                    obj = default(T);
                     return false;
                 }
 
                 obj = _array[_front];
                 // Clears the slot so the queue does not keep the dequeued object alive.
-                _array[_front] = default(T0);
+                _array[_front] = default(T);
 
                 _front = (_front + 1) % SAFE_COUNT;
 
@@ -96,7 +96,7 @@ namespace Quarino.Httpd
             }
         }
         
-        public bool Contains(T0 value) 
+        public bool Contains(T value) 
         {
             var hash = value.GetHashCode();
             lock(this) {

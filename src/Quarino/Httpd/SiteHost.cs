@@ -16,9 +16,9 @@ namespace Quarino.Httpd
 	{
 		private static long starttime;
 		private static UnixMessageSender BrokerLog;
-		private static int pid;
-		internal static List<QuarinoConstants.SiteSpec> siteList;
-		private static int ParentId;
+		private static int parentPid;
+		internal static List<QuarinoConstants.ListenerSpec> listeners;
+		private static int controlChannel;
 		private static string ConfigurationDir = "";
 		internal static AspxRequestRegistry aspxHelper = new AspxRequestRegistry();
 		private static readonly Dictionary<string, List<string>> tempDirs = new Dictionary<string, List<string>>();
@@ -48,34 +48,34 @@ namespace Quarino.Httpd
 
 		public static void Initialize(int parentPid, int channel, object sites)
 		{
-			pid = parentPid;
-			siteList = (List<QuarinoConstants.SiteSpec>)sites;
-			ParentId = channel;
+			SiteHost.parentPid = parentPid;
+			listeners = (List<QuarinoConstants.ListenerSpec>)sites;
+			controlChannel = channel;
 
-			SocketNative.SetNonBlocking(ParentId, false);
+			SocketNative.SetNonBlocking(controlChannel, false);
 
 			IsStopping = false;
 
-			string B1 = Path.Combine(SysUtil.ConfigDirectory(), "jws.conf");
+			string configFile = Path.Combine(SysUtil.ConfigDirectory(), "jws.conf");
 
-			string B2 = SysUtil.ReadConfigValue(B1, "SiteConfigDir");
-			if (string.IsNullOrEmpty(B2))
+			string siteConfigDir = SysUtil.ReadConfigValue(configFile, "SiteConfigDir");
+			if (string.IsNullOrEmpty(siteConfigDir))
 				throw new Exception("Site configuration file error");
-			if (!B2.StartsWith("/"))
-				B2 = Path.Combine(SysUtil.ConfigDirectory(), B2);
-			B2 = Path.GetFullPath(B2);
-			if (!B2.EndsWith(Path.DirectorySeparatorChar.ToString()))
-				B2 = B2 + Path.DirectorySeparatorChar;
+			if (!siteConfigDir.StartsWith("/"))
+				siteConfigDir = Path.Combine(SysUtil.ConfigDirectory(), siteConfigDir);
+			siteConfigDir = Path.GetFullPath(siteConfigDir);
+			if (!siteConfigDir.EndsWith(Path.DirectorySeparatorChar.ToString()))
+				siteConfigDir = siteConfigDir + Path.DirectorySeparatorChar;
 
-			ConfigurationDir = B2;
+			ConfigurationDir = siteConfigDir;
 
-			string B3 = SysUtil.ReadConfigValue(B1, "CertificateFile");
-			string B4 = SysUtil.ReadConfigValue(B1, "CertificateKeyFile");
-			if (!string.IsNullOrEmpty(B3) && !string.IsNullOrEmpty(B4))
+			string certificateFile = SysUtil.ReadConfigValue(configFile, "CertificateFile");
+			string keyFile = SysUtil.ReadConfigValue(configFile, "CertificateKeyFile");
+			if (!string.IsNullOrEmpty(certificateFile) && !string.IsNullOrEmpty(keyFile))
 			{
 				try
 				{
-					SslNative.InitializeSslContext(B3, B4);
+					SslNative.InitializeSslContext(certificateFile, keyFile);
 				}
 				catch (Exception ex)
 				{
@@ -95,9 +95,9 @@ namespace Quarino.Httpd
 			// sees the child go away.
 			if (Config.SiteCount() <= 0)
 			{
-				SocketNative.Shutdown(ParentId, 2);
-				SocketNative.CloseSocket(ParentId);
-				ParentId = 0;
+				SocketNative.Shutdown(controlChannel, 2);
+				SocketNative.CloseSocket(controlChannel);
+				controlChannel = 0;
 				throw new Exception("Can't found site in the configuration Directory!");
 			}
 
@@ -109,7 +109,7 @@ namespace Quarino.Httpd
 
 				Thread.Sleep(0);
 			}
-			App.RequestWorker.StartJobs(siteList);
+			App.RequestWorker.StartJobs(listeners);
 
 			// Privileges are dropped only after every site is loaded.
 			if (!string.IsNullOrEmpty(_sid))
@@ -123,7 +123,7 @@ namespace Quarino.Httpd
 
 			// Armed once running: OnStatusChanged drops (and does not re-arm for) a frame read
 			// before that.
-			Dispatcher.CanRead(ParentId, new StatusChangedHandler(OnStatusChanged));
+			Dispatcher.CanRead(controlChannel, new StatusChangedHandler(OnStatusChanged));
 
 			return IsRunning;
 		}
@@ -169,11 +169,11 @@ namespace Quarino.Httpd
 							}
 						}
 
-						if (ParentId != 0)
+						if (controlChannel != 0)
 						{
-							SocketNative.Shutdown(ParentId, 2);
-							SocketNative.CloseSocket(ParentId);
-							ParentId = 0;
+							SocketNative.Shutdown(controlChannel, 2);
+							SocketNative.CloseSocket(controlChannel);
+							controlChannel = 0;
 						}
 
 						App.RequestWorker.Shutdown();
@@ -215,13 +215,13 @@ namespace Quarino.Httpd
 				return null;
 
 			List<string> ret = new List<string>();
-			foreach (List<string> item in tempDirs.Values)
+			foreach (List<string> dirs in tempDirs.Values)
 			{
-				if (item == null || item.Count < 1)
+				if (dirs == null || dirs.Count < 1)
 					continue;
-				foreach (string item1 in item)
+				foreach (string dir in dirs)
 				{
-					ret.Add(item1);
+					ret.Add(dir);
 				}
 			}
 
@@ -409,22 +409,22 @@ namespace Quarino.Httpd
 			if (status == OperationStatus.Ok)
 			{
 				byte[] header = new byte[2];
-				long readed;
+				long read;
 				fixed (byte* ptr = header)
 				{
-					readed = Syscall.read(ParentId, ptr, 2);
+					read = Syscall.read(controlChannel, ptr, 2);
 				}
 
-				if (readed >= 2)
+				if (read >= 2)
 				{
 					// A header without the top bit set is not parsed; up to 16000 bytes are read
 					// and discarded so the unframed data does not linger in the socket.
 					if ((header[0] & 0x80) != 0x80)
 					{
-						byte[] write = new byte[16000];
-						fixed (byte* tmp3 = write)
+						byte[] discard = new byte[16000];
+						fixed (byte* pointer = discard)
 						{
-							Syscall.read(ParentId, tmp3, (ulong)write.Length);
+							Syscall.read(controlChannel, pointer, (ulong)discard.Length);
 						}
 						// not support, or do nothing here
 					}
@@ -444,24 +444,24 @@ namespace Quarino.Httpd
 						{
 							byte[] cmd = new byte[length - 2];
 							bool complete = true;
-							fixed (byte* tmp2 = cmd)
+							fixed (byte* pointer = cmd)
 							{
 								int total = 0;
-								int total2 = cmd.Length;
+								int remaining = cmd.Length;
 								// The read is repeated because one read may return fewer bytes
 								// than asked; if it returns zero or an error, the command is
 								// dropped rather than acted on in part.
-								while (total2 > 0)
+								while (remaining > 0)
 								{
-									long rd = Syscall.read(ParentId, tmp2 + total, (ulong)total2);
-									if (rd <= 0)
+									long count = Syscall.read(controlChannel, pointer + total, (ulong)remaining);
+									if (count <= 0)
 									{
 										complete = false;
 										break;
 									}
 
-									total = total + (int)rd;
-									total2 = total2 - (int)rd;
+									total = total + (int)count;
+									remaining = remaining - (int)count;
 								}
 							}
 
@@ -476,14 +476,14 @@ namespace Quarino.Httpd
 										StopSite(siteName);
 										break;
 									case QuarinoConstants.MessageKind.StartSite: // reload
-										string siteName1 = Encoding.Default.GetString(cmd, 2, cmd.Length - 2);
+										string reloadName = Encoding.Default.GetString(cmd, 2, cmd.Length - 2);
 										try
 										{
-											ReloadSite(siteName1);
+											ReloadSite(reloadName);
 										}
 										catch (Exception ex)
 										{
-											Log("Reload site " + siteName1 + " failed: " + ex.Message);
+											Log("Reload site " + reloadName + " failed: " + ex.Message);
 										}
 										break;
 									case QuarinoConstants.MessageKind.Exit:
@@ -494,19 +494,19 @@ namespace Quarino.Httpd
 										return;
 									case QuarinoConstants.MessageKind.Status:
 										// report memory and cpu usage
-										byte[] respon = new byte[12];
+										byte[] response = new byte[12];
 										// The reply uses the same framing: a flag byte, a total
 										// length of 12, a zero byte and the kind, followed by two
 										// native-endian ints for memory in MB and CPU seconds.
-										respon[0] = 0x80;
-										respon[1] = (byte)respon.Length;
-										respon[2] = 0;
-										respon[3] = (byte)QuarinoConstants.MessageKind.Status;
-										fixed (byte* byte_2 = respon)
+										response[0] = 0x80;
+										response[1] = (byte)response.Length;
+										response[2] = 0;
+										response[3] = (byte)QuarinoConstants.MessageKind.Status;
+										fixed (byte* pointer = response)
 										{
-											*((int*)(byte_2 + 4)) = ProcessStats.GetMemoryMb();
-											*((int*)(byte_2 + 8)) = ProcessStats.GetCpuSeconds();
-											Syscall.write(ParentId, byte_2, (ulong)respon.Length);
+											*((int*)(pointer + 4)) = ProcessStats.GetMemoryMb();
+											*((int*)(pointer + 8)) = ProcessStats.GetCpuSeconds();
+											Syscall.write(controlChannel, pointer, (ulong)response.Length);
 										}
 										break;
 								}
@@ -525,7 +525,7 @@ namespace Quarino.Httpd
 
 			// The read registration is removed when it fires, so it has to be queued again after
 			// every message.
-			Dispatcher.CanRead(ParentId, new StatusChangedHandler(OnStatusChanged));
+			Dispatcher.CanRead(controlChannel, new StatusChangedHandler(OnStatusChanged));
 		}
 
 		internal static void WriteRequestLog(string siteName, string a, string B, string b, string C, string c, string D)
@@ -661,7 +661,7 @@ namespace Quarino.Httpd
 				return;
 
 			// The parent process changed, so get out!
-			if (Syscall.getppid() != pid)
+			if (Syscall.getppid() != parentPid)
 			{
 				Shutdown();
 				return;

@@ -36,12 +36,12 @@ namespace Quarino.Httpd
         /// Accept connection by file model.
         /// </summary>
         /// <param name="clientFd">Client socket file descriptor.</param>
-        /// <param name="parentFd">Native SSL handle, or null.</param>
+        /// <param name="ssl">Native SSL handle, or null.</param>
         /// <param name="remoteIp">User IP address.</param>
         /// <param name="port">User port.</param>
-        public unsafe SocketConnection(int clientFd, void* parentFd, uint remoteIp, ushort port)
+        public unsafe SocketConnection(int clientFd, void* ssl, uint remoteIp, ushort port)
         {
-            SockAccept(clientFd, parentFd, remoteIp, port);
+            SockAccept(clientFd, ssl, remoteIp, port);
 
             connectionId = IdPool.Allocate(remoteIp);
         }
@@ -108,9 +108,9 @@ namespace Quarino.Httpd
         public ushort RemotePort { get; private set; }
         public ushort LocalPort { get; private set; }
 
-        private unsafe void SockAccept(int clientFd, void* parentFd, uint remoteIp, ushort port)
+        private unsafe void SockAccept(int clientFd, void* ssl, uint remoteIp, ushort port)
         {
-            uint localIp = 0, remoteIp2 = 0;
+            uint localIp = 0, remoteAddress = 0;
             ushort localPort = 0, remotePort = 0;
             int errno = 0;
             if (!SocketNative.GetLocalAddress(clientFd, ref localIp, ref localPort, ref errno))
@@ -120,24 +120,24 @@ namespace Quarino.Httpd
 
             if (remoteIp == 0)
             {
-                if (!SocketNative.GetRemoteAddress(clientFd, ref remoteIp2, ref remotePort, ref errno))
+                if (!SocketNative.GetRemoteAddress(clientFd, ref remoteAddress, ref remotePort, ref errno))
                 {
                     throw new IOException("Can't read remote ip address or port, errno=" + errno);
                 }
             }
             else
             {
-                remoteIp2 = remoteIp;
+                remoteAddress = remoteIp;
                 remotePort = port;
             }
 
-            RemoteAddress = remoteIp2;
+            RemoteAddress = remoteAddress;
             LocalAddress = localIp;
             RemotePort = remotePort;
             LocalPort = localPort;
 
             Descriptor = clientFd;
-            NativeContext = parentFd;
+            NativeContext = ssl;
             readHandler = ReadFinish;
             writeHandler = WriteFinish;
             IsOpen = true;
@@ -365,11 +365,11 @@ namespace Quarino.Httpd
             pendingWrite = new WriteRequest
                 {
                     buffer = buf1,
-                    offset = length1,
-                    count = offset1,
-                    headerBuffer = buf2,
-                    headerLength = length2,
-                    headerOffset = offset2,
+                    count = length1,
+                    offset = offset1,
+                    secondBuffer = buf2,
+                    secondCount = length2,
+                    secondOffset = offset2,
                     state = userState,
                     onComplete = func
                 };
@@ -459,8 +459,8 @@ namespace Quarino.Httpd
             pendingWrite = new WriteRequest
                 {
                     buffer = buf1,
-                    count = offset1,
-                    offset = length1,
+                    offset = offset1,
+                    count = length1,
                     fileDescriptor = file,
                     fileOffset = offset,
                     remaining = length,
@@ -580,11 +580,11 @@ namespace Quarino.Httpd
             {
                 WriteRequest w = connection.pendingWrite;
 
-                if (w.offset > 0 && w.headerLength > 0)
+                if (w.count > 0 && w.secondCount > 0)
                 {
                     return WriteV(connection);
                 }
-                else if (w.offset + w.headerLength > 0)
+                else if (w.count + w.secondCount > 0)
                 {
                     if (w.remaining <= 0L)
                     {
@@ -605,18 +605,18 @@ namespace Quarino.Httpd
             {
                 int ret;
                 WriteRequest w = connection.pendingWrite;
-                if (w.offset > 0)
+                if (w.count > 0)
                 {
                     if (connection.NativeContext == null)
                     {
                         ret = SocketNative.WriteAllWithRetry(connection.Descriptor,
-                            w.buffer, ref w.count, ref w.offset,
+                            w.buffer, ref w.offset, ref w.count,
                             w.fileDescriptor, ref w.fileOffset, ref w.remaining);
                     }
                     else
                     {
                         ret = SocketNative.WriteChunked(connection.NativeContext,
-                            w.buffer, ref w.count, ref w.offset,
+                            w.buffer, ref w.offset, ref w.count,
                             w.fileDescriptor, ref w.fileOffset, ref w.remaining);
                     }
 
@@ -630,7 +630,7 @@ namespace Quarino.Httpd
                         return 0;
                     }
 
-                    if (w.offset + w.remaining <= 0)
+                    if (w.count + w.remaining <= 0)
                     {
                         return 1;
                     }
@@ -641,13 +641,13 @@ namespace Quarino.Httpd
                 if (connection.NativeContext == null)
                 {
                     ret = SocketNative.WriteAllWithRetry(connection.Descriptor,
-                        w.headerBuffer, ref w.headerOffset, ref w.headerLength,
+                        w.secondBuffer, ref w.secondOffset, ref w.secondCount,
                         w.fileDescriptor, ref w.fileOffset, ref w.remaining);
                 }
                 else
                 {
                     ret = SocketNative.WriteChunked(connection.NativeContext,
-                        w.headerBuffer, ref w.headerOffset, ref w.headerLength,
+                        w.secondBuffer, ref w.secondOffset, ref w.secondCount,
                         w.fileDescriptor, ref w.fileOffset, ref w.remaining);
                 }
 
@@ -661,7 +661,7 @@ namespace Quarino.Httpd
                     return 0;
                 }
 
-                if (w.headerLength + w.remaining <= 0)
+                if (w.secondCount + w.remaining <= 0)
                 {
                     return 1;
                 }
@@ -715,7 +715,7 @@ namespace Quarino.Httpd
             unsafe private static int WriteV(SocketConnection connection)
             {
                 var w = connection.pendingWrite;
-                if (w.headerLength + w.offset < 1)
+                if (w.secondCount + w.count < 1)
                 {
                     return 1;
                 }
@@ -724,14 +724,14 @@ namespace Quarino.Httpd
                 if (connection.NativeContext == null)
                 {
                     ret = SocketNative.SendGatherFixed(connection.Descriptor,
-                        w.buffer, ref w.count, ref w.offset,
-                        w.headerBuffer, ref w.headerOffset, ref w.headerLength);
+                        w.buffer, ref w.offset, ref w.count,
+                        w.secondBuffer, ref w.secondOffset, ref w.secondCount);
                 }
                 else
                 {
                     ret = SocketNative.SendGather(connection.NativeContext,
-                        w.buffer, ref w.count, ref w.offset,
-                        w.headerBuffer, ref w.headerOffset, ref w.headerLength);
+                        w.buffer, ref w.offset, ref w.count,
+                        w.secondBuffer, ref w.secondOffset, ref w.secondCount);
                 }
 
                 if (ret < 0)
@@ -739,7 +739,7 @@ namespace Quarino.Httpd
                     return -1;
                 }
 
-                if (w.offset + w.headerLength + w.remaining <= 0)
+                if (w.count + w.secondCount + w.remaining <= 0)
                 {
                     return 1;
                 }
@@ -751,11 +751,11 @@ namespace Quarino.Httpd
         private sealed class WriteRequest
         {
             public byte[] buffer;
-            public int offset;
             public int count;
-            public byte[] headerBuffer;
-            public int headerLength;
-            public int headerOffset;
+            public int offset;
+            public byte[] secondBuffer;
+            public int secondCount;
+            public int secondOffset;
             public int fileDescriptor;
             public long remaining;
             public long fileOffset;

@@ -10,11 +10,11 @@ namespace Quarino.Httpd
     /// <summary>
     /// Entry point for each accepted connection. It parses the buffered request and routes it
     /// through caches, redirects, blocking, proxying, streaming, static files or FastCGI, falling
-    /// through to RequestWorker2 for anything else.
+    /// through to AspxRequestDispatcher for anything else.
     /// </summary>
     internal static class RequestWorker
     {
-        private static readonly RequestWorker2 worker = new RequestWorker2();
+        private static readonly AspxRequestDispatcher worker = new AspxRequestDispatcher();
 
         /// <summary>
         /// 线程工作入口
@@ -72,9 +72,9 @@ namespace Quarino.Httpd
             {
                 // With no usable Host header, the local address of the socket stands in as the
                 // origin. Gateway lookup and absolute-URI stripping both need a non-empty origin.
-                if (string.IsNullOrEmpty(request.origin))
+                if (string.IsNullOrEmpty(request.host))
                 {
-                    request.origin = App.Primitives.FormatAddress(connection.LocalAddress);
+                    request.host = App.Primitives.FormatAddress(connection.LocalAddress);
                 }
                 if (request.port == 0)
                 {
@@ -84,7 +84,7 @@ namespace Quarino.Httpd
                 // ParseHeaders. IsOwned carries that decision into the write callbacks.
                 handle.IsOwned = request.isSecure;
                 string remoteAddress = App.Primitives.FormatAddress(connection.RemoteAddress);
-                RequestGateway gateway = HandlerCache.ResolveCached(request.Key(), request.origin, request.host, (int)connection.LocalPort, (long)connection.LocalAddress);
+                RequestGateway gateway = HandlerCache.ResolveCached(request.Key(), request.host, request.target, (int)connection.LocalPort, (long)connection.LocalAddress);
                 if (gateway == null)
                 {
                     App.RequestWorker.ReportError(connection, "Server error. id: REQUEST-WORKER-002");
@@ -116,9 +116,9 @@ namespace Quarino.Httpd
                         // requests. This branch fires only when the target equals the virtual root
                         // without its trailing slash. For example, host "/app" with virtual root
                         // "/app/" redirects to "/app/".
-                        if (gateway.GetVirtualRoot().Length == (request.host.Length + 1) && gateway.GetVirtualRoot() == (request.host + "/"))
+                        if (gateway.GetVirtualRoot().Length == (request.target.Length + 1) && gateway.GetVirtualRoot() == (request.target + "/"))
                         {
-                            byte[] redirect = CannedResponses.RedirectResponse(request.host + "/");
+                            byte[] redirect = CannedResponses.RedirectResponse(request.target + "/");
                             Send(connection, redirect, 0, redirect.Length);
                             handle.Release();
                             connection.Shutdown();
@@ -141,10 +141,10 @@ namespace Quarino.Httpd
                                 FileCache.CacheEntry entry = FileCache.Get(request.Key());
                                 if (entry != null)
                                 {
-                                    // A matching entity tag (request.protocol holds the parsed
+                                    // A matching entity tag (request.etag holds the parsed
                                     // If-None-Match or If-Range tag) or an exact If-Modified-Since
                                     // tick match answers without a body.
-                                    if (string.Compare(entry.CacheKey, request.protocol, true) == 0 || request.ticks == entry.Version)
+                                    if (string.Compare(entry.CacheKey, request.etag, true) == 0 || request.modifiedSince == entry.Version)
                                     {
                                         // The last argument is the number of keep-alive requests
                                         // left on this connection. ParseHeaders allows keep-alive
@@ -167,7 +167,7 @@ namespace Quarino.Httpd
                                         handle.IsOwned = request.isSecure;
                                         connection.Write(header, useCompressed ? entry.Compressed : entry.Content, handle, App.RequestWorker.Callback());
                                     }
-                                    SiteHost.WriteRequestLog(gateway.GetAppName(), remoteAddress, request.origin, request.method, request.host, request.path, request.authorization);
+                                    SiteHost.WriteRequestLog(gateway.GetAppName(), remoteAddress, request.host, request.method, request.target, request.path, request.queryString);
                                     request.Recycle();
                                     // Cache hits return early, so RewriteUrl, access checks and
                                     // the directory redirect never run for them.
@@ -184,16 +184,16 @@ namespace Quarino.Httpd
                                         byte[] response = App.Primitives.Concat(header, cached);
                                         handle.IsOwned = request.isSecure;
                                         connection.Write(response, handle, App.RequestWorker.Callback());
-                                        SiteHost.WriteRequestLog(gateway.GetAppName(), remoteAddress, request.origin, request.method, request.host, request.path, request.authorization);
+                                        SiteHost.WriteRequestLog(gateway.GetAppName(), remoteAddress, request.host, request.method, request.target, request.path, request.queryString);
                                         request.Recycle();
                                         return;
                                     }
                                 }
                             }
                             // Rewriting happens before the prefix check and the proxy rules, so
-                            // both of those see the rewritten request.query.
+                            // both of those see the rewritten request.virtualPath.
                             gateway.RewriteUrl(ref request);
-                            if (gateway.IsUnderDeniedPrefix(request.query))
+                            if (gateway.IsUnderDeniedPrefix(request.virtualPath))
                             {
                                 // A hit on this prefix counts against the client in
                                 // ConnectionThrottle. Repeated hits can make the IsThrottled check
@@ -218,7 +218,7 @@ namespace Quarino.Httpd
                                     // same path with a trailing slash, before any access check.
                                     if (isDirectory)
                                     {
-                                        byte[] redirect = CannedResponses.RedirectResponse(request.query + "/");
+                                        byte[] redirect = CannedResponses.RedirectResponse(request.virtualPath + "/");
                                         Send(connection, redirect, 0, redirect.Length);
                                         handle.Release();
                                         connection.Shutdown();
@@ -233,9 +233,9 @@ namespace Quarino.Httpd
                                         switch (access)
                                         {
                                             // A cached Denied only logs. Control then leaves the
-                                            // switch and hands the request to RequestWorker2.
+                                            // switch and hands the request to AspxRequestDispatcher.
                                             case RequestGateway.AccessResult.Denied:
-                                                SiteHost.WriteRequestLog(gateway.GetAppName(), remoteAddress, request.origin, request.method, request.path, request.query, request.authorization);
+                                                SiteHost.WriteRequestLog(gateway.GetAppName(), remoteAddress, request.host, request.method, request.path, request.virtualPath, request.queryString);
                                                 break;
 
                                             default:
@@ -249,11 +249,11 @@ namespace Quarino.Httpd
                                                         string noFile = gateway.GetNoFile();
                                                         if (!string.IsNullOrEmpty(noFile))
                                                         {
-                                                            string siteRoot = gateway.ResolveSiteRoot(request.query);
+                                                            string siteRoot = gateway.ResolveSiteRoot(request.virtualPath);
                                                             if (!string.IsNullOrEmpty(siteRoot))
                                                             {
-                                                                request.query = noFile;
-                                                                request.userAgent = siteRoot;
+                                                                request.virtualPath = noFile;
+                                                                request.filePath = siteRoot;
                                                                 SharedBlock.AppendLine(handle.Buffer, "X-Real-Uri", request.path);
                                                                 resolved = true;
                                                             }
@@ -261,7 +261,7 @@ namespace Quarino.Httpd
                                                     }
                                                     // "/info" is compared case-insensitively and is
                                                     // answered only when nothing else resolved the path.
-                                                    if (!resolved && (request.query.ToLower() == "/info"))
+                                                    if (!resolved && (request.virtualPath.ToLower() == "/info"))
                                                     {
                                                         byte[] info = CannedResponses.WelcomeResponse();
                                                         Send(connection, info, 0, info.Length);
@@ -272,7 +272,7 @@ namespace Quarino.Httpd
                                                     }
                                                     else
                                                     {
-                                                        string extension = App.Primitives.Extension(request.userAgent);
+                                                        string extension = App.Primitives.Extension(request.filePath);
                                                         string lowerExtension = extension.ToLower();
                                                         // The ".ism" extension goes to the streaming
                                                         // session. Only manifest requests are logged, so
@@ -281,11 +281,11 @@ namespace Quarino.Httpd
                                                         {
                                                             try
                                                             {
-                                                                StreamSession session = new StreamSession(connection, handle, request.userAgent, request.path, request.authorization, request.isProxied, request.isSecure);
+                                                                StreamSession session = new StreamSession(connection, handle, request.filePath, request.path, request.queryString, request.isProxied, request.isSecure);
                                                                 session.Process();
-                                                                if (request.authorization == "work=manifest")
+                                                                if (request.queryString == "work=manifest")
                                                                 {
-                                                                    SiteHost.WriteRequestLog(gateway.GetAppName(), remoteAddress, request.origin, request.method, request.path, request.query, request.authorization);
+                                                                    SiteHost.WriteRequestLog(gateway.GetAppName(), remoteAddress, request.host, request.method, request.path, request.virtualPath, request.queryString);
                                                                 }
                                                                 request.Recycle();
                                                             }
@@ -298,10 +298,10 @@ namespace Quarino.Httpd
                                                         }
                                                         else
                                                         {
-                                                            SiteHost.WriteRequestLog(gateway.GetAppName(), remoteAddress, request.origin, request.method, request.path, request.query, request.authorization);
+                                                            SiteHost.WriteRequestLog(gateway.GetAppName(), remoteAddress, request.host, request.method, request.path, request.virtualPath, request.queryString);
                                                             if (request.method == "OPTIONS")
                                                             {
-                                                                if (request.host == "*" || (request.host == "/*"))
+                                                                if (request.target == "*" || (request.target == "/*"))
                                                                 {
                                                                     byte[] options = HttpHeaders.Options(handle.IsOwned);
                                                                     Send(connection, options);
@@ -327,7 +327,7 @@ namespace Quarino.Httpd
                                                                 // that is not in the gateway's allowed list, and the
                                                                 // method is exactly "GET". The result is cached so
                                                                 // later requests take the shortcut above.
-                                                                isStatic = !string.IsNullOrEmpty(request.userAgent) && !hasBackend && !gateway.IsExtensionAllowed(lowerExtension) && string.Equals(request.method, "GET");
+                                                                isStatic = !string.IsNullOrEmpty(request.filePath) && !hasBackend && !gateway.IsExtensionAllowed(lowerExtension) && string.Equals(request.method, "GET");
                                                                 if (isStatic)
                                                                 {
                                                                     gateway.StoreAccessResult(request.Key(), RequestGateway.AccessResult.Unknown);
@@ -338,7 +338,7 @@ namespace Quarino.Httpd
                                                                 try
                                                                 {
                                                                     ResponseWriter writer = new ResponseWriter();
-                                                                    writer.Prepare(connection, handle, request.userAgent, request.query, request.authorization, request.protocol, SharedBlock.ReadValue(handle.Buffer, "Range"), request.Key(), request.isKeepAlive, request.isProxied && gateway.GetOfflineFlag(), request.isSecure, request.ticks);
+                                                                    writer.Prepare(connection, handle, request.filePath, request.virtualPath, request.queryString, request.etag, SharedBlock.ReadValue(handle.Buffer, "Range"), request.Key(), request.isKeepAlive, request.isProxied && gateway.GetOfflineFlag(), request.isSecure, request.modifiedSince);
                                                                 }
                                                                 catch (Exception)
                                                                 {
@@ -354,7 +354,7 @@ namespace Quarino.Httpd
                                                                 // The variable is named forbidden. A true result
                                                                 // from IsRequestForbidden is handled as a blocked
                                                                 // read.
-                                                                bool forbidden = gateway.IsRequestForbidden(request.method, request.query, request.authorization, SharedBlock.ReadValue(handle.Buffer, "X-Forwarded-For"));
+                                                                bool forbidden = gateway.IsRequestForbidden(request.method, request.virtualPath, request.queryString, SharedBlock.ReadValue(handle.Buffer, "X-Forwarded-For"));
                                                                 if (forbidden)
                                                                 {
                                                                     // A blocked read counts toward throttling and is
@@ -363,10 +363,10 @@ namespace Quarino.Httpd
                                                                     ConnectionThrottle.RecordHit(connection.RemoteAddress);
                                                                     byte[] notFound = CannedResponses.NotFoundResponse(request.path);
                                                                     Send(connection, notFound, 0, notFound.Length);
-                                                                    string message = "*[" + remoteAddress + "]: Illegal read! path: " + request.query + ", Host: " + request.origin;
-                                                                    if (request.authorization != "")
+                                                                    string message = "*[" + remoteAddress + "]: Illegal read! path: " + request.virtualPath + ", Host: " + request.host;
+                                                                    if (request.queryString != "")
                                                                     {
-                                                                        message = message + ", QueryString: " + request.authorization;
+                                                                        message = message + ", QueryString: " + request.queryString;
                                                                     }
                                                                     SiteHost.Log(message);
                                                                     handle.Release();
@@ -376,14 +376,14 @@ namespace Quarino.Httpd
                                                                 }
                                                                 else
                                                                 {
-                                                                    if (!string.IsNullOrEmpty(request.userAgent))
+                                                                    if (!string.IsNullOrEmpty(request.filePath))
                                                                     {
                                                                         // HEAD is answered from file metadata and never
                                                                         // reaches a FastCGI backend, even for mapped
                                                                         // extensions.
                                                                         if (request.method == "HEAD")
                                                                         {
-                                                                            SendHeadResponse(connection, handle, gateway.GetPhysicalRoot(), gateway.GetVirtualRoot(), request.query);
+                                                                            SendHeadResponse(connection, handle, gateway.GetPhysicalRoot(), gateway.GetVirtualRoot(), request.virtualPath);
                                                                             handle.Release();
                                                                             connection.Shutdown();
                                                                             request.Recycle();
@@ -450,14 +450,14 @@ namespace Quarino.Httpd
                                                 }
                                         }
                                         // Requests that none of the branches above answered are
-                                        // handed to RequestWorker2 together with the still-live
+                                        // handed to AspxRequestDispatcher together with the still-live
                                         // handle and request.
-                                        RequestWorker2.WorkerArgs args = new RequestWorker2.WorkerArgs();
-                                        args.Host = gateway;
+                                        AspxRequestDispatcher.WorkerArgs args = new AspxRequestDispatcher.WorkerArgs();
+                                        args.Gateway = gateway;
                                         args.Connection = connection;
-                                        args.Buffer = request;
-                                        args.Worker = handle;
-                                        RequestWorker2.Dispatch(args);
+                                        args.Request = request;
+                                        args.Handle = handle;
+                                        AspxRequestDispatcher.Dispatch(args);
                                     }
                                 }
                             }
@@ -588,7 +588,7 @@ namespace Quarino.Httpd
         /// </summary>
         private unsafe static bool TryProxy(SocketConnection connection, RequestGateway gateway, UnmanagedHandle handle, PooledRequest request)
         {
-            RequestGateway.PathRule rule = gateway.FindPathRule(request.query);
+            RequestGateway.PathRule rule = gateway.FindPathRule(request.virtualPath);
             if (rule == null)
             {
                 return false;
@@ -1068,7 +1068,7 @@ namespace Quarino.Httpd
                 string value = SharedBlock.ReadValue(buffer, "Host");
                 if (!string.IsNullOrEmpty(value))
                 {
-                    ParseHostHeader(value, ref request.origin, ref request.port);
+                    ParseHostHeader(value, ref request.host, ref request.port);
                 }
                 value = SharedBlock.ReadValue(buffer, "Range");
                 if (!string.IsNullOrEmpty(value))
@@ -1080,15 +1080,15 @@ namespace Quarino.Httpd
                 value = SharedBlock.ReadValue(buffer, "If-None-Match");
                 if (!string.IsNullOrEmpty(value))
                 {
-                    request.protocol = ParseEntityTag(value);
+                    request.etag = ParseEntityTag(value);
                 }
                 // If-Range supplies the entity tag only for ranged requests with no If-None-Match.
-                if (request.isKeepAlive && string.IsNullOrEmpty(request.protocol))
+                if (request.isKeepAlive && string.IsNullOrEmpty(request.etag))
                 {
                     value = SharedBlock.ReadValue(buffer, "If-Range");
                     if (!string.IsNullOrEmpty(value))
                     {
-                        request.protocol = ParseEntityTag(value);
+                        request.etag = ParseEntityTag(value);
                     }
                 }
                 value = SharedBlock.ReadValue(buffer, "If-Modified-Since");
@@ -1097,7 +1097,7 @@ namespace Quarino.Httpd
                     DateTime modifiedSince;
                     if (DateTime.TryParse(value, out modifiedSince))
                     {
-                        request.ticks = App.Primitives.ToStamp(modifiedSince.ToUniversalTime());
+                        request.modifiedSince = App.Primitives.ToStamp(modifiedSince.ToUniversalTime());
                     }
                 }
                 value = SharedBlock.ReadValue(buffer, "Accept-Encoding");
@@ -1126,8 +1126,8 @@ namespace Quarino.Httpd
                 request.body = new byte[(targetBytes.Length - queryIndex) - 1];
                 Buffer.BlockCopy(targetBytes, queryIndex + 1, request.body, 0, request.body.Length);
                 // The query string after '?' is kept both as raw bytes in request.body and as text
-                // in request.authorization.
-                request.authorization = Encoding.ASCII.GetString(request.body);
+                // in request.queryString.
+                request.queryString = Encoding.ASCII.GetString(request.body);
             }
             version = Encoding.ASCII.GetString(firstLine, firstLine.Length - 8, 8);
             if (string.IsNullOrEmpty(target))
@@ -1158,30 +1158,30 @@ namespace Quarino.Httpd
             // The keep-alive decision is stored in request.isSecure, and ProcessCore reads it from
             // there.
             request.isSecure = keepAlive;
-            if (!string.IsNullOrEmpty(request.authorization))
+            if (!string.IsNullOrEmpty(request.queryString))
             {
-                request.authorization = request.authorization.Replace("&amp;", "&");
+                request.queryString = request.queryString.Replace("&amp;", "&");
             }
-            request.host = target.Trim();
-            if ((request.host.Length >= 12) && ((request.host[4] == ':') || (request.host[5] == ':')))
+            request.target = target.Trim();
+            if ((request.target.Length >= 12) && ((request.target[4] == ':') || (request.target[5] == ':')))
             {
-                string absolute = request.host;
+                string absolute = request.target;
                 if (absolute.StartsWith("/"))
                 {
                     absolute = absolute.Substring(1);
                 }
-                string prefix = "http://" + request.origin + ((request.port == 0) || (request.port == 80) ? "" : ":" + request.port.ToString());
+                string prefix = "http://" + request.host + ((request.port == 0) || (request.port == 80) ? "" : ":" + request.port.ToString());
                 if (absolute.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
                 {
-                    request.host = absolute.Substring(prefix.Length);
-                    if (string.IsNullOrEmpty(request.host))
+                    request.target = absolute.Substring(prefix.Length);
+                    if (string.IsNullOrEmpty(request.target))
                     {
-                        request.host = "/";
+                        request.target = "/";
                     }
                 }
             }
-            request.path = CleanPath(request.host);
-            request.query = request.path;
+            request.path = CleanPath(request.target);
+            request.virtualPath = request.path;
         }
 
         /// <summary>

@@ -21,17 +21,17 @@ namespace Quarino.Httpd
     /// Hands one parsed HTTP request for an ASP.NET site to a hosted application domain through a
     /// shared memory block owned by the worker handle.
     /// </summary>
-    internal sealed class RequestWorker2
+    internal sealed class AspxRequestDispatcher
     {
         public sealed class WorkerArgs
         {
-            public RequestGateway Host;
+            public RequestGateway Gateway;
 
-            public PooledRequest Buffer;
+            public PooledRequest Request;
 
             public SocketConnection Connection;
 
-            public UnmanagedHandle Worker;
+            public UnmanagedHandle Handle;
         }
 
         private const string BusyResponseText = "HTTP/1.1 200 OK\r\nContent-Type: text/html\r\nConnection: close\r\n\r\nServer Busy...";
@@ -40,11 +40,11 @@ namespace Quarino.Httpd
             .GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/html\r\nConnection: close\r\n\r\nServer Busy...");
 
         // 大部分情况下用于执行web应用程序
-        public static void Dispatch(RequestWorker2.WorkerArgs args)
+        public static void Dispatch(AspxRequestDispatcher.WorkerArgs args)
         {
             // Runs on the caller's thread; Dispatch returns only after the request has been handed
             // over or has failed.
-            RequestWorker2.Execute(args);
+            AspxRequestDispatcher.Execute(args);
         }
 
         // 大部分情况下用于执行web应用程序
@@ -58,10 +58,10 @@ namespace Quarino.Httpd
                 return;
             }
 
-            RequestGateway host = args.Host;
+            RequestGateway gateway = args.Gateway;
             // Without a host the request cannot run, so each resource that is present is released
             // here, and each is null-checked first.
-            if (host == null)
+            if (gateway == null)
             {
                 if (args.Connection != null)
                 {
@@ -69,25 +69,25 @@ namespace Quarino.Httpd
                     args.Connection.Shutdown();
                 }
 
-                if (args.Worker != null)
+                if (args.Handle != null)
                 {
-                    args.Worker.Release();
+                    args.Handle.Release();
                 }
 
-                if (args.Buffer != null)
+                if (args.Request != null)
                 {
-                    args.Buffer.Recycle();
+                    args.Request.Recycle();
                 }
 
                 return;
             }
 
             // The application engine is created the first time a request reaches the site.
-            if (host.GetEngine() == null)
+            if (gateway.GetEngine() == null)
             {
                 try
                 {
-                    SiteHost.CreateHost(host);
+                    SiteHost.CreateHost(gateway);
                 }
                 catch (Exception ex)
                 {
@@ -98,37 +98,37 @@ namespace Quarino.Httpd
                         Thread.ResetAbort();
                     }
 
-                    if (host.GetEngine() != null)
+                    if (gateway.GetEngine() != null)
                     {
                         // Clears an engine left by a failed creation so the next request tries to
                         // create it again.
-                        host.ApplyEngine(null);
+                        gateway.ApplyEngine(null);
                     }
 
                     App.RequestWorker.ReportException(args.Connection, ex);
                     args.Connection.Shutdown();
-                    args.Worker.Release();
-                    if (args.Buffer != null)
+                    args.Handle.Release();
+                    if (args.Request != null)
                     {
-                        args.Buffer.Recycle();
+                        args.Request.Recycle();
                     }
 
                     SiteHost.Log(string.Format("[Error, web site: {2}] Create Asp.net Application host error:{0}{1}",
-                        Environment.NewLine, ex, host.GetAppName()));
+                        Environment.NewLine, ex, gateway.GetAppName()));
                     return;
                 }
             }
 
-            PooledRequest request = args.Buffer;
+            PooledRequest request = args.Request;
             SocketConnection connection = args.Connection;
-            UnmanagedHandle worker = args.Worker;
+            UnmanagedHandle handle = args.Handle;
 
             // 向工作线程发送数据
-            int channelId = SiteHost.aspxHelper.RegisterRequest(connection, worker, host.GetAppName(), host.GetPhysicalRoot(), request.Key());
+            int channelId = SiteHost.aspxHelper.RegisterRequest(connection, handle, gateway.GetAppName(), gateway.GetPhysicalRoot(), request.Key());
             if (channelId < 0)
             {
                 App.RequestWorker.ReportError(connection, "Server error, id: jwsHttpd-Asp-Work-Manager-002");
-                worker.Release();
+                handle.Release();
                 connection.Shutdown();
                 request.Recycle();
             }
@@ -137,25 +137,25 @@ namespace Quarino.Httpd
                 try
                 {
                     // 发送HTTP头
-                    byte[] buffer = BuildRequestLine(request.method, request.query + request.contentType, request.authorization, request.version);
-                    SharedBlock.WritePayload(worker.Buffer, buffer);
+                    byte[] buffer = BuildRequestLine(request.method, request.virtualPath + request.pathInfo, request.queryString, request.version);
+                    SharedBlock.WritePayload(handle.Buffer, buffer);
                     // The slot number counts down from 128; a worker with Index 3 writes 125.
-                    SharedBlock.WriteCounters(worker.Buffer, channelId, connection.Descriptor, (long)connection.NativeContext, connection.LocalAddress, connection.RemoteAddress, request.port, (int)connection.RemotePort, 128 - worker.Index, request.isSecure);
-                    long pointer = (long)worker.Buffer;
+                    SharedBlock.WriteCounters(handle.Buffer, channelId, connection.Descriptor, (long)connection.NativeContext, connection.LocalAddress, connection.RemoteAddress, request.port, (int)connection.RemotePort, 128 - handle.Index, request.isSecure);
+                    long pointer = (long)handle.Buffer;
                     // The hosted domain receives only the raw address of the worker's shared
                     // block.
-                    host.processRequest.Invoke(pointer);
+                    gateway.processRequest.Invoke(pointer);
                 }
                 catch (AppDomainUnloadedException)
                 {
-                    if (host != null)
+                    if (gateway != null)
                     {
                         // Lets the site host drop the unloaded site so a later request can load it
                         // again.
-                        SiteHost.OnSiteUnloaded(host.GetAppName(), host.GetHostKey());
+                        SiteHost.OnSiteUnloaded(gateway.GetAppName(), gateway.GetHostKey());
                     }
 
-                    App.RequestWorker.ReportException(connection, new AppDomainUnloadedException("Site Name: " + host.GetAppName()));
+                    App.RequestWorker.ReportException(connection, new AppDomainUnloadedException("Site Name: " + gateway.GetAppName()));
 
                     // 工作域被卸载，释放工作进程接口
                     SiteHost.aspxHelper.Close(channelId, false);
@@ -170,9 +170,9 @@ namespace Quarino.Httpd
                     // Each catch closes the channel without forcing it.
                     SiteHost.aspxHelper.Close(channelId, false);
                 }
-                catch (Exception ex4)
+                catch (Exception ex)
                 {
-                    App.RequestWorker.ReportException(connection, ex4);
+                    App.RequestWorker.ReportException(connection, ex);
 
                     // 异常，释放工作进程接口
                     SiteHost.aspxHelper.Close(channelId, false);
@@ -208,9 +208,9 @@ namespace Quarino.Httpd
         private static unsafe void WriteBusyResponse(int descriptor)
         {
             // Pinning keeps the static array from moving while the native write reads it.
-            fixed (byte* pointer = RequestWorker2.BusyResponse)
+            fixed (byte* pointer = AspxRequestDispatcher.BusyResponse)
             {
-                Syscall.write(descriptor, pointer, (ulong)((long)RequestWorker2.BusyResponse.Length));
+                Syscall.write(descriptor, pointer, (ulong)((long)AspxRequestDispatcher.BusyResponse.Length));
             }
         }
     }
