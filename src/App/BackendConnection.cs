@@ -428,7 +428,7 @@ namespace App
             int error = 0;
             // The received byte count goes to the client session. A result of 0 or less closes
             // both sides.
-            int received = SocketNative.SendSslArray(connection.Descriptor, buffer, 0, size, ref error);
+            int received = SocketNative.ReceiveArray(connection.Descriptor, buffer, 0, size, ref error);
             if (received <= 0)
             {
                 Close();

@@ -218,14 +218,14 @@ namespace App
     /// </summary>
     /// <param name="fd">The descriptor.</param>
     /// <param name="flag">The flag.</param>
-    internal override void AddConnection(int fd, bool flag)
+    internal override void AddConnection(int fd, bool secure)
     {
       if (acceptors == null)
       {
         acceptors = new ArrayList();
       }
 
-      var item = new SocketAcceptor(fd, flag);
+      var item = new SocketAcceptor(fd, secure);
       item.Start(acceptHandler);
       acceptors.Add(item);
     }

@@ -8,7 +8,7 @@ namespace App
 	/// </summary>
 	internal abstract class PollerBase
 	{
-		protected ProgressCallback acceptHandler;
+		protected AcceptCallback acceptHandler;
 
 		internal abstract bool HandleEvent(int fd, OperationStatus status, StatusChangedHandler handler);
 
@@ -26,7 +26,7 @@ namespace App
 		/// Set before AddConnection, since each new acceptor is started with the handler held at
 		/// that moment.
 		/// </summary>
-		internal void SetHandler(ProgressCallback handler)
+		internal void SetHandler(AcceptCallback handler)
 		{
 			this.acceptHandler = handler;
 		}

@@ -21,7 +21,7 @@ namespace App {
         public static void StartJobs(System.Collections.Generic.List<global::Quarino.Httpd.QuarinoConstants.ListenerSpec> listeners) {
             // The accept callback is registered before any site starts listening, so no accepted
             // socket arrives without a handler.
-            global::Streaming.Dispatcher.SetAcceptCallback(new global::Quarino.Httpd.ProgressCallback(global::App.RequestWorker.OnAccept));
+            global::Streaming.Dispatcher.SetAcceptCallback(new global::Quarino.Httpd.AcceptCallback(global::App.RequestWorker.OnAccept));
             foreach (global::Quarino.Httpd.QuarinoConstants.ListenerSpec listener in listeners) {
                 global::Streaming.Dispatcher.Accept(listener.Descriptor, listener.Secure);
             }
@@ -104,12 +104,12 @@ namespace App {
                     return;
                 }
             }
-            // The socket is put back into blocking mode before waiting again, so the later read
+            // The socket is put back into non-blocking mode before waiting again, so the later read
             // finds it in the same state OnAccept left it in.
-            System.Boolean nonBlocking = false;
-            global::Streaming.SocketNative.GetNonBlocking(connection.Descriptor, ref nonBlocking);
-            if (nonBlocking) {
-                global::Streaming.SocketNative.SetNonBlocking(connection.Descriptor, false);
+            System.Boolean blocking = false;
+            global::Streaming.SocketNative.GetBlocking(connection.Descriptor, ref blocking);
+            if (blocking) {
+                global::Streaming.SocketNative.SetBlocking(connection.Descriptor, false);
             }
             {
                 if (connection.BeginSend(new StatusCallback(global::App.RequestWorker.OnStatus), (object)handle)) {
@@ -172,11 +172,11 @@ namespace App {
             global::Quarino.Httpd.SocketConnection connection = null;
             global::Quarino.Httpd.UnmanagedHandle handle = null;
             try {
-                // Each accepted socket is set to no-delay and blocking mode, with a 9000 receive
+                // Each accepted socket is set to no-delay and non-blocking mode, with a 9000 receive
                 // timeout and a 12000 send timeout, before either the secure or the plain path
                 // continues.
                 global::Streaming.SocketNative.SetNoDelay(descriptor, true);
-                global::Streaming.SocketNative.SetNonBlocking(descriptor, false);
+                global::Streaming.SocketNative.SetBlocking(descriptor, false);
                 global::Streaming.SocketNative.SetReceiveTimeout(descriptor, 9000L);
                 global::Streaming.SocketNative.SetSendTimeout(descriptor, 12000L);
                 // TLS sockets leave this method straight away. Their handshake starts only once
@@ -563,7 +563,7 @@ namespace App {
             // Without a TLS context the plain descriptor is read. Otherwise the ssl session is
             // read. Each read asks for at most the bytes still missing.
             if (null == ssl) {
-                read = global::Streaming.SocketNative.SendSslArray(connection.Descriptor, buffer, offset, remaining, ref errno);
+                read = global::Streaming.SocketNative.ReceiveArray(connection.Descriptor, buffer, offset, remaining, ref errno);
             } else {
                 read = global::Streaming.SocketNative.ReadSslArray(ssl, buffer, offset, remaining);
             }

@@ -294,8 +294,8 @@ namespace App
                 SslFree (ssl);
                 return null;
             }
-            // SetNonBlocking(fd, true) clears O_NONBLOCK, so the handshake runs blocking.
-            SocketNative.SetNonBlocking (fd, true);
+            // SetBlocking(fd, true) clears O_NONBLOCK, so the handshake runs blocking.
+            SocketNative.SetBlocking (fd, true);
             var time = 0;
             while (true)
             {
@@ -322,9 +322,9 @@ namespace App
                     return null;
                 }
             }
-            // SetNonBlocking(fd, false) sets O_NONBLOCK again for the reads and writes after the
+            // SetBlocking(fd, false) sets O_NONBLOCK again for the reads and writes after the
             // handshake.
-            SocketNative.SetNonBlocking (fd, false);
+            SocketNative.SetBlocking (fd, false);
             return ssl;
         }
 

@@ -16,12 +16,12 @@ namespace Streaming
         #region 成员
         private static readonly List<WaitCallback> timerCallbacks;
 
-        private static PollerBase socket;
+        private static PollerBase poller;
 
         /// <summary>
         ///     <para>是否已设置了接收SOCKET的操作函数</para>
         /// </summary>
-        private static bool isCallback_OnAccept;
+        private static bool acceptCallbackSet;
 
         public static List<int> ActiveSockets;
 
@@ -38,7 +38,7 @@ namespace Streaming
 		
 		// 定时任务状态
 		// 原子操作，非零表示任务正在执行
-		private static int network_event_thread_atom_oper;
+		private static int timerRunning;
 
         private static long ticks;
 
@@ -56,20 +56,20 @@ namespace Streaming
 
             // Chooses epoll on Linux when SockStream is 1, otherwise poll; on other hosts kqueue
             // is tried with poll as the fallback.
-            if (socket != null) {
+            if (poller != null) {
                 return;
             }
             if (Helper.IsLinux()) {           // linux系统
                 if (SocketNative.SockStream == 1) {
-                    socket = new EpollPoller();
+                    poller = new EpollPoller();
                 } else {
-                    socket = new PollLoop();
+                    poller = new PollLoop();
                 }
             } else {
                 try {
-                    socket = new KqueueWatcher();
+                    poller = new KqueueWatcher();
                 } catch {
-                    socket = new PollLoop();
+                    poller = new PollLoop();
                 }
             }
 
@@ -78,37 +78,37 @@ namespace Streaming
             UpdateClock();
 
             // 我们有一个专门的线程来处理定时工作
-            var network_event_thread = new Thread(_msocketpoll);
+            var timerThread = new Thread(TimerLoop);
             // A background thread, so it does not keep the process alive.
-            network_event_thread.IsBackground = true;
-            network_event_thread.Start();
+            timerThread.IsBackground = true;
+            timerThread.Start();
         }
 
         /// <summary> 定时处理任务 </summary>
-        private static void _msocketpoll()
+        private static void TimerLoop()
         {
             while (!stopped) {
                 // Fires about every 200 ms; Stop ends the loop within one interval.
                 Thread.Sleep(200);
-                BeepWatch();
+                Tick();
             }
         }
 
         /// <summary>
         ///     <para>更新时钟，并在线程池中执行定时任务</para>
         /// </summary>
-        private static void BeepWatch()
+        private static void Tick()
         {
             UpdateClock();
 
             // At most one timer run is queued at a time; a tick that arrives while one is running
             // is skipped.
-            if (Interlocked.CompareExchange(ref network_event_thread_atom_oper, 1, 0) == 0) {
-                NativeWorkerPool.QueueWorkItem(__BeepWatch, null);
+            if (Interlocked.CompareExchange(ref timerRunning, 1, 0) == 0) {
+                NativeWorkerPool.QueueWorkItem(RunTimerCallbacks, null);
             }
         }
         
-		private static void __BeepWatch(object s)
+		private static void RunTimerCallbacks(object s)
 		{
             try {
                 try {
@@ -129,9 +129,9 @@ namespace Streaming
                     Monitor.Enter(list = timerCallbacks);
                     try {
                         if (timerCallbacks.Count < 1) {return;}
-                        foreach (var on in timerCallbacks) {
+                        foreach (var callback in timerCallbacks) {
                             try {
-                                on.Invoke(null);
+                                callback.Invoke(null);
                             } catch {
                             }
                         }
@@ -146,7 +146,7 @@ namespace Streaming
             } finally {
                 // Clearing the flag here lets the next tick schedule again even after an early
                 // return or an exception.
-                Interlocked.Exchange(ref network_event_thread_atom_oper, 0);
+                Interlocked.Exchange(ref timerRunning, 0);
             }
 		}
 		
@@ -211,15 +211,15 @@ namespace Streaming
         {
             stopped = true;
 
-            if (socket != null) {
-                socket.Close();
-                socket = null;
+            if (poller != null) {
+                poller.Close();
+                poller = null;
             }
         }
 
         public static void Flush()
         {
-            socket.CloseAllConnections();
+            poller.CloseAllConnections();
         }
         #endregion
 
@@ -228,34 +228,34 @@ namespace Streaming
         /// <para>在指定端口上开始接收连接</para>
         /// <para>调用前必须先通过 <see cref="SetAcceptCallback"/> 设置处理函数。</para>
         /// </summary>
-        public static void Accept(int port, bool useHttps)
+        public static void Accept(int descriptor, bool secure)
         {
             // SetAcceptCallback must be called first, or this throws.
-            if (!isCallback_OnAccept) {
+            if (!acceptCallbackSet) {
                 throw new Exception("No default accept callback function.");
             }
 
-            socket.AddConnection(port, useHttps);
+            poller.AddConnection(descriptor, secure);
         }
-        public static void SetAcceptCallback(ProgressCallback func)
+        public static void SetAcceptCallback(AcceptCallback func)
         {
             
-            // socket must be non-null, so this cannot be called after Stop.
-            socket.SetHandler(func);
-            isCallback_OnAccept = true;
+            // poller must be non-null, so this cannot be called after Stop.
+            poller.SetHandler(func);
+            acceptCallbackSet = true;
         }
         #endregion
         
         #region 读写数据
         public static bool CanRead(int clientID, StatusChangedHandler d)
         {
-			// Returns false once Stop has cleared socket.
-			return socket != null && socket.HandleEvent(clientID, OperationStatus.Ok, d);
+			// Returns false once Stop has cleared poller.
+			return poller != null && poller.HandleEvent(clientID, OperationStatus.Ok, d);
         }
 
         public static bool CanWrite(int clientID, StatusChangedHandler d)
         {
-			return socket != null && socket.HandleEvent(clientID, OperationStatus.Warning, d);
+			return poller != null && poller.HandleEvent(clientID, OperationStatus.Warning, d);
         }
         #endregion
     }

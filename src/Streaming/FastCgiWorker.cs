@@ -23,16 +23,16 @@ namespace Streaming {
       #region ~Fields and properties~
       private const string _TAG = "DEBUG: >>>>> ~FastCgiWorker!";
 
-      private Socket _tcp;
-      private SocketConnection _http;
-      private SendQueue _upgrader;
+      private Socket _backend;
+      private SocketConnection _client;
+      private SendQueue _output;
       private int _contentLength;
       private UnmanagedHandle _handle;
       private bool _dataFinished;
       private int _responseLength;
       private bool _useChunk;
       private byte[] _cachedResponseData;
-      private bool _upgraded;
+      private bool _finished;
       private int _closeFlags;
 
       private string diskPath = "";
@@ -50,8 +50,8 @@ namespace Streaming {
          // constructor connects at once.
          socket.SendTimeout = 5000;
          socket.ReceiveTimeout = 12000;
-         _tcp = socket;
-         _tcp.Connect(IPAddress.Parse(host), port);
+         _backend = socket;
+         _backend.Connect(IPAddress.Parse(host), port);
       }
 
       public FastCgiWorker(string socketPath) {
@@ -59,12 +59,12 @@ namespace Streaming {
          var socket = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
          socket.ReceiveTimeout = 12000;
          socket.SendTimeout = 5000;
-         _tcp = socket;
-         _tcp.Connect(endPoint);
+         _backend = socket;
+         _backend.Connect(endPoint);
       }
 
       ~FastCgiWorker() {
-         if (_tcp != null) {
+         if (_backend != null) {
             try {
                CloseSocket();
                SiteHost.Log(_TAG);
@@ -86,7 +86,7 @@ namespace Streaming {
             scriptName = scriptName.Substring(0, scriptName.Length - pathInfo.Length);
          }
 
-         _http = http;
+         _client = http;
          scriptFileName = request.filePath;
          requestQuery = request.queryString;
          requestMethod = request.method;
@@ -139,10 +139,10 @@ namespace Streaming {
             return;
          }
 
-         // The queue calls _Upgrade when the response is finished, which either hands the
+         // The queue calls _OnResponseSent when the response is finished, which either hands the
          // connection back for keep-alive or closes it.
-         _upgrader = new SendQueue(_http,
-            new Action<SendQueue>(_Upgrade));
+         _output = new SendQueue(_client,
+            new Action<SendQueue>(_OnResponseSent));
          _handle = handle;
 
          int iRet = 0;
@@ -152,7 +152,7 @@ namespace Streaming {
          }
          catch (Exception) {
             if (_handle != null) _handle.IsOwned = false;
-            if (_upgrader != null) _upgrader.Finish();
+            if (_output != null) _output.Finish();
             return;
          }
 
@@ -162,13 +162,13 @@ namespace Streaming {
             SiteHost.Log(String.Format("* [FASTCGI ERROR] Status code: application={0}, Protocol={1}", iRet, eStatus));
             _Log(String.Format("FAST-CGI ERROR, Protocol Status: {0}", eStatus));
             _handle.IsOwned = false;
-            if (!_dataFinished && _upgrader != null && !_upgrader.Stopped) {
+            if (!_dataFinished && _output != null && !_output.Stopped) {
                var content = Quarino.Httpd.CannedResponses.ServerErrorResponse();
-               _upgrader.Write(content);
+               _output.Write(content);
             }
          }
 
-         if (_upgrader != null) _upgrader.Finish();
+         if (_output != null) _output.Finish();
       }
 
       #region ~(new)SendRequest~
@@ -184,8 +184,8 @@ namespace Streaming {
 
          fastCGIHeaders.Add("SERVER_SOFTWARE", "Quarino_Fcgi/2.0");
          fastCGIHeaders.Add("SERVER_PROTOCOL", this.serverProtocol);
-         fastCGIHeaders.Add("SERVER_PORT", _http.LocalPort.ToString());
-         fastCGIHeaders.Add("SERVER_ADDR", HeaderHelper.FormatAddress(_http.LocalAddress));
+         fastCGIHeaders.Add("SERVER_PORT", _client.LocalPort.ToString());
+         fastCGIHeaders.Add("SERVER_ADDR", HeaderHelper.FormatAddress(_client.LocalAddress));
          fastCGIHeaders.Add("SERVER_NAME", "localhost");
          fastCGIHeaders.Add("GATEWAY_INTERFACE", "CGI/1.1");
          fastCGIHeaders.Add("DOCUMENT_ROOT", this.diskPath);
@@ -196,8 +196,8 @@ namespace Streaming {
          fastCGIHeaders.Add("REQUEST_URI", String.IsNullOrEmpty(this.requestQuery) ? this.scriptName + this.pathInfo : this.scriptName + this.pathInfo + "?" + this.requestQuery);
          if (!string.IsNullOrEmpty(this.requestQuery))
             fastCGIHeaders.Add("QUERY_STRING", this.requestQuery);
-         fastCGIHeaders.Add("REMOTE_ADDR", HeaderHelper.FormatAddress(_http.RemoteAddress));
-         fastCGIHeaders.Add("REMOTE_PORT", _http.RemotePort.ToString());
+         fastCGIHeaders.Add("REMOTE_ADDR", HeaderHelper.FormatAddress(_client.RemoteAddress));
+         fastCGIHeaders.Add("REMOTE_PORT", _client.RemotePort.ToString());
          if (!string.IsNullOrEmpty(this.pathInfo))
             fastCGIHeaders.Add("PATH_INFO", this.pathInfo);
          fastCGIHeaders.Add("REDIRECT_STATUS", "200");
@@ -228,18 +228,18 @@ namespace Streaming {
          // Record body: role 1 (responder) big-endian, flags 0, so the backend closes its side
          // after this request.
          new FastCgiRecord(1, Category.Ready, requestId, new byte[] { 0, 1, 0, 0, 0, 0, 0, 0 })
-            .Send(_tcp);
+            .Send(_backend);
          var paramBytes = KeyValueRecord.SerializeDictionary(fastCGIHeaders);
          if (paramBytes == null)
             throw new System.NullReferenceException("jxHost.PhpFastCgiWorker.paramBytes == NULL!");
          // The parameters record is followed by an empty record of the same type, which ends the
          // parameter stream.
-         new FastCgiRecord(1, Category.Closed, requestId, paramBytes).Send(_tcp);
+         new FastCgiRecord(1, Category.Closed, requestId, paramBytes).Send(_backend);
          new FastCgiRecord(1, Category.Closed, requestId, new byte[0])
-            .Send(_tcp);
+            .Send(_backend);
          if (requestMethod == "POST" || requestMethod == "PUT") {
             if (rawData != null && rawData.Length > 0) {
-               new FastCgiRecord(1, Category.Opened, requestId, rawData, 0, rawData.Length).Send(_tcp);
+               new FastCgiRecord(1, Category.Opened, requestId, rawData, 0, rawData.Length).Send(_backend);
                // What remains of the body still has to be read from the client socket below, in
                // pieces of up to 32 KiB.
                _contentLength -= rawData.Length;
@@ -251,26 +251,26 @@ namespace Streaming {
                while (_contentLength > 0) {
                   // Each piece waits up to 9000 for the client to be readable; a timeout or an
                   // error aborts the request with an exception.
-                  var next = SocketNative.PollReadable(_http.Descriptor, 9000);
+                  var next = SocketNative.PollReadable(_client.Descriptor, 9000);
                   if (next <= 0) throw new Exception("wait read error:");
                   if (next > 0) {
                      int length;
-                     if (_http.NativeContext == null) {
-                        length = SocketNative.SendSslArray(_http.Descriptor,
+                     if (_client.NativeContext == null) {
+                        length = SocketNative.ReceiveArray(_client.Descriptor,
                            bytes,
                            0,
                            _contentLength >= bytes.Length ? bytes.Length : _contentLength,
                            ref err);
                      }
                      else {
-                        length = SocketNative.ReadSslArray(_http.NativeContext,
+                        length = SocketNative.ReadSslArray(_client.NativeContext,
                            bytes,
                            0,
                            _contentLength >= bytes.Length ? bytes.Length : _contentLength);
                      }
 
                      if (length <= 0) throw new Exception("recv err: errno:" + err);
-                     new FastCgiRecord(1, Category.Opened, requestId, bytes, 0, length).Send(_tcp);
+                     new FastCgiRecord(1, Category.Opened, requestId, bytes, 0, length).Send(_backend);
                      _contentLength -= length;
                   }
                }
@@ -279,7 +279,7 @@ namespace Streaming {
 
          // An empty stdin record marks the end of the request body, and is sent for every method.
          new FastCgiRecord(1, Category.Opened, requestId, new byte[0])
-            .Send(_tcp);
+            .Send(_backend);
       }
 
       #endregion
@@ -291,7 +291,7 @@ namespace Streaming {
       /// </summary>
       private void _SendResponse(ref int number, ref Priority status) {
          while (_closeFlags == 0) {
-            var packet = new FastCgiRecord(_tcp);
+            var packet = new FastCgiRecord(_backend);
             // End-of-request: the status is read, then an empty body call writes the chunk
             // terminator or an error page and finishes.
             if (packet.GetRecordType() == Category.Idle) {
@@ -317,7 +317,7 @@ namespace Streaming {
                // incomplete, and positive values are bytes still to come.
                if (gramSize == 0 || gramSize < -1) {
                   if (gramSize < -1) _handle.IsOwned = false;
-                  _upgrader.Finish();
+                  _output.Finish();
                   return;
                }
             }
@@ -332,7 +332,7 @@ namespace Streaming {
       #region ~(new)ReceiveBody~
 
       private void _ReceiveResponse(byte[] data) {
-         if (_upgrader == null) return;
+         if (_output == null) return;
 
          if (_dataFinished) return;
 
@@ -341,8 +341,8 @@ namespace Streaming {
          var iDataLength = HeaderHelper.FindHeaderEnd(data, (data.Length > 12288 ? 12288 : data.Length), false);
          if (iDataLength == 0 && data.Length > (32*256)) {
             var m = Quarino.Httpd.CannedResponses.ServerErrorResponse();
-            _upgrader.Write(m);
-            _upgrader.Finish();
+            _output.Write(m);
+            _output.Finish();
             _responseLength = 0;
             _dataFinished = true;
             return;
@@ -447,13 +447,13 @@ namespace Streaming {
             }
          }
 
-         var result = _upgrader.Write(gram);
-         if (_responseLength == 0) _upgrader.Finish();
+         var result = _output.Write(gram);
+         if (_responseLength == 0) _output.Finish();
 
          if (result == false) {
             _handle.IsOwned = false;
             _responseLength = 0;
-            _upgrader.Finish();
+            _output.Finish();
          }
       }
 
@@ -465,7 +465,7 @@ namespace Streaming {
       /// buffered.
       /// </summary>
       private int _ReceiveBody(byte[] data, int length) {
-         if (_upgrader == null || _upgrader.Stopped || _upgraded) {
+         if (_output == null || _output.Stopped || _finished) {
             return 0;
          }
 
@@ -475,15 +475,15 @@ namespace Streaming {
             if (_dataFinished == false) {
                _handle.IsOwned = false;
                var m = Quarino.Httpd.CannedResponses.ServerErrorResponse();
-               _upgrader.Write(m);
-               _upgrader.Finish();
+               _output.Write(m);
+               _output.Finish();
                return 0;
             }
             if (_useChunk) {
                var typeChunk = ChunkEncoder.GetTerminator();
-               _upgrader.Write(typeChunk);
+               _output.Write(typeChunk);
             }
-            _upgrader.Finish();
+            _output.Finish();
             return 0;
          }
 
@@ -512,10 +512,10 @@ namespace Streaming {
          var ret = true;
          if (_useChunk) {
             data = ChunkEncoder.EncodeChunk(data, 0, length);
-            ret = _upgrader.Write(data);
+            ret = _output.Write(data);
          }
          else {
-            ret = _upgrader.WriteRange(data, 0, length);
+            ret = _output.WriteRange(data, 0, length);
          }
 
          if (ret) {
@@ -528,38 +528,38 @@ namespace Streaming {
                }
 
                if (_responseLength == 0) {
-                  _upgrader.Finish();
+                  _output.Finish();
                }
             }
          }
          else {
             _responseLength = 0;
             _handle.IsOwned = false;
-            _upgrader.Finish();
+            _output.Finish();
          }
 
          return _responseLength;
       }
       #endregion
 
-      #region ~upgrade~
-      private unsafe void _Upgrade(SendQueue upgrader) {
+      #region ~response sent~
+      private unsafe void _OnResponseSent(SendQueue output) {
          // Runs once; it skips this if Close already ran.
-         if (_upgraded || Interlocked.CompareExchange(ref _closeFlags, 0, -1) == 1) return;
-         _upgraded = true;
+         if (_finished || Interlocked.CompareExchange(ref _closeFlags, 0, -1) == 1) return;
+         _finished = true;
 
-         var cache = _handle != null 
+         var keepAlive = _handle != null 
             && _handle.IsOwned 
             && _handle.Buffer != null 
-            && upgrader.Stopped == false;
+            && output.Stopped == false;
          _responseLength = 0;
-         if (cache) {
+         if (keepAlive) {
             // The client connection goes back for its next request, so only the backend socket is
             // closed, and the handle stays alive.
-            App.RequestWorker.HandleRequest(upgrader.Connection, _handle);
+            App.RequestWorker.HandleRequest(output.Connection, _handle);
          }
 
-         if (cache == false) {
+         if (keepAlive == false) {
             Close();
          }
          else {
@@ -573,17 +573,17 @@ namespace Streaming {
          // The flag changes from 0 to 1 at most once, so both connections close and the handle is
          // released only once.
          if (Interlocked.CompareExchange(ref _closeFlags, 1, 0) == 1) return;
-         if (_http != null) _http.Shutdown();
-         if (_tcp != null) {
-            if (_tcp.Connected) _tcp.Shutdown(SocketShutdown.Both);
-            _tcp.Close();
+         if (_client != null) _client.Shutdown();
+         if (_backend != null) {
+            if (_backend.Connected) _backend.Shutdown(SocketShutdown.Both);
+            _backend.Close();
          }
 
-         _tcp = null;
-         _http = null;
+         _backend = null;
+         _client = null;
          if (_handle != null) _handle.Release();
          _handle = null;
-         _upgrader = null;
+         _output = null;
       }
       #endregion
 
@@ -592,20 +592,20 @@ namespace Streaming {
       /// Closes only the backend socket; the client connection and the handle are left as they are.
       /// </summary>
       private void CloseSocket() {
-         if (_tcp == null) return;
+         if (_backend == null) return;
          try {
             try {
-               _tcp.Shutdown(SocketShutdown.Both);
+               _backend.Shutdown(SocketShutdown.Both);
             }
             catch { }
-            _tcp.Close();
-            _tcp = null;
+            _backend.Close();
+            _backend = null;
          }
          catch (Exception e) {
             SiteHost.Log(String.Format("*** Fastcgi socket close error:\n{0}", e));
          }
 
-         _upgrader = null;
+         _output = null;
       }
       #endregion
 

@@ -25,7 +25,7 @@ namespace Streaming
 		private static readonly ArrayList engineList = new ArrayList();
 
 		// 用于操作 cache 的原子锁
-		private static int atom_object = 0;
+		private static int cacheBusy = 0;
 
 		// 缓存读取过的url的正确引擎
 		private static readonly Dictionary<int, CachedResult> cache = new Dictionary<int, CachedResult>();
@@ -167,7 +167,7 @@ namespace Streaming
             // there is no timeout, so this waits as long as another holder keeps the flag.
             for (int i = 0; i < int.MaxValue; i++)
             {
-                if (Interlocked.CompareExchange(ref atom_object, 1, 0) == 0)
+                if (Interlocked.CompareExchange(ref cacheBusy, 1, 0) == 0)
                 {
                     break;
                 }
@@ -185,7 +185,7 @@ namespace Streaming
             {
                 // Always releases the flag, even if Clear throws, so ResolveCached and _clear are
                 // not locked out.
-                Interlocked.Exchange(ref atom_object, 0);
+                Interlocked.Exchange(ref cacheBusy, 0);
             }
         }
 
@@ -215,25 +215,25 @@ namespace Streaming
 
         #endregion
 
-        #region _GetHostedEngine
+        #region MatchGateway
         /// <summary>
         /// Picks the gateway with the highest MatchBinding score; scores below 1 never match, and
         /// on a tie the later gateway in the list wins because of the &gt;= test.
         /// </summary>
-        private static RequestGateway _GetHostedEngine(string url, string ext, int port, long fileLength)
+        private static RequestGateway MatchGateway(string host, string url, int port, long address)
         {
             if (engineList == null || engineList.Count < 1)
                 return null;
             
             RequestGateway ret = null;
             int max = 1;
-            foreach (RequestGateway e in engineList)
+            foreach (RequestGateway gateway in engineList)
             {
-                int p = e.MatchBinding(url, ext, port, fileLength);
-                if (p >= max)
+                int score = gateway.MatchBinding(host, url, port, address);
+                if (score >= max)
                 {
-                    ret = e;
-                    max = p;
+                    ret = gateway;
+                    max = score;
                 }
             }
 
@@ -244,9 +244,9 @@ namespace Streaming
         #region ResolveCached method
         /// <summary>
         /// With one engine the cache is skipped and that engine is always returned; with none the
-        /// result is null. Only with two or more is the clientID cache used.
+        /// result is null. Only with two or more is the key cache used.
         /// </summary>
-        public static RequestGateway ResolveCached(int clientID, string r, string ext, int port, long sz)
+        public static RequestGateway ResolveCached(int key, string host, string url, int port, long address)
         {
             switch (HandlerCount)
             {
@@ -259,51 +259,51 @@ namespace Streaming
                 default:
                     // The lookup holds the flag. When another thread holds it (value 1) the cache
                     // is bypassed and a full match is done.
-                    if (Interlocked.CompareExchange(ref HandlerCache.atom_object, 1, 0) == 1) { // cache is busy
-                        return HandlerCache._GetHostedEngine(r, ext, port, sz);
+                    if (Interlocked.CompareExchange(ref HandlerCache.cacheBusy, 1, 0) == 1) { // cache is busy
+                        return HandlerCache.MatchGateway(host, url, port, address);
                     }
                     
                     // quick cache get
-                    CachedResult n;
+                    CachedResult entry;
                     bool hit;
                     try {
-                        hit = HandlerCache.cache.TryGetValue(clientID, out n);
+                        hit = HandlerCache.cache.TryGetValue(key, out entry);
                     } finally {
-                        Interlocked.Exchange(ref HandlerCache.atom_object, 0);
+                        Interlocked.Exchange(ref HandlerCache.cacheBusy, 0);
                     }
                     // A cached null handler counts as a miss, so a client with no matching engine
                     // is re-matched each time.
-                    if (hit == true && n.Handler != null) {
-                        return n.Handler;
+                    if (hit == true && entry.Handler != null) {
+                        return entry.Handler;
                     }
 
                     // slow match with engines
-                    RequestGateway c = HandlerCache._GetHostedEngine(r, ext, port, sz);
+                    RequestGateway handler = HandlerCache.MatchGateway(host, url, port, address);
                     
                     // create a new cache instance
-                    n = new CachedResult();
-                    n.Key = clientID;
-                    n.Handler = c;
-                    n.Timestamp = Dispatcher.Ticks / 1000L;
+                    entry = new CachedResult();
+                    entry.Key = key;
+                    entry.Handler = handler;
+                    entry.Timestamp = Dispatcher.Ticks / 1000L;
 
                     // try set client cache
                     for (int i = 0; i < 200; i++) {
-                        if (Interlocked.CompareExchange(ref HandlerCache.atom_object, 1, 0) == 0) {
-                            HandlerCache.cache[clientID] = n;
-                            Interlocked.Exchange(ref HandlerCache.atom_object, 0);
+                        if (Interlocked.CompareExchange(ref HandlerCache.cacheBusy, 1, 0) == 0) {
+                            HandlerCache.cache[key] = entry;
+                            Interlocked.Exchange(ref HandlerCache.cacheBusy, 0);
                             break;                            
                         }
                         Thread.Sleep(1);
                     }
                     
                     // clear old client cache timeout over 5min or count over 10000
-                    if (((n.Timestamp - HandlerCache.cacheTime) > 300L) || (HandlerCache.cache.Count > 10000)) {
+                    if (((entry.Timestamp - HandlerCache.cacheTime) > 300L) || (HandlerCache.cache.Count > 10000)) {
                         try {
                             _clear(null);
                         } catch { }
                     }
                     
-                    return c;
+                    return handler;
             }
         }
         #endregion
@@ -322,7 +322,7 @@ namespace Streaming
             }
 
             // other thread work
-            if (Interlocked.CompareExchange(ref HandlerCache.atom_object, 1, 0) == 1) {
+            if (Interlocked.CompareExchange(ref HandlerCache.cacheBusy, 1, 0) == 1) {
                 return;
             }
 
@@ -345,7 +345,7 @@ namespace Streaming
             }
             catch {
             } finally {
-                Interlocked.Exchange(ref HandlerCache.atom_object, 0);
+                Interlocked.Exchange(ref HandlerCache.cacheBusy, 0);
             }
         }
         #endregion

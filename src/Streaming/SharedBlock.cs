@@ -20,7 +20,7 @@ namespace Streaming
     /// <summary>
     /// Offset of the counters.
     /// </summary>
-    const int CountersOffset = 512;
+    const int ConnectionOffset = 512;
 
     /// <summary>
     /// Offset of the payload.
@@ -102,111 +102,94 @@ namespace Streaming
     }
 
     /// <summary>
-    /// Writes the counters.
+    /// Writes the connection of an ASP.NET request: its request id, descriptor, TLS session,
+    /// addresses, ports, slot and whether it is secure.
     /// </summary>
     /// <param name="x">The block.</param>
-    /// <param name="pid">The pid.</param>
-    /// <param name="fd">The fd.</param>
-    /// <param name="bad">The bad.</param>
-    /// <param name="tors">The tors.</param>
-    /// <param name="size">The size.</param>
-    /// <param name="rqst">The RQST.</param>
-    /// <param name="round">The round.</param>
-    /// <param name="limit">The limit.</param>
-    /// <param name="kl">if set to <c>true</c> [kl].</param>
-    unsafe public static void WriteCounters(byte* x, int pid, int fd, long bad, uint tors, uint size, int rqst, int round, int limit, bool kl)
+    unsafe public static void WriteConnection(byte* x, int requestId, int descriptor, long ssl, uint localAddress, uint remoteAddress, int localPort, int remotePort, int slot, bool secure)
     {
-      var x0 = x + CountersOffset;
-      *((int*)x0) = pid;
+      var x0 = x + ConnectionOffset;
+      *((int*)x0) = requestId;
 
       x0 += 4;
-      *((int*)x0) = fd;
+      *((int*)x0) = descriptor;
 
       x0 += 4;
-      *((long*)x0) = bad;
+      *((long*)x0) = ssl;
 
       x0 += 8;
-      *((int*)x0) = (int)tors;
+      *((int*)x0) = (int)localAddress;
 
       x0 += 4;
-      *((int*)x0) = (int)size;
+      *((int*)x0) = (int)remoteAddress;
 
       x0 += 4;
-      *((int*)x0) = rqst;
+      *((int*)x0) = localPort;
 
       x0 += 4;
-      *((int*)x0) = round;
+      *((int*)x0) = remotePort;
 
       x0 += 4;
-      *((int*)x0) = limit;
+      *((int*)x0) = slot;
 
       x0 += 4;
-      *((int*)x0) = (kl ? 1 : 0);
+      *((int*)x0) = (secure ? 1 : 0);
     }
 
     /// <summary>
-    /// Reads the second counter.
+    /// Reads the descriptor.
     /// </summary>
     /// <param name="x">The block.</param>
     /// <returns>System.Int32.</returns>
-    unsafe public static int ReadSecondCounter(byte* x)
+    unsafe public static int ReadDescriptor(byte* x)
     {
-      var x0 = x + CountersOffset + 4;
+      var x0 = x + ConnectionOffset + 4;
       return *((int*)x0);
     }
 
     /// <summary>
-    /// Reads the first counter.
+    /// Reads the request id.
     /// </summary>
     /// <param name="x">The block.</param>
     /// <returns>System.Int32.</returns>
-    unsafe public static int ReadFirstCounter(byte* x)
+    unsafe public static int ReadRequestId(byte* x)
     {
-      var x0 = x + CountersOffset;
+      var x0 = x + ConnectionOffset;
       return *((int*)x0);
     }
 
     /// <summary>
-    /// Reads the counters.
+    /// Reads what WriteConnection wrote.
     /// </summary>
-    /// <param name="x"></param>
-    /// <param name="pid"></param>
-    /// <param name="fd"></param>
-    /// <param name="bad"></param>
-    /// <param name="tors"></param>
-    /// <param name="size"></param>
-    /// <param name="rqst"></param>
-    /// <param name="dat"></param>
-    /// <param name="all"></param>
-    /// <param name="kl"></param>
-    unsafe public static void ReadCounters(byte* x, ref int pid, ref int fd, ref long bad, ref uint tors, ref uint size, ref int rqst, ref int dat, ref int all, ref bool kl)
+    /// <param name="x">The block.</param>
+    unsafe public static void ReadConnection(byte* x, ref int requestId, ref int descriptor, ref long ssl, ref uint localAddress, ref uint remoteAddress, ref int localPort, ref int remotePort, ref int slot, ref bool secure)
     {
-      var x0 = x + CountersOffset;
-      pid = *((int*)x0);
+      var x0 = x + ConnectionOffset;
+      requestId = *((int*)x0);
 
       x0 += 4;
-      fd = *((int*)x0);
+      descriptor = *((int*)x0);
 
       x0 += 4;
-      bad = *((long*)x0);
+      ssl = *((long*)x0);
 
       x0 += 8;
-      tors = *((uint*)x0);
+      localAddress = *((uint*)x0);
 
       x0 += 4;
-      size = *((uint*)x0);
+      remoteAddress = *((uint*)x0);
 
       x0 += 4;
-      rqst = *((int*)x0);
+      localPort = *((int*)x0);
 
       x0 += 4;
-      dat = *((int*)x0);
+      remotePort = *((int*)x0);
 
       x0 += 4;
-      all = *((int*)x0);
+      slot = *((int*)x0);
 
       x0 += 4;
-      kl = *((int*)x0) == 1;
+      secure = *((int*)x0) == 1;
     }
 
     /// <summary>

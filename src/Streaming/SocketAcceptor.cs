@@ -17,7 +17,7 @@ namespace Streaming
 		private readonly bool secure;
 		private Thread acceptThread;
 		private bool running;
-		private readonly bool hasReceiveLimit;
+		private readonly bool hasDeferAccept;
 		private long handlingSince;
 		private long lastAcceptAttempt;
 		private bool disposed;
@@ -30,10 +30,10 @@ namespace Streaming
 			this.listenFd = fd;
 			this.secure = secure;
 			Dispatcher.ActiveSockets.Add(fd);
-			this.hasReceiveLimit = SocketNative.GetRecvBufferLimit(this.listenFd, 3) > 0;
+			this.hasDeferAccept = SocketNative.RaiseDeferAccept(this.listenFd, 3) > 0;
 		}
 
-		public void Start(ProgressCallback handler)
+		public void Start(AcceptCallback handler)
 		{
 			if (this.listenFd < 1)
 			{
@@ -72,7 +72,7 @@ namespace Streaming
 
 		private unsafe void AcceptLoop(object state)
 		{
-			ProgressCallback handler = state as ProgressCallback;
+			AcceptCallback handler = state as AcceptCallback;
 			if (handler == null)
 			{
 				throw new ArgumentNullException();
@@ -123,7 +123,7 @@ namespace Streaming
 							uint ip = *(uint*)(bytes + 4);
 							ip = SocketNative.ToNetworkOrder32(ip);
 							this.handlingSince = Dispatcher.Seconds();
-							handler(fd, this.secure, ip, port, this.hasReceiveLimit);
+							handler(fd, this.secure, ip, port, this.hasDeferAccept);
 							this.handlingSince = 0L;
 						}
 						catch (ThreadAbortException)

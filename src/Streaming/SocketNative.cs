@@ -188,8 +188,8 @@ namespace Streaming
 			byte[] name = Encoding.ASCII.GetBytes(path);
 			int socket = CreateSocket(1, (int)SockDgram, 0);
 			byte[] address = new byte[110];
-			fixed (byte* I = address) {
-				*((short*)I) = 1;
+			fixed (byte* pointer = address) {
+				*((short*)pointer) = 1;
 			}
 			Buffer.BlockCopy(name, 0, address, 2, name.Length);
 			int result = Bind(socket, address, 110u);
@@ -282,11 +282,11 @@ namespace Streaming
 		/// <param name="value">要被反转的数值。</param>
 		public static uint SwapBytes32(uint value) {
 			// The bytes are reversed. For example, 0x11223344 becomes 0x44332211.
-			uint I = (value >> 24);
-			I += ((value >> 8) & 0xff00);
-			I += ((value & 0xff00) << 8);
-			I += ((value & 0xff) << 24);
-			return I;
+			uint swapped = (value >> 24);
+			swapped += ((value >> 8) & 0xff00);
+			swapped += ((value & 0xff00) << 8);
+			swapped += ((value & 0xff) << 24);
+			return swapped;
 		}
 
 		/// <summary><para>以平台正确的方式将 16  位整数 value 从平台相关的顺序反转为网络通行的顺序。Returns a new value in network order that was converted from the specified host order value.</para></summary>
@@ -299,26 +299,26 @@ namespace Streaming
 		/// <param name="value">要被反转的数值。</param>
 		public static ushort SwapBytes16(ushort value) {
 			// For example, 0x1F90 becomes 0x901F.
-			ushort I = (ushort)((value >> 8) & 0xff);
-			I += (ushort)((value & 0xff) << 8);
-			return I;
+			ushort swapped = (ushort)((value >> 8) & 0xff);
+			swapped += (ushort)((value & 0xff) << 8);
+			return swapped;
 		}
 
-		public unsafe static int GetSocketErrorOption(int socket, ref int value) {
-			int Y = 0;
-			int Z = Ioctl(socket, 0x4004667f, &Y);
-			value = Y;
-			return Z;
+		public unsafe static int GetAvailableBytes(int socket, ref int value) {
+			int pending = 0;
+			int result = Ioctl(socket, 0x4004667f, &pending);
+			value = pending;
+			return result;
 		}
 
 		unsafe public static bool ParseSockAddr(byte[] address, ref uint rawAddress, ref uint networkAddress, ref ushort port) { // Read port and address from byte[]
-			fixed (byte* I = address)
+			fixed (byte* pointer = address)
 			{
 				// The port sits in bytes 2-3 in network order and is swapped to host order. The
 				// IPv4 address is read raw from bytes 4-7.
-				port = *((ushort*) (I + 2));
+				port = *((ushort*) (pointer + 2));
 				port = SwapBytes16(port);
-				rawAddress = *((uint*)(I + 4));
+				rawAddress = *((uint*)(pointer + 4));
 				networkAddress = ToNetworkOrder32(rawAddress);
 				return true;
 			}
@@ -340,26 +340,26 @@ namespace Streaming
 		/// <returns>指定路径的系统套接字文件的名称规范的 sockaddr_un 结构体信息字节流。</returns>
 		/// <param name="path">只包含文件名的文件路径。</param>
 		public static byte[] BuildUnixAddress(string path) {
-			int X = AddressLength() - 2;
-			byte[] Y = Encoding.ASCII.GetBytes(path);
+			int maxPath = AddressLength() - 2;
+			byte[] pathBytes = Encoding.ASCII.GetBytes(path);
 			// The path must leave room for a trailing zero byte. With the 110-byte layout X is
 			// 108, so at most 107 path bytes fit.
-			if (Y.Length >= X)
+			if (pathBytes.Length >= maxPath)
 				throw new Exception("socket path too long.");
 
-			byte[] Z = new byte[2 + X];
+			byte[] address = new byte[2 + maxPath];
 
 			// The two family bytes are written to match the layout found by DetectAddressLayout.
 			if (UseAbstractPath == 0) {
-				Z[0] = 1;
-				Z[1] = 0;
+				address[0] = 1;
+				address[1] = 0;
 			} else {
-				Z[0] = 0;
-				Z[1] = 1;
+				address[0] = 0;
+				address[1] = 1;
 			}
-			Buffer.BlockCopy(Y, 0, Z, 2, Y.Length);
-			Z[Z.Length-1] = 0x0;
-			return Z;
+			Buffer.BlockCopy(pathBytes, 0, address, 2, pathBytes.Length);
+			address[address.Length-1] = 0x0;
+			return address;
 		}
 		#endregion
 		#region 服务端使用的 socket 系列函数
@@ -370,19 +370,19 @@ namespace Streaming
 		/// <exception cref="System.Exception">按照指定的系统套接字文件路径绑定目标到已经创建的通讯套接字时产生此异常。</exception>
 		public static int BindUnixSocket(string path) {
 			// The address is built first, so a path that is too long throws before a socket exists.
-			byte[] Y = BuildUnixAddress(path);
-			int X = CreateSocket(1, (int)SockDgram, 0);
+			byte[] address = BuildUnixAddress(path);
+			int socket = CreateSocket(1, (int)SockDgram, 0);
 			// Any descriptor below 3, including the -1 failure value, is treated as a creation
 			// failure.
-			if (X < 3)
+			if (socket < 3)
 				throw new SocketException();
 
-			int Z = Bind(X, Y, (uint)Y.Length);
-			if (Z != 0) {
-				CloseSocket(X);
+			int result = Bind(socket, address, (uint)address.Length);
+			if (result != 0) {
+				CloseSocket(socket);
 				throw new Exception("Bind failure. Path: " + path);
 			}
-			return X;
+			return socket;
 		}
 
 		/// <summary><para>创建一对相互连接的 Unix domain socket。Unix Pipe.</para></summary>
@@ -390,11 +390,11 @@ namespace Streaming
 		/// <param name="first">本函数返回后指向一个可用 socket 管道。</param>
 		/// <param name="second">本函数返回后指向另一个可用 socket 管道。</param>
 		public static bool CreatePair(ref int first, ref int second) { // 建立 Unix domain socket 管道
-			int[] Y = new int[2];
-			int Z = CreateSocketPair(1, (int)SockStream, 0, Y);
-			if (Z != 0) return false;
-			first = Y[0];
-			second = Y[1];
+			int[] pair = new int[2];
+			int result = CreateSocketPair(1, (int)SockStream, 0, pair);
+			if (result != 0) return false;
+			first = pair[0];
+			second = pair[1];
 			return true;
 		}
 
@@ -408,11 +408,11 @@ namespace Streaming
 			if (socket < 0) return -1;
 			byte[] name = new byte[AddressFamilyLength()];
 			name[0] = 2;
-			fixed (byte* I = name) {
-				*((ushort*)(I + 2)) = ToNetworkOrder16((ushort)port);
+			fixed (byte* pointer = name) {
+				*((ushort*)(pointer + 2)) = ToNetworkOrder16((ushort)port);
 			}
 			Buffer.BlockCopy(address.GetAddressBytes(), 0, name, 4, 4);
-			SetNonBlocking(socket, false);
+			SetBlocking(socket, false);
 			int result = Connect(socket, name, (uint)name.Length);
 			// A second connect() tells how the pending one ended: EISCONN means connected.
 			if (result != 0 && Stdlib.GetLastError() == Errno.EINPROGRESS && PollReadablePoll(socket, timeout) == 1) {
@@ -424,7 +424,7 @@ namespace Streaming
 				CloseSocket(socket);
 				return -1;
 			}
-			SetNonBlocking(socket, true);
+			SetBlocking(socket, true);
 			return socket;
 		}
 
@@ -456,9 +456,9 @@ namespace Streaming
 		/// <param name="socket">套接字 Socket 句柄。</param>
 		/// <param name="value">要设置的值。</param>
 		unsafe public static int SetSendBuffer(int socket, int value) {
-			int Y = Marshal.SizeOf(typeof(int));
-			int Z = SetSocketOption(socket, (int)SolSocket, SendBufferSize, &value, Y);
-			return Z;
+			int length = Marshal.SizeOf(typeof(int));
+			int result = SetSocketOption(socket, (int)SolSocket, SendBufferSize, &value, length);
+			return result;
 		}
 
 		/// <summary><para>读取 SO_SNDBUF 选項的值。</para></summary>
@@ -466,11 +466,11 @@ namespace Streaming
 		/// <param name="socket">套接字 Socket 句柄。</param>
 		/// <param name="value">提供存储选項 SO_SNDBUF 值的参数。</param>
 		unsafe public static int GetSendBuffer(int socket, ref int value) {
-			int Y = 0;
-			int Z = Marshal.SizeOf(Y);
-			int x = GetSocketOption(socket, (int)SolSocket, SendBufferSize, &Y, &Z);
-			value = Y;
-			return x;
+			int option = 0;
+			int length = Marshal.SizeOf(option);
+			int result = GetSocketOption(socket, (int)SolSocket, SendBufferSize, &option, &length);
+			value = option;
+			return result;
 		}
 
 		/// <summary><para>设置 SO_RCVBUF 选項的值。</para></summary>
@@ -478,9 +478,9 @@ namespace Streaming
 		/// <param name="socket">套接字 Socket 句柄。</param>
 		/// <param name="value">要设置的值。</param>
 		unsafe public static int SetReceiveBuffer(int socket, int value) {
-			int Y = Marshal.SizeOf(typeof(int));
-			int Z = SetSocketOption(socket, (int)SolSocket, ReceiveBufferSize, &value, Y);
-			return Z;
+			int length = Marshal.SizeOf(typeof(int));
+			int result = SetSocketOption(socket, (int)SolSocket, ReceiveBufferSize, &value, length);
+			return result;
 		}
 
 		/// <summary><para>读取 SO_RCVBUF 选項的值。</para></summary>
@@ -488,11 +488,11 @@ namespace Streaming
 		/// <param name="socket">套接字 Socket 句柄。</param>
 		/// <param name="value">提供存储选項 SO_RCVBUF 值的参数。</param>
 		unsafe public static int GetReceiveBuffer(int socket, ref int value) {
-			int Y = 0;
-			int Z = Marshal.SizeOf(Y);
-			int x = GetSocketOption(socket, (int)SolSocket, ReceiveBufferSize, &Y, &Z);
-			value = Y;
-			return x;
+			int option = 0;
+			int length = Marshal.SizeOf(option);
+			int result = GetSocketOption(socket, (int)SolSocket, ReceiveBufferSize, &option, &length);
+			value = option;
+			return result;
 		}
 
 		/// <summary><para>按照指定的 value 设置 SO_SNDTIMEO 选項。</para></summary>
@@ -500,21 +500,21 @@ namespace Streaming
 		/// <param name="socket">套接字 Socket 句柄。</param>
 		/// <param name="value">要设置的超时毫秒数。</param>
 		unsafe public static int SetSendTimeout(int socket, long value) { // ms
-			Timeval Y = new Timeval();
-			long Z = value;
-			long x = 0;
-			long W = 0;
+			Timeval time = new Timeval();
+			long milliseconds = value;
+			long seconds = 0;
+			long microseconds = 0;
 			// Milliseconds are split into a timeval. For example, 2500 ms gives tv_sec=2 and
 			// tv_usec=500000. Values under 1000 ms go entirely into tv_usec.
-			if (Z >= 1000) {
-				x = (long)(Z/1000);
-				Z -= (x*1000);
+			if (milliseconds >= 1000) {
+				seconds = (long)(milliseconds/1000);
+				milliseconds -= (seconds*1000);
 			}
-			W = (Z * 1000);//Microseconds
-			Y.tv_sec  = x;
-			Y.tv_usec = W;
-			int w = SetSocketOption(socket, (int)SolSocket, SendTimeout, &Y, Marshal.SizeOf(Y));
-			return w;
+			microseconds = (milliseconds * 1000);//Microseconds
+			time.tv_sec  = seconds;
+			time.tv_usec = microseconds;
+			int result = SetSocketOption(socket, (int)SolSocket, SendTimeout, &time, Marshal.SizeOf(time));
+			return result;
 		}
 
 		/// <summary><para>读取 SO_SNDTIMEO 选項的值。</para></summary>
@@ -522,16 +522,16 @@ namespace Streaming
 		/// <param name="socket">套接字 Socket 句柄。</param>
 		/// <param name="value">输出已设置的指定 Socket 的 SO_SNDTIMEO 超时毫秒数。</param>
 		unsafe public static int GetSendTimeout(int socket, ref long value) { // ms
-			Timeval Y = new Timeval();
-			Y.tv_sec  = 0;
-			Y.tv_usec = 0;
-			int Z = Marshal.SizeOf(Y);
-			int x = GetSocketOption(socket, (int)SolSocket, SendTimeout, &Y, &Z);
+			Timeval time = new Timeval();
+			time.tv_sec  = 0;
+			time.tv_usec = 0;
+			int length = Marshal.SizeOf(time);
+			int result = GetSocketOption(socket, (int)SolSocket, SendTimeout, &time, &length);
 			// This converts back to milliseconds, truncating sub-millisecond parts. For example, 2
 			// s and 500999 us gives 2500.
-			long W = ((int)(Y.tv_usec / 1000)) + (Y.tv_sec * 1000);
-			value = W;
-			return x;
+			long milliseconds = ((int)(time.tv_usec / 1000)) + (time.tv_sec * 1000);
+			value = milliseconds;
+			return result;
 		}
 
 		/// <summary><para>按照指定的 value 设置 SO_RCVTIMEO 选項。</para></summary>
@@ -539,20 +539,20 @@ namespace Streaming
 		/// <param name="socket">套接字 Socket 句柄。</param>
 		/// <param name="value">要设置的超时毫秒数。</param>
 		unsafe public static int SetReceiveTimeout(int socket, long value) { // ms
-			Timeval Y = new Timeval();
-			long Z = 0;
-			long W = 0;
-			long x = value;
+			Timeval time = new Timeval();
+			long seconds = 0;
+			long microseconds = 0;
+			long milliseconds = value;
 			// Same split as the send timeout: 1500 ms gives tv_sec=1 and tv_usec=500000.
-			if (x >= 1000) {
-				Z = (long)(x/1000);
-				x -= (Z * 1000);
+			if (milliseconds >= 1000) {
+				seconds = (long)(milliseconds/1000);
+				milliseconds -= (seconds * 1000);
 			}
-			W = x * 1000;//Microseconds
-			Y.tv_sec  = Z;
-			Y.tv_usec = W;
-			int w = SetSocketOption(socket, (int)SolSocket, ReceiveTimeout, &Y, Marshal.SizeOf(Y));
-			return w;
+			microseconds = milliseconds * 1000;//Microseconds
+			time.tv_sec  = seconds;
+			time.tv_usec = microseconds;
+			int result = SetSocketOption(socket, (int)SolSocket, ReceiveTimeout, &time, Marshal.SizeOf(time));
+			return result;
 		}
 
 		/// <summary><para>读取 SO_RCVTIMEO 选項的值。</para></summary>
@@ -560,14 +560,14 @@ namespace Streaming
 		/// <param name="socket">套接字 Socket 句柄。</param>
 		/// <param name="value">输出已设置的指定 Socket 的 SO_RCVTIMEO 超时毫秒数。</param>
 		unsafe public static int GetReceiveTimeout(int socket, ref long value) { // ms
-			Timeval Y = new Timeval();
-			Y.tv_sec  = 0;
-			Y.tv_usec = 0;
-			int Z = Marshal.SizeOf(Y);
-			int x = GetSocketOption(socket, (int)SolSocket, ReceiveTimeout, &Y, &Z);
-			long W = ((int)(Y.tv_usec / 1000)) + (Y.tv_sec * 1000);
-			value = W;
-			return x;
+			Timeval time = new Timeval();
+			time.tv_sec  = 0;
+			time.tv_usec = 0;
+			int length = Marshal.SizeOf(time);
+			int result = GetSocketOption(socket, (int)SolSocket, ReceiveTimeout, &time, &length);
+			long milliseconds = ((int)(time.tv_usec / 1000)) + (time.tv_sec * 1000);
+			value = milliseconds;
+			return result;
 		}
 
 		/// <summary><para>设置 SO_REUSEADDR 选項的值。</para></summary>
@@ -575,10 +575,10 @@ namespace Streaming
 		/// <param name="socket">套接字 Socket 句柄。</param>
 		/// <param name="value">要设置的值。</param>
 		unsafe public static int SetReuseAddress(int socket, bool value) { // SO_REUSEADDR
-			int Y = 0;
-			if (value) Y = 1;
-			int Z = SetSocketOption(socket, (int)SolSocket, ReuseAddress, &Y, 4);
-			return Z;
+			int option = 0;
+			if (value) option = 1;
+			int result = SetSocketOption(socket, (int)SolSocket, ReuseAddress, &option, 4);
+			return result;
 		}
 
 		/// <summary><para>读取 SO_REUSEADDR 选項的值。</para></summary>
@@ -586,11 +586,11 @@ namespace Streaming
 		/// <param name="socket">套接字 Socket 句柄。</param>
 		/// <param name="value">输出已设置的指定 Socket 的 SO_REUSEADDR 开关值。</param>
 		unsafe public static int GetReuseAddress(int socket, ref bool value) { // SO_REUSEADDR
-			int Y = 0;
-			int Z = 4;
-			int x = GetSocketOption(socket, (int)SolSocket, ReuseAddress, &Y, &Z);
-			value = Y != 0;
-			return x;
+			int option = 0;
+			int length = 4;
+			int result = GetSocketOption(socket, (int)SolSocket, ReuseAddress, &option, &length);
+			value = option != 0;
+			return result;
 		}
 
 		/// <summary><para>设置 TCP_NODELAY 选項的值。</para></summary>
@@ -598,10 +598,10 @@ namespace Streaming
 		/// <param name="socket">套接字 Socket 句柄。</param>
 		/// <param name="value">要设置的值。</param>
 		unsafe public static int SetNoDelay(int socket, bool value) { // TCP_NODELAY
-			int Y = 0;
-			if (value) Y = 1;
-			int Z = SetSocketOption(socket, ProtoTcp, TcpNoDelay, &Y, 4);
-			return Z;
+			int option = 0;
+			if (value) option = 1;
+			int result = SetSocketOption(socket, ProtoTcp, TcpNoDelay, &option, 4);
+			return result;
 		}
 
 		/// <summary><para>读取 TCP_NODELAY 选項的值。</para></summary>
@@ -609,11 +609,11 @@ namespace Streaming
 		/// <param name="socket">套接字 Socket 句柄。</param>
 		/// <param name="value">输出已设置的指定 Socket 的 TCP_NODELAY 开关值。</param>
 		unsafe public static int GetNoDelay(int socket, ref bool value) { // TCP_NODELAY
-			int Y = 0;
-			int Z = Marshal.SizeOf(Y);
-			int x = GetSocketOption(socket, ProtoTcp, TcpNoDelay, &Y, &Z);
-			value = Y != 0;
-			return x;
+			int option = 0;
+			int length = Marshal.SizeOf(option);
+			int result = GetSocketOption(socket, ProtoTcp, TcpNoDelay, &option, &length);
+			value = option != 0;
+			return result;
 		}
 
 		/// <summary><para>设置 SO_LINGER 选項的值(即套接字关闭时如果数据未发送完毕需要等待的时间)。</para></summary>
@@ -622,12 +622,12 @@ namespace Streaming
 		/// <param name="enable">是否启用。</param>
 		/// <param name="seconds">SO_LINGER 的秒数。</param>
 		unsafe public static int SetLinger(int socket, bool enable, int seconds) { // SO_LINGER
-			LingerStruct Y = new LingerStruct(){
+			LingerStruct linger = new LingerStruct(){
 				l_linger = seconds,
 				l_onoff = enable ? 1 : 0
 			};
-			int Z = SetSocketOption(socket, (int)SolSocket, LingerOption, &Y, Marshal.SizeOf(Y));
-			return Z;
+			int result = SetSocketOption(socket, (int)SolSocket, LingerOption, &linger, Marshal.SizeOf(linger));
+			return result;
 		}
 
 		/// <summary><para>读取 SO_LINGER 选項的值。</para></summary>
@@ -636,17 +636,17 @@ namespace Streaming
 		/// <param name="value">输出已设置的指定 Socket 的 SO_LINGER 参数。</param>
 		unsafe public static int GetLinger(int socket, ref System.Net.Sockets.LingerOption value) { // SO_LINGER
 			// The linger value is read as two consecutive ints, on/off then seconds, in 8 bytes.
-			byte[] Y = new byte[8];
-			int Z = Y.Length;
-			int x = 0, W = 0, w = 0;
-			fixed (byte* I=Y) {
-				w = GetSocketOption(socket, (int)SolSocket, LingerOption, I, &Z);
-				x = *((int*)I);
-				W = *((int*)(I+4));
+			byte[] linger = new byte[8];
+			int length = linger.Length;
+			int enabled = 0, seconds = 0, result = 0;
+			fixed (byte* pointer=linger) {
+				result = GetSocketOption(socket, (int)SolSocket, LingerOption, pointer, &length);
+				enabled = *((int*)pointer);
+				seconds = *((int*)(pointer+4));
 			}
-			value.LingerTime = W;
-			value.Enabled    = x != 0;
-			return w;
+			value.LingerTime = seconds;
+			value.Enabled    = enabled != 0;
+			return result;
 		}
 
 		/// <summary><para>设置 TCP_CORK 选項的值。</para><para>按照 TCP/IP 协议的设定方式，为了减少所谓的 SWS（糊涂窗口综合症）现象，只要曾经使用过 send() 函数发送过数据，内核就会按照 RFC 788 和 Nagel 提出的算法一方面将尽可能多的数据封包，以减少网络上的封包数量；一方面像哭泣的婴儿一样，隔一会儿就会向接受方确认尚未被确认的数据，这不仅增加了系统开销，对网络中可能本来就很紧张的网络带宽也算得上落井下石。如果确认不用 Nagel 算法，就需要设置 TCP_NODELAY，如果确认在系统释放套接字连接前要求发送未被确认的数据(仅仅用于内核 2.2.14 及以上版本)，就需要设置 TCP_LINGER。如果不小心打开了 TCP_CORK 选项，而套接字又需要立即发送数据，就需要设置 TCP_NODELAY 选项无效。</para></summary>
@@ -657,9 +657,9 @@ namespace Streaming
 		unsafe public static int SetCork(int socket, bool value) { // TCP_CORK
 			// When App.Primitives.IsLinux() is false, no system call is made and -1 is returned.
 			if (!global::App.Primitives.IsLinux()) return -1;
-			int Y = 0;  // TCP_CORK infomation in Linux Doc
-			if (value) Y = 1;
-			return SetSocketOption(socket, ProtoTcp, TcpCork, &Y, IntPtr.Size);
+			int option = 0;  // TCP_CORK infomation in Linux Doc
+			if (value) option = 1;
+			return SetSocketOption(socket, ProtoTcp, TcpCork, &option, IntPtr.Size);
 		}
 
 		/// <summary><para>读取 TCP_CORK 选項的值。</para></summary>
@@ -681,24 +681,24 @@ namespace Streaming
 		/// <returns>fcntl(F_SETFL) 的返回值。</returns>
 		/// <param name="socket">指定的 Socket 套接字句柄。</param>
 		/// <param name="value"><c>true</c> 清除 O_NONBLOCK(阻塞 IO)，<c>false</c> 设置 O_NONBLOCK(非阻塞 IO)。</param>
-		public static int SetNonBlocking(int socket, bool value) {
-			int Y = Syscall.fcntl(socket, FcntlCommand.F_GETFL, 0L);
+		public static int SetBlocking(int socket, bool value) {
+			int flags = Syscall.fcntl(socket, FcntlCommand.F_GETFL, 0L);
 			// true clears O_NONBLOCK (blocking I/O) and false sets it, as described in the
 			// summary.
-			int Z = value ? Syscall.fcntl(socket, FcntlCommand.F_SETFL, (long)(Y & ~ONonBlock)) : Syscall.fcntl(socket, FcntlCommand.F_SETFL, (long)(Y | ONonBlock));
-			return Z;
+			int result = value ? Syscall.fcntl(socket, FcntlCommand.F_SETFL, (long)(flags & ~ONonBlock)) : Syscall.fcntl(socket, FcntlCommand.F_SETFL, (long)(flags | ONonBlock));
+			return result;
 		}
 
 		/// <summary><para>读取指定 Socket 的 O_NONBLOCK 标识。</para></summary>
 		/// <returns>指定 Socket 句柄的 F_GETFL 标识位。</returns>
 		/// <param name="socket">指定的 Socket 套接字句柄。</param>
 		/// <param name="value">输出 <c>true</c> 表示未设置 O_NONBLOCK，<c>false</c> 表示已设置 O_NONBLOCK。</param>
-		public static int GetNonBlocking(int socket, ref bool value) {
-			int Y = Syscall.fcntl(socket, FcntlCommand.F_GETFL, 0L);
+		public static int GetBlocking(int socket, ref bool value) {
+			int flags = Syscall.fcntl(socket, FcntlCommand.F_GETFL, 0L);
 			// true means O_NONBLOCK is not set. The raw flags are returned, or -1 if F_GETFL
 			// failed.
-			value = !((Y & ONonBlock) == ONonBlock);
-			return Y;
+			value = !((flags & ONonBlock) == ONonBlock);
+			return flags;
 		}
 		#endregion
 		#region  高效发送文件或FIFO内容函数封装
@@ -774,19 +774,19 @@ namespace Streaming
 		/// <param name="length">将要发送的文件位置的字节数量。[in]</param>
 		unsafe private static int SendFileFallback(int socket, int file, ref long offset, long length) {
 			// use 32K Buffer.
-			byte[] I = new byte[length > 0x8000 ? 0x8000 : length];
-			fixed (byte* P = I)
+			byte[] chunk = new byte[length > 0x8000 ? 0x8000 : length];
+			fixed (byte* pointer = chunk)
 			{
 				if (offset > 0)
 					Syscall.lseek(file, offset, SeekFlags.SEEK_SET);
-				long L = (long)Syscall.read(file, P, (ulong)(I.Length));
+				long count = (long)Syscall.read(file, pointer, (ulong)(chunk.Length));
 				// End of file and read errors both report -1, so offset only moves by bytes
 				// actually sent.
-				if (L < 1) return -1;
-				L = SendPointer(socket, P, 0, (int)L);
-				if (L < 0) return -1;
-				offset += L;
-				return (int)L;
+				if (count < 1) return -1;
+				count = SendPointer(socket, pointer, 0, (int)count);
+				if (count < 0) return -1;
+				offset += count;
+				return (int)count;
 			}
 		}
 
@@ -846,17 +846,17 @@ namespace Streaming
 		/// <param name="length">将要发送的字节数量。[in]</param>
 		unsafe public static int SendFileUser(void* ssl, int file, ref long offset, long length) {
 			// use 16K Buffer.
-			byte[] I = new byte[System.Math.Min(0x4000, length)];
-			fixed (byte* P = I)
+			byte[] chunk = new byte[System.Math.Min(0x4000, length)];
+			fixed (byte* pointer = chunk)
 			{
 				if (offset > 0)
 					Syscall.lseek(file, offset, SeekFlags.SEEK_SET);
-				long L = (long)Syscall.read(file, P, (ulong)(I.Length));
-				if (L < 1) return -1;
-				L = SendSsl(ssl, P, 0, (int)L);
-				if (L < 0) return -1;
-				offset += L;
-				return (int)L;
+				long count = (long)Syscall.read(file, pointer, (ulong)(chunk.Length));
+				if (count < 1) return -1;
+				count = SendSsl(ssl, pointer, 0, (int)count);
+				if (count < 0) return -1;
+				offset += count;
+				return (int)count;
 			}
 		}
 
@@ -873,15 +873,15 @@ namespace Streaming
 			// Same one-source-per-call pattern: the buffer is drained fully before any pending
 			// bytes are sent.
 			if (count > 0) {
-				int P = SendManagedRaw(ssl, buffer, offset, count);
-				if (P > 0) { offset = offset + P; count = count - P; }
-				return P;
+				int sent = SendManagedRaw(ssl, buffer, offset, count);
+				if (sent > 0) { offset = offset + sent; count = count - sent; }
+				return sent;
 			}
 			if (pendingSize > 0)
 			{
-				int L = SendManagedRaw(ssl, pending, pendingOffset, pendingSize);
-				if (L > 0) { pendingOffset = pendingOffset + L; pendingSize = pendingSize - L; }
-				return L;
+				int sent = SendManagedRaw(ssl, pending, pendingOffset, pendingSize);
+				if (sent > 0) { pendingOffset = pendingOffset + sent; pendingSize = pendingSize - sent; }
+				return sent;
 			}
 			return 0;
 		}
@@ -896,7 +896,7 @@ namespace Streaming
 		/// <param name="pendingOffset">开始发送的已经需要被发送的缓冲区中的字节位置。</param>
 		/// <param name="pendingSize">需要从已经需要被发送的缓冲区中发送的字节大小。</param>
 		unsafe public static int SendGatherFixed(int socket, byte[] buffer, ref int offset, ref int count, byte[] pending, ref int pendingOffset, ref int pendingSize) {
-			fixed (byte* P=buffer) { fixed (byte* L=pending) { return SendGatherPointers(socket, P, ref offset, ref count, L, ref pendingOffset, ref pendingSize); } }
+			fixed (byte* bufferPointer=buffer) { fixed (byte* pendingPointer=pending) { return SendGatherPointers(socket, bufferPointer, ref offset, ref count, pendingPointer, ref pendingOffset, ref pendingSize); } }
 		}
 
 		/// <summary><para>以 writev() 一次发送两个连续区域。Sends two buffers with writev(), to socket.</para></summary>
@@ -909,41 +909,41 @@ namespace Streaming
 		/// <param name="pendingOffset">开始发送的第二缓冲区中的字节位置。</param>
 		/// <param name="pendingSize">第二缓冲区中将要被发送的字节数量。</param>
 		unsafe public static int SendGatherPointers(int socket, byte* buffer, ref int offset, ref int count, byte* pending, ref int pendingOffset, ref int pendingSize) {
-			// P is the number of iovec entries to pass. An empty or null region is dropped and its
+			// vectorCount is the number of iovec entries to pass. An empty or null region is dropped and its
 			// size is forced to 0, so the caller's counters stay consistent.
-			int P = 2;
+			int vectorCount = 2;
 			if (pending == null || pendingSize < 1)
 			{
 				pendingSize = 0;
-				--P;
+				--vectorCount;
 			}
 			if (buffer == null || count < 1)
 			{
 				count = 0;
-				--P;
+				--vectorCount;
 			}
 			// If both regions are empty, -1 is returned without calling writev.
-			if (P < 1)
+			if (vectorCount < 1)
 				return -1;
-			var L = new IoVector[P];
+			var vectors = new IoVector[vectorCount];
 			int p = 0;
 			// The first buffer always goes before the pending one, and the split of the result
 			// below depends on that order.
 			if (count > 0)
 			{
-				L[p].Base   = buffer + offset;
-				L[p].Length = (UIntPtr)(ulong)count;
+				vectors[p].Base   = buffer + offset;
+				vectors[p].Length = (UIntPtr)(ulong)count;
 				++p;
 			}
 			if (pendingSize > 0)
 			{
-				L[p].Base   = pending + pendingOffset;
-				L[p].Length = (UIntPtr)(ulong)pendingSize;
+				vectors[p].Base   = pending + pendingOffset;
+				vectors[p].Length = (UIntPtr)(ulong)pendingSize;
 			}
 			int r = 0;
-			fixed (IoVector *ptr = L)
+			fixed (IoVector *ptr = vectors)
 			{
-				r = WriteVector(socket, ptr, P);
+				r = WriteVector(socket, ptr, vectorCount);
 			}
 			if (r == 0) return 0;
 			if (r>0)
@@ -996,11 +996,11 @@ namespace Streaming
 			byte* x = buffer + offset;
 			// MsgNoSignal makes a write to a closed peer return an error instead of raising a
 			// signal.
-			int I = Send(socket, x, (IntPtr)count, MsgNoSignal);
-			if (I >= 0) return I;
-			Errno P = Stdlib.GetLastError();
+			int sent = Send(socket, x, (IntPtr)count, MsgNoSignal);
+			if (sent >= 0) return sent;
+			Errno error = Stdlib.GetLastError();
 			// Transient errors return 0 so callers can retry. Anything else returns -1.
-			if (P == 0 || P == Errno.ENOENT || P == Errno.EAGAIN || P == Errno.EINTR)
+			if (error == 0 || error == Errno.ENOENT || error == Errno.EAGAIN || error == Errno.EINTR)
 				return 0;
 			return -1; // Can't do other things...
 		}
@@ -1027,27 +1027,27 @@ namespace Streaming
 			if (count < 1) return 0;
 			// At most 16384 bytes are passed per SSL_write. With count=40000 the caller needs at
 			// least three calls.
-			int I = Math.Min(16384, count); // 16K Maximal block...
-			int P = global::App.SslNative.SslWrite(ssl, buffer + offset, I);
-			if (P > 0) return P;
+			int length = Math.Min(16384, count); // 16K Maximal block...
+			int written = global::App.SslNative.SslWrite(ssl, buffer + offset, length);
+			if (written > 0) return written;
 			// A zero return from the write is treated as the peer having closed, not as "try
 			// again".
-			if (P == 0) return -1; // peer closed...
-			global::App.SslNative.SslError err = global::App.SslNative.SslGetError(ssl, P);
+			if (written == 0) return -1; // peer closed...
+			global::App.SslNative.SslError err = global::App.SslNative.SslGetError(ssl, written);
 			// Want-read, want-write, X509 lookup and none all mean retry later, so 0 is returned.
 			if (err==global::App.SslNative.SslError.WantWrite || err==global::App.SslNative.SslError.WantRead || err==global::App.SslNative.SslError.WantX509Lookup || err==global::App.SslNative.SslError.None)
 				return 0;
 			return -1;
 		}
 
-		/// <summary><para>发送指定的数据到 socket 上，并返回执行结果。</para></summary>
-		/// <param name="socket">被写入的 socket 句柄。[in]</param>
-		/// <param name="buffer">包含要发送的数据的字节数组。[in]</param>
-		/// <param name="offset">开始发送的 buffer 中的字节位置。[in]</param>
-		/// <param name="count">buffer 中将要被发送的字节数量。[in]</param>
-		/// <param name="error">返回执行结果。</param>
-		unsafe public static int SendSslArray(int socket, byte[] buffer, int offset, int count, ref int error) {
-			fixed (byte* I=buffer) { return SendPointerWithError(socket, I, offset, count, ref error); }
+		/// <summary><para>从 socket 上读取数据到字节数组(recv)，并返回错误码。</para></summary>
+		/// <param name="socket">被读取的 socket 句柄。[in]</param>
+		/// <param name="buffer">存放数据的字节数组。[in]</param>
+		/// <param name="offset">开始存放的 buffer 中的字节位置。[in]</param>
+		/// <param name="count">最多读取的字节数量。[in]</param>
+		/// <param name="error">返回 errno。</param>
+		unsafe public static int ReceiveArray(int socket, byte[] buffer, int offset, int count, ref int error) {
+			fixed (byte* pointer=buffer) { return ReceivePointer(socket, pointer, offset, count, ref error); }
 		}
 
 		/// <summary><para>从 socket 上读取数据(recv)，并返回错误码。</para></summary>
@@ -1057,7 +1057,7 @@ namespace Streaming
 		/// <param name="offset">开始存放的字节位置。</param>
 		/// <param name="count">最多读取的字节数量。</param>
 		/// <param name="error">返回 errno。</param>
-		unsafe public static int SendPointerWithError(int socket, byte* buffer, int offset, int count, ref int error) {
+		unsafe public static int ReceivePointer(int socket, byte* buffer, int offset, int count, ref int error) {
 			error = 0;
 			int received = Receive(socket, buffer + offset, (IntPtr)count, MsgNoSignal);
 			if (received > 0) return received;
@@ -1065,10 +1065,6 @@ namespace Streaming
 			Errno err = Stdlib.GetLastError();
 			error = (int)err;
 			return IsFatalError(err) ? -1 : 0;
-		}
-
-		unsafe public static int A(int socket, byte* buffer, int offset, int count, ref int error) {
-			return SendPointerWithError(socket, buffer, offset, count, ref error);
 		}
 
 		/// <summary><para>经 SSL 读取指定数量的数据。</para></summary>
@@ -1080,14 +1076,14 @@ namespace Streaming
 		unsafe public static int ReadSsl(void* ssl, byte* buffer, int offset, int count) {
 			if (ssl == null) return -1;
 
-			int I = 0;
-			byte* P = buffer + offset;
+			int total = 0;
+			byte* start = buffer + offset;
 			// The loop keeps reading until count bytes arrive. A want-read style result stops it
 			// early and returns what has arrived so far.
-			while (I<count) {
-				int p = global::App.SslNative.SslRead(ssl, P + I, count - I);
+			while (total<count) {
+				int p = global::App.SslNative.SslRead(ssl, start + total, count - total);
 				if (p > 0) {
-					I = I + p;
+					total = total + p;
 					continue;
 				}
 				if (p < 0) {
@@ -1096,18 +1092,18 @@ namespace Streaming
 						break;
 					}
 					// Debug
-					if (DebugLog != null) DebugLog(string.Format("*** DEBUG: SSL_read(): retrun:{0}, error code={1}, has readed {2} bytes.", p, err, I));
+					if (DebugLog != null) DebugLog(string.Format("*** DEBUG: SSL_read(): retrun:{0}, error code={1}, has readed {2} bytes.", p, err, total));
 				}
 				// Reached on a zero result or a hard error. Bytes already read are still returned;
 				// only a read that got nothing yields -1.
-				if (I <= 0) return -1;
-				return I;
+				if (total <= 0) return -1;
+				return total;
 			}
-			return I;
+			return total;
 		}
 
 		unsafe public static int ReadSslArray(void* ssl, byte[] buffer, int offset, int count) {
-			fixed (byte* I=buffer) { return ReadSsl(ssl, I, offset, count); }
+			fixed (byte* pointer=buffer) { return ReadSsl(ssl, pointer, offset, count); }
 		}
 
 		/// <summary><para>以 MSG_PEEK 方式读取 socket 上的数据，被信号中断或暂无数据时最多重试 8 次。</para></summary>
@@ -1135,9 +1131,9 @@ namespace Streaming
 		unsafe public static int SendRaw(int socket, byte[] buffer, int offset, int count) {
 			// Descriptor 0 is rejected with -1.
 			if (socket == 0) return -1;
-			fixed (byte* I=buffer) {
-				byte* P = I + offset;
-				return ReceiveRetry(socket, P, count);
+			fixed (byte* pointer=buffer) {
+				byte* start = pointer + offset;
+				return ReceiveRetry(socket, start, count);
 			}
 		}
 
@@ -1159,9 +1155,9 @@ namespace Streaming
 		unsafe public static int SendSslChunk(void* ssl, byte[] buffer, int offset, int count) {
 			// A null ssl handle returns -1 before the buffer is pinned.
 			if (ssl == null) return -1;
-			fixed (byte* I=buffer) {
-				byte* P = I + offset;
-				return SendSslRetry(ssl, P, count);
+			fixed (byte* pointer=buffer) {
+				byte* start = pointer + offset;
+				return SendSslRetry(ssl, start, count);
 			}
 		}
 		#endregion
@@ -1180,7 +1176,7 @@ namespace Streaming
 			p.fd      = socket;
 			p.events  = PollEvents.POLLIN | PollEvents.POLLHUP;
 			do {
-				long F = global::App.Primitives.Milliseconds();
+				long started = global::App.Primitives.Milliseconds();
 				int r = PollDescriptors(&p, 1, timeout);
 				if (r>0) {
 					// A ready descriptor without POLLIN, such as hang-up alone, counts as -1, not
@@ -1196,8 +1192,8 @@ namespace Streaming
 				// On an interrupted poll the elapsed time, measured with App.Primitives.Milliseconds(), is subtracted.
 				// Polling repeats until fewer than 5 ms remain. For example, a 100 ms timeout
 				// interrupted after 30 ms polls again for 70 ms.
-				int e = (int)(global::App.Primitives.Milliseconds() - F);
-				timeout -= e;
+				int elapsed = (int)(global::App.Primitives.Milliseconds() - started);
+				timeout -= elapsed;
 			} while (timeout >= 5);
 			return 0; // timeout
 		}
@@ -1215,8 +1211,8 @@ namespace Streaming
 			pfd[0].fd     = socket;
 			pfd[0].events = PollEvents.POLLOUT | PollEvents.POLLHUP;
 			while (true) {
-				long F = global::App.Primitives.Milliseconds();
-				int e, r = Syscall.poll(pfd, 1, timeout);
+				long started = global::App.Primitives.Milliseconds();
+				int elapsed, r = Syscall.poll(pfd, 1, timeout);
 				if (r>0) {
 					if ((pfd[0].revents & PollEvents.POLLOUT) == PollEvents.POLLOUT)
 						return 1;
@@ -1225,8 +1221,8 @@ namespace Streaming
 				if (r==0) return 0;
 				Errno err = Stdlib.GetLastError();
 				if (err==0 || err==Errno.EINTR || err==Errno.EAGAIN) {
-					e = (int)(global::App.Primitives.Milliseconds() - F);
-					timeout -= e;
+					elapsed = (int)(global::App.Primitives.Milliseconds() - started);
+					timeout -= elapsed;
 					// When 5 ms or less remains after an interrupted poll, the result is a
 					// timeout. Otherwise the method sleeps 1 ms and polls again with the reduced
 					// timeout.
@@ -1258,32 +1254,32 @@ namespace Streaming
 		#endregion
 		#region TCP 通信扩展参数设定支援函数
 		/// <summary><para>读取 TCP 选项 9 的值，小于 minimum 时将其设为 minimum 并返回重新读取的值。</para></summary>
-		unsafe public static int GetRecvBufferLimit(int socket, int minimum) {
+		unsafe public static int RaiseDeferAccept(int socket, int minimum) {
 			// When App.Primitives.IsLinux() is false, 0 is returned without touching the socket.
 			if (!global::App.Primitives.IsLinux()) return 0;
-			int Y = 0;
-			int Z = 4;
-			if (GetSocketOption(socket, ProtoTcp, TcpDeferAccept, &Y, &Z) != 0)
+			int seconds = 0;
+			int length = 4;
+			if (GetSocketOption(socket, ProtoTcp, TcpDeferAccept, &seconds, &length) != 0)
 				return 0;
 			// The option is only ever raised to minimum, never lowered. It is read back afterwards
 			// because the stored value can differ from the one requested.
-			if (Y >= minimum) 
-				return Y;
-			Y = minimum;
-			SetSocketOption(socket, ProtoTcp, TcpDeferAccept, &Y, 4);
-			Y = 0;
-			GetSocketOption(socket, ProtoTcp, TcpDeferAccept, &Y, &Z);
-			return Y;
+			if (seconds >= minimum) 
+				return seconds;
+			seconds = minimum;
+			SetSocketOption(socket, ProtoTcp, TcpDeferAccept, &seconds, 4);
+			seconds = 0;
+			GetSocketOption(socket, ProtoTcp, TcpDeferAccept, &seconds, &length);
+			return seconds;
 		}
 		/// <summary><para>读取 TCP 选项 9 的值。</para></summary>
 		/// <param name="socket">套接字句柄。</param>
-		unsafe public static int GetRecvBufferSize(int socket) {
+		unsafe public static int GetDeferAccept(int socket) {
 			if (!global::App.Primitives.IsLinux()) return 0;
-			int X = 0;
-			int Y = 4;
-			if (GetSocketOption(socket, ProtoTcp, TcpDeferAccept, &X, &Y) != 0)
+			int seconds = 0;
+			int length = 4;
+			if (GetSocketOption(socket, ProtoTcp, TcpDeferAccept, &seconds, &length) != 0)
 				return 0;
-			return X;
+			return seconds;
 		}
 		#endregion
 		#endregion

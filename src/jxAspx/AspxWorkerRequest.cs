@@ -51,7 +51,7 @@ namespace jxAspx
 			int fd = 0, port = 0, peerPort = 0, limit = 0;
 			long context = 0;
 			uint local = 0, remote = 0;
-			SharedBlock.ReadCounters(block, ref requestId, ref fd, ref context, ref local, ref remote, ref port, ref peerPort, ref limit, ref keepAlive);
+			SharedBlock.ReadConnection(block, ref requestId, ref fd, ref context, ref local, ref remote, ref port, ref peerPort, ref limit, ref keepAlive);
 			descriptor = fd;
 			ssl = (void*)context;
 			localAddress = local;
@@ -250,7 +250,7 @@ namespace jxAspx
 			while (size > 0)
 			{
 				int error = 0;
-				int read = ssl == null ? SocketNative.SendSslArray(descriptor, buffer, 0, size, ref error) : SocketNative.ReadSslArray(ssl, buffer, 0, size);
+				int read = ssl == null ? SocketNative.ReceiveArray(descriptor, buffer, 0, size, ref error) : SocketNative.ReadSslArray(ssl, buffer, 0, size);
 				if (read > 0)
 				{
 					remaining -= read;

@@ -140,7 +140,7 @@ namespace Quarino.Httpd
                     byte[] buffer = BuildRequestLine(request.method, request.virtualPath + request.pathInfo, request.queryString, request.version);
                     SharedBlock.WritePayload(handle.Buffer, buffer);
                     // The slot number counts down from 128; a worker with Index 3 writes 125.
-                    SharedBlock.WriteCounters(handle.Buffer, channelId, connection.Descriptor, (long)connection.NativeContext, connection.LocalAddress, connection.RemoteAddress, request.port, (int)connection.RemotePort, 128 - handle.Index, request.isSecure);
+                    SharedBlock.WriteConnection(handle.Buffer, channelId, connection.Descriptor, (long)connection.NativeContext, connection.LocalAddress, connection.RemoteAddress, request.port, (int)connection.RemotePort, 128 - handle.Index, request.isSecure);
                     long pointer = (long)handle.Buffer;
                     // The hosted domain receives only the raw address of the worker's shared
                     // block.

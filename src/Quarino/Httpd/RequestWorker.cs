@@ -894,7 +894,7 @@ namespace Quarino.Httpd
                 int count = 0;
                 if (sslContext == null)
                 {
-                    count = SocketNative.A(fd, (((byte*)handle.Buffer) + 0x800) + buffered, 0, free, ref received);
+                    count = SocketNative.ReceivePointer(fd, (((byte*)handle.Buffer) + 0x800) + buffered, 0, free, ref received);
                 }
                 else
                 {

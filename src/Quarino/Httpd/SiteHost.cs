@@ -52,7 +52,7 @@ namespace Quarino.Httpd
 			listeners = (List<QuarinoConstants.ListenerSpec>)sites;
 			controlChannel = channel;
 
-			SocketNative.SetNonBlocking(controlChannel, false);
+			SocketNative.SetBlocking(controlChannel, false);
 
 			IsStopping = false;
 

@@ -21,7 +21,7 @@ namespace Quarino.Httpd
         Critical = 3,
     }
 
-    public delegate void ProgressCallback(int id, bool completed, uint count, ushort code, bool final);
+    public delegate void AcceptCallback(int descriptor, bool secure, uint address, ushort port, bool dispatchNow);
 
     /// <summary>
     /// Failed is negative and Unknown is zero, so a positive value means the operation went
