@@ -29,7 +29,7 @@ namespace App
 		private int hostKey;
 		private int uploadLimit;
 		private bool enabled;
-		private bool offlineFlag;
+		private bool useGzip;
 		private ConfigFile settings;
 		private string appName;
 		private string virtualRoot;
@@ -63,7 +63,7 @@ namespace App
 			SetVirtualRoot(config.RootUrl());
 			SetPhysicalRoot(config.RootDirectory());
 			offlineFilePath = Path.Combine(GetPhysicalRoot(), "app_offline.htm");
-			SetOfflineFlag(config.UseGzip());
+			SetUseGzip(config.UseGzip());
 			SetEnabled(config.KeepAlive());
 			string root = GetVirtualRoot();
 			if (root[root.Length - 1] == '/')
@@ -403,14 +403,14 @@ namespace App
 			return false;
 		}
 
-		public bool GetOfflineFlag()
+		public bool GetUseGzip()
 		{
-			return offlineFlag;
+			return useGzip;
 		}
 
-		private void SetOfflineFlag(bool value)
+		private void SetUseGzip(bool value)
 		{
-			offlineFlag = value;
+			useGzip = value;
 		}
 
 		public ConfigFile GetSettings()

@@ -85,30 +85,29 @@ namespace Streaming {
                     {
                         string mime = HttpHelper.GetHeaderValue(bytes, "Content-Type", 0, headOffset);
                         bool gzip = false;
-                        string text2 = HttpHelper.GetHeaderValue(bytes, "Content-Encoding", 0, headOffset);
-                        if (!string.IsNullOrEmpty(text2) && (text2.ToUpper() == "GZIP"))
+                        string encoding = HttpHelper.GetHeaderValue(bytes, "Content-Encoding", 0, headOffset);
+                        if (!string.IsNullOrEmpty(encoding) && (encoding.ToUpper() == "GZIP"))
                         {
                             gzip = true;
                         }
-                        byte[] buffer2 = new byte[bytes.Length - headOffset];
-                        Buffer.BlockCopy(bytes, headOffset, buffer2, 0, buffer2.Length);
+                        byte[] body = new byte[bytes.Length - headOffset];
+                        Buffer.BlockCopy(bytes, headOffset, body, 0, body.Length);
                         if (gzip)
                         {
                             try
                             {
-                                byte[] buffer3 = HttpHelper.Unzip(buffer2);
-                                buffer2 = buffer3;
+                                body = HttpHelper.Unzip(body);
                             }
                             catch
                             {
                                 // A body marked gzip that fails to decompress is not cached at
                                 // all, rather than cached compressed.
-                                buffer2 = null;
+                                body = null;
                             }
                         }
-                        if (buffer2 != null)
+                        if (body != null)
                         {
-                            ResponseCache.Store(sessionId, mime, buffer2, cache.Status);
+                            ResponseCache.Store(sessionId, mime, body, cache.Status);
                         }
                     }
                 }

@@ -179,22 +179,22 @@ namespace Streaming
           //check file change
           if (Interlocked.CompareExchange(ref updating, 1, 0) == 0)
           {
-            long time0 = 0, lng0 = 0;
-            var valid = false;
+            long modified = 0, length = 0;
+            var changed = false;
 
-            if (Utility.TryGetFileInfo(fileItem.FilePath, ref time0, ref lng0))
+            if (Utility.TryGetFileInfo(fileItem.FilePath, ref modified, ref length))
             {
-              if (fileItem.Version != time0)
+              if (fileItem.Version != modified)
               {
-                valid = true;
+                changed = true;
               }
             }
             else
             {
-              valid = true;
+              changed = true;
             }
 
-            if (valid)
+            if (changed)
             {
               if (!pendingRemovals.Contains(pid))
               {
@@ -307,7 +307,7 @@ namespace Streaming
       var keys = entries.Keys;
 
       CacheEntry fi;
-      long lng0 = 0, time0 = 0;
+      long length = 0, modified = 0;
       foreach (var pid in keys)
       {
         if (pid == 0)
@@ -322,11 +322,11 @@ namespace Streaming
           continue;
         }
 
-        if (!Utility.TryGetFileInfo(fi.FilePath, ref time0, ref lng0))
+        if (!Utility.TryGetFileInfo(fi.FilePath, ref modified, ref length))
         {
           list.Add(pid);
         }
-        else if (time0 != fi.Version)
+        else if (modified != fi.Version)
         {
           list.Add(pid);
         }

@@ -31,12 +31,12 @@ namespace Streaming
 			}
 		}
 
-		public static string GetHeaderText(string path)
+		public static string GetClientManifestPath(string path)
 		{
-			ulong num = MediaCache.ComputeFileKey(path);
+			ulong key = MediaCache.ComputeFileKey(path);
 			// A key of zero means the path is empty or the file does not exist; no cache entry is
 			// consulted or created.
-			if ((ulong)num < 1uL)
+			if ((ulong)key < 1uL)
 			{
 				return "";
 			}
@@ -48,7 +48,7 @@ namespace Streaming
 				SmoothManifest manifest = null;
 				// A cached manifest is reused only while its FileKey matches the current key; a
 				// size or timestamp change forces a reload under the same lock.
-				if (!MediaCache.manifests.TryGetValue(path, out manifest) || manifest.FileKey != num)
+				if (!MediaCache.manifests.TryGetValue(path, out manifest) || manifest.FileKey != key)
 				{
 					try
 					{

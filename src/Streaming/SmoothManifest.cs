@@ -111,16 +111,16 @@ namespace Streaming {
                     this.videoStreams[i].Size = long.Parse(element.GetAttribute("systemBitrate"));
                     if (node.HasChildNodes)
                     {
-                        foreach (XmlNode node2 in node.ChildNodes)
+                        foreach (XmlNode childNode in node.ChildNodes)
                         {
                             // A comment or text node between param elements is skipped.
-                            XmlElement element2 = node2 as XmlElement;
-                            if (element2 != null && element2.Attributes.Count >= 1)
+                            XmlElement child = childNode as XmlElement;
+                            if (child != null && child.Attributes.Count >= 1)
                             {
                                 // If an element has some attributes but lacks name or value, the
                                 // indexer returns null and .Value throws.
-                                string name = element2.Attributes["name"].Value;
-                                string value = element2.Attributes["value"].Value;
+                                string name = child.Attributes["name"].Value;
+                                string value = child.Attributes["value"].Value;
                                 if (name == "trackID")
                                 {
                                     // The trackID value is stored in Bitrate, and timeScale in
@@ -160,13 +160,13 @@ namespace Streaming {
                     this.audioStreams[i].Size = long.Parse(element.GetAttribute("systemBitrate"));
                     if (node.HasChildNodes)
                     {
-                        foreach (XmlNode node2 in node.ChildNodes)
+                        foreach (XmlNode childNode in node.ChildNodes)
                         {
-                            XmlElement element2 = (XmlElement) node2;
-                            if (element2.Attributes.Count >= 1)
+                            XmlElement child = (XmlElement) childNode;
+                            if (child.Attributes.Count >= 1)
                             {
-                                string name = element2.Attributes["name"].Value;
-                                string value = element2.Attributes["value"].Value;
+                                string name = child.Attributes["name"].Value;
+                                string value = child.Attributes["value"].Value;
                                 if (name == "trackID")
                                 {
                                     this.audioStreams[i].Bitrate = int.Parse(value);

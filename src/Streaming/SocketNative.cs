@@ -949,18 +949,18 @@ namespace Streaming
 			if (r>0)
 			{
 				// writev reports one total, so split it across the two regions in send order. With
-				// count=100, pendingSize=50: r=120 gives n1=100, n2=20; r=60 gives n2=-40, so n1
-				// becomes 60 and n2 becomes 0.
-				int n1 = count;
-				int n2 = r - n1;
-				if (n2<0) {
-					n1 = n1 + n2;
-					n2 = 0;
+				// count=100, pendingSize=50: r=120 gives bufferSent=100, pendingSent=20; r=60 gives
+				// pendingSent=-40, so bufferSent becomes 60 and pendingSent becomes 0.
+				int bufferSent = count;
+				int pendingSent = r - bufferSent;
+				if (pendingSent<0) {
+					bufferSent = bufferSent + pendingSent;
+					pendingSent = 0;
 				}
-				offset = offset + n1;
-				count = count - n1;
-				pendingOffset = pendingOffset + n2;
-				pendingSize = pendingSize - n2;
+				offset = offset + bufferSent;
+				count = count - bufferSent;
+				pendingOffset = pendingOffset + pendingSent;
+				pendingSize = pendingSize - pendingSent;
 				return r;
 			}
 			{

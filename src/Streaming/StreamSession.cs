@@ -69,73 +69,73 @@ namespace Streaming
 			}
 			if (this.workType == "manifest")
 			{
-				string text = MediaCache.GetHeaderText(this.path);
-				if (string.IsNullOrEmpty(text))
+				string manifestPath = MediaCache.GetClientManifestPath(this.path);
+				if (string.IsNullOrEmpty(manifestPath))
 				{
 					// An empty result covers a missing file and a parse failure alike, and both
 					// end the connection without a response.
 					this.connection.Shutdown();
 					return;
 				}
-				bool flag = this.IsCompressionAllowed();
-				if (flag)
+				bool gzip = this.IsCompressionAllowed();
+				if (gzip)
 				{
-					string compressed = GzipCache.GetCompressedFile(text);
+					string compressed = GzipCache.GetCompressedFile(manifestPath);
 					// A precompressed copy is sent straight from its file descriptor; the header
 					// is built with the compressed flag set and the file's own length.
 					if (!string.IsNullOrEmpty(compressed) && System.IO.File.Exists(compressed))
 					{
 						long length = new System.IO.FileInfo(compressed).Length;
-						byte[] array = HttpHeaders.FileHeader(HttpHeaders.GetMimeType("ismc"), length, "", System.DateTime.Now, this.keepAlive, true);
-						int num = Mono.Unix.Native.Syscall.open(compressed, OpenFlags.O_RDONLY);
-						if (num < 0)
+						byte[] fileHeader = HttpHeaders.FileHeader(HttpHeaders.GetMimeType("ismc"), length, "", System.DateTime.Now, this.keepAlive, true);
+						int file = Mono.Unix.Native.Syscall.open(compressed, OpenFlags.O_RDONLY);
+						if (file < 0)
 						{
 							throw new System.IO.IOException();
 						}
 						this.handle.IsOwned = this.keepAlive;
-						this.connection.Write(array, 0, array.Length, num, 0L, (int)length, this.handle, new CompletionCallback(this.OnWriteCompleted));
+						this.connection.Write(fileHeader, 0, fileHeader.Length, file, 0L, (int)length, this.handle, new CompletionCallback(this.OnWriteCompleted));
 						// The handle now belongs to the pending write; clearing it keeps this
 						// session from touching it again.
 						this.handle = null;
 						return;
 					}
 				}
-				byte[] array2 = System.IO.File.ReadAllBytes(text);
-				byte[] array3 = null;
-				byte[] array4 = null;
-				if (flag)
+				byte[] content = System.IO.File.ReadAllBytes(manifestPath);
+				byte[] compressedContent = null;
+				byte[] response = null;
+				if (gzip)
 				{
 					try
 					{
-						array3 = App.Primitives.Gzip(array2);
+						compressedContent = App.Primitives.Gzip(content);
 					}
 					catch
 					{
 						// If compression throws, the uncompressed bytes are sent and the header
-						// says so, since flag feeds both the length and the header.
-						flag = false;
+						// says so, since gzip feeds both the length and the header.
+						gzip = false;
 					}
 				}
-				int num2 = 0;
-				if (flag)
+				int bodyLength = 0;
+				if (gzip)
 				{
-					num2 = array3.Length;
+					bodyLength = compressedContent.Length;
 				}
 				else
 				{
-					num2 = array2.Length;
+					bodyLength = content.Length;
 				}
-				byte[] array5 = HttpHeaders.FileHeader(HttpHeaders.GetMimeType("ismc"), (long)num2, "", System.DateTime.Now, this.keepAlive, flag);
-				if (flag)
+				byte[] header = HttpHeaders.FileHeader(HttpHeaders.GetMimeType("ismc"), (long)bodyLength, "", System.DateTime.Now, this.keepAlive, gzip);
+				if (gzip)
 				{
-					array4 = App.Primitives.Concat(array5, array3);
+					response = App.Primitives.Concat(header, compressedContent);
 				}
 				else
 				{
-					array4 = App.Primitives.Concat(array5, array2);
+					response = App.Primitives.Concat(header, content);
 				}
 				this.handle.IsOwned = this.keepAlive;
-				this.connection.Write(array4, this.handle, new CompletionCallback(this.OnWriteCompleted));
+				this.connection.Write(response, this.handle, new CompletionCallback(this.OnWriteCompleted));
 				this.handle = null;
 				return;
 			}

@@ -35,7 +35,7 @@ namespace Quarino.Httpd
 
         public bool isKeepAlive;
 
-        public bool isProxied;
+        public bool acceptsGzip;
 
         public long modifiedSince;
 
@@ -143,7 +143,7 @@ namespace Quarino.Httpd
                 context.queryString = "";
                 context.body = null;
                 context.virtualPath = "";
-                context.isProxied = false;
+                context.acceptsGzip = false;
                 context.filePath = "";
                 context.isSecure = false;
                 context.requiresBody = false;

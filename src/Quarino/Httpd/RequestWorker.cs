@@ -157,9 +157,9 @@ namespace Quarino.Httpd
                                     {
                                         bool useCompressed = false;
                                         // The precompressed copy is used only if the client
-                                        // accepts gzip (request.isProxied), the gateway flag
+                                        // accepts gzip (request.acceptsGzip), the gateway flag
                                         // allows it, and a compressed body exists.
-                                        if (request.isProxied && gateway.GetOfflineFlag() && entry.Compressed != null)
+                                        if (request.acceptsGzip && gateway.GetUseGzip() && entry.Compressed != null)
                                         {
                                             useCompressed = true;
                                         }
@@ -281,7 +281,7 @@ namespace Quarino.Httpd
                                                         {
                                                             try
                                                             {
-                                                                StreamSession session = new StreamSession(connection, handle, request.filePath, request.path, request.queryString, request.isProxied, request.isSecure);
+                                                                StreamSession session = new StreamSession(connection, handle, request.filePath, request.path, request.queryString, request.acceptsGzip, request.isSecure);
                                                                 session.Process();
                                                                 if (request.queryString == "work=manifest")
                                                                 {
@@ -338,7 +338,7 @@ namespace Quarino.Httpd
                                                                 try
                                                                 {
                                                                     ResponseWriter writer = new ResponseWriter();
-                                                                    writer.Prepare(connection, handle, request.filePath, request.virtualPath, request.queryString, request.etag, SharedBlock.ReadValue(handle.Buffer, "Range"), request.Key(), request.isKeepAlive, request.isProxied && gateway.GetOfflineFlag(), request.isSecure, request.modifiedSince);
+                                                                    writer.Prepare(connection, handle, request.filePath, request.virtualPath, request.queryString, request.etag, SharedBlock.ReadValue(handle.Buffer, "Range"), request.Key(), request.isKeepAlive, request.acceptsGzip && gateway.GetUseGzip(), request.isSecure, request.modifiedSince);
                                                                 }
                                                                 catch (Exception)
                                                                 {
@@ -1103,7 +1103,7 @@ namespace Quarino.Httpd
                 value = SharedBlock.ReadValue(buffer, "Accept-Encoding");
                 if (!string.IsNullOrEmpty(value))
                 {
-                    request.isProxied = AcceptsGzip(value);
+                    request.acceptsGzip = AcceptsGzip(value);
                 }
             }
             string method = "";
