@@ -98,7 +98,7 @@ namespace App {
             // request is still incomplete.
             System.Int32 length = global::Streaming.SharedBlock.TrimBody(handle.Buffer);
             if (length >= 18) {
-                length = global::App.HostInfo.ParseRequest(handle.Buffer + 2048, length, false);
+                length = global::App.HostInfo.ParseRequest(handle.Buffer + global::Quarino.Httpd.RequestParser.HeaderOffset, length, false);
                 if (length > 0) {
                     global::App.RequestWorker.Dispatch(connection, handle, false);
                     return;
@@ -266,7 +266,7 @@ namespace App {
             System.Byte[] response;
             System.DateTime now = System.DateTime.Now;
             date = now.ToUniversalTime().ToString("r");
-            server = string.Format("{0}/{1} {2}", "Quarino", "5.6.3.6", global::App.HostInfo.PlatformName());
+            server = string.Format("{0}/{1} {2}", global::Quarino.Httpd.QuarinoConstants.ProductName, global::Quarino.Httpd.QuarinoConstants.Version, global::App.HostInfo.PlatformName());
             builder.Append("HTTP/1.0 500 Server error\r\n");
             builder.AppendFormat("Date: {0}\r\nExpires: {0}\r\nLast-Modified: {0}\r\n", date);
             builder.Append("Cache-Control: private, must-revalidate, max-age=0\r\n");

@@ -633,7 +633,7 @@ namespace Streaming {
       }
 
       private static readonly String ServerVersion = String
-         .Format("{0}/{1}", "Quarino", "5.6.3.6");
+         .Format("{0}/{1}", Quarino.Httpd.QuarinoConstants.ProductName, Quarino.Httpd.QuarinoConstants.Version);
       private static ushort _NumberGenSeed = 1;
       private static readonly object _NumberGenLock = new object();
       #endregion

@@ -56,7 +56,7 @@ namespace Streaming
         /// <summary>
         /// The server info in http session
         /// </summary>
-        internal static string ServerHeader = string.Format("Server: {0}/{1} {2}", "Quarino", "5.6.3.6", Utility.GetPlatformInfo());
+        internal static string ServerHeader = string.Format("Server: {0}/{1} {2}", Quarino.Httpd.QuarinoConstants.ProductName, Quarino.Httpd.QuarinoConstants.Version, Utility.GetPlatformInfo());
 
         /// <summary>
         /// Bad gateway response

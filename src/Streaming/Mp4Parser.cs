@@ -31,36 +31,36 @@ namespace Streaming
 
 		public void Parse()
 		{
-			int num = 0;
+			int pos = 0;
 			string type = "";
-			int num2 = 0;
-			byte[] array = new byte[8];
+			int boxSize = 0;
+			byte[] header = new byte[8];
 			// Looks at most at the first three top-level boxes for moov; a moov placed later is
 			// not found.
 			for (int i = 0; i < 3; i++)
 			{
-				this.stream.Seek((long)num, SeekOrigin.Begin);
-				this.stream.Read(array, 0, 8);
-				num2 = (int)ByteReader.ReadUInt32BE(array, 0);
-				type = ByteReader.ReadFourCC(array, 4);
+				this.stream.Seek((long)pos, SeekOrigin.Begin);
+				this.stream.Read(header, 0, 8);
+				boxSize = (int)ByteReader.ReadUInt32BE(header, 0);
+				type = ByteReader.ReadFourCC(header, 4);
 				if (type == "moov")
 				{
 					// A size below 8 or past the end of the file ends the search and leaves
 					// trackData null.
-					if (num2 < 8 || (long)num2 > this.stream.Length - (long)num)
+					if (boxSize < 8 || (long)boxSize > this.stream.Length - (long)pos)
 					{
 						break;
 					}
-					byte[] array2 = new byte[num2];
-					this.stream.Seek((long)num, SeekOrigin.Begin);
-					this.stream.Read(array2, 0, num2);
+					byte[] box = new byte[boxSize];
+					this.stream.Seek((long)pos, SeekOrigin.Begin);
+					this.stream.Read(box, 0, boxSize);
 					if (this.trackData == null)
 					{
 						this.trackData = new Mp4Parser.TrackData();
 					}
 					try
 					{
-						this.ParseMoov(array2);
+						this.ParseMoov(box);
 					}
 					catch
 					{
@@ -71,8 +71,8 @@ namespace Streaming
 					}
 					break;
 				}
-				num += num2;
-				if ((long)num >= this.stream.Length)
+				pos += boxSize;
+				if ((long)pos >= this.stream.Length)
 				{
 					break;
 				}
@@ -85,20 +85,20 @@ namespace Streaming
 
 		private void ParseMoov(byte[] data)
 		{
-			int num = 8;
+			int pos = 8;
 			string type = "";
-			int num2 = 0;
+			int boxSize = 0;
 			for (int i = 0; i < 5; i++)
 			{
-				num2 = (int)ByteReader.ReadUInt32BE(data, num);
-				type = ByteReader.ReadFourCC(data, num + 4);
+				boxSize = (int)ByteReader.ReadUInt32BE(data, pos);
+				type = ByteReader.ReadFourCC(data, pos + 4);
 				if (type == "mvhd")
 				{
-					this.ParseMvhd(data, num, num2);
+					this.ParseMvhd(data, pos, boxSize);
 				}
 				if (type == "trak")
 				{
-					this.ParseTrak(data, num, num2);
+					this.ParseTrak(data, pos, boxSize);
 				}
 				// Scanning stops after the first track that leaves chunk offsets once a video
 				// handler has been seen.
@@ -106,10 +106,10 @@ namespace Streaming
 				{
 					break;
 				}
-				num += num2;
+				pos += boxSize;
 				// A zero box size would not advance the offset; the fixed loop counts bound these
 				// scans.
-				if (num >= data.Length)
+				if (pos >= data.Length)
 				{
 					return;
 				}
@@ -118,38 +118,38 @@ namespace Streaming
 
 		private void ParseMvhd(byte[] data, int offset, int size)
 		{
-			int num = offset + 8;
-			byte version = data[num];
-			num += 4;
-			num += 4;
-			num += 4;
-			ByteReader.ReadUInt32BE(data, num);
-			num += 4;
-			ByteReader.ReadUInt32BE(data, num);
-			num = offset + size - 4;
-			ByteReader.ReadUInt32BE(data, num);
+			int pos = offset + 8;
+			byte version = data[pos];
+			pos += 4;
+			pos += 4;
+			pos += 4;
+			ByteReader.ReadUInt32BE(data, pos);
+			pos += 4;
+			ByteReader.ReadUInt32BE(data, pos);
+			pos = offset + size - 4;
+			ByteReader.ReadUInt32BE(data, pos);
 		}
 
 		private void ParseTrak(byte[] data, int offset, int size)
 		{
-			int num = offset + size;
+			int end = offset + size;
 			string type = "";
-			int num2 = 0;
-			int num3 = offset + 8;
+			int boxSize = 0;
+			int pos = offset + 8;
 			for (int i = 0; i < 5; i++)
 			{
-				num2 = (int)ByteReader.ReadUInt32BE(data, num3);
-				type = ByteReader.ReadFourCC(data, num3 + 4);
+				boxSize = (int)ByteReader.ReadUInt32BE(data, pos);
+				type = ByteReader.ReadFourCC(data, pos + 4);
 				if (type == "tkhd")
 				{
-					this.ParseTkhd(data, num3, num2);
+					this.ParseTkhd(data, pos, boxSize);
 				}
 				if (type == "mdia")
 				{
-					this.ParseMdia(data, num3, num2);
+					this.ParseMdia(data, pos, boxSize);
 				}
-				num3 += num2;
-				if (num3 >= num)
+				pos += boxSize;
+				if (pos >= end)
 				{
 					break;
 				}
@@ -158,51 +158,51 @@ namespace Streaming
 
 		private void ParseTkhd(byte[] data, int offset, int size)
 		{
-			int num = offset + 8;
-			num += 4;
-			num += 4;
-			num += 4;
-			ByteReader.ReadUInt32BE(data, num);
-			num += 4;
-			num += 4;
-			ByteReader.ReadUInt32BE(data, num);
-			num += 4;
-			num += 8;
-			num += 2;
-			num += 2;
-			ByteReader.ReadUInt16BE(data, num);
-			num += 2;
-			num += 2;
-			num += 36;
-			ByteReader.ReadUInt16BE(data, num);
-			num += 4;
-			ByteReader.ReadUInt16BE(data, num);
+			int pos = offset + 8;
+			pos += 4;
+			pos += 4;
+			pos += 4;
+			ByteReader.ReadUInt32BE(data, pos);
+			pos += 4;
+			pos += 4;
+			ByteReader.ReadUInt32BE(data, pos);
+			pos += 4;
+			pos += 8;
+			pos += 2;
+			pos += 2;
+			ByteReader.ReadUInt16BE(data, pos);
+			pos += 2;
+			pos += 2;
+			pos += 36;
+			ByteReader.ReadUInt16BE(data, pos);
+			pos += 4;
+			ByteReader.ReadUInt16BE(data, pos);
 		}
 
 		private void ParseMdia(byte[] data, int offset, int size)
 		{
-			int num = offset + size;
+			int end = offset + size;
 			string type = "";
-			int num2 = 0;
-			int num3 = offset + 8;
+			int boxSize = 0;
+			int pos = offset + 8;
 			for (int i = 0; i < 5; i++)
 			{
-				num2 = (int)ByteReader.ReadUInt32BE(data, num3);
-				type = ByteReader.ReadFourCC(data, num3 + 4);
+				boxSize = (int)ByteReader.ReadUInt32BE(data, pos);
+				type = ByteReader.ReadFourCC(data, pos + 4);
 				if (type == "mdhd")
 				{
-					this.ParseMdhd(data, num3, num2);
+					this.ParseMdhd(data, pos, boxSize);
 				}
 				if (type == "hdlr")
 				{
-					this.ParseHdlr(data, num3, num2);
+					this.ParseHdlr(data, pos, boxSize);
 				}
 				if (type == "minf")
 				{
-					this.ParseMinf(data, num3, num2);
+					this.ParseMinf(data, pos, boxSize);
 				}
-				num3 += num2;
-				if (num3 >= num)
+				pos += boxSize;
+				if (pos >= end)
 				{
 					break;
 				}
@@ -211,14 +211,14 @@ namespace Streaming
 
 		private void ParseMdhd(byte[] data, int offset, int size)
 		{
-			int num = offset + 12;
-			num += 4;
-			num += 4;
-			int num2 = (int)ByteReader.ReadUInt32BE(data, num);
-			num += 4;
-			int num3 = (int)ByteReader.ReadUInt32BE(data, num);
+			int pos = offset + 12;
+			pos += 4;
+			pos += 4;
+			int timeScale = (int)ByteReader.ReadUInt32BE(data, pos);
+			pos += 4;
+			int duration = (int)ByteReader.ReadUInt32BE(data, pos);
 			// Duration is in milliseconds: duration 90000 at timescale 1000 gives 90000000.
-			this.trackData.Duration = (int)((float)num3 / (float)num2 * 1000f);
+			this.trackData.Duration = (int)((float)duration / (float)timeScale * 1000f);
 		}
 
 		private void ParseHdlr(byte[] data, int offset, int size)
@@ -234,20 +234,20 @@ namespace Streaming
 
 		private void ParseMinf(byte[] data, int offset, int size)
 		{
-			int num = offset + size;
+			int end = offset + size;
 			string type = "";
-			int num2 = 0;
-			int num3 = offset + 8;
+			int boxSize = 0;
+			int pos = offset + 8;
 			for (int i = 0; i < 5; i++)
 			{
-				num2 = (int)ByteReader.ReadUInt32BE(data, num3);
-				type = ByteReader.ReadFourCC(data, num3 + 4);
+				boxSize = (int)ByteReader.ReadUInt32BE(data, pos);
+				type = ByteReader.ReadFourCC(data, pos + 4);
 				if (type == "stbl")
 				{
-					this.ParseStbl(data, num3, num2);
+					this.ParseStbl(data, pos, boxSize);
 				}
-				num3 += num2;
-				if (num3 >= num)
+				pos += boxSize;
+				if (pos >= end)
 				{
 					break;
 				}
@@ -256,20 +256,20 @@ namespace Streaming
 
 		private void ParseStbl(byte[] data, int offset, int size)
 		{
-			int num = offset + size;
+			int end = offset + size;
 			string type = "";
-			int num2 = 0;
-			int num3 = offset + 8;
+			int boxSize = 0;
+			int pos = offset + 8;
 			for (int i = 0; i < 8; i++)
 			{
-				num2 = (int)ByteReader.ReadUInt32BE(data, num3);
-				type = ByteReader.ReadFourCC(data, num3 + 4);
+				boxSize = (int)ByteReader.ReadUInt32BE(data, pos);
+				type = ByteReader.ReadFourCC(data, pos + 4);
 				if (type == "stco")
 				{
-					this.ParseStco(data, num3, num2);
+					this.ParseStco(data, pos, boxSize);
 				}
-				num3 += num2;
-				if (num3 >= num)
+				pos += boxSize;
+				if (pos >= end)
 				{
 					break;
 				}
@@ -278,26 +278,26 @@ namespace Streaming
 
 		private void ParseStco(byte[] data, int offset, int size)
 		{
-			int num = offset + size;
-			int num2 = offset + 8;
-			byte version = data[num2];
-			num2 += 4;
-			int num3 = (int)ByteReader.ReadUInt32BE(data, num2);
-			num2 += 4;
+			int end = offset + size;
+			int pos = offset + 8;
+			byte version = data[pos];
+			pos += 4;
+			int count = (int)ByteReader.ReadUInt32BE(data, pos);
+			pos += 4;
 			// The entry count is capped to what fits in both the box and the buffer, so a bad
 			// count cannot read past the data.
-			int limit = ((num < data.Length ? num : data.Length) - num2) / 4;
-			if (num3 < 0 || num3 > limit)
+			int limit = ((end < data.Length ? end : data.Length) - pos) / 4;
+			if (count < 0 || count > limit)
 			{
-				num3 = limit < 0 ? 0 : limit;
+				count = limit < 0 ? 0 : limit;
 			}
-			this.trackData.ChunkOffsets = new int[num3];
-			for (int i = 0; i < num3; i++)
+			this.trackData.ChunkOffsets = new int[count];
+			for (int i = 0; i < count; i++)
 			{
-				int num4 = (int)ByteReader.ReadUInt32BE(data, num2);
-				this.trackData.ChunkOffsets[i] = num4;
-				num2 += 4;
-				if (num2 >= num)
+				int chunkOffset = (int)ByteReader.ReadUInt32BE(data, pos);
+				this.trackData.ChunkOffsets[i] = chunkOffset;
+				pos += 4;
+				if (pos >= end)
 				{
 					return;
 				}

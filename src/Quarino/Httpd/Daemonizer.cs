@@ -27,7 +27,7 @@ namespace Quarino.Httpd
         /// <summary>
         /// Execute delegate method after creating daemon process.
         /// </summary>
-        public static void RunDaemon(string workDir, DaemonEntry routin, object arg)
+        public static void RunDaemon(string workDir, DaemonEntry routine, object arg)
         {
             _isStop = true;
             
@@ -98,7 +98,7 @@ namespace Quarino.Httpd
             _isStop = false;
 
             try {
-                if (!routin(arg)) {
+                if (!routine(arg)) {
                     Stdlib.exit(0);
                     return;
                 }

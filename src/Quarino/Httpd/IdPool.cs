@@ -9,12 +9,12 @@ using Streaming;
 namespace Quarino.Httpd
 {
     /// <summary>
-    /// Hands out connection ids as (slot &lt;&lt; 16) | (key % DELAY_TIME), and counts live ids per
+    /// Hands out connection ids as (slot &lt;&lt; 16) | (key % SLOT_COUNT), and counts live ids per
     /// key bucket.
     /// </summary>
     internal static class IdPool
     {
-        private const UInt16 DELAY_TIME = 20000;
+        private const UInt16 SLOT_COUNT = 20000;
         private const int CleanTime = 30000;
 
         private static volatile int _count;
@@ -26,10 +26,10 @@ namespace Quarino.Httpd
         /// Holds the full id issued for each slot, so Release can ignore stale or forged values
         /// that no longer match.
         /// </summary>
-        private static int[] _ids = new int[DELAY_TIME];
+        private static int[] _ids = new int[SLOT_COUNT];
         private static Queue<Int16> _freeQueue = new Queue<Int16>();
         private static Int16 _lastIndex;
-        private static int[] _hash = new int[DELAY_TIME];
+        private static int[] _hash = new int[SLOT_COUNT];
         private static object _sync = new object ();
         private static int _cleanFlag = 0;
         private static long _lastClean = Dispatcher.Ticks;
@@ -42,7 +42,7 @@ namespace Quarino.Httpd
             }
             // Once slots 1 to 19999 have all been issued and none has been freed, the pool reports
             // exhaustion with -1, and the counter stays where it is.
-            if (_lastIndex >= (DELAY_TIME - 1))
+            if (_lastIndex >= (SLOT_COUNT - 1))
             {
                 return -1;
             }
@@ -60,7 +60,7 @@ namespace Quarino.Httpd
         public static int Allocate(uint idKey)
         {
             Int16 id;
-            UInt16 cipher;
+            UInt16 bucket;
             int ret;
 
             lock (_sync)
@@ -71,13 +71,13 @@ namespace Quarino.Httpd
                     // A return of 0 means no slot was free.
                     return 0;
                 }
-                // Example: idKey 123456 gives cipher 3456, and slot 5 then gives (5 << 16) | 3456
+                // Example: idKey 123456 gives bucket 3456, and slot 5 then gives (5 << 16) | 3456
                 // = 331136.
-                cipher = (UInt16)(idKey % DELAY_TIME);
-                ret = (id << 16) | cipher;
+                bucket = (UInt16)(idKey % SLOT_COUNT);
+                ret = (id << 16) | bucket;
 
                 _ids[id] = ret;
-                _hash[cipher]++;
+                _hash[bucket]++;
                 
                 _count++;
             }
@@ -88,14 +88,14 @@ namespace Quarino.Httpd
         public static void Release(int value)
         {
             Int16 id;
-            int cipher;
+            int bucket;
 
             lock (_sync)
             {
                 id = (Int16)((value >> 16) & 0xFFFF);
                 // The slot field is cast to Int16, so a value with the top bit set reads as
                 // negative and is rejected here, as is slot 0, which is never issued.
-                if (id <= 0 || id >= DELAY_TIME)
+                if (id <= 0 || id >= SLOT_COUNT)
                 {
                     return;
                 }
@@ -104,13 +104,13 @@ namespace Quarino.Httpd
                 {
                     _ids[id] = 0;
                     _count--;
-                    cipher = (value & 0xFFFF);
-                    if (cipher > -1 && cipher < DELAY_TIME)
+                    bucket = (value & 0xFFFF);
+                    if (bucket > -1 && bucket < SLOT_COUNT)
                     {
-                        _hash[cipher] = _hash[cipher] - 1;
-                        if (_hash[cipher] < 0)
+                        _hash[bucket] = _hash[bucket] - 1;
+                        if (_hash[bucket] < 0)
                         {
-                            _hash[cipher] = 0;
+                            _hash[bucket] = 0;
                         }
                     }
                     FreeIndex(id);
@@ -127,8 +127,8 @@ namespace Quarino.Httpd
         /// </summary>
         public static int UsageCount(uint idKey)
         {
-            var cipher = (UInt16)(idKey % DELAY_TIME);
-            var count = _hash[cipher];
+            var bucket = (UInt16)(idKey % SLOT_COUNT);
+            var count = _hash[bucket];
             if (count >= 0)
             {
                 return count;

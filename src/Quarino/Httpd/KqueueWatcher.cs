@@ -162,17 +162,17 @@ namespace Quarino.Httpd
 			}
 		}
 
-		private PendingRequest FindSignalThread(int pThreaId)
+		private PendingRequest FindSignalThread(int fd)
 		{
 			lock (pending)
 			{
 				PendingRequest sInfo;
 				// Each registration fires once: it is removed when found, so its callback must
 				// register again.
-				if (!pending.TryGetValue(pThreaId, out sInfo))
+				if (!pending.TryGetValue(fd, out sInfo))
 					return null;
 				if (sInfo != null)
-					pending.Remove(pThreaId);
+					pending.Remove(fd);
 
 				return sInfo;
 			}

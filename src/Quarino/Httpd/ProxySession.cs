@@ -517,7 +517,7 @@ namespace Quarino.Httpd
 
             #endregion
 
-            headers["Server"] = string.Format("{0}/{1} {2}", "Quarino", "5.6.3.6", HttpHelper.GetPlatformName());
+            headers["Server"] = string.Format("{0}/{1} {2}", QuarinoConstants.ProductName, QuarinoConstants.Version, HttpHelper.GetPlatformName());
             // Updates header "HOST" value.
             var host = headers["Host"];
             if (!string.IsNullOrEmpty(host))

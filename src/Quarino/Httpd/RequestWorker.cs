@@ -561,7 +561,7 @@ namespace Quarino.Httpd
                                     extension = "";
                                 }
                                 builder.Append("HTTP/1.1 200 OK\r\n");
-                                builder.Append((("Server: Quarino/5.6.3.6 " + App.Primitives.Platform()) + "\r\n"));
+                                builder.Append(HttpHeaders.ServerHeader + "\r\n");
                                 builder.Append((("Date: " + DateTime.Now.ToUniversalTime().ToString("r")) + "\r\n"));
                                 builder.Append((("Content-Length: " + info.Length.ToString()) + "\r\n"));
                                 builder.Append("Accept-Ranges: bytes\r\n");
@@ -894,11 +894,11 @@ namespace Quarino.Httpd
                 int count = 0;
                 if (sslContext == null)
                 {
-                    count = SocketNative.ReceivePointer(fd, (((byte*)handle.Buffer) + 0x800) + buffered, 0, free, ref received);
+                    count = SocketNative.ReceivePointer(fd, (handle.Buffer + HeaderOffset) + buffered, 0, free, ref received);
                 }
                 else
                 {
-                    count = SocketNative.ReadSsl(sslContext, (((byte*)handle.Buffer) + 0x800) + buffered, 0, free);
+                    count = SocketNative.ReadSsl(sslContext, (handle.Buffer + HeaderOffset) + buffered, 0, free);
                 }
                 // A negative count means the read failed or the peer closed. IsClosed is false, so
                 // the caller closes the connection.
@@ -918,7 +918,7 @@ namespace Quarino.Httpd
             }
             // length is the size of the header section. Values under 18 mean the end of the
             // headers has not been found.
-            int length = App.Primitives.HeaderLength((((byte*)handle.Buffer) + 0x800), buffered, false);
+            int length = App.Primitives.HeaderLength((handle.Buffer + HeaderOffset), buffered, false);
             if (length < 0x12)
             {
                 // An incomplete header is rejected once 0x1400 bytes are buffered, or when the
@@ -945,17 +945,17 @@ namespace Quarino.Httpd
                 handle.IsClosed = true;
                 return null;
             }
-            byte* data = ((byte*)handle.Buffer) + 0x800;
+            byte* data = handle.Buffer + HeaderOffset;
             // Matches a method starting with ASCII 'P' or 'p' whose fourth or fifth byte is a
             // space (a three- or four-letter method). Only these methods wait for a body.
             if ((((data[0] == 80) || (data[0] == 0x70)) && ((data[4] == 0x20) || (data[3] == 0x20))))
             {
-                string expect = App.Primitives.HeaderValue((((byte*)handle.Buffer) + 0x800), "Expect", length);
+                string expect = App.Primitives.HeaderValue((handle.Buffer + HeaderOffset), "Expect", length);
                 if (!string.IsNullOrEmpty(expect) && string.Compare(expect, "100-continue", true) == 0)
                 {
                     SendContinue(fd, sslContext);
                 }
-                string contentLengthText = App.Primitives.HeaderValue((((byte*)handle.Buffer) + 0x800), "Content-Length", length);
+                string contentLengthText = App.Primitives.HeaderValue((handle.Buffer + HeaderOffset), "Content-Length", length);
                 if (!string.IsNullOrEmpty(contentLengthText))
                 {
                     int contentLength;
@@ -1014,7 +1014,7 @@ namespace Quarino.Httpd
         {
             // Checks only the first byte. Bytes above 'c' are shifted down by 0x20 to upper case,
             // so both cases of G, P, H, O and D are accepted.
-            byte first = ((byte*)handle.Buffer)[0x800];
+            byte first = handle.Buffer[HeaderOffset];
             if (first > 0x63)
             {
                 first = (byte)(first - 0x20);
@@ -1039,7 +1039,7 @@ namespace Quarino.Httpd
         {
             int offset = 0;
             int methodLength = 0;
-            byte[] firstLine = App.Primitives.RequestLine(buffer + 0x800, length, ref offset);
+            byte[] firstLine = App.Primitives.RequestLine(buffer + HeaderOffset, length, ref offset);
             if (firstLine == null)
             {
                 throw new Exception("Http request first line is NULL.");
